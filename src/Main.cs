@@ -71,6 +71,7 @@ namespace StreetsOfLS
             // Recorded only after the duplicate check, so any copy that loads later finds this
             // path and stays off.
             AppDomain.CurrentDomain.SetData(InstanceKey, self);
+            Log.Environment(Ui.Menu.Version);
             Tick += OnTick;
             KeyDown += OnKeyDown;
             Aborted += (s, e) =>
@@ -261,6 +262,7 @@ namespace StreetsOfLS
                 items = new ItemsFeature(() => gangWar.S);
                 items.Init();
                 items.Drops.IsEnemyFighter = ped => gangWar.Enabled && gangWar.Ai.IsEnemyFighter(ped);
+                gangWar.Crew.GiveItem = id => items.Inv.Add(id);
                 powers = new GangPowers(gangWar, items);
                 jobs = new SideJobs();
                 jobs.Load();

@@ -1266,6 +1266,7 @@ namespace StreetsOfLS.Core {
             { "ach.conqueror", ("Conqueror", "Захватчик") }, { "ach.conqueror.d", ("Take 50 districts", "Захватите 50 районов") },
             { "ach.colonist", ("Settler", "Колонист") }, { "ach.colonist.d", ("Take 5 neutral districts", "Займите 5 нейтральных районов") },
             { "ach.firstwar", ("Baptism of fire", "Боевое крещение") }, { "ach.firstwar.d", ("Win a gang war", "Выиграйте войну банд") },
+            { "ach.commander", ("Commander", "Командир") }, { "ach.commander.d", ("Win 10 gang wars", "Выиграйте 10 войн") },
             { "ach.warlord", ("Warlord", "Полководец") }, { "ach.warlord.d", ("Win 30 gang wars", "Выиграйте 30 войн") },
             { "ach.beaten", ("What doesn't kill you", "Что не убивает") }, { "ach.beaten.d", ("Lose 5 districts", "Потеряйте 5 районов") },
             { "ach.syndicate", ("Syndicate", "Синдикат") }, { "ach.syndicate.d", ("Reach the rank \"Syndicate\"", "Получите звание «Синдикат»") },

@@ -25,7 +25,7 @@ namespace StreetsOfLS.Core
                 EndgameStrings.TryGetValue(key, out val) ||
                 PropertyStrings.TryGetValue(key, out val))
             {
-                return IsRussian ? val.Ru : val.En;
+                return IsRussian ? val.Item2 : val.Item1;
             }
             return key; // Fallback
         }

@@ -236,7 +236,7 @@ namespace StreetsOfLS.Core
 			A("conqueror",		"captured",			50,			Gangs),
 			A("colonist",		"neutral",			5,			Gangs),
 			A("firstwar",		"warswon",			1,			Gangs),
-			A("general",		"warswon",			10,			Gangs),
+			A("commander",		"warswon",			10,			Gangs),
 			A("warlord",		"warswon",			30,			Gangs),
 			A("beaten",			"districtslost",	5,			Gangs),
 			A("syndicate",		"rank",				6,			Gangs),

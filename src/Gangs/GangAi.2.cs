@@ -5,7 +5,6 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 using StreetsOfLS.Core;
-using StreetsOfLS.Missions;
 using StreetsOfLS.Ui;
 
 namespace StreetsOfLS.Gangs
@@ -64,12 +63,12 @@ namespace StreetsOfLS.Gangs
         }
 
         /// <summary>
-        /// Dismisses every companion without crediting them.
+        /// Dismisses every companion without a goodbye.
         /// </summary>
         public void DismissAll()
         {
             // A copy is iterated so the loop stays valid if Dismiss changes companions.
-            foreach (var m in companions.ToList()) Dismiss(m, credit: false);
+            foreach (var m in companions.ToList()) Dismiss(m, sayBye: false);
         }
 
         Session Start(Zone zone)

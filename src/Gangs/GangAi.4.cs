@@ -7,9 +7,7 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 using StreetsOfLS.Core;
-using StreetsOfLS.Data;
 using StreetsOfLS.Items;
-using StreetsOfLS.Social;
 using StreetsOfLS.Ui;
 
 namespace StreetsOfLS.Gangs
@@ -32,7 +30,7 @@ namespace StreetsOfLS.Gangs
                 hangouts[s] = list = new List<Hangout>();
             // Cleared before any early return, so a break-up also drops the market prompt.
             MarketPrompt = false;
-            if (s.Alert != Wanted.Squad || s.WarMode || RaidOn(s))
+            if (s.Alert != Alert.Calm || s.WarMode || RaidOn(s))
             {   // a scare, a war or another gang landing — the set breaks up
                 foreach (Hangout x in list) EndHangout(x);
                 list.Clear();

@@ -602,7 +602,7 @@ namespace StreetsOfLS.Gangs
                 }
             }
 
-            if (s.Alert != Alert.None || s.WarMode)
+            if (s.Alert != Alert.Calm || s.WarMode)
             {
                 foreach (Member m in s.Members)
                 {

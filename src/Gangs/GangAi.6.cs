@@ -389,7 +389,7 @@ namespace StreetsOfLS.Gangs
             // The next roll is scheduled before the blocking checks, so a minute spent alerted, at
             // war or busy still uses up its roll.
             nextRaidRoll = now + 60f;
-            if (S.PoliceRaidChance <= 0 || s.Alert != AlertState.None || s.WarMode || Busy())
+            if (S.PoliceRaidChance <= 0 || s.Alert != Alert.Calm || s.WarMode || Busy())
                 return;
             double minutes = 10.0;
             // Turns the chance within ten rolls into a per-roll chance: 1 - (1 - p)^(1/10). For
@@ -409,7 +409,7 @@ namespace StreetsOfLS.Gangs
         public bool StartRaid(Session s, Ped player, bool debug)
         {
             // At most one raid runs at a time, and none during an alert or war mode.
-            if (raid != null || s == null || s.Alert != AlertState.None || s.WarMode)
+            if (raid != null || s == null || s.Alert != Alert.Calm || s.WarMode)
                 return false;
             // Only members on foot who are alive, not friends and not provokers can be arrested.
             // At least two are needed.

@@ -6,7 +6,6 @@ using GTA.Math;
 using GTA.Native;
 using StreetsOfLS.Core;
 using StreetsOfLS.Ui;
-using static StreetsOfLS.Core.Util;
 
 namespace StreetsOfLS.Gangs
 {

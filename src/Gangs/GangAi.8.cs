@@ -5,11 +5,7 @@ using GTA;
 using GTA.Native;
 using GTA.Math;
 using StreetsOfLS.Core;
-using StreetsOfLS.Districts;
-using StreetsOfLS.Factions;
-using StreetsOfLS.Places;
 using StreetsOfLS.Ui;
-using StreetsOfLS.Vendors;
 
 namespace StreetsOfLS.Gangs
 {
@@ -361,7 +357,7 @@ namespace StreetsOfLS.Gangs
                         r.FightAt = float.MaxValue;
                         foreach (Member m in r.Crew.Where(m => !m.Dead && m.Ped.Exists()))
                         {
-                            this.FightHated(m.Ped);
+                            FightHated(m.Ped);
                         }
                         GangAi.ReleaseCar(r.Vehicle);
                     }
@@ -449,7 +445,7 @@ namespace StreetsOfLS.Gangs
                 // The player's own gang gets no enemy blips.
                 if (s.GangId != this.S.MyGangId)
                 {
-                    this.EnemyBlip(m, this.S.Find(s.GangId));
+                    EnemyBlip(m, this.S.Find(s.GangId));
                 }
             }
             GangAi.Cruise(ride.Driver.Ped, ride.Vehicle);
@@ -470,7 +466,7 @@ namespace StreetsOfLS.Gangs
                         r.FightAt = float.MaxValue;
                         foreach (Member m in r.Crew.Where(m => !m.Dead && m.Ped.Exists()))
                         {
-                            this.FightHated(m.Ped);
+                            FightHated(m.Ped);
                         }
                         GangAi.ReleaseCar(r.Vehicle);
                     }

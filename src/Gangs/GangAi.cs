@@ -6,7 +6,6 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 using StreetsOfLS.Core;
-using StreetsOfLS.Gameplay;
 using StreetsOfLS.Ui;
 
 namespace StreetsOfLS.Gangs

@@ -188,7 +188,7 @@ namespace StreetsOfLS.Gangs
                     break;
                 case "smuggle":
                     // no trader may be open already
-                    if (items.Traders.State != ItemsFeature.Open.None) return Loc.T("pw.traderbusy");
+                    if (items.Traders.State != TraderState.Away) return Loc.T("pw.traderbusy");
                     break;
                 case "cops":
                     if (Game.Player.WantedLevel == 0) return Loc.T("pw.nowanted");

@@ -579,8 +579,8 @@ namespace StreetsOfLS.Gangs
                     {
                         // The player's own gang, eliminated gangs and unknown ids are never
                         // chosen. Ties go to the owner seen first among the border entries.
-                        string give = borders.Where(e => e.a == d || e.b == d)
-                            .Select(e => Map.DistrictOwner(e.a == d ? e.b : e.a))
+                        string give = borders.Where(e => e.DistrictA == d || e.DistrictB == d)
+                            .Select(e => Map.DistrictOwner(e.DistrictA == d ? e.DistrictB : e.DistrictA))
                             .Where(g => !string.IsNullOrEmpty(g) && g != mine
                                         && S.Find(g) != null && !S.Find(g).Eliminated)
                             .GroupBy(g => g).OrderByDescending(g => g.Count()).Select(g => g.Key)

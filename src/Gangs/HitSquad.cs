@@ -195,7 +195,7 @@ namespace StreetsOfLS.Gangs
                     (float)Math.Cos(angle) * dist, (float)Math.Sin(angle) * dist, 0f);
                 var outNode = new OutputArgument();
                 var outHeading = new OutputArgument();
-                if (!Function.Call<bool>(Hash.GET_NTH_CLOSEST_VEHICLE_NODE_WITH_HEADING,
+                if (!Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING,
                         probe.X, probe.Y, probe.Z, outNode, outHeading, 1, 3.0f, 0f)) continue;
                 node = outNode.GetResult<Vector3>();
                 // Road nodes closer than 90 units are rejected so a car does not appear in plain

@@ -50,6 +50,97 @@ namespace StreetsOfLS.Gangs
         private static readonly Dictionary<string, (string, string)> Words;
         private static readonly Dictionary<string, string> Names;
 
+        static ModelCatalog()
+        {
+            // "Hipster01AMY" → group "Hipster", variant "01", type A, sex M, age Y.
+            AmbientName = new Regex(@"^([A-Za-z]+)(\d\d)([AGSU])([MF])([YMO])$");
+            Prefixes = new[]
+            {
+                "ig_", "cs_", "csb_", "hc_", "mp_", "mp_m_", "mp_f_", "mp_g_m_", "mp_s_m_",
+                "u_m_y_", "u_m_m_", "u_m_o_", "u_f_y_", "u_f_m_", "u_f_o_",
+                "s_m_y_", "s_m_m_", "s_m_o_", "s_f_y_", "s_f_m_", "s_f_o_",
+                "a_m_y_", "a_m_m_", "a_m_o_", "a_f_y_", "a_f_m_", "a_f_o_",
+                "g_m_y_", "g_m_m_", "g_m_o_", "g_f_y_", "g_f_m_", "g_f_o_",
+                "a_c_",
+            };
+            Animals = new HashSet<string>
+            {
+                "boar", "cat", "chickenhawk", "chimp", "chimp02", "chop", "chop2", "cormorant", "cow", "coyote", "crow",
+                "deer", "dolphin", "fish", "hammershark", "hen", "humpback", "husky", "killerwhale", "mountainlion",
+                "panther", "pig", "pigeon", "poodle", "pug", "rabbit", "rabbit02", "rat", "retriever", "rhesus",
+                "rottweiler", "seagull", "shepherd", "stingray", "tigershark", "westy",
+            };
+            Translit = new[]
+            {
+                ("sh", "ш"), ("ch", "ч"), ("zh", "ж"), ("kh", "х"), ("ts", "ц"), ("th", "т"), ("ph", "ф"), ("ck", "к"),
+                ("ee", "и"), ("oo", "у"), ("ya", "я"), ("yu", "ю"), ("yo", "йо"), ("qu", "кв"),
+                ("a", "а"), ("b", "б"), ("c", "к"), ("d", "д"), ("e", "е"), ("f", "ф"), ("g", "г"), ("h", "х"), ("i", "и"),
+                ("j", "дж"), ("k", "к"), ("l", "л"), ("m", "м"), ("n", "н"), ("o", "о"), ("p", "п"), ("q", "к"), ("r", "р"),
+                ("s", "с"), ("t", "т"), ("u", "у"), ("v", "в"), ("w", "в"), ("x", "кс"), ("y", "и"), ("z", "з"),
+            };
+            NoGangCars = new[] { VehicleClass.Trains, VehicleClass.Boats, VehicleClass.Planes, VehicleClass.Cycles, VehicleClass.Helicopters };
+            ClassNames = new Dictionary<VehicleClass, (string, string)>
+            {
+                { VehicleClass.Compacts, ("compact", "компактный") }, { VehicleClass.Sedans, ("sedan", "седан") },
+                { VehicleClass.SUVs, ("SUV", "внедорожник") }, { VehicleClass.Coupes, ("coupe", "купе") },
+                { VehicleClass.Muscle, ("muscle car", "маслкар") }, { VehicleClass.SportsClassics, ("sports classic", "спортивная классика") },
+                { VehicleClass.Sports, ("sports car", "спорткар") }, { VehicleClass.Super, ("supercar", "суперкар") },
+                { VehicleClass.Motorcycles, ("motorcycle bike", "мотоцикл байк") }, { VehicleClass.OffRoad, ("off-road", "бездорожье") },
+                { VehicleClass.Industrial, ("industrial", "промышленный") }, { VehicleClass.Utility, ("utility", "служебный") },
+                { VehicleClass.Vans, ("van", "фургон") }, { VehicleClass.Cycles, ("bicycle", "велосипед") },
+                { VehicleClass.Boats, ("boat", "лодка") }, { VehicleClass.Helicopters, ("helicopter", "вертолёт") },
+                { VehicleClass.Planes, ("plane", "самолёт") }, { VehicleClass.Service, ("service", "сервис") },
+                { VehicleClass.Emergency, ("emergency", "экстренные службы") }, { VehicleClass.Military, ("military", "военный") },
+                { VehicleClass.Commercial, ("commercial truck", "грузовик") }, { VehicleClass.Trains, ("train", "поезд") },
+                { VehicleClass.OpenWheel, ("open wheel", "болид") },
+            };
+            Words = Parse(
+                "G:ballaeast|Ballas East|Баллас Восток;G:ballaorig|Ballas Original|Баллас Ориджинал;G:ballasout|Ballas South|Баллас Юг;" +
+                "G:ballas|Ballas|Баллас;G:famca|Families Carson|Фэмилис Карсон;G:famdnf|Families DNF|Фэмилис DNF;" +
+                "G:famfor|Families Forum|Фэмилис Форум;G:families|Families|Фэмилис;G:mexgoon|Vagos|Вагос;G:vagos|Vagos|Вагос;" +
+                "G:azteca|Aztecas|Ацтеки;G:mexgang|Mexican gangster|Мексиканский бандит;G:mexboss|Cartel boss|Босс картеля;" +
+                "G:salvaboss|Marabunta boss|Босс Марабунты;G:salvagoon|Marabunta|Марабунта;G:lost|Lost MC|Лост МС;" +
+                "G:korean|Kkangpae|Корейская банда;G:korlieut|Kkangpae lieutenant|Лейтенант корейцев;G:korboss|Kkangpae boss|Босс корейцев;" +
+                "G:armboss|Armenian boss|Армянский босс;G:armgoon|Armenian goon|Армянский бандит;G:armlieut|Armenian lieutenant|Армянский лейтенант;" +
+                "G:chiboss|Triad boss|Босс триады;G:chigoon|Triad goon|Бандит триады;G:chicold|Triad enforcer|Каратель триады;" +
+                "G:pologoon|Polo goon|Бандит поло;G:strpunk|Street punk|Уличный панк;G:chemwork|Meth lab worker|Варщик мета;" +
+                "acult|Altruist|Альтруист;afriamer|African American|Афроамериканец;beach|Beachgoer|Пляжник;beachvesp|Vespucci beach|Пляжник Веспуччи;" +
+                "bevhills|Rich|Богач;business|Businessman|Бизнесмен;busicas|Casual businessman|Бизнесмен;downtown|Downtown|Житель центра;" +
+                "eastsa|East LS|Житель Восточного ЛС;epsilon|Epsilonist|Эпсилонист;farmer|Farmer|Фермер;fitness|Fitness|Фитнес;" +
+                "fatwhite|Fat|Толстяк;fatlatin|Fat Latino|Толстый латинос;gay|Gay|Гей;stbla|Street|Уличный;stwhi|Street|Уличный;genfat|Fat|Толстяк;genhot|Hot|Красотка;genstreet|Passer-by|Прохожий;golfer|Golfer|Гольфист;hasjew|Hasidic Jew|Хасид;" +
+                "hiker|Hiker|Путешественник;hillbilly|Hillbilly|Деревенщина;hippie|Hippie|Хиппи;hippy|Hippie|Хиппи;hipster|Hipster|Хипстер;" +
+                "indian|Indian|Индиец;korean|Korean|Кореец;ktown|Koreatown|Житель Корейского квартала;latino|Latino|Латиноамериканец;methhead|Methhead|Наркоман;" +
+                "mexthug|Mexican thug|Мексиканский громила;motox|Motocross rider|Мотокроссер;musclbeac|Muscle Beach|Качок;" +
+                "polynesian|Polynesian|Полинезиец;runner|Runner|Бегун;salton|Salton|Житель пустыни;skater|Skater|Скейтер;" +
+                "skidrow|Skid Row|Бездомный;soucent|South Central|Житель Южного ЛС;sunbathe|Sunbather|Загорающий;surfer|Surfer|Сёрфер;" +
+                "tennis|Tennis player|Теннисист;tourist|Tourist|Турист;tramp|Tramp|Бродяга;trampbeac|Beach tramp|Пляжный бродяга;" +
+                "vinewood|Vinewood|Житель Вайнвуда;yoga|Yoga|Йог;cyclist|Cyclist|Велосипедист;roadcyc|Road cyclist|Велогонщик;" +
+                "dhill|Downhill rider|Даунхиллер;paparazzi|Paparazzi|Папарацци;rurmeth|Meth cook|Варщик мета;scdressy|Dressy|Модница;" +
+                "airhostess|Flight attendant|Стюардесса;ammucity|Ammu-Nation clerk|Продавец оружия;armoured|Armored guard|Инкассатор;" +
+                "armymech|Army mechanic|Армейский механик;autopsy|Coroner|Патологоанатом;barman|Barman|Бармен;bartender|Bartender|Бармен;" +
+                "baywatch|Lifeguard|Спасатель;blackops|Black ops|Спецагент;bouncer|Bouncer|Вышибала;busboy|Busboy|Помощник официанта;" +
+                "chef|Chef|Повар;chemsec|Chemical plant guard|Охранник химзавода;ciasec|IAA agent|Агент IAA;clown|Clown|Клоун;" +
+                "construct|Construction worker|Строитель;cop|Cop|Полицейский;dealer|Dealer|Дилер;dockwork|Dock worker|Докер;" +
+                "doctor|Doctor|Врач;doorman|Doorman|Швейцар;factory|Factory worker|Рабочий завода;fiboffice|FIB agent|Агент FIB;fibsec|FIB security|Охранник FIB;" +
+                "fireman|Firefighter|Пожарный;gardener|Gardener|Садовник;highsec|Security guard|Охранник;hooker|Hooker|Проститутка;" +
+                "hwaycop|Highway cop|Дорожный патруль;janitor|Janitor|Уборщик;maid|Maid|Горничная;marine|Marine|Морпех;" +
+                "mariachi|Mariachi|Марьячи;migrant|Migrant|Мигрант;paramedic|Paramedic|Медик;pilot|Pilot|Пилот;postal|Postman|Почтальон;" +
+                "prisguard|Prison guard|Тюремный охранник;prisoner|Prisoner|Заключённый;prismuscl|Muscled prisoner|Заключённый-качок;" +
+                "ranger|Park ranger|Рейнджер;robber|Robber|Грабитель;scientist|Scientist|Учёный;scrubs|Nurse|Медсестра;" +
+                "security|Security guard|Охранник;sheriff|Sheriff|Шериф;snowcop|Snow cop|Полицейский в зимней форме;" +
+                "stripper|Stripper|Стриптизёрша;swat|SWAT|Спецназ;trucker|Trucker|Дальнобойщик;ups|Courier|Курьер;" +
+                "uscg|Coast guard|Береговая охрана;valet|Valet|Парковщик;waiter|Waiter|Официант;winclean|Window cleaner|Мойщик окон;" +
+                "xmech|Mechanic|Механик;busker|Busker|Уличный музыкант;strvend|Street vendor|Уличный торговец;" +
+                "strpreach|Street preacher|Уличный проповедник;lsmetro|Metro worker|Работник метро;lathandy|Handyman|Разнорабочий;" +
+                "autoshop|Mechanic|Автомеханик;pestcont|Pest control|Дезинсектор;dwservice|Utility worker|Коммунальщик");
+            Names = ParseNames(
+                "michael|Майкл;franklin|Франклин;trevor|Тревор;lamar|Ламар;lester|Лестер;amanda|Аманда;jimmy|Джимми;" +
+                "tracy|Трейси;dave|Дэйв;steve|Стив;devin|Девин;simeon|Симеон;wade|Уэйд;ron|Рон;floyd|Флойд;denise|Дениз;" +
+                "stretch|Стретч;tanisha|Таниша;male|мужчина;female|женщина;man|мужчина;woman|женщина;boy|парень;girl|девушка;" +
+                "old|пожилой;young|молодой;boss|босс;guard|охранник;driver|водитель;agent|агент;worker|рабочий;" +
+                "mechanic|механик;priest|священник;fat|толстый;freemode|онлайн");
+        }
+
         public static List<Entry> Peds { get { if (peds == null) BuildPeds(); return peds; } }
         public static List<Entry> Vehicles { get { if (vehicles == null) BuildVehicles(); return vehicles; } }
 

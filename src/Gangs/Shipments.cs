@@ -495,6 +495,7 @@ namespace StreetsOfLS.Gangs
         // ---- rival shipment (hijack) -----------------------------------------------------------
 
         public bool RivalActive => rival != null;
+        public string RivalId => rival?.Gang.Id;
         public string RivalHint { get; private set; }
 
         /// <summary>Try to set one up; refuses while another is live.  `near` starts the truck
@@ -531,7 +532,7 @@ namespace StreetsOfLS.Gangs
                 if (!IsContraband(d)) continue;
                 // Past the budget, only Common goods still get in, and the loop stops at the first
                 // one that would pass 110%. A budget of 10,000 allows up to 11,000 in all.
-                if (spent + d.Price > budget) { if (d.Rarity > ItemRarity.Common) continue; if (spent + d.Price > budget * 1.1f) break; }
+                if (spent + d.Price > budget) { if (d.Rarity > Rarity.Common) continue; if (spent + d.Price > budget * 1.1f) break; }
                 picks[d.Id] = (picks.TryGetValue(d.Id, out var a) ? a : 0) + 1; spent += d.Price; units++;
             }
             if (units == 0) return false;

@@ -254,7 +254,7 @@ namespace StreetsOfLS.Gangs
                 if (!Map.SpendResources(g.Id, S.NeutralCost, S)) continue;
 
                 Map.SetDistrictOwner(district, g.Id);
-                Map.AdjustResources(district, S.NeutralCost - Map.Resources(district), set: true);
+                Map.AdjustResources(district, S.NeutralCost - Map.Resources(district));
                 gw.OnTerritoryChanged();
 
                 Toast.Show(Loc.T("exp.taken"), g.Name, Col.Rgb(g.Color),

@@ -197,9 +197,9 @@ namespace StreetsOfLS.Items
             // Gang members: 55% weapon, 30% supplies, 15% junk. Civilians: 70% supplies, 25% junk,
             // 5% weapon.
             if (gangMember)
-                cat = roll < 55 ? ItemCategory.Weapon : roll < 85 ? ItemCategory.Supplies : ItemCategory.Junk;
+                cat = roll < 55 ? ItemCategory.Gang : roll < 85 ? ItemCategory.Rp : ItemCategory.Everyday;
             else
-                cat = roll < 70 ? ItemCategory.Supplies : roll < 95 ? ItemCategory.Junk : ItemCategory.Weapon;
+                cat = roll < 70 ? ItemCategory.Rp : roll < 95 ? ItemCategory.Everyday : ItemCategory.Gang;
             return ItemCatalog.Roll(cat, rnd);
         }
 
@@ -257,7 +257,7 @@ namespace StreetsOfLS.Items
             // If the model isn't loaded yet, it is requested and the spawn is skipped. The next
             // tick tries again.
             if (!Function.Call<bool>(Hash.HAS_MODEL_LOADED, model)) { Function.Call(Hash.REQUEST_MODEL, model); return; }
-            d.Prop = Core.Spawn.Prop(new Model(model), d.Pos);
+            d.Prop = Core.Spawn.Prop(new Model(model), d.Pos, false, false);
             if (d.Prop == null || !d.Prop.Exists()) { d.Prop = null; return; }
             // No collision, so the player can walk over it. It is frozen so it stays at Pos, where
             // pickup distance is measured.

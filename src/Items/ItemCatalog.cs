@@ -41,12 +41,12 @@ namespace StreetsOfLS.Items
                     // A line needs exactly nine pipe-separated fields; any other count is dropped
                     // without a log entry.
                     if (c.Length != 9) continue;
-                    // Category and rarity codes are compared untrimmed, so " g" becomes a plain
-                    // Item. An unparsable price becomes 0.
+                    // Category and rarity codes are compared untrimmed, so " g" becomes an
+                    // Everyday item. An unparsable price becomes 0.
                     var d = new ItemDef
                     {
                         Id = c[0].Trim(),
-                        Category = c[1] == "g" ? ItemCategory.Gear : c[1] == "r" ? ItemCategory.Recipe : ItemCategory.Item,
+                        Category = c[1] == "g" ? ItemCategory.Gang : c[1] == "r" ? ItemCategory.Rp : ItemCategory.Everyday,
                         Rarity = ParseRarity(c[2]),
                         Price = int.TryParse(c[3], out var p) ? p : 0,
                         Use = c[6].Trim(), NameEn = c[7].Trim(), NameRu = c[8].Trim()

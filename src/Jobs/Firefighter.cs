@@ -35,7 +35,7 @@ namespace StreetsOfLS.Jobs
         readonly List<Site> sites = new List<Site>();
         float nextLevelAt;
 
-        protected override void OnStart() { NewLevel(); }
+        protected override void OnStart() { nextLevelAt = 0f; NewLevel(); }
 
         void NewLevel()
         {

@@ -66,6 +66,7 @@ namespace StreetsOfLS.Jobs
             // Reset so damage the ambulance took before this run is never charged against the
             // timer.
             lastBody = -1f;
+            nextLevelAt = 0f;
             NewLevel();
         }
 

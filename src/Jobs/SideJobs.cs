@@ -226,7 +226,7 @@ namespace StreetsOfLS.Jobs
             // auto se postaví na nejbližší silnici, je-li poblíž
             Vector3 spot = pos;
             float h = p.Heading;
-            if (Function.Call<bool>(Hash.GET_NTH_CLOSEST_VEHICLE_NODE_WITH_HEADING, pos.X, pos.Y, pos.Z, node, heading, 1, 3f, 0f))
+            if (Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, pos.X, pos.Y, pos.Z, node, heading, 1, 3f, 0f))
             {
                 Vector3 v = node.GetResult<Vector3>();
                 if (v.DistanceTo(p.Position) < 60f) { spot = v; h = heading.GetResult<float>(); }
@@ -261,7 +261,7 @@ namespace StreetsOfLS.Jobs
             var active = ActiveJob;
             // With a job running, TAB stops it from any vehicle or seat. Starting a job needs the
             // driver's seat.
-            if (active != null) { active.Stop(Loc.T("job.stopped")); return; }
+            if (active != null) { active.Stop(Loc.T("job.stopped"), false); return; }
             var v = p.CurrentVehicle;
             if (v == null || !v.Exists()) return;
             var j = All.FirstOrDefault(j2 => IsEnabled(j2.Id) && j2.Eligible(v));

@@ -28,7 +28,7 @@ namespace StreetsOfLS.Jobs
         public Vigilante(SideJobs m) : base(m) { }
         public override string Id { get { return "vigilante"; } }
         public override bool Eligible(Vehicle v) { return ModelIs(v, Police); }
-        protected override void OnStart() { NewLevel(); }
+        protected override void OnStart() { nextLevelAt = 0; NewLevel(); }
 
         void NewLevel()
         {

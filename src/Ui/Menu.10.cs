@@ -417,7 +417,7 @@ namespace StreetsOfLS.Ui
             float w = 1360f, h = 840f, x = (Gfx.VW - w) / 2f, y = 120f + slide;
             Panel(x, y, w, h);
             var mine = gw.S.Find(gw.S.MyGangId);
-            Gfx.Text(Loc.T("keep.title"), x + 34f, y + 22f, 0.72f, Theme.Text, shadow: 4);
+            Gfx.Text(Loc.T("keep.title"), x + 34f, y + 22f, 0.72f, Theme.Text, font: Gfx.FontTitle);
             Gfx.Text(mine != null ? mine.Name ?? "" : "", x + 34f, y + 76f, 0.30f, mine != null ? Col.Rgb(mine.Color, 255) : Theme.Muted);
             Gfx.Text("ESC  " + Loc.T("inv.close"), x + w - 34f, y + 30f, 0.26f, Theme.Dim, Align.Right);
 

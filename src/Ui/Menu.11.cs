@@ -8,8 +8,6 @@ using GTA.UI;
 using StreetsOfLS.Core;
 using StreetsOfLS.Gangs;
 using StreetsOfLS.Items;
-using StreetsOfLS.Vehicles;
-using StreetsOfLS.World;
 
 namespace StreetsOfLS.Ui
 {
@@ -38,7 +36,7 @@ namespace StreetsOfLS.Ui
             if (left.Count == 0) Gfx.Paragraph(Loc.T("keep.empty"), x, top + 6, half, 0.3f, Theme.Muted);
             // The scroll is settled before the loop, so the loop places rows with the current
             // stashScroll. Its ids use the same "kst." prefix as the row buttons.
-            Ui.Scroll(ref stashScroll, left.Count, rows, i => "kst." + left[i].item.Id, x, top, half, rows * rowH);
+            Ui.Scroll(ref stashScroll, left.Count, rows, i => "kst." + left[i].Item1.Id, x, top, half, rows * rowH);
             for (int i = 0; i < left.Count; i++)
             {
                 var (def, n) = left[i];
@@ -59,7 +57,7 @@ namespace StreetsOfLS.Ui
             float rx = x + half + 24;
             var right = inv.Stacks();
             if (right.Count == 0) Gfx.Paragraph(Loc.T("trade.nothing"), rx, top + 6, half, 0.3f, Theme.Muted);
-            Ui.Scroll(ref stashInvScroll, right.Count, rows, i => "kin." + right[i].item.Id, rx, top, half, rows * rowH);
+            Ui.Scroll(ref stashInvScroll, right.Count, rows, i => "kin." + right[i].Item.Id, rx, top, half, rows * rowH);
             for (int i = 0; i < right.Count; i++)
             {
                 var (def, n) = right[i];
@@ -119,7 +117,7 @@ namespace StreetsOfLS.Ui
             cy += 40;
             if (ready)
             {
-                Gfx.Text($"{Loc.T("deal.load")}: {qty} / {600} {Loc.T("deal.units")}  (${value:N0})", x, cy, 0.3f);
+                Gfx.Text($"{Loc.T("deal.load")}: {qty} / {600} {Loc.T("deal.units")}  (${value:N0})", x, cy, 0.3f, Theme.Text);
                 cy += 36;
             }
             if (!ready)
@@ -128,7 +126,7 @@ namespace StreetsOfLS.Ui
                 return;
             }
             string veh = Loc.T("deal.truck." + Shipments.TruckFor(qty));
-            Gfx.Text($"{Loc.T("deal.vehicle")}: {veh}    {Loc.T("deal.chasers")}: {Shipments.ChasersFor(qty)}", x, cy, 0.3f);
+            Gfx.Text($"{Loc.T("deal.vehicle")}: {veh}    {Loc.T("deal.chasers")}: {Shipments.ChasersFor(qty)}", x, cy, 0.3f, Theme.Text);
             cy += 36;
             Gfx.Text($"{Loc.T("deal.pay")}: ${Shipments.Payout(value):N0}  ({Loc.T("deal.instead")} ${value:N0})", x, cy, 0.34f, new Col(110, 210, 120, 255));
             cy += 56;
@@ -149,7 +147,7 @@ namespace StreetsOfLS.Ui
                 float dx = x + i * (cardW + 16);
                 var block = s.CantDeal(def);
                 Gfx.Rect(dx, cy, cardW, 150, Theme.Surface);
-                Gfx.Text(Gfx.Fit(def.Name, cardW - 24, 0.3f), dx + 12, cy + 14, 0.3f);
+                Gfx.Text(Gfx.Fit(def.Name, cardW - 24, 0.3f), dx + 12, cy + 14, 0.3f, Theme.Text);
                 Gfx.Text($"{Loc.T("trade.relations")}: {items.Traders.Rep(def.Id):0}%", dx + 12, cy + 50, 0.26f, Theme.Muted);
                 // A block reason replaces the label and disables the button. StartDeal returns
                 // null on success, which closes the menu; any other result is shown as a toast.
@@ -316,7 +314,7 @@ namespace StreetsOfLS.Ui
             if (stacks.Count == 0) { Gfx.Paragraph(Loc.T("trade.nothing"), x, y + 10, rw, 0.32f, Theme.Muted); return; }
             const float rowH = 52;
             int visible = Math.Max(1, (int)(h / rowH));
-            Ui.Scroll(ref tradeScroll, stacks.Count, visible, i => "sell." + stacks[i].item.Id, x, y, rw, visible * rowH);
+            Ui.Scroll(ref tradeScroll, stacks.Count, visible, i => "sell." + stacks[i].Item.Id, x, y, rw, visible * rowH);
             for (int n = 0; n < stacks.Count; n++)
             {
                 var (def, count) = stacks[n];
@@ -387,9 +385,9 @@ namespace StreetsOfLS.Ui
         private void BulkButton(float x, float y, float w, float k)
         {
             var lot = items.Traders.BulkLot();
-            int units = lot.Sum(l => l.count);
+            int units = lot.Sum(l => l.Item2);
             // The gross is rounded after summing, in the same way as the sell-all label.
-            int gross = (int)Math.Round(lot.Sum(l => l.item.Price * l.count) * k);
+            int gross = (int)Math.Round(lot.Sum(l => l.Item1.Price * l.Item2) * k);
             bool on = units > 0;
             if (!Ui.Button("trade.bulk", x, y, w, 44,
                 on ? $"{Loc.T("trade.bulk")} ({units})  ${gross:N0}" : Loc.T("trade.bulk"),

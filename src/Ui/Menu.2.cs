@@ -24,7 +24,7 @@ namespace StreetsOfLS.Ui
             Gfx.Rect(x, y, 1040, 2, Theme.Accent.WithAlpha(160));
             // While the reset dialog is open, or when the logo sprite cannot be drawn, the plain
             // text header is used instead.
-            if (resetStep > 0 || !Icons.Draw("logo", x + 40, y + 26, 362.60355f, LogoH))
+            if (resetStep > 0 || !Icons.Draw("logo", x + 40, y + 26, 362.60355f, LogoH, 1f))
             {
                 Header(x + 40, y + 34, 960,
                     Loc.T("mod.title"), Loc.T("mod.subtitle"), Loc.T("hint.close"));

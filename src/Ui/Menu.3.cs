@@ -496,6 +496,18 @@ namespace StreetsOfLS.Ui
             ty += 28f;
             ty += Gfx.Paragraph(Loc.T("den.d"), x + 26f, ty, w - 52f, 0.3f, Theme.Text, 0) + 24f;
 
+            // A label, its percentage and a slider in steps of 10% over the 0 to 500% that den.d
+            // tells of. Each stepper advances the captured ty by 78 px.
+            void Stepper(string labelKey, int value, Action<int> set)
+            {
+                Label(Loc.T(labelKey), x + 26f, ty);
+                Gfx.Text(string.Format("{0}%", value), x + w - 26f, ty, 0.3f, Theme.Text, Align.Right, 0, false);
+                ty += 32f;
+                int step = value / 10;
+                if (Ui.Slider("ext." + labelKey, x + 26f, ty, w - 52f, 28f, ref step, 0, 50, accent))
+                    set(step * 10);
+                ty += 46f;
+            }
             Stepper("den.peds", Jobs.PedDensity, v => Jobs.PedDensity = v);
             Stepper("den.traffic", Jobs.TrafficDensity, v => Jobs.TrafficDensity = v);
 

@@ -24,7 +24,7 @@ namespace StreetsOfLS.Ui
             // The on/off switch.
             Gfx.Rect(x + 40f, top, 1240f - 2 * 40f, 60f, Theme.Surface);
             bool en = gw.Enabled;
-            Gfx.TextMid(Loc.T("gw.toggle"), x + 40f + 20f, top + 30f, 0.36f);
+            Gfx.TextMid(Loc.T("gw.toggle"), x + 40f + 20f, top + 30f, 0.36f, Theme.Text);
             if (Ui.Toggle("hub.enabled", x + 40f + 250f, top + 15f, 60f, 30f, ref en)) gw.SetEnabled(en);
 
             // Compact status line: my gang, my rank, what I hold, the wars.

@@ -388,7 +388,7 @@ public partial class Menu
                             : ItemCatalog.Color(it != null ? it.Rarity : Rarity.Common));
             float nx = x + 34 + 16;
             if (it != null) { icons.Add((it.Id, x + 34 + 10, ry + 4, 40, 1f)); nx = x + 34 + 60; }
-            Gfx.TextMid(Gfx.Fit(name, colW - 400, 0.30f), nx, ry + 24, 0.30f);
+            Gfx.TextMid(Gfx.Fit(name, colW - 400, 0.30f), nx, ry + 24, 0.30f, Theme.Text);
             Gfx.TextMid(o.Left > 0 ? $"{Loc.T("mk.left")} {o.Left}" : Loc.T("mk.soldout"),
                         x + 34 + colW - 270, ry + 24, 0.26f, Theme.Muted, Align.Right);
             // The button is enabled only with both cash and stock. This check is what keeps Money
@@ -403,7 +403,7 @@ public partial class Menu
                 if (o.IsWeapon)
                 {
                     Ped me = Game.Player.Character;
-                    bool had = Function.Call<bool>((Hash)0x8DECB42F88F428BC, me, o.Weapon, false);
+                    bool had = Function.Call<bool>(Hash.HAS_PED_GOT_WEAPON, me, o.Weapon, false);
                     // The flag from the call above picks 60 rounds instead of 120.
                     me.Weapons.Give(o.Weapon, had ? 60 : 120, true, true);
                 }

@@ -59,7 +59,7 @@ namespace StreetsOfLS.Ui
                 // Zones with no known gang keep the Land colour; others are moved 72% toward the
                 // gang colour.
                 Col tint = g == null ? Land : Col.Lerp(Land, Col.Rgb(g.Color), 0.72f);
-                foreach (var r in Territory.MergedRects(group.ToList()))
+                foreach (var r in Territory.MergedRects(group.ToList(), float.MaxValue))
                     landRects.Add((r.X1, r.Y1, r.X2, r.Y2, tint));
             }
 
@@ -171,7 +171,7 @@ namespace StreetsOfLS.Ui
                 // Cursor locked to centre - the focused district is the selection.
                 Zone z = gw.Map.ZoneAt(new Vector3(camX, camY, 0f), gw.S);
                 if (z != null) hoverDistrict = z.District;
-                if (Ui.Activated("map.view"))
+                if (Ui.Activated("map.view", false))
                 {
                     if (paintMode)
                     {

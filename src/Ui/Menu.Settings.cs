@@ -245,16 +245,16 @@ namespace StreetsOfLS.Ui
                 // Picks a random other gang and makes it an ally.
                 string mine = gw.S.MyGangId;
                 // The candidates leave out the player's gang and the shipment rival.
-                var cand = gw.S.Gangs.Where(g => g.Id != mine && g.Id != Shipments.RivalId).ToList();
+                var cand = gw.S.Gangs.Where(g => g.Id != mine && g.Id != Ships?.RivalId).ToList();
                 if (string.IsNullOrEmpty(mine) || cand.Count == 0)
                     Toast.Show(Loc.T("set.testally"), Loc.T("set.testfail"), Theme.Accent);
                 else
                 {
                     Gang ally = cand[new Random().Next(cand.Count)];
                     // Opinion is raised in both directions before the pact is added.
-                    gw.Politics.AddOpinion(ally.Id, mine, "op.debug", 100f);
-                    gw.Politics.AddOpinion(mine, ally.Id, "op.debug", 100f);
-                    gw.Politics.AddPact("alliance", mine, ally.Id);
+                    gw.Politics.AddOpinion(ally.Id, mine, "op.debug", 100f, 0f);
+                    gw.Politics.AddOpinion(mine, ally.Id, "op.debug", 100f, 0f);
+                    gw.Politics.AddPact("alliance", mine, ally.Id, 0);
                     gw.Politics.Save();
                     Toast.Show(Loc.T("set.testally"), ally.Name, Col.Rgb(ally.Color, 255));
                 }
@@ -269,7 +269,7 @@ namespace StreetsOfLS.Ui
                 else
                 {
                     // Ocean districts are left out of both the target and the total shown.
-                    var land = map.DistrictIds.Where(d => map.DistrictCode(d) != "OCEANA").ToList();
+                    var land = map.DistrictIds.Where(d => map.DistrictZones(d).Any(z => z.Code != "OCEANA")).ToList();
                     // need can be zero or negative when the player already holds enough; the loop
                     // then takes nothing. Example: 47 land districts gives ceil(18.8) = 19;
                     // holding 12 leaves need = 7.
@@ -277,7 +277,7 @@ namespace StreetsOfLS.Ui
                     int taken = 0;
                     // Only districts with no owner are candidates. They are ordered by Manhattan
                     // distance from the point (72, 1283), with ties broken by resources.
-                    var order = land.Where(d => !map.DistrictsOf("", gw.S).Any(o => o.District == d)
+                    var order = land.Where(d => map.DistrictsOf("", gw.S).Contains(d)
                                              && map.DistrictOwner(d) == "")
                                     .OrderBy(d => Math.Abs(map.DistrictCenter(d).X - 72f)
                                              + Math.Abs(map.DistrictCenter(d).Y - 1283f))
@@ -287,13 +287,11 @@ namespace StreetsOfLS.Ui
                         foreach (int d in order)
                         {
                             if (taken >= need) break;
-                            // taken counts only assignments that succeed, so a refused district
-                            // does not use up the quota.
-                            if (map.AssignDistrict(d, mine)) taken++;
+                            map.SetDistrictOwner(d, mine); taken++;
                         }
                     });
-                    // Save and the territory change run once, after the whole batch rather than
-                    // per district.
+                    // The territory change runs once, after the whole batch rather than per
+                    // district.
                     map.Save();
                     gw.OnTerritoryChanged();
                     Toast.Show(Loc.T("set.testshare"), "+" + taken,

@@ -233,7 +233,7 @@ namespace StreetsOfLS.Ui
         private void Header(float x, float y, float w, string title, string subtitle, string hint)
         {
             Gfx.Rect(x, y, 4, 84, Theme.Accent);
-            Gfx.Text(title, x + 22, y - 6, 0.82f, Theme.Text, Align.Left, GTA.UI.Font.ChaletComprimeCologne);
+            Gfx.Text(title, x + 22, y - 6, 0.82f, Theme.Text, Align.Left, Gfx.FontTitle);
             Gfx.Text(subtitle.ToUpperInvariant(), x + 24, y + 58, 0.28f, Theme.Muted);
             PadHint(hint, x + w, y + 12);
         }
@@ -469,7 +469,7 @@ namespace StreetsOfLS.Ui
 
             float px = x + photo + pad + 20f, pw = w - photo - 60f;
             float ty = y + pad + Gfx.Paragraph(f.Name, px, y + 16f, pw, 0.48f,
-                f.Unique ? new Col(242, 197, 17, 255) : Theme.Text, GTA.UI.Font.ChaletComprimeCologne) + 6f;
+                f.Unique ? new Col(242, 197, 17, 255) : Theme.Text, Gfx.FontTitle) + 6f;
             if (f.Unique) { Gfx.Text(Loc.T("crew.unique"), px, ty, 0.24f, new Col(242, 197, 17, 255)); ty += 24; }
             Gfx.Text(StatusText(f), px, ty, 0.28f, StatusColor(f));
             Hearts(f, x + w - pad, y + pad + 4);
@@ -565,7 +565,7 @@ namespace StreetsOfLS.Ui
         private string skinQuery = "", skinLastQuery = "";
         private string lastQuery = "";
         private int cacheRevision = -1;
-        private readonly List<(float x, float y, float w, float h, Col c)> landRects = new List<(float, float, float, float, Col)>();
+        private readonly List<(float X1, float Y1, float X2, float Y2, Col C)> landRects = new List<(float, float, float, float, Col)>();
         private readonly List<(string text, Vector2 at)> areaLabels = new List<(string, Vector2)>();
         private readonly Dictionary<int, Vector2> districtCenters = new Dictionary<int, Vector2>();
         private string paintGang = "";

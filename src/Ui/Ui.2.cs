@@ -5,5 +5,5 @@ namespace StreetsOfLS.Ui
     /// Declared in order, Left 0 through Right 2.
     /// </summary>
     public enum Align { Left, Center, Right }
-    public enum BtnStyle { Normal, Primary, Danger, Ghost }
+    public enum BtnStyle { Normal, Primary, Danger, Ghost, Tab, Select, Off }
 }

@@ -362,11 +362,18 @@ namespace StreetsOfLS.Ui
                 case BtnStyle.Primary: bg = Col.Lerp(Theme.AccentDim, Theme.Accent, 0.55f + 0.45f * glow); break;
                 case BtnStyle.Danger: bg = Col.Lerp(new Col(70, 28, 32), new Col(190, 45, 55), glow); break;
                 case BtnStyle.Ghost: bg = Col.Lerp(Theme.Surface.WithAlpha(0), Theme.SurfaceHi, glow); break;
+                // The chosen one of a row of options: lit, but quieter than Primary.
+                case BtnStyle.Select: bg = Col.Lerp(Theme.SurfaceHi, Theme.AccentDim, 0.5f + 0.3f * glow); break;
+                // Switched off: the track colour of an off switch, and muted text.
+                case BtnStyle.Off: bg = Col.Lerp(Theme.Off, Theme.SurfaceHi, glow); if (enabled) fg = Theme.Muted; break;
                 default: bg = Col.Lerp(Theme.Surface, Theme.SurfaceHi, glow); break;
             }
             Gfx.Rect(x, y, w, h, bg);
             if (style == BtnStyle.Normal || style == BtnStyle.Ghost)
                 Gfx.Frame(x, y, w, h, 1f, Col.Lerp(Theme.Border, Theme.Accent, glow));
+            // A tab that isn't open is underlined; Select keeps an accent rim.
+            else if (style == BtnStyle.Tab) Gfx.Rect(x, y + h - 2f, w, 2f, Col.Lerp(Theme.Border, Theme.Accent, glow));
+            else if (style == BtnStyle.Select) Gfx.Frame(x, y, w, h, 2f, Theme.Accent);
             string clipped = label;
             // Leaves 7 units of padding on each side. A clipped label shows in full as the tooltip
             // while hovered or focused.
