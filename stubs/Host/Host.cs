@@ -21,6 +21,7 @@ namespace StandInHost
         public readonly List<Script> Scripts = new List<Script>();
         public readonly string GameDir;
         private readonly List<int> releaseNext = new List<int>();
+        private readonly List<int> pressNext = new List<int>();
 
         public Host(string gameDir) { GameDir = gameDir; }
 
@@ -50,6 +51,8 @@ namespace StandInHost
         public void Frame()
         {
             StandIn.NextFrame();
+            foreach (int c in pressNext) StandIn.ControlsJustPressed.Add(c);
+            pressNext.Clear();
             foreach (int c in releaseNext) { StandIn.ControlsHeld.Remove(c); StandIn.ControlsJustReleased.Add(c); }
             releaseNext.Clear();
             foreach (Script s in Scripts) s.RaiseTick();
@@ -70,7 +73,7 @@ namespace StandInHost
         /// <summary>Game controls pressed together for one frame, then released.</summary>
         public void Control(params int[] controls)
         {
-            foreach (int c in controls) { StandIn.ControlsHeld.Add(c); StandIn.ControlsJustPressed.Add(c); }
+            foreach (int c in controls) { StandIn.ControlsHeld.Add(c); pressNext.Add(c); }
             Frame();
             StandIn.ControlsJustPressed.Clear();
             foreach (int c in controls) StandIn.ControlsJustPressed.Remove(c);
@@ -110,7 +113,7 @@ namespace StandInHost
                 case "wait": Frames((int)Math.Ceiling(F(1) / StandIn.FrameStep)); break;
                 case "control": Control(w.Skip(1).Select(int.Parse).ToArray()); break;
                 case "hold": // controls held until released (a pad chord or a held button)
-                    foreach (string c in w.Skip(1)) { StandIn.ControlsHeld.Add(int.Parse(c)); StandIn.ControlsJustPressed.Add(int.Parse(c)); }
+                    foreach (string c in w.Skip(1)) { StandIn.ControlsHeld.Add(int.Parse(c)); pressNext.Add(int.Parse(c)); }
                     Frame();
                     break;
                 case "release": releaseNext.AddRange(w.Skip(1).Select(int.Parse)); Frame(); break;
@@ -124,7 +127,9 @@ namespace StandInHost
                 case "goto":
                     StandIn.Move(Me, new Vector3(F(1), F(2), w.Length > 3 ? F(3) : 0f));
                     if (w.Length > 4) Me.Heading = F(4);
+                    StandIn.ControlNormals[31] = -1f; // the move stick pushed forward for the frame of the walk
                     Frame();
+                    StandIn.ControlNormals.Remove(31);
                     break;
                 case "face": Me.Heading = F(1); Frame(); break;
                 case "drive":
@@ -180,11 +185,15 @@ namespace StandInHost
                     break;
                 }
                 case "look": sb.Append(Look()); break;
+                case "map": sb.Append(Map()); break;
                 case "screen": sb.Append(Screen()); break;
                 case "me":
                     sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "[host] player #{0} at {1:0.#} {2:0.#} {3:0.#} health {4} armour {5} money {6} wanted {7}{8}",
                         Me.Handle, Me.Position.X, Me.Position.Y, Me.Position.Z, Me.Health, Me.Armor, StandIn.Money, StandIn.Wanted,
                         Me.Vehicle != 0 ? " in #" + Me.Vehicle : ""));
+                    if (Me.Weapons.Count > 0)
+                        sb.AppendLine("[host] weapons " + string.Join(", ", Me.Weapons.Select(kv => (WeaponHash)kv.Key + " (" + kv.Value + ")"))
+                            + ", in hand " + (WeaponHash)Me.CurrentWeapon);
                     break;
                 case "quit": Quit(); break;
                 default: sb.AppendLine("[host] unknown command: " + w[0]); break;
@@ -220,6 +229,19 @@ namespace StandInHost
             }
             return sb.ToString();
         }
+
+        /// <summary>The map's point blips (area blips left out), nearest first: handle, name, position, distance, route.</summary>
+        public static string Map()
+        {
+            var sb = new StringBuilder();
+            foreach (BlipData b in StandIn.Blips.Values.Where(b => b.Exists && b.Width == 0f && b.Radius == 0f)
+                .OrderBy(b => Pos(b).DistanceTo(Me.Position)).Take(30))
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "blip #{0} {1} at {2:0.#} {3:0.#} {4:0.#}, {5:0} m{6}", b.Handle,
+                    b.Name ?? "sprite " + b.Sprite, Pos(b).X, Pos(b).Y, Pos(b).Z, Pos(b).DistanceTo(Me.Position), b.Route ? " route" : ""));
+            return sb.ToString();
+        }
+
+        private static Vector3 Pos(BlipData b) => StandIn.Get(b.Entity)?.Position ?? b.Position;
 
         public static int Main(string[] args)
         {
