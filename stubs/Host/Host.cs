@@ -235,7 +235,7 @@ namespace StandInHost
         {
             var sb = new StringBuilder();
             foreach (BlipData b in StandIn.Blips.Values.Where(b => b.Exists && b.Width == 0f && b.Radius == 0f)
-                .OrderBy(b => Pos(b).DistanceTo(Me.Position)).Take(30))
+                .OrderBy(b => Pos(b).DistanceTo(Me.Position)))
                 sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "blip #{0} {1} at {2:0.#} {3:0.#} {4:0.#}, {5:0} m{6}", b.Handle,
                     b.Name ?? "sprite " + b.Sprite, Pos(b).X, Pos(b).Y, Pos(b).Z, Pos(b).DistanceTo(Me.Position), b.Route ? " route" : ""));
             return sb.ToString();
