@@ -324,6 +324,14 @@ namespace StreetsOfLS.Tests
         }
 
         [Fact]
+        public void AGunIsPricedByItsGroup()
+        {
+            // A knife is the cheapest kind of weapon, a rocket launcher the dearest.
+            Assert.True(Traders.WeaponPrice(WeaponHash.Knife) < Traders.WeaponPrice(WeaponHash.Pistol));
+            Assert.True(Traders.WeaponPrice(WeaponHash.Pistol) < Traders.WeaponPrice(WeaponHash.RPG));
+        }
+
+        [Fact]
         public void EasyKeepsTheInventoryAndOnlyTheSettingTakesWeaponsAfterTheRespawn()
         {
             using (var play = new Play())
