@@ -181,6 +181,7 @@ namespace StandInHost
                     break;
                 }
                 case "look": sb.Append(Look()); break;
+                case "map": sb.Append(Map()); break;
                 case "screen": sb.Append(Screen()); break;
                 case "me":
                     sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "[host] player #{0} at {1:0.#} {2:0.#} {3:0.#} health {4} armour {5} money {6} wanted {7}{8}",
@@ -219,6 +220,16 @@ namespace StandInHost
                     e.Kind.ToString().ToLowerInvariant(), GTA.Native.Natives.ModelName(e.Model), e.Position.X, e.Position.Y, e.Position.Z,
                     e.Dead ? " dead" : "", e.Vehicle != 0 ? " in #" + e.Vehicle : "", b != null ? " blip " + (b.Name ?? b.Sprite.ToString()) : ""));
             }
+            return sb.ToString();
+        }
+
+        /// <summary>The pause map: every blip (sprite, name, position), the waypoint marked.</summary>
+        public static string Map()
+        {
+            var sb = new StringBuilder();
+            foreach (BlipData b in StandIn.Blips.Values.Where(b => b.Exists))
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "blip #{0} sprite {1}{2} at {3:0.#} {4:0.#}{5}", b.Handle, b.Sprite,
+                    b.Name != null ? " " + b.Name : "", b.Position.X, b.Position.Y, b.Handle == StandIn.WaypointBlip ? " waypoint" : ""));
             return sb.ToString();
         }
 

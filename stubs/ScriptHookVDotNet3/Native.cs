@@ -56,7 +56,8 @@ namespace GTA.Native
     {
         // The scaleform movies and their pending return values
         private static readonly Dictionary<int, string> movies = new Dictionary<int, string>();
-        private static readonly Dictionary<int, int> returns = new Dictionary<int, int>();
+        private static readonly Dictionary<int, (int Value, int Frame)> returns = new Dictionary<int, (int, int)>();
+        private static readonly Dictionary<int, Browser> browsers = new Dictionary<int, Browser>();
         private static int currentMovie;
         private static string currentMethod;
         private static readonly List<object> methodArgs = new List<object>();
@@ -75,7 +76,7 @@ namespace GTA.Native
 
         public static void Reset()
         {
-            movies.Clear(); returns.Clear(); Fires.Clear(); PedVariations.Clear();
+            movies.Clear(); returns.Clear(); browsers.Clear(); Fires.Clear(); PedVariations.Clear();
             fadedOut = 0; World.ResetRelationships(); PedGroup.Groups.Clear(); PedGroup.Leaders.Clear();
         }
 
@@ -124,6 +125,40 @@ namespace GTA.Native
             ("VESP", -1500f, -1500f, -450f, -1000f), ("LMESA", 450f, -1900f, 1100f, -900f), ("AIRP", -1500f, -3500f, -300f, -2300f),
             ("ELYSIAN", -300f, -3500f, 700f, -2300f), ("PBOX", -450f, -1300f, 100f, -1000f), ("MIRR", 1000f, -900f, 1500f, -300f),
         };
+
+        /// <summary>
+        /// The interiors of the stand-in map: rooms (id, centre, horizontal radius, one floor of
+        /// 6 m up and down), first match wins, at the apartments and garages that src/ names.
+        /// </summary>
+        public static readonly (int Id, float X, float Y, float Z, float R)[] Interiors =
+        {
+            (1, -794.9f, 339.6f, 200.4f, 10f), (2, -761.1f, 317.6f, 169.6f, 10f), (3, -761.2f, 317.6f, 216.1f, 10f), (4, -795.4f, 340.0f, 152.8f, 10f),
+            (5, -258.2f, -950.7f, 70.0f, 10f), (6, -285.0f, -957.7f, 85.3f, 10f), (7, -1471.9f, -530.7f, 62.3f, 10f), (8, 342.8f, -997.4f, -100.0f, 10f),
+            (9, 260.3f, -997.4f, -100.0f, 10f), (10, -1471.9f, -530.7f, 49.7f, 10f), (11, -885.4f, -451.5f, 119.3f, 10f), (12, -913.0f, -438.4f, 114.4f, 10f),
+            (13, -892.5f, -430.5f, 88.3f, 10f), (14, -35.0f, -576.3f, 82.9f, 10f), (15, -10.4f, -590.7f, 93.0f, 10f), (16, -900.6f, -376.7f, 78.3f, 10f),
+            (17, -929.5f, -374.5f, 102.2f, 10f), (18, -617.2f, 64.6f, 100.8f, 10f), (19, -584.2f, 42.7f, 86.4f, 10f), (20, -778.5f, 332.4f, 212.2f, 10f),
+            (21, -1463.2f, -540.2f, 74.2f, 10f), (22, -914.4f, -375.8f, 114.5f, 10f), (23, -609.6f, 50.2f, 98.4f, 10f), (24, -22.2f, -589.1f, 80.2f, 10f),
+            (25, -171.4f, 494.3f, 134.5f, 10f), (26, 339.5f, 434.1f, 146.2f, 10f), (27, -761.4f, 615.7f, 141.0f, 10f), (28, -678.2f, 591.0f, 142.2f, 10f),
+            (29, 120.1f, 553.8f, 181.1f, 10f), (30, -571.4f, 655.2f, 142.6f, 10f), (31, -742.3f, 587.7f, 143.1f, 10f), (32, -857.2f, 685.1f, 149.7f, 10f),
+            (33, -1287.7f, 443.3f, 94.7f, 10f), (34, 374.2f, 417.0f, 142.7f, 10f), (35, -787.8f, 334.9f, 186.1f, 10f), (36, -787.8f, 334.9f, 215.8f, 10f),
+            (37, -773.2f, 322.8f, 194.9f, 10f), (38, 173.0f, -1005.5f, -100.0f, 8f), (39, 200.0f, -1002.0f, -100.0f, 10f), (40, 231.0f, -992.0f, -100.0f, 16f),
+        };
+
+        /// <summary>
+        /// The points that an interior metadata type names (type, point index: 6 the entry, 1 and 2
+        /// the door's two markers), where its first room places them: position and heading.
+        /// </summary>
+        public static readonly (int Meta, int Point, float X, float Y, float Z, float Heading)[] InteriorPoints =
+        {
+            (0, 6, -791.9f, 337.6f, 200.4f, 90f), (0, 1, -789.4f, 340.6f, 203.0f, 0f), (0, 2, -789.4f, 340.6f, 200.4f, 0f),
+            (1, 6, -775.5f, 330.4f, 212.2f, 90f), (1, 1, -773.0f, 333.4f, 214.8f, 0f), (1, 2, -773.0f, 333.4f, 212.2f, 0f),
+            (2, 6, -168.4f, 492.3f, 134.5f, 90f), (2, 1, -165.9f, 495.3f, 137.1f, 0f), (2, 2, -165.9f, 495.3f, 134.5f, 0f),
+            (3, 6, 123.1f, 551.8f, 181.1f, 90f), (3, 1, 125.6f, 554.8f, 183.7f, 0f), (3, 2, 125.6f, 554.8f, 181.1f, 0f),
+            (4, 6, -784.8f, 332.9f, 186.1f, 90f), (4, 1, -782.3f, 335.9f, 188.7f, 0f), (4, 2, -782.3f, 335.9f, 186.1f, 0f),
+        };
+
+        public static int InteriorAt(Vector3 p)
+            => Interiors.FirstOrDefault(i => new Vector2(p.X - i.X, p.Y - i.Y).Length() < i.R && System.Math.Abs(p.Z - i.Z) < 6f).Id;
 
         public static string ZoneAt(float x, float y)
         {
@@ -231,11 +266,13 @@ namespace GTA.Native
                 {
                     int h = StandIn.NewHandle();
                     movies[h] = a[0].Str;
+                    if (a[0].Str == "web_browser") browsers[h] = new Browser();
                     return h;
                 }
                 case Hash.HAS_SCALEFORM_MOVIE_LOADED: return movies.ContainsKey(a[0].Int);
                 case Hash.HAS_SCALEFORM_CONTAINER_MOVIE_LOADED_INTO_PARENT: return true;
-                case Hash.SET_SCALEFORM_MOVIE_AS_NO_LONGER_NEEDED: return null;
+                case Hash.SET_SCALEFORM_MOVIE_AS_NO_LONGER_NEEDED: browsers.Remove(a[0].Int); return null;
+                case Hash.DRAW_SCALEFORM_MOVIE_FULLSCREEN: if (browsers.TryGetValue(a[0].Int, out Browser shown)) shown.Draw(); return null;
                 case Hash.BEGIN_SCALEFORM_MOVIE_METHOD:
                     currentMovie = a[0].Int; currentMethod = a[1].Str; methodArgs.Clear(); return true;
                 case Hash.SCALEFORM_MOVIE_METHOD_ADD_PARAM_INT: methodArgs.Add(a[0].Int); return null;
@@ -247,12 +284,13 @@ namespace GTA.Native
                 case Hash.END_SCALEFORM_MOVIE_METHOD_RETURN_VALUE:
                 {
                     int id = StandIn.NewHandle();
-                    returns[id] = CallMovie();
+                    // The value is the movie's at the call; it becomes ready on the next frame.
+                    returns[id] = (CallMovie(), StandIn.FrameCount);
                     return id;
                 }
-                case Hash.IS_SCALEFORM_MOVIE_METHOD_RETURN_VALUE_READY: return returns.ContainsKey(a[0].Int);
-                case Hash.GET_SCALEFORM_MOVIE_METHOD_RETURN_VALUE_INT: return returns.TryGetValue(a[0].Int, out int rv) ? rv : 0;
-                case Hash.GET_CURRENT_WEBSITE_ID: return StandIn.Globals.TryGetValue("website", out object w) ? w : 0;
+                case Hash.IS_SCALEFORM_MOVIE_METHOD_RETURN_VALUE_READY: return returns.TryGetValue(a[0].Int, out var rr) && StandIn.FrameCount > rr.Frame;
+                case Hash.GET_SCALEFORM_MOVIE_METHOD_RETURN_VALUE_INT: return returns.TryGetValue(a[0].Int, out var rv) ? rv.Value : 0;
+                case Hash.GET_CURRENT_WEBSITE_ID: return browsers.Values.LastOrDefault()?.Site ?? 0;
 
                 // --- Models
                 case Hash.GET_HASH_KEY: return unchecked((int)Models.Hash(a[0].Str));
@@ -536,9 +574,16 @@ namespace GTA.Native
                 case Hash.GET_INTERIOR_FROM_ENTITY:
                 {
                     Vector3 p = hash == Hash.GET_INTERIOR_FROM_ENTITY ? (E(a[0])?.Position ?? Vector3.Zero) : V(a, 0);
-                    return StandIn.Globals.TryGetValue("interior", out object iv) && iv is Func<Vector3, int> f ? f(p) : 0;
+                    return InteriorAt(p);
                 }
-                case Hash.GET_INTERIOR_FROM_METADATA_TYPE_NAME: return 1;
+                case Hash.GET_INTERIOR_FROM_METADATA_TYPE_NAME:
+                {
+                    var mp = InteriorPoints.FirstOrDefault(i => i.Meta == a[3].Int && i.Point == a[2].Int);
+                    if (mp.Point == 0) return false;
+                    Out(a, 0, new Vector3(mp.X, mp.Y, mp.Z));
+                    Out(a, 1, new Vector3(0f, 0f, mp.Heading));
+                    return true;
+                }
 
                 // --- Fires
                 case Hash.START_SCRIPT_FIRE:
@@ -574,6 +619,7 @@ namespace GTA.Native
         private static int CallMovie()
         {
             movies.TryGetValue(currentMovie, out string movie);
+            if (browsers.TryGetValue(currentMovie, out Browser browser)) return browser.Call(currentMethod, methodArgs.ToArray());
             return ScaleformMethod?.Invoke(movie, currentMethod, methodArgs.ToArray()) ?? 0;
         }
     }
