@@ -223,15 +223,18 @@ namespace StandInHost
             return sb.ToString();
         }
 
-        /// <summary>The pause map: every blip (sprite, name, position), the waypoint marked.</summary>
+        /// <summary>The map's point blips (area blips left out), nearest first: handle, name, position, distance, route.</summary>
         public static string Map()
         {
             var sb = new StringBuilder();
-            foreach (BlipData b in StandIn.Blips.Values.Where(b => b.Exists))
-                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "blip #{0} sprite {1}{2} at {3:0.#} {4:0.#}{5}", b.Handle, b.Sprite,
-                    b.Name != null ? " " + b.Name : "", b.Position.X, b.Position.Y, b.Handle == StandIn.WaypointBlip ? " waypoint" : ""));
+            foreach (BlipData b in StandIn.Blips.Values.Where(b => b.Exists && b.Width == 0f && b.Radius == 0f)
+                .OrderBy(b => Pos(b).DistanceTo(Me.Position)))
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "blip #{0} {1} at {2:0.#} {3:0.#} {4:0.#}, {5:0} m{6}", b.Handle,
+                    b.Name ?? "sprite " + b.Sprite, Pos(b).X, Pos(b).Y, Pos(b).Z, Pos(b).DistanceTo(Me.Position), b.Route ? " route" : ""));
             return sb.ToString();
         }
+
+        private static Vector3 Pos(BlipData b) => StandIn.Get(b.Entity)?.Position ?? b.Position;
 
         public static int Main(string[] args)
         {
