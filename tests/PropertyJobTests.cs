@@ -61,9 +61,11 @@ namespace StreetsOfLS.Tests
                 Assert.Contains("in #", play.Do("me"));
                 Assert.True(StandIn.Player.Position.DistanceTo(new Vector3(-816.1f, -992.5f, 0f)) < 1f);
 
-                // the menu's place sets the waypoint; switched off, the places lose their blips
+                // the menu's place sets the waypoint; the slider sets the prices; switched off, the places lose their blips
                 play.Do("key F3", "frames 10", "click 1300 435", "frames 10", "click 900 536", "frames 30", "click 1000 522", "frames 1");
                 Assert.Contains("sprite 8 at -811.7 -984.2", play.Do("map"));
+                play.Do("click 860 443", "frames 1");
+                Assert.Contains("\"PricePercent\": 25", Play.File("realestate.json"));
                 play.Do("click 766 250", "frames 1");
                 Assert.DoesNotContain("MP_PROP_19", play.Do("map"));
                 Assert.Contains("\"Enabled\": false", Play.File("realestate.json"));
