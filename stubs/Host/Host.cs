@@ -21,6 +21,7 @@ namespace StandInHost
         public readonly List<Script> Scripts = new List<Script>();
         public readonly string GameDir;
         private readonly List<int> releaseNext = new List<int>();
+        private readonly List<int> pressNext = new List<int>();
 
         public Host(string gameDir) { GameDir = gameDir; }
 
@@ -50,6 +51,8 @@ namespace StandInHost
         public void Frame()
         {
             StandIn.NextFrame();
+            foreach (int c in pressNext) StandIn.ControlsJustPressed.Add(c);
+            pressNext.Clear();
             foreach (int c in releaseNext) { StandIn.ControlsHeld.Remove(c); StandIn.ControlsJustReleased.Add(c); }
             releaseNext.Clear();
             foreach (Script s in Scripts) s.RaiseTick();
@@ -70,7 +73,7 @@ namespace StandInHost
         /// <summary>Game controls pressed together for one frame, then released.</summary>
         public void Control(params int[] controls)
         {
-            foreach (int c in controls) { StandIn.ControlsHeld.Add(c); StandIn.ControlsJustPressed.Add(c); }
+            foreach (int c in controls) { StandIn.ControlsHeld.Add(c); pressNext.Add(c); }
             Frame();
             StandIn.ControlsJustPressed.Clear();
             foreach (int c in controls) StandIn.ControlsJustPressed.Remove(c);
@@ -110,7 +113,7 @@ namespace StandInHost
                 case "wait": Frames((int)Math.Ceiling(F(1) / StandIn.FrameStep)); break;
                 case "control": Control(w.Skip(1).Select(int.Parse).ToArray()); break;
                 case "hold": // controls held until released (a pad chord or a held button)
-                    foreach (string c in w.Skip(1)) { StandIn.ControlsHeld.Add(int.Parse(c)); StandIn.ControlsJustPressed.Add(int.Parse(c)); }
+                    foreach (string c in w.Skip(1)) { StandIn.ControlsHeld.Add(int.Parse(c)); pressNext.Add(int.Parse(c)); }
                     Frame();
                     break;
                 case "release": releaseNext.AddRange(w.Skip(1).Select(int.Parse)); Frame(); break;
@@ -180,6 +183,7 @@ namespace StandInHost
                     break;
                 }
                 case "look": sb.Append(Look()); break;
+                case "map": sb.Append(Map()); break;
                 case "screen": sb.Append(Screen()); break;
                 case "me":
                     sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "[host] player #{0} at {1:0.#} {2:0.#} {3:0.#} health {4} armour {5} money {6} wanted {7}{8}",
@@ -217,6 +221,20 @@ namespace StandInHost
                 sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "#{0} {1} {2} at {3:0.#} {4:0.#} {5:0.#}{6}{7}{8}", e.Handle,
                     e.Kind.ToString().ToLowerInvariant(), GTA.Native.Natives.ModelName(e.Model), e.Position.X, e.Position.Y, e.Position.Z,
                     e.Dead ? " dead" : "", e.Vehicle != 0 ? " in #" + e.Vehicle : "", b != null ? " blip " + (b.Name ?? b.Sprite.ToString()) : ""));
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>The blips on the map, nearest first: what the player reads off the radar and the map.</summary>
+        public static string Map()
+        {
+            var sb = new StringBuilder();
+            foreach (BlipData b in StandIn.Blips.Values.Where(b => b.Exists)
+                .Select(b => (b, at: StandIn.Get(b.Entity)?.Position ?? b.Position)).OrderBy(x => x.at.DistanceTo(Me.Position)).Select(x => x.b))
+            {
+                Vector3 at = StandIn.Get(b.Entity)?.Position ?? b.Position;
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "blip {0} {1} at {2:0.#} {3:0.#} {4:0.#}{5}{6}", b.Handle, b.Name ?? b.Sprite.ToString(),
+                    at.X, at.Y, at.Z, b.Entity != 0 ? " on #" + b.Entity : "", b.Route ? " route" : ""));
             }
             return sb.ToString();
         }

@@ -70,7 +70,7 @@ namespace GTA.Native
         private static readonly Dictionary<int, int> blipIterator = new Dictionary<int, int>();
 
         public static string ModelName(int model) => Models.NameOf(model) ?? ("0x" + ((uint)model).ToString("X8"));
-        public static bool IsTrailer(int model) => ModelName(model).StartsWith("trailer") || ModelName(model).StartsWith("tanker")
+        public static bool IsTrailer(int model) => ModelName(model).Contains("trailer") || ModelName(model).StartsWith("tanker")
             || ModelName(model).StartsWith("tr") && Models.ClassOf(model) == VehicleClass.Utility;
 
         public static void Reset()

@@ -163,12 +163,13 @@ namespace GTA
             ped.Seat = -3;
         }
 
-        /// <summary>Moves an entity; a vehicle takes its occupants along.</summary>
+        /// <summary>Moves an entity; a vehicle takes its occupants and its hitched trailer along.</summary>
         public static void Move(EntityData d, Vector3 to)
         {
             d.Position = to;
             if (d.Kind == EntityKind.Vehicle)
                 foreach (int p in d.Seats.Values) { EntityData pd = Get(p); if (pd != null) pd.Position = to; }
+            if (d.Kind == EntityKind.Vehicle && Get(d.Trailer) is EntityData t) Move(t, to);
             if (d.Kind == EntityKind.Ped && Get(d.Vehicle) is EntityData v) Move(v, to);
         }
 
