@@ -182,6 +182,7 @@ namespace StandInHost
                     Frame();
                     break;
                 }
+                case "traffic": StandIn.AddTraffic(int.Parse(w[1])); Frame(); break;
                 case "look": sb.Append(Look()); break;
                 case "map": sb.Append(Map()); break;
                 case "screen": sb.Append(Screen()); break;

@@ -437,6 +437,18 @@ namespace GTA
             "a_c_pug", "a_c_rottweiler", "a_c_shepherd", "a_c_pigeon", "a_c_rat",
         };
 
+        /// <summary>The vehicles of the list above that came with the game's later updates (the DLC vehicles).</summary>
+        internal static readonly string[] DlcVehicleNames =
+        {
+            "issi3", "issi4", "issi5", "issi6", "chino", "chino2", "buccaneer2", "faction", "faction2", "virgo", "voodoo",
+            "dominator4", "dominator5", "dominator6", "impaler", "impaler2", "impaler3", "impaler4", "imperator", "imperator2",
+            "imperator3", "slamvan4", "slamvan5", "slamvan6", "zr380", "zr3802", "zr3803", "deathbike", "deathbike2", "deathbike3",
+            "jester", "zentorno", "t20", "dune4", "dune5", "bruiser", "bruiser2", "bruiser3", "brutus", "brutus2", "brutus3",
+            "cerberus", "cerberus2", "cerberus3", "monster3", "monster4", "monster5", "scarab", "scarab2", "scarab3", "trophytruck2",
+            "zhaba", "monstrociti", "rcbandito", "boxville5", "phantom2", "minitank", "swift", "volatus", "havok", "supervolito",
+            "luxor", "velum2", "vestra",
+        };
+
         internal static readonly (string, VehicleClass)[] VehicleNames =
         {
             ("blista", VehicleClass.Compacts), ("dilettante", VehicleClass.Compacts), ("issi4", VehicleClass.Compacts), ("issi5", VehicleClass.Compacts),

@@ -265,8 +265,8 @@ namespace GTA.Native
                 case Hash.IS_THIS_MODEL_A_CAR: return new Model(a[0].Int).IsCar;
                 case Hash.GET_VEHICLE_CLASS_FROM_NAME: return (int)Models.ClassOf(a[0].Int);
                 case Hash.GET_VEHICLE_MODEL_VALUE: return 20000;
-                case Hash.GET_NUM_DLC_VEHICLES: return Models.VehicleNames.Length;
-                case Hash.GET_DLC_VEHICLE_MODEL: return unchecked((int)Models.Hash(Models.VehicleNames[System.Math.Abs(a[0].Int) % Models.VehicleNames.Length].Item1));
+                case Hash.GET_NUM_DLC_VEHICLES: return Models.DlcVehicleNames.Length;
+                case Hash.GET_DLC_VEHICLE_MODEL: return unchecked((int)Models.Hash(Models.DlcVehicleNames[System.Math.Abs(a[0].Int) % Models.DlcVehicleNames.Length]));
                 case Hash.HAS_ANIM_DICT_LOADED:
                 case Hash.HAS_WEAPON_ASSET_LOADED:
                 case Hash.IS_IPL_ACTIVE: return true;

@@ -174,6 +174,29 @@ namespace GTA
             if (d.Kind == EntityKind.Ped && Get(d.Vehicle) is EntityData v) Move(v, to);
         }
 
+        private static int trafficMade;
+
+        /// <summary>
+        /// The city's traffic: n cars of the base game's road models, each with a driver, on the
+        /// roads 40-250 m around the player. They are ambient (not persistent) and stand where put.
+        /// </summary>
+        public static void AddTraffic(int n)
+        {
+            var road = new[] { VehicleClass.Compacts, VehicleClass.Sedans, VehicleClass.SUVs, VehicleClass.Coupes, VehicleClass.Muscle,
+                VehicleClass.SportsClassics, VehicleClass.Sports, VehicleClass.Super, VehicleClass.Motorcycles, VehicleClass.OffRoad, VehicleClass.Vans };
+            string[] models = Models.VehicleNames.Where(v => road.Contains(v.Item2) && !Models.DlcVehicleNames.Contains(v.Item1)).Select(v => v.Item1).ToArray();
+            Vector3 at = Player.Position;
+            for (int i = 0; i < n; i++, trafficMade++)
+            {
+                double a = trafficMade * 2.4;
+                float r = 40f + (trafficMade * 53) % 210;
+                EntityData car = Create(EntityKind.Vehicle, (int)Models.Hash(models[trafficMade % models.Length]),
+                    at + new Vector3((float)System.Math.Cos(a) * r, (float)System.Math.Sin(a) * r, 0f), (float)(a * 180.0 / System.Math.PI) % 360f);
+                car.Speed = 10f;
+                PutIntoVehicle(Create(EntityKind.Ped, unchecked((int)(uint)PedHash.Hipster01AMY), car.Position), car, -1);
+            }
+        }
+
         /// <summary>Kills an entity; the killer is remembered as its source of death.</summary>
         public static void Kill(EntityData d, int killer)
         {
