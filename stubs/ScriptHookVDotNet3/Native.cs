@@ -273,22 +273,22 @@ namespace GTA.Native
                 case Hash.IS_WEAPON_VALID: return WeaponData.IsValid(unchecked((uint)a[0].Int));
                 case Hash.GET_WEAPONTYPE_GROUP: return unchecked((int)(uint)WeaponData.GroupOf((WeaponHash)unchecked((uint)a[0].Int)));
 
-                // --- Creating entities
+                // --- Creating entities: what a script creates is its mission entity until marked no longer needed
                 case Hash.CREATE_PED:
-                    return StandIn.Create(EntityKind.Ped, a[1].Int, V(a, 2), a[5].Float).Handle;
+                    return Mission(StandIn.Create(EntityKind.Ped, a[1].Int, V(a, 2), a[5].Float)).Handle;
                 case Hash.CREATE_VEHICLE:
-                    return StandIn.Create(EntityKind.Vehicle, a[0].Int, V(a, 1), a[4].Float).Handle;
+                    return Mission(StandIn.Create(EntityKind.Vehicle, a[0].Int, V(a, 1), a[4].Float)).Handle;
                 case Hash.CREATE_OBJECT:
-                    return StandIn.Create(EntityKind.Prop, a[0].Int, V(a, 1)).Handle;
+                    return Mission(StandIn.Create(EntityKind.Prop, a[0].Int, V(a, 1))).Handle;
                 case Hash.CREATE_RANDOM_PED:
-                    return StandIn.Create(EntityKind.Ped, unchecked((int)(uint)PedHash.Hipster01AMY), V(a, 0)).Handle;
+                    return Mission(StandIn.Create(EntityKind.Ped, unchecked((int)(uint)PedHash.Hipster01AMY), V(a, 0))).Handle;
                 case Hash.CREATE_PED_INSIDE_VEHICLE:
                 case Hash.CREATE_RANDOM_PED_AS_DRIVER:
                 {
                     EntityData veh = E(a[0]);
                     if (veh == null) return 0;
                     bool random = hash == Hash.CREATE_RANDOM_PED_AS_DRIVER;
-                    EntityData p = StandIn.Create(EntityKind.Ped, random ? unchecked((int)(uint)PedHash.Hipster01AMY) : a[2].Int, veh.Position);
+                    EntityData p = Mission(StandIn.Create(EntityKind.Ped, random ? unchecked((int)(uint)PedHash.Hipster01AMY) : a[2].Int, veh.Position));
                     StandIn.PutIntoVehicle(p, veh, random ? -1 : a[3].Int);
                     return p.Handle;
                 }
@@ -566,6 +566,8 @@ namespace GTA.Native
             }
             return null;
         }
+
+        private static EntityData Mission(EntityData d) { d.Persistent = true; return d; }
 
         private static void Blip(InputArgument[] a, Action<BlipData> set)
         {
