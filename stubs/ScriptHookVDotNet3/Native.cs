@@ -399,6 +399,12 @@ namespace GTA.Native
                     PedVariations[(a[0].Int, a[1].Int)] = a[2].Int;
                     PedVariations[(a[0].Int, a[1].Int + 100)] = a[3].Int;
                     return null;
+                case Hash.SET_PED_DEFAULT_COMPONENT_VARIATION:
+                    foreach (var k in PedVariations.Keys.Where(k => k.Item1 == a[0].Int && k.Item2 < 200).ToList()) PedVariations.Remove(k);
+                    return null;
+                case Hash.SET_PED_RANDOM_COMPONENT_VARIATION:
+                    for (int c = 0; c < 12; c++) { PedVariations[(a[0].Int, c)] = World.Rng.Next(3); PedVariations[(a[0].Int, c + 100)] = World.Rng.Next(3); }
+                    return null;
                 case Hash.GET_PED_DRAWABLE_VARIATION: return PedVariations.TryGetValue((a[0].Int, a[1].Int), out int dv) ? dv : 0;
                 case Hash.GET_PED_TEXTURE_VARIATION: return PedVariations.TryGetValue((a[0].Int, a[1].Int + 100), out int tv) ? tv : 0;
                 case Hash.GET_PED_PALETTE_VARIATION: return 0;
