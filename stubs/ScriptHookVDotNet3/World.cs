@@ -248,7 +248,7 @@ namespace GTA
             KeysHeld.Clear(); Messages.Clear(); Drawn.Clear(); LastDrawn.Clear();
             Natives.Reset();
             PlayerPed = 0; Money = 50000; Wanted = 0; MaxWanted = 5; AimedAt = 0; WaypointBlip = 0;
-            FrameCount = 0; GameTime = 0; KeyboardInUse = true;
+            FrameCount = 0; GameTime = 0; KeyboardInUse = true; trafficMade = 0;
         }
     }
 }
