@@ -182,6 +182,7 @@ namespace StandInHost
                     Frame();
                     break;
                 }
+                case "traffic": StandIn.AddTraffic(int.Parse(w[1])); Frame(); break;
                 case "look": sb.Append(Look()); break;
                 case "map": sb.Append(Map()); break;
                 case "screen": sb.Append(Screen()); break;
@@ -228,14 +229,14 @@ namespace StandInHost
             return sb.ToString();
         }
 
-        /// <summary>The map's point blips (area blips left out), nearest first: handle, name, position, distance, route.</summary>
+        /// <summary>The blips on the map, nearest first: handle, name, position, the entity it marks, distance, route.</summary>
         public static string Map()
         {
             var sb = new StringBuilder();
-            foreach (BlipData b in StandIn.Blips.Values.Where(b => b.Exists && b.Width == 0f && b.Radius == 0f)
-                .OrderBy(b => Pos(b).DistanceTo(Me.Position)))
-                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "blip #{0} {1} at {2:0.#} {3:0.#} {4:0.#}, {5:0} m{6}", b.Handle,
-                    b.Name ?? "sprite " + b.Sprite, Pos(b).X, Pos(b).Y, Pos(b).Z, Pos(b).DistanceTo(Me.Position), b.Route ? " route" : ""));
+            foreach (BlipData b in StandIn.Blips.Values.Where(b => b.Exists).OrderBy(b => Pos(b).DistanceTo(Me.Position)))
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "blip {0} {1} at {2:0.#} {3:0.#} {4:0.#}{5}, {6:0} m{7}", b.Handle,
+                    b.Name ?? "sprite " + b.Sprite, Pos(b).X, Pos(b).Y, Pos(b).Z, b.Entity != 0 ? " on #" + b.Entity : "",
+                    Pos(b).DistanceTo(Me.Position), b.Route ? " route" : ""));
             return sb.ToString();
         }
 

@@ -71,7 +71,7 @@ namespace GTA.Native
         private static readonly Dictionary<int, int> blipIterator = new Dictionary<int, int>();
 
         public static string ModelName(int model) => Models.NameOf(model) ?? ("0x" + ((uint)model).ToString("X8"));
-        public static bool IsTrailer(int model) => ModelName(model).StartsWith("trailer") || ModelName(model).StartsWith("tanker")
+        public static bool IsTrailer(int model) => ModelName(model).Contains("trailer") || ModelName(model).StartsWith("tanker")
             || ModelName(model).StartsWith("tr") && Models.ClassOf(model) == VehicleClass.Utility;
 
         public static void Reset()
@@ -303,30 +303,30 @@ namespace GTA.Native
                 case Hash.IS_THIS_MODEL_A_CAR: return new Model(a[0].Int).IsCar;
                 case Hash.GET_VEHICLE_CLASS_FROM_NAME: return (int)Models.ClassOf(a[0].Int);
                 case Hash.GET_VEHICLE_MODEL_VALUE: return 20000;
-                case Hash.GET_NUM_DLC_VEHICLES: return Models.VehicleNames.Length;
-                case Hash.GET_DLC_VEHICLE_MODEL: return unchecked((int)Models.Hash(Models.VehicleNames[System.Math.Abs(a[0].Int) % Models.VehicleNames.Length].Item1));
+                case Hash.GET_NUM_DLC_VEHICLES: return Models.DlcVehicleNames.Length;
+                case Hash.GET_DLC_VEHICLE_MODEL: return unchecked((int)Models.Hash(Models.DlcVehicleNames[System.Math.Abs(a[0].Int) % Models.DlcVehicleNames.Length]));
                 case Hash.HAS_ANIM_DICT_LOADED:
                 case Hash.HAS_WEAPON_ASSET_LOADED:
                 case Hash.IS_IPL_ACTIVE: return true;
                 case Hash.IS_WEAPON_VALID: return WeaponData.IsValid(unchecked((uint)a[0].Int));
                 case Hash.GET_WEAPONTYPE_GROUP: return unchecked((int)(uint)WeaponData.GroupOf((WeaponHash)unchecked((uint)a[0].Int)));
 
-                // --- Creating entities
+                // --- Creating entities: what a script creates is its mission entity until marked no longer needed
                 case Hash.CREATE_PED:
-                    return StandIn.Create(EntityKind.Ped, a[1].Int, V(a, 2), a[5].Float).Handle;
+                    return Mission(StandIn.Create(EntityKind.Ped, a[1].Int, V(a, 2), a[5].Float)).Handle;
                 case Hash.CREATE_VEHICLE:
-                    return StandIn.Create(EntityKind.Vehicle, a[0].Int, V(a, 1), a[4].Float).Handle;
+                    return Mission(StandIn.Create(EntityKind.Vehicle, a[0].Int, V(a, 1), a[4].Float)).Handle;
                 case Hash.CREATE_OBJECT:
-                    return StandIn.Create(EntityKind.Prop, a[0].Int, V(a, 1)).Handle;
+                    return Mission(StandIn.Create(EntityKind.Prop, a[0].Int, V(a, 1))).Handle;
                 case Hash.CREATE_RANDOM_PED:
-                    return StandIn.Create(EntityKind.Ped, unchecked((int)(uint)PedHash.Hipster01AMY), V(a, 0)).Handle;
+                    return Mission(StandIn.Create(EntityKind.Ped, unchecked((int)(uint)PedHash.Hipster01AMY), V(a, 0))).Handle;
                 case Hash.CREATE_PED_INSIDE_VEHICLE:
                 case Hash.CREATE_RANDOM_PED_AS_DRIVER:
                 {
                     EntityData veh = E(a[0]);
                     if (veh == null) return 0;
                     bool random = hash == Hash.CREATE_RANDOM_PED_AS_DRIVER;
-                    EntityData p = StandIn.Create(EntityKind.Ped, random ? unchecked((int)(uint)PedHash.Hipster01AMY) : a[2].Int, veh.Position);
+                    EntityData p = Mission(StandIn.Create(EntityKind.Ped, random ? unchecked((int)(uint)PedHash.Hipster01AMY) : a[2].Int, veh.Position));
                     StandIn.PutIntoVehicle(p, veh, random ? -1 : a[3].Int);
                     return p.Handle;
                 }
@@ -367,6 +367,8 @@ namespace GTA.Native
                     EntityData old = StandIn.Player;
                     EntityData p = StandIn.Create(EntityKind.Ped, a[1].Int, old.Position, old.Heading);
                     p.Persistent = true;
+                    p.Group = old.Group;
+                    if (old.Group != 0) PedGroup.Leaders[old.Group] = p.Handle;
                     StandIn.PlayerPed = p.Handle;
                     StandIn.Delete(old.Handle);
                     return null;
@@ -434,6 +436,12 @@ namespace GTA.Native
                 case Hash.SET_PED_COMPONENT_VARIATION:
                     PedVariations[(a[0].Int, a[1].Int)] = a[2].Int;
                     PedVariations[(a[0].Int, a[1].Int + 100)] = a[3].Int;
+                    return null;
+                case Hash.SET_PED_DEFAULT_COMPONENT_VARIATION:
+                    foreach (var k in PedVariations.Keys.Where(k => k.Item1 == a[0].Int && k.Item2 < 200).ToList()) PedVariations.Remove(k);
+                    return null;
+                case Hash.SET_PED_RANDOM_COMPONENT_VARIATION:
+                    for (int c = 0; c < 12; c++) { PedVariations[(a[0].Int, c)] = World.Rng.Next(3); PedVariations[(a[0].Int, c + 100)] = World.Rng.Next(3); }
                     return null;
                 case Hash.GET_PED_DRAWABLE_VARIATION: return PedVariations.TryGetValue((a[0].Int, a[1].Int), out int dv) ? dv : 0;
                 case Hash.GET_PED_TEXTURE_VARIATION: return PedVariations.TryGetValue((a[0].Int, a[1].Int + 100), out int tv) ? tv : 0;
@@ -609,6 +617,8 @@ namespace GTA.Native
             }
             return null;
         }
+
+        private static EntityData Mission(EntityData d) { d.Persistent = true; return d; }
 
         private static void Blip(InputArgument[] a, Action<BlipData> set)
         {

@@ -120,7 +120,7 @@ namespace GTA
             Entities.Remove(handle);
         }
 
-        /// <summary>The ped of the player; made at the world's centre on first use.</summary>
+        /// <summary>The ped of the player, the leader of the player's group; made at the world's centre on first use.</summary>
         public static EntityData Player
         {
             get
@@ -131,6 +131,7 @@ namespace GTA
                     p = Create(EntityKind.Ped, (int)Game.GenerateHash("player_zero"), new Vector3(0f, 0f, 0f));
                     p.Persistent = true;
                     PlayerPed = p.Handle;
+                    new PedGroup().Add(new Ped(p.Handle), true); // the player leads the player's group
                 }
                 return p;
             }
@@ -163,13 +164,37 @@ namespace GTA
             ped.Seat = -3;
         }
 
-        /// <summary>Moves an entity; a vehicle takes its occupants along.</summary>
+        /// <summary>Moves an entity; a vehicle takes its occupants and its hitched trailer along.</summary>
         public static void Move(EntityData d, Vector3 to)
         {
             d.Position = to;
             if (d.Kind == EntityKind.Vehicle)
                 foreach (int p in d.Seats.Values) { EntityData pd = Get(p); if (pd != null) pd.Position = to; }
+            if (d.Kind == EntityKind.Vehicle && Get(d.Trailer) is EntityData t) Move(t, to);
             if (d.Kind == EntityKind.Ped && Get(d.Vehicle) is EntityData v) Move(v, to);
+        }
+
+        private static int trafficMade;
+
+        /// <summary>
+        /// The city's traffic: n cars of the base game's road models, each with a driver, on the
+        /// roads 40-250 m around the player. They are ambient (not persistent) and stand where put.
+        /// </summary>
+        public static void AddTraffic(int n)
+        {
+            var road = new[] { VehicleClass.Compacts, VehicleClass.Sedans, VehicleClass.SUVs, VehicleClass.Coupes, VehicleClass.Muscle,
+                VehicleClass.SportsClassics, VehicleClass.Sports, VehicleClass.Super, VehicleClass.Motorcycles, VehicleClass.OffRoad, VehicleClass.Vans };
+            string[] models = Models.VehicleNames.Where(v => road.Contains(v.Item2) && !Models.DlcVehicleNames.Contains(v.Item1)).Select(v => v.Item1).ToArray();
+            Vector3 at = Player.Position;
+            for (int i = 0; i < n; i++, trafficMade++)
+            {
+                double a = trafficMade * 2.4;
+                float r = 40f + (trafficMade * 53) % 210;
+                EntityData car = Create(EntityKind.Vehicle, (int)Models.Hash(models[trafficMade % models.Length]),
+                    at + new Vector3((float)System.Math.Cos(a) * r, (float)System.Math.Sin(a) * r, 0f), (float)(a * 180.0 / System.Math.PI) % 360f);
+                car.Speed = 10f;
+                PutIntoVehicle(Create(EntityKind.Ped, unchecked((int)(uint)PedHash.Hipster01AMY), car.Position), car, -1);
+            }
         }
 
         /// <summary>Kills an entity; the killer is remembered as its source of death.</summary>
@@ -223,7 +248,7 @@ namespace GTA
             KeysHeld.Clear(); Messages.Clear(); Drawn.Clear(); LastDrawn.Clear();
             Natives.Reset();
             PlayerPed = 0; Money = 50000; Wanted = 0; MaxWanted = 5; AimedAt = 0; WaypointBlip = 0;
-            FrameCount = 0; GameTime = 0; KeyboardInUse = true;
+            FrameCount = 0; GameTime = 0; KeyboardInUse = true; trafficMade = 0;
         }
     }
 }
