@@ -21,6 +21,7 @@ namespace StandInHost
         public readonly List<Script> Scripts = new List<Script>();
         public readonly string GameDir;
         private readonly List<int> releaseNext = new List<int>();
+        private readonly List<int> pressNext = new List<int>();
 
         public Host(string gameDir) { GameDir = gameDir; }
 
@@ -50,6 +51,9 @@ namespace StandInHost
         public void Frame()
         {
             StandIn.NextFrame();
+            // Pressed before this frame: just pressed in it (NextFrame has cleared the last frame's).
+            foreach (int c in pressNext) StandIn.ControlsJustPressed.Add(c);
+            pressNext.Clear();
             foreach (int c in releaseNext) { StandIn.ControlsHeld.Remove(c); StandIn.ControlsJustReleased.Add(c); }
             releaseNext.Clear();
             foreach (Script s in Scripts) s.RaiseTick();
@@ -65,15 +69,17 @@ namespace StandInHost
             Frame();
             foreach (Script s in Scripts) s.RaiseKeyUp(key);
             StandIn.KeysHeld.Remove(key);
+            // Escape (control 200) and P (199) open the game's pause menu unless the frame disabled them; Escape closes it.
+            if (StandIn.PauseMenu && key == Keys.Escape) { StandIn.PauseMenu = false; StandIn.Note("[host] the pause menu closes"); }
+            else if (!StandIn.PauseMenu && (key == Keys.Escape && !StandIn.ControlsDisabled.Contains(200) || key == Keys.P && !StandIn.ControlsDisabled.Contains(199)))
+            { StandIn.PauseMenu = true; StandIn.Note("[host] the pause menu opens"); }
         }
 
         /// <summary>Game controls pressed together for one frame, then released.</summary>
         public void Control(params int[] controls)
         {
-            foreach (int c in controls) { StandIn.ControlsHeld.Add(c); StandIn.ControlsJustPressed.Add(c); }
+            foreach (int c in controls) { StandIn.ControlsHeld.Add(c); pressNext.Add(c); }
             Frame();
-            StandIn.ControlsJustPressed.Clear();
-            foreach (int c in controls) StandIn.ControlsJustPressed.Remove(c);
             releaseNext.AddRange(controls);
             Frame();
         }
@@ -110,7 +116,7 @@ namespace StandInHost
                 case "wait": Frames((int)Math.Ceiling(F(1) / StandIn.FrameStep)); break;
                 case "control": Control(w.Skip(1).Select(int.Parse).ToArray()); break;
                 case "hold": // controls held until released (a pad chord or a held button)
-                    foreach (string c in w.Skip(1)) { StandIn.ControlsHeld.Add(int.Parse(c)); StandIn.ControlsJustPressed.Add(int.Parse(c)); }
+                    foreach (string c in w.Skip(1)) { StandIn.ControlsHeld.Add(int.Parse(c)); pressNext.Add(int.Parse(c)); }
                     Frame();
                     break;
                 case "release": releaseNext.AddRange(w.Skip(1).Select(int.Parse)); Frame(); break;
@@ -149,6 +155,8 @@ namespace StandInHost
                 case "shoot":
                 {
                     EntityData t = StandIn.Get(int.Parse(w[1]));
+                    // The last frame disabled the player's firing: no shot.
+                    if (StandIn.FiringDisabled) { sb.AppendLine("[host] firing is disabled"); Frame(); break; }
                     Me.Shooting = true;
                     if (t != null)
                     {

@@ -62,6 +62,9 @@ namespace GTA.Native
         private static readonly List<object> methodArgs = new List<object>();
         private static string pendingText = "";
         private static float textScale = 0.35f;
+        // Right-justified text ends at the wrap's right edge; both last for one text draw.
+        private static int textJustify = 1;
+        private static float textWrapEnd = 1f;
         /// <summary>A scaleform method call: movie name, method, its parameters. Answers the method's int return value.</summary>
         public static Func<string, string, object[], int> ScaleformMethod;
         public static readonly List<(Vector3 Pos, int Handle)> Fires = new List<(Vector3, int)>();
@@ -173,7 +176,9 @@ namespace GTA.Native
                 case Hash.GET_CLOCK_MONTH: return 0;
                 case Hash.GET_CLOCK_YEAR: return 2026;
                 case Hash.SET_CLOCK_TIME: StandIn.TimeOfDay = new TimeSpan(a[0].Int, a[1].Int, a[2].Int); return null;
-                case Hash.IS_PAUSE_MENU_ACTIVE: return false;
+                case Hash.IS_PAUSE_MENU_ACTIVE: return StandIn.PauseMenu;
+                case Hash.DISABLE_CONTROL_ACTION: StandIn.ControlsDisabled.Add(a[1].Int); return null;
+                case Hash.DISABLE_PLAYER_FIRING: StandIn.FiringDisabled = true; return null;
                 case Hash.GET_IS_LOADING_SCREEN_ACTIVE: return false;
                 case Hash.IS_USING_KEYBOARD_AND_MOUSE: return StandIn.KeyboardInUse;
                 case Hash.GET_IS_WIDESCREEN: return true;
@@ -211,9 +216,12 @@ namespace GTA.Native
                 case Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME:
                 case Hash.ADD_TEXT_COMPONENT_SUBSTRING_WEBSITE: pendingText += a[0].Str; return null;
                 case Hash.SET_TEXT_SCALE: textScale = a.Length > 1 ? a[1].Float : a[0].Float; return null;
+                case Hash.SET_TEXT_JUSTIFICATION: textJustify = a[0].Int; return null;
+                case Hash.SET_TEXT_WRAP: textWrapEnd = a[1].Float; return null;
                 case Hash.END_TEXT_COMMAND_DISPLAY_TEXT:
-                    StandIn.Drawn.Add(Tuple.Create(a[0].Float * 1920f, a[1].Float * 1080f, pendingText));
+                    StandIn.Drawn.Add(Tuple.Create((textJustify == 2 ? textWrapEnd : a[0].Float) * 1920f, a[1].Float * 1080f, pendingText));
                     pendingText = "";
+                    textJustify = 1; textWrapEnd = 1f;
                     return null;
                 case Hash.END_TEXT_COMMAND_GET_SCREEN_WIDTH_OF_DISPLAY_TEXT: return 0f;
                 case Hash.END_TEXT_COMMAND_SCALEFORM_STRING:

@@ -76,6 +76,11 @@ namespace GTA
         public static TimeSpan TimeOfDay = new TimeSpan(12, 0, 0);
         public static int WaypointBlip;
         public static bool KeyboardInUse = true;
+        /// <summary>The game's pause menu is up (the host opens it with Escape or P unless the frame disabled them).</summary>
+        public static bool PauseMenu;
+        /// <summary>Controls disabled and the player's firing disabled by the scripts in the last frame.</summary>
+        public static readonly HashSet<int> ControlsDisabled = new HashSet<int>();
+        public static bool FiringDisabled;
 
         /// <summary>Controls pressed this frame (group ignored), and those just pressed.</summary>
         public static readonly HashSet<int> ControlsHeld = new HashSet<int>();
@@ -211,6 +216,8 @@ namespace GTA
             if (TimeOfDay.TotalHours >= 24) TimeOfDay = TimeOfDay.Subtract(TimeSpan.FromHours(24));
             ControlsJustPressed.Clear();
             ControlsJustReleased.Clear();
+            ControlsDisabled.Clear();
+            FiringDisabled = false;
             LastDrawn = Drawn;
             Drawn = new List<Tuple<float, float, string>>();
         }
@@ -223,7 +230,8 @@ namespace GTA
             KeysHeld.Clear(); Messages.Clear(); Drawn.Clear(); LastDrawn.Clear();
             Natives.Reset();
             PlayerPed = 0; Money = 50000; Wanted = 0; MaxWanted = 5; AimedAt = 0; WaypointBlip = 0;
-            FrameCount = 0; GameTime = 0; KeyboardInUse = true;
+            FrameCount = 0; GameTime = 0; KeyboardInUse = true; PauseMenu = false;
+            ControlsDisabled.Clear(); FiringDisabled = false;
         }
     }
 }
