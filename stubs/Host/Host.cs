@@ -68,6 +68,10 @@ namespace StandInHost
             Frame();
             foreach (Script s in Scripts) s.RaiseKeyUp(key);
             StandIn.KeysHeld.Remove(key);
+            // Escape (control 200) and P (199) open the game's pause menu unless the frame disabled them; Escape closes it.
+            if (StandIn.PauseMenu && key == Keys.Escape) { StandIn.PauseMenu = false; StandIn.Note("[host] the pause menu closes"); }
+            else if (!StandIn.PauseMenu && (key == Keys.Escape && !StandIn.ControlsDisabled.Contains(200) || key == Keys.P && !StandIn.ControlsDisabled.Contains(199)))
+            { StandIn.PauseMenu = true; StandIn.Note("[host] the pause menu opens"); }
         }
 
         /// <summary>Game controls pressed together for one frame, then released.</summary>
@@ -152,6 +156,8 @@ namespace StandInHost
                 case "shoot":
                 {
                     EntityData t = StandIn.Get(int.Parse(w[1]));
+                    // The last frame disabled the player's firing: no shot.
+                    if (StandIn.FiringDisabled) { sb.AppendLine("[host] firing is disabled"); Frame(); break; }
                     Me.Shooting = true;
                     if (t != null)
                     {
