@@ -26,8 +26,11 @@ namespace StreetsOfLS.Tests
             var named = ((ValueTuple<string, int>[])Private(typeof(Drops), "CombatLoot")).Select(c => c.Item1)
                 .Concat(Drops.CombatIds)
                 .Concat((string[])Private(typeof(GangPowers), "Drugs"))
-                .Concat(new[] { "spray_paint" });
+                .Concat(new[] { "spray_paint" })
+                .Concat((System.Collections.Generic.HashSet<string>)Private(typeof(Traders), "FoodUses"));
             Assert.Empty(named.Where(id => ItemCatalog.Get(id) == null));
+            Assert.True(Traders.IsFood(ItemCatalog.Get("soup4")));
+            Assert.False(Traders.IsFood(ItemCatalog.Get("harmonica")));
             Assert.Contains(ItemCatalog.All, d => d.UseKey == "guitar");
             Assert.Contains(ItemCatalog.All, Shipments.IsContraband);
         }

@@ -277,7 +277,7 @@ namespace StreetsOfLS.Items
             // costs 5.
             return Math.Max(5, (int)(d.Price * 1.5f * PriceFactor));
         }
-        public static bool IsFood(ItemDef d) { return d.Category == ItemCategory.Rp && d.UseKey != null && FoodUses.Contains(d.UseKey); }
+        public static bool IsFood(ItemDef d) { return d.Category == ItemCategory.Rp && FoodUses.Contains(d.Id); }
 
         // The most of a stack you'd sell in one go - all of it, except that one
         // is kept back of an Rp item that isn't food.
