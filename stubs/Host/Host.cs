@@ -181,6 +181,7 @@ namespace StandInHost
                     break;
                 }
                 case "look": sb.Append(Look()); break;
+                case "map": sb.Append(Map()); break;
                 case "screen": sb.Append(Screen()); break;
                 case "me":
                     sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "[host] player #{0} at {1:0.#} {2:0.#} {3:0.#} health {4} armour {5} money {6} wanted {7}{8}",
@@ -218,6 +219,20 @@ namespace StandInHost
                 sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "#{0} {1} {2} at {3:0.#} {4:0.#} {5:0.#}{6}{7}{8}", e.Handle,
                     e.Kind.ToString().ToLowerInvariant(), GTA.Native.Natives.ModelName(e.Model), e.Position.X, e.Position.Y, e.Position.Z,
                     e.Dead ? " dead" : "", e.Vehicle != 0 ? " in #" + e.Vehicle : "", b != null ? " blip " + (b.Name ?? b.Sprite.ToString()) : ""));
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>The blips on the map that carry a name or a route (what the pause map shows by its markers).</summary>
+        public static string Map()
+        {
+            var sb = new StringBuilder();
+            foreach (BlipData b in StandIn.Blips.Values.Where(b => b.Exists && (b.Name != null || b.Route) && b.Width == 0f && b.Radius == 0f))
+            {
+                EntityData e = StandIn.Get(b.Entity);
+                Vector3 p = e != null ? e.Position : b.Position;
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "blip {0} {1} at {2:0} {3:0}{4}{5}", b.Handle, b.Name ?? b.Sprite.ToString(),
+                    p.X, p.Y, e != null ? " on #" + e.Handle : "", b.Route ? " route" : ""));
             }
             return sb.ToString();
         }

@@ -69,7 +69,8 @@ namespace GTA
         public WeaponCollection Weapons => new WeaponCollection(this);
         public TaskInvoker Task => new TaskInvoker(this);
         public PedBoneCollection Bones => new PedBoneCollection(this);
-        public PedGroup PedGroup => D.Group != 0 ? new PedGroup(D.Group) : null;
+        // The player's ped always leads the player's own group, as in the game.
+        public PedGroup PedGroup => D.Group != 0 ? new PedGroup(D.Group) : IsPlayer ? StandIn.PlayerGroup : null;
         public RelationshipGroup RelationshipGroup
         {
             get => new RelationshipGroup(D.RelationshipGroup);

@@ -136,6 +136,18 @@ namespace GTA
             }
         }
 
+        /// <summary>The player's own group, led by whichever ped is the player's.</summary>
+        public static int PlayerGroupHandle;
+        public static PedGroup PlayerGroup
+        {
+            get
+            {
+                if (PlayerGroupHandle == 0 || !PedGroup.Groups.ContainsKey(PlayerGroupHandle)) PlayerGroupHandle = new PedGroup().Handle;
+                PedGroup.Leaders[PlayerGroupHandle] = Player.Handle;
+                return new PedGroup(PlayerGroupHandle);
+            }
+        }
+
         public static void PutIntoVehicle(EntityData ped, EntityData veh, int seat)
         {
             if (ped == null || veh == null) return;
@@ -222,7 +234,7 @@ namespace GTA
             ControlsHeld.Clear(); ControlsJustPressed.Clear(); ControlsJustReleased.Clear(); ControlNormals.Clear();
             KeysHeld.Clear(); Messages.Clear(); Drawn.Clear(); LastDrawn.Clear();
             Natives.Reset();
-            PlayerPed = 0; Money = 50000; Wanted = 0; MaxWanted = 5; AimedAt = 0; WaypointBlip = 0;
+            PlayerPed = 0; PlayerGroupHandle = 0; Money = 50000; Wanted = 0; MaxWanted = 5; AimedAt = 0; WaypointBlip = 0;
             FrameCount = 0; GameTime = 0; KeyboardInUse = true;
         }
     }
