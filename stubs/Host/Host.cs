@@ -128,6 +128,19 @@ namespace StandInHost
                     Frame();
                     break;
                 case "face": Me.Heading = F(1); Frame(); break;
+                case "waypoint": // the player's marker on the pause map, or none
+                {
+                    if (StandIn.GetBlip(StandIn.WaypointBlip) is BlipData old) old.Exists = false;
+                    StandIn.WaypointBlip = 0;
+                    if (w.Length > 2)
+                    {
+                        int b = StandIn.AddBlip(new Vector3(F(1), F(2), 0f), 0);
+                        StandIn.Blips[b].Sprite = 8;
+                        StandIn.WaypointBlip = b;
+                    }
+                    Frame();
+                    break;
+                }
                 case "drive":
                 {
                     int model = (int)Game.GenerateHash(w[1]);
