@@ -125,7 +125,7 @@ namespace GTA
             Entities.Remove(handle);
         }
 
-        /// <summary>The ped of the player, the leader of the player's group; made at the world's centre on first use.</summary>
+        /// <summary>The ped of the player; made at the world's centre on first use.</summary>
         public static EntityData Player
         {
             get
@@ -136,9 +136,20 @@ namespace GTA
                     p = Create(EntityKind.Ped, (int)Game.GenerateHash("player_zero"), new Vector3(0f, 0f, 0f));
                     p.Persistent = true;
                     PlayerPed = p.Handle;
-                    new PedGroup().Add(new Ped(p.Handle), true); // the player leads the player's group
                 }
                 return p;
+            }
+        }
+
+        /// <summary>The player's own group, led by whichever ped is the player's.</summary>
+        public static int PlayerGroupHandle;
+        public static PedGroup PlayerGroup
+        {
+            get
+            {
+                if (PlayerGroupHandle == 0 || !PedGroup.Groups.ContainsKey(PlayerGroupHandle)) PlayerGroupHandle = new PedGroup().Handle;
+                PedGroup.Leaders[PlayerGroupHandle] = Player.Handle;
+                return new PedGroup(PlayerGroupHandle);
             }
         }
 
@@ -254,7 +265,7 @@ namespace GTA
             ControlsHeld.Clear(); ControlsJustPressed.Clear(); ControlsJustReleased.Clear(); ControlNormals.Clear();
             KeysHeld.Clear(); Messages.Clear(); Drawn.Clear(); LastDrawn.Clear();
             Natives.Reset();
-            PlayerPed = 0; Money = 50000; Wanted = 0; MaxWanted = 5; AimedAt = 0; WaypointBlip = 0;
+            PlayerPed = 0; PlayerGroupHandle = 0; Money = 50000; Wanted = 0; MaxWanted = 5; AimedAt = 0; WaypointBlip = 0;
             FrameCount = 0; GameTime = 0; KeyboardInUse = true; trafficMade = 0; PauseMenu = false;
             ControlsDisabled.Clear(); FiringDisabled = false;
         }
