@@ -68,7 +68,7 @@ namespace StreetsOfLS.Tests
                 Assert.True(ships.DealActive);
                 Assert.Equal(0, ships.ContrabandUnits);
                 string map = play.Do("map");
-                Match buyer = Regex.Match(map, Regex.Escape(Traders.All[0].Name) + @" at (-?\d+) (-?\d+)");
+                Match buyer = Regex.Match(map, Regex.Escape(Traders.All[0].Name) + @" at (\S+) (\S+)");
                 int money = StandIn.Money;
                 play.Do("drive speedo", "goto " + buyer.Groups[1].Value + " " + buyer.Groups[2].Value, "wait 1");
                 Assert.False(ships.DealActive);
