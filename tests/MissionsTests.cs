@@ -186,6 +186,7 @@ namespace StreetsOfLS.Tests
             long before = Stats.Get("deals");
             int had = Mine;
             gw.Missions.Start(MissionKind.Deal, enemy);
+            Go(enemy);
             Tick();
             Assert.True(gw.Missions.TimeLeft > 0);
             foreach (var b in Marked()) { StandIn.Move(Me, b.Position); PressE(); }

@@ -326,7 +326,7 @@ public partial class Menu
         {
             Ped me = Game.Player.Character;
             if (items.Inv.Remove(it.Id) && me != null && me.Exists())
-                items.Drops.SpawnDrop(it, me.Position + me.ForwardVector * 2.5f, false);
+                items.Drops.SpawnDrop(it, me.Position + me.ForwardVector * 2.5f, true);
         }
         Ui.Button("inv.sell", x + 20, by + 104, w - 40, 44, Loc.T("inv.sell"), BtnStyle.Normal, false, 0.3f);
     }
