@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -75,6 +76,27 @@ namespace StreetsOfLS.Tests
                 Assert.True(StandIn.Money > money);
                 Assert.Contains(Loc.T("deal.done").ToUpperInvariant(), play.Screen);
             }
+        }
+
+        [Fact]
+        public void ARivalShipmentIsCaughtItsCrewShotAndItsLoadTaken()
+        {
+            using (var play = new Play())
+            {
+                play.Do(MyGang);
+                play.Do(DebugTiles);
+                // The "Rival shipment" tile, back to the game, then 50 m from the truck's flashing blip.
+                play.Do("click 877 866", "key Escape", "key Escape", "key Escape", "wait 1");
+                Match at = Regex.Match(play.Do("map"), @"Shipment: (.+?) at (\S+) (\S+) ");
+                play.Do(string.Format(CultureInfo.InvariantCulture, "goto {0} {1}", float.Parse(at.Groups[2].Value, CultureInfo.InvariantCulture) + 50f, at.Groups[3].Value));
+                var crew = Regex.Matches(play.Do("map"), @"blip \d+ " + Regex.Escape(at.Groups[1].Value) + @" at .* on #(\d+)").Cast<Match>().Select(m => m.Groups[1].Value);
+                play.Do("shoot " + string.Join(" ", crew), "frames 2");
+                Match truck = Regex.Match(play.Do("map"), @"blip \d+ " + Regex.Escape(Loc.T("ship.loot")) + @" at (\S+) (\S+)");
+                play.Do("goto " + truck.Groups[1].Value + " " + truck.Groups[2].Value, "frames 2");
+                Assert.Contains(Loc.T("ship.taken").ToUpperInvariant(), play.Screen);
+                Assert.Equal(1, Stats.Get("hijacks"));
+            }
+            Assert.True(Play.Has("inventory.json"));
         }
 
         [Fact]

@@ -166,13 +166,12 @@ namespace StandInHost
                     StandIn.AimedAt = Me.Target;
                     Frame();
                     break;
-                case "shoot":
+                case "shoot": // one or more entities, shot within the one frame
                 {
-                    EntityData t = StandIn.Get(int.Parse(w[1]));
                     // The last frame disabled the player's firing: no shot.
                     if (StandIn.FiringDisabled) { sb.AppendLine("[host] firing is disabled"); Frame(); break; }
                     Me.Shooting = true;
-                    if (t != null)
+                    foreach (EntityData t in w.Skip(1).Select(h => StandIn.Get(int.Parse(h))).Where(t => t != null))
                     {
                         t.LastDamager = Me.Vehicle != 0 ? Me.Vehicle : Me.Handle;
                         StandIn.Kill(t, Me.Handle);
@@ -188,7 +187,7 @@ namespace StandInHost
                 {
                     EntityData car = StandIn.Get(Me.Vehicle);
                     EntityData trailer = StandIn.Entities.Values.Where(e => e.Exists && e.Kind == EntityKind.Vehicle && car != null && e.Handle != car.Handle
-                        && Game.GenerateHash("trailers") != 0 && GTA.Native.Natives.IsTrailer(e.Model) && e.Position.DistanceTo(Me.Position) < 25f)
+                        && GTA.Native.Natives.IsTrailer(e.Model) && e.Position.DistanceTo(Me.Position) < 25f)
                         .OrderBy(e => e.Position.DistanceTo(Me.Position)).FirstOrDefault();
                     if (car != null && trailer != null) car.Trailer = trailer.Handle;
                     Frame();

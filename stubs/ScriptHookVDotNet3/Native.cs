@@ -405,7 +405,7 @@ namespace GTA.Native
                     if ((e = E(a[0])) != null && E(a[1]) is EntityData to) StandIn.Move(e, to.Position + new Vector3(1f, 0f, 0f));
                     return null;
                 case Hash.TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE:
-                    if ((e = E(a[1])) != null) StandIn.Move(e, V(a, 2));
+                    if ((e = E(a[1])) != null) StandIn.Drives[e.Handle] = (V(a, 2), StandIn.DriveFrames);
                     return null;
                 case Hash.TASK_VEHICLE_ESCORT:
                     if ((e = E(a[1])) != null && E(a[2]) is EntityData lead) StandIn.Move(e, lead.Position + new Vector3(0f, -8f, 0f));

@@ -243,9 +243,29 @@ namespace GTA
             lock (Messages) Messages.Add(text);
         }
 
+        /// <summary>
+        /// Vehicles on a long drive: each covers its way in DriveFrames frames while its driver
+        /// sits at the wheel, and stops where it is when the driver is gone or is the player.
+        /// </summary>
+        public static readonly Dictionary<int, (Vector3 To, int Left)> Drives = new Dictionary<int, (Vector3, int)>();
+        public const int DriveFrames = 20;
+
+        private static void DriveOn()
+        {
+            foreach (var kv in Drives.ToList())
+            {
+                EntityData v = Get(kv.Key);
+                EntityData driver = v != null && v.Seats.TryGetValue(-1, out int h) ? Get(h) : null;
+                if (driver == null || driver.Dead || driver.Handle == PlayerPed || kv.Value.Left <= 0) { Drives.Remove(kv.Key); continue; }
+                Move(v, v.Position + (kv.Value.To - v.Position) / kv.Value.Left);
+                Drives[kv.Key] = (kv.Value.To, kv.Value.Left - 1);
+            }
+        }
+
         /// <summary>Starts the next frame: advances the clock and clears the frame's inputs and drawings.</summary>
         public static void NextFrame()
         {
+            DriveOn();
             FrameCount++;
             GameTime += (int)(FrameStep * 1000f);
             TimeOfDay = TimeOfDay.Add(TimeSpan.FromSeconds(FrameStep * 30.0));
@@ -261,7 +281,7 @@ namespace GTA
         /// <summary>Clears the whole world, for a fresh start.</summary>
         public static void Reset()
         {
-            Entities.Clear(); Blips.Clear(); Stats.Clear(); Globals.Clear();
+            Entities.Clear(); Blips.Clear(); Drives.Clear(); Stats.Clear(); Globals.Clear();
             ControlsHeld.Clear(); ControlsJustPressed.Clear(); ControlsJustReleased.Clear(); ControlNormals.Clear();
             KeysHeld.Clear(); Messages.Clear(); Drawn.Clear(); LastDrawn.Clear();
             Natives.Reset();
