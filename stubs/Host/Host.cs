@@ -181,6 +181,7 @@ namespace StandInHost
                     Me.Shooting = false;
                     break;
                 }
+                case "wanted": StandIn.Wanted = Math.Min(StandIn.MaxWanted, int.Parse(w[1])); Frame(); break; // the police want the player, up to the cap
                 case "hurt": Me.Health = Math.Max(1, Me.Health - int.Parse(w[1])); Frame(); break;
                 case "die": StandIn.Kill(Me, 0); Frame(); break;
                 case "respawn": Me.Dead = false; Me.Health = Me.MaxHealth; Frame(); break;
