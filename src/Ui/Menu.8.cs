@@ -166,6 +166,8 @@ namespace StreetsOfLS.Ui
         private void MapControls(float mx, float my, float mw, float mh)
         {
             float bx = mx + 14f, by = my + mh - 54f;
+            // A click on these buttons is theirs: it neither selects nor paints the district under them.
+            if (pressing && Ui.MouseClicked && Ui.Hover(bx, by, paintMode ? 364f : 582f, 40f)) pressing = false;
             // Each press zooms by 1.4x, so 0.25 becomes 0.35 and then 0.49, up to MaxScale.
             if (Ui.Button("map.zin", bx, by, 40f, 40f, "+", BtnStyle.Normal, true, 0.45f))
                 mapScale = Math.Min(MaxScale, mapScale * 1.4f);

@@ -129,6 +129,7 @@ namespace StandInHost
                 case "goto":
                     StandIn.Move(Me, new Vector3(F(1), F(2), w.Length > 3 ? F(3) : 0f));
                     if (w.Length > 4) Me.Heading = F(4);
+                    StandIn.FollowLeader(Me); // the player's group walks along
                     StandIn.ControlNormals[31] = -1f; // the move stick pushed forward for the frame of the walk
                     Frame();
                     StandIn.ControlNormals.Remove(31);

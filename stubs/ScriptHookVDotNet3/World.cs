@@ -213,6 +213,15 @@ namespace GTA
             }
         }
 
+        /// <summary>The group a ped leads walks with it: its living members on foot come up behind it.</summary>
+        public static void FollowLeader(EntityData leader)
+        {
+            int n = 0;
+            foreach (var g in PedGroup.Leaders.Where(l => l.Value == leader.Handle).Select(l => l.Key).ToList())
+                foreach (int h in PedGroup.Groups.TryGetValue(g, out List<int> members) ? members : new List<int>())
+                    if (Get(h) is EntityData m && !m.Dead && m.Vehicle == 0) Move(m, leader.Position + new Vector3(1.5f * n++ - 1.5f, -2f, 0f));
+        }
+
         /// <summary>Kills an entity; the killer is remembered as its source of death.</summary>
         public static void Kill(EntityData d, int killer)
         {
