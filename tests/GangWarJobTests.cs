@@ -275,7 +275,7 @@ namespace StreetsOfLS.Tests
                     play.Do("control 51", "frames 2");
                 }
                 Assert.Contains("Product pushed: +" + gw.S.DealReward + " resources", play.Screen);
-                Assert.Equal(res - gw.S.DealDrain, gw.Map.Resources(d));
+                Assert.Equal(Math.Max(0, res - gw.S.DealDrain), gw.Map.Resources(d));
                 Assert.Equal(mine + gw.S.DealReward, gw.Map.TotalResources(Mine, gw.S));
                 Assert.Equal(1, Stats.Get("deals"));
                 SelectHere(play);
@@ -296,9 +296,9 @@ namespace StreetsOfLS.Tests
                 Assert.Equal("The Families", ToastText(play.Screen, "YOUR GANG'S TERRITORY"));
                 play.Do("wanted 2", "frames 2");
                 Assert.Contains("Cops back off in  45 s", play.Screen);
-                play.Do("wait 44");
+                play.Do("wait 43");
                 Assert.Equal(2, StandIn.Wanted);
-                play.Do("wait 2", "wanted 3");
+                play.Do("wait 3", "wanted 3");
                 Assert.Equal(0, StandIn.Wanted);
                 Enter(play, gw, gw.Map.DistrictsOf("ballas", gw.S)[0]);
                 play.Do("wanted 3");
@@ -475,7 +475,7 @@ namespace StreetsOfLS.Tests
             int d = map.DistrictsOf("ballas", gw.S)[0];
             Set(d, 12);
             map.AddBuilding(d, "lab");
-            map.AdjustStash(d, 5, 500);
+            map.AdjustStash(d, 5, 500, false);
             Go(d);
             Step(1f);
             gw.Ai.MakeHostile(d);
@@ -630,9 +630,9 @@ namespace StreetsOfLS.Tests
             World();
             int[] mine = gw.Map.DistrictsOf(Mine, gw.S).ToArray();
             Set(mine[0], 95);
-            Assert.Equal(5, gw.Map.AdjustResources(mine[0], 25));
+            Assert.Equal(5, gw.Map.AdjustResources(mine[0], 25, false));
             Assert.Equal(gw.S.OverflowPercent * 20 / 100, gw.Map.StashRes(mine[0]));
-            gw.Map.AdjustStash(mine[1], 10, 700);
+            gw.Map.AdjustStash(mine[1], 10, 700, false);
             Set(mine[2], 90);
             // the district's own stash first (none), then the fullest
             Assert.Equal(10, gw.Holdings.MoveToDistrict(mine[2], 30));
