@@ -94,7 +94,7 @@ namespace StreetsOfLS.Tests
             using (var play = new Play())
             {
                 play.Do("key F3", "wait 1", "click 660 385");
-                Assert.Matches(@"(?m)^\s+0\s+\d+  ON\r?$", play.Screen);
+                Assert.Matches(@"(?m)^\s+\d+\s+385  ON\r?$", play.Screen);
                 Assert.True(Play.Has("territories.json"));
                 Assert.Matches("\"GangWarEnabled\":\\s*true", Play.File("settings.json"));
                 Assert.True(areas() > 0);
@@ -186,7 +186,7 @@ namespace StreetsOfLS.Tests
                 Assert.Contains("Enemy territory", play.Screen);
                 Click(play, "Set GPS route");
                 Vector2 c = gw.Map.DistrictCenter(d);
-                Assert.Contains("blip #" + StandIn.WaypointBlip + " sprite 8 at " + F(c.X) + " " + F(c.Y), play.Do("map"));
+                Assert.Contains("blip " + StandIn.WaypointBlip + " sprite 8 at " + F(c.X) + " " + F(c.Y), play.Do("map"));
                 // the territory editor: the Families brush given to the district under the player
                 play.Do("key Escape", "wait 1");
                 Click(play, "Gang manager");
