@@ -17,8 +17,13 @@ namespace StreetsOfLS.Tests
     /// map and its districts, what a capture costs and who owns what after it, the cash box and the
     /// holdings. Mission outcomes are MissionsTests'.
     /// </summary>
-    public class GangWarJobTests
+    public class GangWarJobTests : IDisposable
     {
+        // The UI clock is shared by every test of this process, and other tests set it where they
+        // want it; these tests, which run it on by minutes, hand it back as they found it.
+        readonly float clock = Ui.Ui.Time;
+        public void Dispose() { Ui.Ui.Time = clock; Ui.Toast.Clear(); }
+
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
         const string Mine = "families";
 
