@@ -2,7 +2,6 @@
 // library). The host (stubs/Host) creates the scripts and raises their events.
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using GTA.Math;
@@ -19,19 +18,12 @@ namespace GTA
 
         public int Interval { get; set; }
         public string Name => GetType().FullName;
-        public string Filename { get; internal set; }
 
         /// <summary>Ends this frame: the clock moves on one frame and the script goes on.</summary>
         public static void Yield()
         {
             StandIn.NextFrame();
             FrameYielded?.Invoke();
-        }
-
-        public static void Wait(int ms)
-        {
-            int end = StandIn.GameTime + ms;
-            do { Yield(); } while (StandIn.GameTime < end);
         }
 
         /// <summary>Set by the host: runs when a script yields a frame in the middle of its tick.</summary>
@@ -42,43 +34,28 @@ namespace GTA
         public void RaiseKeyDown(Keys key) => KeyDown?.Invoke(this, new KeyEventArgs(key));
         public void RaiseKeyUp(Keys key) => KeyUp?.Invoke(this, new KeyEventArgs(key));
         public void RaiseAborted() => Aborted?.Invoke(this, EventArgs.Empty);
-
-        public void Abort() => RaiseAborted();
     }
 
-    public enum Language { English, French, German, Italian, Spanish, Portuguese, Polish, Russian, Korean, Chinese, Japanese, Mexican, ChineseSimplified }
+    public enum Language { English, French, German, Italian, Spanish, Portuguese, Polish, Russian }
 
     public static class Game
     {
         public static Player Player { get; } = new Player(0);
         public static int GameTime => StandIn.GameTime;
-        public static int FrameCount => StandIn.FrameCount;
         public static float LastFrameTime => StandIn.FrameStep;
-        public static float FPS => 1f / StandIn.FrameStep;
         public static Language Language { get; set; } = Language.English;
         public static bool IsLoading => false;
-        public static bool IsPaused { get; set; }
         public static bool IsCutsceneActive => false;
-        public static bool IsMissionActive => false;
-        public static bool IsWaypointActive => StandIn.GetBlip(StandIn.WaypointBlip) != null;
         public static int MaxWantedLevel { get => StandIn.MaxWanted; set => StandIn.MaxWanted = value; }
-        public static float TimeScale { get; set; } = 1f;
-        public static Vector3 WaypointPosition => StandIn.GetBlip(StandIn.WaypointBlip)?.Position ?? Vector3.Zero;
 
         public static bool IsKeyPressed(Keys key) => StandIn.KeysHeld.Contains(key);
-        public static bool IsControlPressed(Control c) => StandIn.ControlsHeld.Contains((int)c);
-        public static bool IsControlJustPressed(Control c) => StandIn.ControlsJustPressed.Contains((int)c);
-        public static void DisableControlThisFrame(Control c) { }
-        public static void EnableControlThisFrame(Control c) { }
 
         /// <summary>The game's one-at-a-time hash of the lower-cased name; the name is remembered.</summary>
         public static int GenerateHash(string input) => unchecked((int)Models.Hash(input));
-        public static int GenerateHashASCII(string input) => (int)Models.Hash(input);
 
         /// <summary>Game texts: the stand-in has none but the labels the mod set itself.</summary>
         public static string GetLocalizedString(string label)
             => label != null && StandIn.Globals.TryGetValue("label:" + label, out object t) ? (string)t : null;
-        public static string GetLocalizedString(int hash) => null;
     }
 
     public static class StringHash
@@ -97,12 +74,6 @@ namespace GTA
                 return new Vector3((float)-System.Math.Sin(r), (float)System.Math.Cos(r), 0f);
             }
         }
-        public static Vector3 Rotation => new Vector3(0f, 0f, StandIn.Player.Heading);
-        public static float RelativeHeading { get; set; }
-        public static float RelativePitch { get; set; }
-        public static float FieldOfView => 50f;
-        public static void Shake(CameraShake type, float amplitude) { }
-        public static void StopShaking(bool stopImmediately = true) { }
     }
 
     public readonly struct Model : IEquatable<Model>
@@ -110,18 +81,11 @@ namespace GTA
         public Model(int hash) { Hash = hash; }
         public Model(uint hash) { Hash = unchecked((int)hash); }
         public Model(string name) : this(Models.Hash(name)) { }
-        public Model(PedHash hash) : this((uint)hash) { }
         public Model(VehicleHash hash) : this((uint)hash) { }
-        public Model(WeaponHash hash) : this((uint)hash) { }
 
         public int Hash { get; }
-        public bool IsValid => Hash != 0;
-        public bool IsInCdImage => Hash != 0;
-        public bool IsLoaded => Hash != 0;
-        public bool IsCollisionLoaded => Hash != 0;
         public bool IsPed => Models.KindOf(Hash) == EntityKind.Ped;
         public bool IsVehicle => Hash != 0 && Models.KindOf(Hash) == EntityKind.Vehicle;
-        public bool IsProp => Models.KindOf(Hash) == EntityKind.Prop;
         public bool IsBike => IsVehicle && Models.ClassOf(Hash) == VehicleClass.Motorcycles;
         public bool IsBicycle => IsVehicle && Models.ClassOf(Hash) == VehicleClass.Cycles;
         public bool IsCar => IsVehicle && !IsBike && !IsBicycle && !IsBoat && !IsHelicopter && !IsPlane && !IsTrain;
@@ -129,14 +93,10 @@ namespace GTA
         public bool IsHelicopter => IsVehicle && Models.ClassOf(Hash) == VehicleClass.Helicopters;
         public bool IsPlane => IsVehicle && Models.ClassOf(Hash) == VehicleClass.Planes;
         public bool IsTrain => IsVehicle && Models.ClassOf(Hash) == VehicleClass.Trains;
-        public bool IsQuadbike => false;
-        public bool IsAmphibious => false;
         public (Vector3 rearBottomLeft, Vector3 frontTopRight) Dimensions
             => IsVehicle ? (new Vector3(-1f, -2.4f, -0.6f), new Vector3(1f, 2.4f, 0.9f))
                : (new Vector3(-0.4f, -0.4f, -1f), new Vector3(0.4f, 0.4f, 1f));
 
-        public bool Request() => true;
-        public bool Request(int timeout) => true;
         public void MarkAsNoLongerNeeded() { }
 
         public bool Equals(Model o) => Hash == o.Hash;
@@ -145,13 +105,6 @@ namespace GTA
         public override string ToString() => "0x" + ((uint)Hash).ToString("X8");
         public static bool operator ==(Model a, Model b) => a.Hash == b.Hash;
         public static bool operator !=(Model a, Model b) => a.Hash != b.Hash;
-        public static implicit operator Model(int hash) => new Model(hash);
-        public static implicit operator Model(uint hash) => new Model(hash);
-        public static implicit operator Model(string name) => new Model(name);
-        public static implicit operator Model(PedHash hash) => new Model(hash);
-        public static implicit operator Model(VehicleHash hash) => new Model(hash);
-        public static implicit operator int(Model m) => m.Hash;
-        public static implicit operator Native.InputArgument(Model m) => new Native.InputArgument(m.Hash);
 
         internal string Name() => Models.NameOf(Hash) ?? "";
     }
@@ -165,21 +118,12 @@ namespace GTA
         public override bool Exists() => StandIn.GetBlip(Handle) != null;
         public override void Delete() { BlipData b = StandIn.GetBlip(Handle); if (b != null) b.Exists = false; }
 
-        public Vector3 Position { get => B.Entity != 0 && StandIn.Get(B.Entity) != null ? StandIn.Get(B.Entity).Position : B.Position; set => B.Position = value; }
         public BlipSprite Sprite { get => (BlipSprite)B.Sprite; set => B.Sprite = (int)value; }
         public BlipColor Color { get => (BlipColor)B.Color; set => B.Color = (int)value; }
         public float Scale { get => B.Scale; set => B.Scale = value; }
         public string Name { get => B.Name; set => B.Name = value; }
         public bool IsShortRange { get => B.ShortRange; set => B.ShortRange = value; }
-        public bool IsFlashing { get => B.Flashing; set => B.Flashing = value; }
         public bool IsFriendly { get => B.Friendly; set => B.Friendly = value; }
-        public bool ShowRoute { get => B.Route; set => B.Route = value; }
-        public int Alpha { get => B.Alpha; set => B.Alpha = value; }
-        public int Priority { get => B.Priority; set => B.Priority = value; }
-        public int Rotation { get => (int)B.Rotation; set => B.Rotation = value; }
-        public bool IsOnMinimap => true;
-        public Entity Entity => Entity.FromHandle(B.Entity);
-        public BlipDisplayType DisplayType { get => (BlipDisplayType)B.Display; set => B.Display = (int)value; }
 
         public bool Equals(Blip o) => !(o is null) && Handle == o.Handle;
         public override bool Equals(object o) => o is Blip b && Equals(b);
@@ -197,13 +141,10 @@ namespace GTA
 
         public override bool Exists() => Groups.ContainsKey(Handle);
         public override void Delete() { Groups.Remove(Handle); Leaders.Remove(Handle); }
-        public void Dispose() => Delete();
 
         private List<int> Members => Groups.TryGetValue(Handle, out List<int> l) ? l : new List<int>();
         public int MemberCount => Members.Count(h => StandIn.Get(h) != null);
         public float SeparationRange { get; set; }
-        public FormationType Formation { get; set; }
-        public Ped Leader => Leaders.TryGetValue(Handle, out int l) ? new Ped(l) : null;
 
         public void Add(Ped ped, bool leader)
         {
@@ -220,14 +161,6 @@ namespace GTA
             if (ped.D.Group == Handle) ped.D.Group = 0;
         }
         public bool Contains(Ped ped) => ped != null && (Members.Contains(ped.Handle) || (Leaders.TryGetValue(Handle, out int l) && l == ped.Handle));
-        public Ped GetMember(int index) => index < Members.Count ? new Ped(Members[index]) : null;
-        public List<Ped> ToList(bool includingLeader)
-        {
-            var r = Members.Select(h => new Ped(h)).ToList();
-            if (includingLeader && Leader != null) r.Insert(0, Leader);
-            return r;
-        }
-        public static implicit operator Native.InputArgument(PedGroup g) => new Native.InputArgument(g?.Handle ?? 0);
     }
 
     public struct RelationshipGroup : IEquatable<RelationshipGroup>
@@ -240,24 +173,12 @@ namespace GTA
             World.SetRelationship(Hash, target.Hash, (int)relationship);
             if (bidirectionally) World.SetRelationship(target.Hash, Hash, (int)relationship);
         }
-        public void ClearRelationshipBetweenGroups(RelationshipGroup target, Relationship relationship, bool bidirectionally = false)
-        {
-            World.SetRelationship(Hash, target.Hash, (int)Relationship.Neutral);
-            if (bidirectionally) World.SetRelationship(target.Hash, Hash, (int)Relationship.Neutral);
-        }
         public Relationship GetRelationshipBetweenGroups(RelationshipGroup target)
             => (Relationship)World.GetRelationshipBetweenGroups(Hash, target.Hash);
-        public void Remove() { }
 
         public bool Equals(RelationshipGroup o) => Hash == o.Hash;
         public override bool Equals(object o) => o is RelationshipGroup r && Equals(r);
         public override int GetHashCode() => Hash;
-        public static bool operator ==(RelationshipGroup a, RelationshipGroup b) => a.Hash == b.Hash;
-        public static bool operator !=(RelationshipGroup a, RelationshipGroup b) => a.Hash != b.Hash;
-        public static implicit operator RelationshipGroup(int hash) => new RelationshipGroup(hash);
-        public static implicit operator RelationshipGroup(uint hash) => new RelationshipGroup(unchecked((int)hash));
-        public static implicit operator RelationshipGroup(string name) => new RelationshipGroup(unchecked((int)Models.Hash(name)));
-        public static implicit operator Native.InputArgument(RelationshipGroup r) => new Native.InputArgument(r.Hash);
     }
 
     public sealed class RaycastResult
@@ -268,9 +189,6 @@ namespace GTA
         public bool DidHit { get; }
         public Vector3 HitPosition { get; }
         public Vector3 SurfaceNormal { get; }
-        public bool DidHitEntity => entityHandle != 0;
-        public Entity HitEntity => Entity.FromHandle(entityHandle);
-        public MaterialHash MaterialHash => MaterialHash.None;
     }
 
     public static class World
@@ -284,11 +202,6 @@ namespace GTA
         internal static void ResetRelationships() => relations.Clear();
 
         public static TimeSpan CurrentTimeOfDay { get => StandIn.TimeOfDay; set => StandIn.TimeOfDay = value; }
-        public static Weather Weather { get; set; } = Weather.Clear;
-        public static float GravityLevel { get; set; } = 9.8f;
-        public static Vector3 WaypointPosition { get => Game.WaypointPosition; set { } }
-        public static Blip WaypointBlip => Game.IsWaypointActive ? new Blip(StandIn.WaypointBlip) : null;
-        public static Camera RenderingCamera { get; set; }
 
         public static RelationshipGroup AddRelationshipGroup(string name)
             => new RelationshipGroup(unchecked((int)Models.Hash(name)));
@@ -305,50 +218,13 @@ namespace GTA
             => GetNearbyPeds(ped.Position, radius, models).Where(p => p.Handle != ped.Handle).ToArray();
         public static Ped[] GetNearbyPeds(Vector3 pos, float radius, params Model[] models)
             => Pick(All(EntityKind.Ped), models).Where(e => e.Position.DistanceTo(pos) <= radius).Select(e => new Ped(e.Handle)).ToArray();
-        public static Vehicle[] GetNearbyVehicles(Ped ped, float radius, params Model[] models)
-            => GetNearbyVehicles(ped.Position, radius, models);
         public static Vehicle[] GetNearbyVehicles(Vector3 pos, float radius, params Model[] models)
             => Pick(All(EntityKind.Vehicle), models).Where(e => e.Position.DistanceTo(pos) <= radius).Select(e => new Vehicle(e.Handle)).ToArray();
-        public static Prop[] GetNearbyProps(Vector3 pos, float radius, params Model[] models)
-            => Pick(All(EntityKind.Prop), models).Where(e => e.Position.DistanceTo(pos) <= radius).Select(e => new Prop(e.Handle)).ToArray();
-        public static Vehicle GetClosestVehicle(Vector3 pos, float radius, params Model[] models)
-            => GetNearbyVehicles(pos, radius, models).OrderBy(v => v.Position.DistanceTo(pos)).FirstOrDefault();
-        public static Ped GetClosestPed(Vector3 pos, float radius, params Model[] models)
-            => GetNearbyPeds(pos, radius, models).OrderBy(v => v.Position.DistanceTo(pos)).FirstOrDefault();
 
         private static IEnumerable<EntityData> Pick(IEnumerable<EntityData> all, Model[] models)
             => models == null || models.Length == 0 ? all : all.Where(e => models.Any(m => m.Hash == e.Model));
 
-        public static Ped CreatePed(Model model, Vector3 position, float heading = 0f)
-            => new Ped(StandIn.Create(EntityKind.Ped, model.Hash, position, heading).Handle);
-        public static Ped CreateRandomPed(Vector3 position) => CreatePed(new Model(PedHash.Hipster01AMY), position);
-        public static Vehicle CreateVehicle(Model model, Vector3 position, float heading = 0f)
-            => new Vehicle(StandIn.Create(EntityKind.Vehicle, model.Hash, position, heading).Handle);
-        public static Prop CreateProp(Model model, Vector3 position, bool dynamic, bool placeOnGround)
-            => new Prop(StandIn.Create(EntityKind.Prop, model.Hash, position).Handle);
-        public static Prop CreateProp(Model model, Vector3 position, Vector3 rotation, bool dynamic, bool placeOnGround)
-            => CreateProp(model, position, dynamic, placeOnGround);
-
         public static Blip CreateBlip(Vector3 position) => new Blip(StandIn.AddBlip(position, 0));
-        public static Blip CreateBlip(Vector3 position, float radius)
-        {
-            Blip b = CreateBlip(position);
-            StandIn.GetBlip(b.Handle).Radius = radius;
-            return b;
-        }
-
-        public static void AddExplosion(Vector3 position, ExplosionType type, float radius, float cameraShake, Ped owner = null, bool aubidble = true, bool invisible = false) { }
-        public static void ShootBullet(Vector3 source, Vector3 target, Ped owner, WeaponHash weapon, int damage, float speed = -1f) { }
-
-        public static float GetDistance(Vector3 a, Vector3 b) => a.DistanceTo(b);
-        public static float GetGroundHeight(Vector3 position) => StandIn.IsLand(position.X, position.Y) ? 0f : 0f;
-        public static float GetGroundHeight(Vector2 position) => 0f;
-        public static Vector3 GetNextPositionOnStreet(Vector3 position, bool unoccupied = false) => new Vector3(position.X, position.Y, 0f);
-        public static Vector3 GetNextPositionOnSidewalk(Vector3 position) => new Vector3(position.X, position.Y, 0f);
-        public static Vector3 GetSafeCoordForPed(Vector3 position, bool sidewalk = true, int flags = 0) => new Vector3(position.X, position.Y, 0f);
-        public static string GetZoneLocalizedName(Vector3 position) => Natives.ZoneAt(position.X, position.Y);
-        public static string GetZoneDisplayName(Vector3 position) => Natives.ZoneAt(position.X, position.Y);
-        public static string GetStreetName(Vector3 position) => "";
 
         /// <summary>
         /// The stand-in's walls: a probe from a point on land hits a wall that stands in a ring
@@ -356,32 +232,5 @@ namespace GTA
         /// </summary>
         public static RaycastResult Raycast(Vector3 source, Vector3 direction, float maxDistance, IntersectFlags options, Entity ignoreEntity = null)
             => Natives.Raycast(source, source + direction.Normalized * maxDistance);
-        public static RaycastResult Raycast(Vector3 source, Vector3 target, IntersectFlags options, Entity ignoreEntity = null)
-            => Natives.Raycast(source, target);
-        public static RaycastResult GetCrosshairCoordinates() => Natives.Raycast(GameplayCamera.Position, GameplayCamera.Position + GameplayCamera.Direction * 100f);
-
-        public static void DrawMarker(MarkerType type, Vector3 pos, Vector3 dir, Vector3 rot, Vector3 scale, Color color,
-            bool bobUpAndDown = false, bool faceCamera = false, bool rotateY = false, string textueDict = null, string textureName = null, bool drawOnEntity = false) { }
-        public static void DrawLightWithRange(Vector3 position, Color color, float range, float intensity) { }
-        public static void ClearAreaOfPeds(Vector3 position, float radius) { }
-        public static void ClearAreaOfVehicles(Vector3 position, float radius) { }
-        public static void ClearAreaOfCops(Vector3 position, float radius) { }
-        public static void RemoveWaypoint() { StandIn.WaypointBlip = 0; }
-        public static void SetRelationshipBetweenGroups(Relationship relationship, RelationshipGroup a, RelationshipGroup b)
-        {
-            SetRelationship(a.Hash, b.Hash, (int)relationship);
-            SetRelationship(b.Hash, a.Hash, (int)relationship);
-        }
-    }
-
-    public sealed class Camera : PoolObject
-    {
-        public Camera(int handle) : base(handle) { }
-        public override bool Exists() => Handle != 0;
-        public override void Delete() { }
-        public Vector3 Position { get; set; }
-        public Vector3 Rotation { get; set; }
-        public float FieldOfView { get; set; }
-        public bool IsActive { get; set; }
     }
 }

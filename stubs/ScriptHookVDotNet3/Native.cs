@@ -19,13 +19,9 @@ namespace GTA.Native
         public static implicit operator InputArgument(byte v) => new InputArgument((int)v);
         public static implicit operator InputArgument(int v) => new InputArgument(v);
         public static implicit operator InputArgument(uint v) => new InputArgument(unchecked((int)v));
-        public static implicit operator InputArgument(long v) => new InputArgument(v);
-        public static implicit operator InputArgument(ulong v) => new InputArgument(unchecked((long)v));
         public static implicit operator InputArgument(float v) => new InputArgument(v);
-        public static implicit operator InputArgument(double v) => new InputArgument((float)v);
         public static implicit operator InputArgument(string v) => new InputArgument(v);
         public static implicit operator InputArgument(Enum v) => new InputArgument(unchecked((int)Convert.ToInt64(v)));
-        public static implicit operator InputArgument(Vector3 v) => new InputArgument(v);
         public static implicit operator InputArgument(IntPtr v) => new InputArgument(v);
 
         internal int Int => Value is int i ? i : Value is IntPtr ptr ? System.Runtime.InteropServices.Marshal.ReadInt32(ptr) : Value is long l ? unchecked((int)l) : Value is float f ? (int)f
@@ -39,7 +35,6 @@ namespace GTA.Native
     {
         internal object Result;
         public OutputArgument() : base(null) { }
-        public OutputArgument(object initial) : base(null) { Result = initial; }
 
         public T GetResult<T>() => Natives.Convert<T>(Result);
     }
@@ -71,7 +66,6 @@ namespace GTA.Native
         public static readonly List<(Vector3 Pos, int Handle)> Fires = new List<(Vector3, int)>();
         private static int fadedOut;
         public static readonly Dictionary<(int, int), int> PedVariations = new Dictionary<(int, int), int>();
-        private static readonly Dictionary<int, int> blipIterator = new Dictionary<int, int>();
 
         public static string ModelName(int model) => Models.NameOf(model) ?? ("0x" + ((uint)model).ToString("X8"));
         public static bool IsTrailer(int model) => ModelName(model).Contains("trailer") || ModelName(model).StartsWith("tanker")
@@ -108,7 +102,6 @@ namespace GTA.Native
         private static EntityData E(InputArgument a) => a == null ? null : StandIn.Get(a.Int);
         private static void Out(InputArgument[] a, int i, object v) { if (i < a.Length && a[i] is OutputArgument o) o.Result = v; }
         private static Vector3 V(InputArgument[] a, int i) => new Vector3(a[i].Float, a[i + 1].Float, a[i + 2].Float);
-        private static EntityData PlayerArg(InputArgument a) => StandIn.Player;
 
         /// <summary>The zone codes of the stand-in map: rectangles (x1, y1, x2, y2), first match wins.</summary>
         public static readonly (string Code, float X1, float Y1, float X2, float Y2)[] Zones =

@@ -4,8 +4,7 @@ using System.Drawing;
 
 namespace GTA.UI
 {
-    public enum Font { ChaletLondon = 0, HouseScript = 1, Monospace = 2, ChaletComprimeCologne = 4, Pricedown = 7 }
-    public enum Alignment { Center = 0, Left = 1, Right = 2 }
+    public enum Font { }
 
     public static class Notification
     {
@@ -14,18 +13,10 @@ namespace GTA.UI
             StandIn.Note("[notification] " + message);
             return StandIn.NewHandle();
         }
-        public static void Hide(int handle) { }
     }
 
     public static class Screen
     {
-        public static void ShowSubtitle(string message, int duration = 2500) => StandIn.Note("[subtitle] " + message);
-        public static void ShowHelpTextThisFrame(string message) { }
-        public static void FadeOut(int time) { }
-        public static void FadeIn(int time) { }
-        public static bool IsFadedOut => false;
-        public static float AspectRatio => 16f / 9f;
-        public static Size Resolution => new Size(1920, 1080);
     }
 
     public class CustomSprite
@@ -35,9 +26,6 @@ namespace GTA.UI
         public SizeF Size { get; set; }
         public PointF Position { get; set; }
         public Color Color { get; set; } = Color.White;
-        public float Rotation { get; set; }
-        public bool Enabled { get; set; } = true;
-        public void Draw() { }
         public void ScaledDraw() { }
     }
 }

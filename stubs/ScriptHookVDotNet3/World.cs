@@ -22,12 +22,11 @@ namespace GTA
         public float Speed;
         public Vector3 Velocity;
         public int Health = 200, MaxHealth = 200, Armor;
-        public float BodyHealth = 1000f, EngineHealth = 1000f, PetrolTankHealth = 1000f;
+        public float BodyHealth = 1000f, EngineHealth = 1000f;
         public bool Dead;
         public int Killer;
         public bool Exists = true;
         public bool Persistent, Visible = true, Frozen, Invincible, Collision = true, OnFire;
-        public int Alpha = 255;
         public int Blip;
         public int Vehicle;                 // ped: the vehicle it sits in (0 = on foot)
         public int Seat = -3;               // ped: its seat (-1 driver)
@@ -51,11 +50,11 @@ namespace GTA
         public int Handle;
         public Vector3 Position;
         public int Entity;
-        public int Sprite = 1, Color, Alpha = 255, Priority, Display = 2, Category;
+        public int Sprite = 1, Color, Alpha = 255, Priority, Display = 2;
         public float Scale = 1f, Rotation;
         public string Name;
         public bool ShortRange, Route, Flashing, Friendly, Exists = true;
-        public float Radius, Width, Height; // area blips
+        public float Width, Height; // area blips
     }
 
     /// <summary>
