@@ -21,6 +21,7 @@ namespace StandInHost
         public readonly List<Script> Scripts = new List<Script>();
         public readonly string GameDir;
         private readonly List<int> releaseNext = new List<int>();
+        private readonly List<int> pressNext = new List<int>();
 
         public Host(string gameDir) { GameDir = gameDir; }
 
@@ -50,6 +51,8 @@ namespace StandInHost
         public void Frame()
         {
             StandIn.NextFrame();
+            foreach (int c in pressNext) { StandIn.ControlsHeld.Add(c); StandIn.ControlsJustPressed.Add(c); }
+            pressNext.Clear();
             foreach (int c in releaseNext) { StandIn.ControlsHeld.Remove(c); StandIn.ControlsJustReleased.Add(c); }
             releaseNext.Clear();
             foreach (Script s in Scripts) s.RaiseTick();
@@ -70,10 +73,8 @@ namespace StandInHost
         /// <summary>Game controls pressed together for one frame, then released.</summary>
         public void Control(params int[] controls)
         {
-            foreach (int c in controls) { StandIn.ControlsHeld.Add(c); StandIn.ControlsJustPressed.Add(c); }
+            pressNext.AddRange(controls);
             Frame();
-            StandIn.ControlsJustPressed.Clear();
-            foreach (int c in controls) StandIn.ControlsJustPressed.Remove(c);
             releaseNext.AddRange(controls);
             Frame();
         }
@@ -110,7 +111,7 @@ namespace StandInHost
                 case "wait": Frames((int)Math.Ceiling(F(1) / StandIn.FrameStep)); break;
                 case "control": Control(w.Skip(1).Select(int.Parse).ToArray()); break;
                 case "hold": // controls held until released (a pad chord or a held button)
-                    foreach (string c in w.Skip(1)) { StandIn.ControlsHeld.Add(int.Parse(c)); StandIn.ControlsJustPressed.Add(int.Parse(c)); }
+                    pressNext.AddRange(w.Skip(1).Select(int.Parse));
                     Frame();
                     break;
                 case "release": releaseNext.AddRange(w.Skip(1).Select(int.Parse)); Frame(); break;
