@@ -181,6 +181,7 @@ namespace StandInHost
                     break;
                 }
                 case "look": sb.Append(Look()); break;
+                case "map": sb.Append(Map()); break;
                 case "screen": sb.Append(Screen()); break;
                 case "me":
                     sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "[host] player #{0} at {1:0.#} {2:0.#} {3:0.#} health {4} armour {5} money {6} wanted {7}{8}",
@@ -221,6 +222,19 @@ namespace StandInHost
             }
             return sb.ToString();
         }
+
+        /// <summary>The map's point blips (area blips left out), nearest first: handle, name, position, distance, route.</summary>
+        public static string Map()
+        {
+            var sb = new StringBuilder();
+            foreach (BlipData b in StandIn.Blips.Values.Where(b => b.Exists && b.Width == 0f && b.Radius == 0f)
+                .OrderBy(b => Pos(b).DistanceTo(Me.Position)).Take(30))
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "blip #{0} {1} at {2:0.#} {3:0.#} {4:0.#}, {5:0} m{6}", b.Handle,
+                    b.Name ?? "sprite " + b.Sprite, Pos(b).X, Pos(b).Y, Pos(b).Z, Pos(b).DistanceTo(Me.Position), b.Route ? " route" : ""));
+            return sb.ToString();
+        }
+
+        private static Vector3 Pos(BlipData b) => StandIn.Get(b.Entity)?.Position ?? b.Position;
 
         public static int Main(string[] args)
         {
