@@ -138,7 +138,9 @@ namespace GTA.Native
 
         /// <summary>
         /// The stand-in's walls: on land, a probe that passes within 1.2 m of a point 1.2 m in
-        /// front of the player hits a wall there that faces back along the probe.
+        /// front of the player hits a wall there that faces back along the probe; and the walls of
+        /// the city blocks stand on the lines x = 40·k and y = 40·k. A probe hits the first wall it
+        /// reaches.
         /// </summary>
         public static RaycastResult Raycast(Vector3 from, Vector3 to)
         {
@@ -149,13 +151,30 @@ namespace GTA.Native
             dir = dir / len;
             double r = p.Heading * System.Math.PI / 180.0;
             Vector3 fwd = new Vector3((float)-System.Math.Sin(r), (float)System.Math.Cos(r), 0f);
+            float best = len + 1f;
+            Vector3 normal = Vector3.Zero;
             // The wall is the vertical plane 1.2 m in front of the player, across the player's facing.
             float plane = Vector3.Dot(p.Position + fwd * 1.2f, fwd);
             float along = Vector3.Dot(dir, fwd);
-            if (along < 0.2f) return new RaycastResult(false, Vector3.Zero, Vector3.Zero, 0);
-            float t = (plane - Vector3.Dot(from, fwd)) / along;
-            if (t < 0f || t > len) return new RaycastResult(false, Vector3.Zero, Vector3.Zero, 0);
-            return new RaycastResult(true, from + dir * t, -fwd, 0);
+            float t = along < 0.2f ? -1f : (plane - Vector3.Dot(from, fwd)) / along;
+            if (t >= 0f && t <= len) { best = t; normal = -fwd; }
+            // The block walls: the first grid line the probe crosses on each axis.
+            BlockWall(from.X, dir.X, new Vector3(1f, 0f, 0f), len, ref best, ref normal);
+            BlockWall(from.Y, dir.Y, new Vector3(0f, 1f, 0f), len, ref best, ref normal);
+            if (best > len) return new RaycastResult(false, Vector3.Zero, Vector3.Zero, 0);
+            return new RaycastResult(true, from + dir * best, normal, 0);
+        }
+
+        private const float Block = 40f;
+
+        private static void BlockWall(float at, float step, Vector3 axis, float len, ref float best, ref Vector3 normal)
+        {
+            if (System.Math.Abs(step) < 0.01f) return;
+            float line = step > 0f ? (float)System.Math.Floor(at / Block + 1f) * Block : (float)System.Math.Ceiling(at / Block - 1f) * Block;
+            float t = (line - at) / step;
+            if (t < 0f || t > len || t >= best) return;
+            best = t;
+            normal = step > 0f ? -axis : axis;
         }
 
         private static Vector3 Ground(Vector3 p) => new Vector3(p.X, p.Y, 0f);
