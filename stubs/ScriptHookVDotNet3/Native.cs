@@ -348,6 +348,8 @@ namespace GTA.Native
                     EntityData old = StandIn.Player;
                     EntityData p = StandIn.Create(EntityKind.Ped, a[1].Int, old.Position, old.Heading);
                     p.Persistent = true;
+                    p.Group = old.Group;
+                    if (old.Group != 0) PedGroup.Leaders[old.Group] = p.Handle;
                     StandIn.PlayerPed = p.Handle;
                     StandIn.Delete(old.Handle);
                     return null;

@@ -120,7 +120,7 @@ namespace GTA
             Entities.Remove(handle);
         }
 
-        /// <summary>The ped of the player; made at the world's centre on first use.</summary>
+        /// <summary>The ped of the player, the leader of the player's group; made at the world's centre on first use.</summary>
         public static EntityData Player
         {
             get
@@ -131,6 +131,7 @@ namespace GTA
                     p = Create(EntityKind.Ped, (int)Game.GenerateHash("player_zero"), new Vector3(0f, 0f, 0f));
                     p.Persistent = true;
                     PlayerPed = p.Handle;
+                    new PedGroup().Add(new Ped(p.Handle), true); // the player leads the player's group
                 }
                 return p;
             }
