@@ -41,13 +41,13 @@ namespace StreetsOfLS.Tests
 
         static EntityData Me => StandIn.Player;
 
-        /// <summary>Clicks the text drawn on the screen (the first line that starts with it).</summary>
-        static void Click(Play play, string text)
+        /// <summary>Clicks the text drawn on the screen (the nth line that starts with it, top to bottom).</summary>
+        static void Click(Play play, string text, int nth = 1)
         {
             foreach (string line in play.Screen.Split('\n'))
             {
                 Match m = Regex.Match(line, @"^\s*(\d+)\s+(\d+)\s\s(.*)$");
-                if (!m.Success || m.Groups[1].Value == "0" || !m.Groups[3].Value.Trim().StartsWith(text)) continue;
+                if (!m.Success || m.Groups[1].Value == "0" || !m.Groups[3].Value.Trim().StartsWith(text) || --nth > 0) continue;
                 play.Do("click " + (int.Parse(m.Groups[1].Value) + 5) + " " + m.Groups[2].Value, "frames 12");
                 return;
             }
@@ -109,6 +109,153 @@ namespace StreetsOfLS.Tests
                 Assert.Equal(Mine, gw.Map.DistrictOwner(war.District));
                 Assert.Contains("Victory for your gang", play.Screen);
                 Assert.Null(MapBlip("Gang war"));
+            }
+        }
+
+        /// <summary>A district of the active map owned by <paramref name="owner"/> (any rival when null).</summary>
+        static int DistrictOf(GangWar gw, string owner)
+            => gw.Map.DistrictIds.First(d => gw.Map.DistrictActive(d, gw.S) && (owner != null ? gw.Map.DistrictOwner(d) == owner
+                : gw.Map.DistrictOwner(d) != "" && gw.Map.DistrictOwner(d) != Mine));
+
+        /// <summary>The district of the gang with the most fighters.</summary>
+        static int Strongest(GangWar gw, string gang) => gw.Map.DistrictsOf(gang, gw.S).OrderByDescending(gw.Map.Fighters).First();
+
+        static BlipData WaitForBlip(Play play, string name, int rounds = 20)
+        {
+            for (int i = 0; i < rounds && MapBlip(name) == null; i++) play.Do("frames 15");
+            return MapBlip(name);
+        }
+
+        [Fact]
+        public void AStolenRivalVanIsUnloadedWithGInYourDistrict()
+        {
+            using (var play = Started())
+            {
+                GangWar gw = Gw(play);
+                Go(play, gw.Map.DistrictZones(DistrictOf(gw, null))[0].Center);
+                BlipData cargo = WaitForBlip(play, "Gang cargo");
+                EntityData van = StandIn.Get(cargo.Entity);
+                int amount = int.Parse(Regex.Match(cargo.Name, @"\((\d+)\)").Groups[1].Value);
+                Go(play, van.Position);
+                play.Do("drive " + GTA.Native.Natives.ModelName(van.Model), "frames 3");
+                Assert.Equal(van.Handle, Me.Vehicle);
+                Assert.Contains("CARGO STOLEN", play.Screen);
+
+                int home = DistrictOf(gw, Mine), before = gw.Map.Resources(home);
+                Go(play, gw.Map.DistrictZones(home)[0].Center);
+                play.Do("frames 20");
+                Assert.Contains("Unload the cargo on this territory (" + amount + ")", play.Screen);
+                play.Do("key G", "frames 3");
+                Assert.Contains("RESOURCES DELIVERED", play.Screen);
+                Assert.Equal(Math.Min(100, before + amount), gw.Map.Resources(home));
+                Assert.False(cargo.Exists);
+            }
+        }
+
+        [Fact]
+        public void KPaintsOverARivalTagWithASprayCan()
+        {
+            using (var play = Started(before: () => Storage.Save("graffiti.json", new GraffitiFile { Cans = 3 })))
+            {
+                GangWar gw = Gw(play);
+                // Walking through rival districts, their walls turn out to carry their tags.
+                Func<Tag> rivalTag = () => Storage.Load<GraffitiFile>("graffiti.json").Tags.FirstOrDefault(t => t.Gang != Mine);
+                foreach (int d in gw.Map.DistrictIds.Where(d => gw.Map.DistrictActive(d, gw.S)
+                    && gw.Map.DistrictOwner(d) != "" && gw.Map.DistrictOwner(d) != Mine).Take(12))
+                {
+                    if (rivalTag() != null) break;
+                    Go(play, gw.Map.DistrictZones(d)[0].Center);
+                    play.Do("frames 20");
+                }
+                Tag tag = rivalTag();
+                Assert.Equal(tag.Gang, gw.Map.ZoneAt(tag.Pos, gw.S).Gang);
+
+                // Up to the wall, facing it.
+                Go(play, tag.Pos + tag.Normal, (float)(Math.Atan2(tag.Normal.X, -tag.Normal.Y) * 180 / Math.PI));
+                play.Do("frames 20");
+                Assert.Contains("Paint over their tag  (Spray cans: 3)", play.Screen);
+                play.Do("key K", "wait 4.2");
+                Assert.Contains("TAG SPRAYED", play.Screen);
+                GraffitiFile file = Storage.Load<GraffitiFile>("graffiti.json");
+                Assert.Equal(2, file.Cans);
+                Assert.DoesNotContain(file.Tags, t => t.Seed == tag.Seed);
+                Assert.Contains(file.Tags, t => t.Gang == Mine && t.Pos.DistanceTo(tag.Pos) < 3f);
+            }
+        }
+
+        /// <summary>Walks the district's zones until <paramref name="done"/>.</summary>
+        static void Walk(Play play, GangWar gw, int district, Func<bool> done)
+        {
+            var zones = gw.Map.DistrictZones(district);
+            for (int i = 0; i < 3 * zones.Count && !done(); i++)
+            {
+                Go(play, zones[i % zones.Count].Center);
+                play.Do("wait 3");
+            }
+        }
+
+        /// <summary>Members of the gang on foot within 60 m of the player.</summary>
+        static int OnFootNear(GangWar gw, string gang) => LivingPeds(e => e.Vehicle == 0 && e.Position.DistanceTo(Me.Position) < 60f
+            && gw.S.Find(gang).Skins.Contains(GTA.Native.Natives.ModelName(e.Model))).Length;
+
+        static void PressE(Play play, BlipData at)
+        {
+            Vector3 p = StandIn.Get(at.Entity)?.Position ?? at.Position;
+            Go(play, p + new Vector3(1f, 0f, 0f));
+            play.Do("frames 3", "control 51", "frames 12");
+        }
+
+        [Fact]
+        public void AMarketAtAHangoutBuysAndSellsAndTheKeeperKeepsTheStash()
+        {
+            // No patrol cars and no gatherings of their own, members seen from afar: the set's
+            // members walk free around the player.
+            using (var play = Started(s => { s.PatrolCars = 0; s.HangoutsMax = 0; s.SpawnFarthest = 250; }))
+            {
+                GangWar gw = Gw(play);
+                int home = Strongest(gw, Mine);
+                // The test tile sets up a market hangout at a car's trunk once three of them are
+                // around the player.
+                for (int i = 0; i < 5 && MapBlip("Stolen goods market") == null; i++)
+                {
+                    Walk(play, gw, home, () => OnFootNear(gw, Mine) >= 3);
+                    OpenGangPage(play, "Settings");
+                    Click(play, "Test: stolen goods market here");
+                    if (MapBlip("Stolen goods market") == null) play.Do("key F3", "wait 3");
+                }
+                BlipData market = MapBlip("Stolen goods market");
+                Assert.True(market != null, "no market: " + play.Screen);
+                PressE(play, market);
+                Assert.Contains("Cheaper than a trader", play.Screen);
+                // Two pieces of the goods, and one sold back.
+                int money = StandIn.Money;
+                Click(play, "Buy", 1);
+                Click(play, "Buy", 2);
+                Assert.True(StandIn.Money < money);
+                Assert.Equal(2, Storage.Load<StreetsOfLS.Items.InventoryFile>("inventory.json").Items.Sum(i => i.Count));
+                money = StandIn.Money;
+                Click(play, "Sell one");
+                Assert.True(StandIn.Money > money);
+                Assert.Equal(1, Storage.Load<StreetsOfLS.Items.InventoryFile>("inventory.json").Items.Sum(i => i.Count));
+                play.Do("key Escape", "frames 12");
+
+                // The storekeeper at the base of the district.
+                Walk(play, gw, home, () => MapBlip("Storekeeper") != null);
+                BlipData keeper = MapBlip("Storekeeper");
+                Assert.True(keeper != null, "no keeper: " + play.Screen);
+                Go(play, keeper.Position);
+                play.Do("wait 4");
+                EntityData man = LivingPeds(e => e.Position.DistanceTo(keeper.Position) < 1f).Single();
+                Go(play, man.Position + new Vector3(1f, 0f, 0f));
+                play.Do("frames 3", "control 51", "frames 12");
+                Assert.Contains("IN THE STASH (0)", play.Screen);
+                Click(play, "Leave one");
+                Assert.Contains("IN THE STASH (1)", play.Screen);
+                Assert.Equal(1, Storage.Load<StreetsOfLS.Items.InventoryFile>("stash.json").Items.Single().Count);
+                Click(play, "Take one");
+                Assert.Empty(Storage.Load<StreetsOfLS.Items.InventoryFile>("stash.json").Items);
+                Click(play, "Big deal");
+                Assert.Contains("Load your contraband", play.Screen);
             }
         }
 
