@@ -62,6 +62,12 @@ namespace StreetsOfLS.Tests
             Click(play, card);
         }
 
+        /// <summary>The height of a text drawn on the screen.</summary>
+        static int RowY(Play play, string text)
+            => int.Parse(Regex.Match(play.Screen, @"^\s*\d+\s+(\d+)\s\s" + Regex.Escape(text) + @"\s*$", RegexOptions.Multiline).Groups[1].Value);
+
+        static void ClickAt(Play play, int x, int y) => play.Do("click " + x + " " + y, "frames 12");
+
         static void Go(Play play, Vector2 at) => play.Do(string.Format(CultureInfo.InvariantCulture, "goto {0} {1}", at.X, at.Y));
 
         static void Go(Play play, Vector3 at, float heading = 0f)
@@ -208,9 +214,7 @@ namespace StreetsOfLS.Tests
         [Fact]
         public void AMarketAtAHangoutBuysAndSellsAndTheKeeperKeepsTheStash()
         {
-            // No patrol cars and no gatherings of their own, members seen from afar: the set's
-            // members walk free around the player.
-            using (var play = Started(s => { s.PatrolCars = 0; s.HangoutsMax = 0; s.SpawnFarthest = 250; }))
+            using (var play = Started(OnFoot))
             {
                 GangWar gw = Gw(play);
                 int home = Strongest(gw, Mine);
@@ -256,6 +260,103 @@ namespace StreetsOfLS.Tests
                 Assert.Empty(Storage.Load<StreetsOfLS.Items.InventoryFile>("stash.json").Items);
                 Click(play, "Big deal");
                 Assert.Contains("Load your contraband", play.Screen);
+            }
+        }
+
+        /// <summary>A save where the set's members walk free around the player (no patrol cars, no
+        /// gatherings of their own, seen from afar).</summary>
+        static void OnFoot(Settings s) { s.PatrolCars = 0; s.HangoutsMax = 0; s.SpawnFarthest = 250; }
+
+        [Fact]
+        public void APoliceRaidOnYourDistrictTakesTheArrestedAway()
+        {
+            using (var play = Started(s => { OnFoot(s); s.RaidResistChance = 0; }))
+            {
+                GangWar gw = Gw(play);
+                int home = Strongest(gw, Mine);
+                Walk(play, gw, home, () => OnFootNear(gw, Mine) >= 4);
+                int members = gw.Ai.Active.Total;
+                OpenGangPage(play, "Settings");
+                Click(play, "Test: police raid here");
+                string seen = play.Screen;
+                Assert.Contains("POLICE RAID", seen);
+                for (int i = 0; i < 40 && !seen.Contains("RAID OVER"); i++) { play.Do("wait 3"); seen += play.Screen; }
+                int taken = int.Parse(Regex.Match(seen, @"Arrested: (\d+)").Groups[1].Value);
+                Assert.InRange(taken, 2, 4);
+                Assert.Equal(members - taken, gw.Ai.Active.Total);
+            }
+        }
+
+        [Fact]
+        public void TheCrewPageCallsRecallsHealsTrainsAndForgetsAFriend()
+        {
+            var andre = new Friend { Id = "f1", First = "Andre", Last = "Johnson", Model = "g_m_y_famca_01", Perk = "sharp", Lives = 2, Gang = Mine };
+            using (var play = Started(before: () => Storage.Save("crew.json", new CrewFile { Friends = { andre }, NextId = 2 })))
+            {
+                GangWar gw = Gw(play);
+                OpenGangPage(play, "Your people");
+                Assert.Contains("Level 1  /  Sharpshooter  /  Ready", play.Screen);
+                Click(play, "Call over");
+                play.Do("frames 5");
+                Assert.Contains("JOINED YOUR CREW", play.Screen);
+                Assert.True(gw.Crew.IsActive("f1"));
+
+                OpenGangPage(play, "Your people");
+                Click(play, "Send home");
+                Assert.False(gw.Crew.IsActive("f1"));
+                int money = StandIn.Money;
+                Click(play, "Buy back a heart");
+                Assert.Equal(money - gw.S.CrewLifePrice, StandIn.Money);
+                Assert.Contains("All hearts", play.Screen);
+                Click(play, "Train (+1 level)");
+                Assert.Equal(money - gw.S.CrewLifePrice - gw.S.CrewTrainPrice, StandIn.Money);
+                Assert.Contains("Level 2  /  Sharpshooter", play.Screen);
+                Click(play, "Remove from your people");
+                Assert.Contains("Nobody yet.", play.Screen);
+            }
+            Assert.Empty(Storage.Load<CrewFile>("crew.json").Friends);
+        }
+
+        [Fact]
+        public void TheGangSettingsPageStartsFromZeroTunesTheGangAndResetsToANewDifficulty()
+        {
+            using (var play = Started(s => s.MyGangId = ""))
+            {
+                GangWar gw = Gw(play);
+                OpenGangPage(play, "Settings");
+                // The switches sit at the right end of their rows, the selectors' arrows before them.
+                ClickAt(play, 894, RowY(play, "Gang starts from zero"));
+                ClickAt(play, 904, RowY(play, "My gang"));
+                Assert.Contains("The Families", play.Screen);
+                play.Do("key F3", "frames 12");
+                Assert.Contains("GANG STARTS FROM ZERO", play.Screen);
+                Assert.Single(gw.Map.AllDistrictsOf(Mine));
+
+                OpenGangPage(play, "Settings");
+                ClickAt(play, 824, RowY(play, "Kill streak voice"));
+                ClickAt(play, 894, RowY(play, "Kill streak voice"));
+                ClickAt(play, 843, RowY(play, "Zone opacity on the map"));
+                ClickAt(play, 894, RowY(play, "Territories across the whole world"));
+                ClickAt(play, 894, RowY(play, "Play as a gang member"));
+                ClickAt(play, 1413, RowY(play, "Watching before they come"));
+                Settings saved = Storage.Load<Settings>("settings.json");
+                Assert.Equal(Mine, saved.MyGangId);
+                Assert.Equal("female", saved.StreakVoice);
+                Assert.True(saved.StreakVoiceOn);
+                Assert.InRange(saved.MapAlpha, 250, 255);
+                Assert.True(saved.WorldTerritories);
+                Assert.Equal(60f, saved.NoticeSeconds);
+                Assert.True(saved.GangSkinOn);
+                Assert.Contains(Storage.Load<StreetsOfLS.Jobs.SkinFile>("skins.json").Model, gw.S.Find(Mine).Skins);
+                Assert.Equal(Storage.Load<StreetsOfLS.Jobs.SkinFile>("skins.json").Model, GTA.Native.Natives.ModelName(Me.Model));
+
+                Click(play, "Hard");
+                Assert.Contains("Difficulty: Hard", play.Screen);
+                Click(play, "Continue");
+                Click(play, "Erase everything");
+                saved = Storage.Load<Settings>("settings.json");
+                Assert.Equal("hard", saved.Difficulty);
+                Assert.Equal("", saved.MyGangId);
             }
         }
 
