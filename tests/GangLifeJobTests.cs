@@ -42,13 +42,13 @@ namespace StreetsOfLS.Tests
         static EntityData Me => StandIn.Player;
 
         /// <summary>Clicks the text drawn on the screen (the nth line that starts with it, top to bottom).</summary>
-        static void Click(Play play, string text, int nth = 1)
+        static void Click(Play play, string text, int nth = 1, string then = "frames 12")
         {
             foreach (string line in play.Screen.Split('\n'))
             {
                 Match m = Regex.Match(line, @"^\s*(\d+)\s+(\d+)\s\s(.*)$");
                 if (!m.Success || m.Groups[1].Value == "0" || !m.Groups[3].Value.Trim().StartsWith(text) || --nth > 0) continue;
-                play.Do("click " + (int.Parse(m.Groups[1].Value) + 5) + " " + m.Groups[2].Value, "frames 12");
+                play.Do("click " + (int.Parse(m.Groups[1].Value) + 5) + " " + m.Groups[2].Value, then);
                 return;
             }
             throw new Exception("Not on the screen: " + text + "\n" + play.Screen);
@@ -384,5 +384,272 @@ namespace StreetsOfLS.Tests
                 Assert.Equal(war.Attacker, gw.Map.DistrictOwner(war.District));
             }
         }
-    }
+    
+        // ---- the rules these rest on ---------------------------------------------------------
+
+        GangWar gw;
+        string rival;
+
+        // A fresh world and data folder, the quick map generated, The Families chosen.
+        void World()
+        {
+            Play.Fresh();
+            Ui.Ui.Time = 1000f;
+            Storage.Save("settings.json", new Settings { ZoneMin = 200, ZoneMax = 600, DistrictSize = 1000 });
+            gw = new GangWar();
+            gw.Init();
+            gw.SetEnabled(true);
+            gw.S.MyGangId = Mine;
+            rival = gw.S.Gangs.First(g => g.Id != Mine && gw.Map.DistrictsOf(g.Id, gw.S).Count > 0).Id;
+        }
+
+        void GoTo(int district) => StandIn.Move(Me, new Vector3(gw.Map.DistrictZones(district)[0].Center.X, gw.Map.DistrictZones(district)[0].Center.Y, 0f));
+
+        [Fact]
+        public void AWarNobodyStepsIntoIsSettledByTheClockAndTheOddsFollowTheResources()
+        {
+            World();
+            int paid = gw.Map.TotalResources(rival, gw.S);
+            Assert.True(gw.Wars.StartWar(rival, Mine));
+            WarState w = gw.Map.Wars.Single();
+            Assert.Equal(paid - gw.S.AttackCost, gw.Map.TotalResources(rival, gw.S));
+
+            foreach (int d in gw.Map.DistrictsOf(rival, gw.S)) gw.Map.SetResources(d, 100);
+            gw.Map.SetResources(w.District, 1);
+            float strong = gw.Wars.AttackerOdds(w);
+            foreach (int d in gw.Map.DistrictsOf(rival, gw.S)) gw.Map.SetResources(d, 1);
+            gw.Map.SetResources(w.District, 100);
+            float weak = gw.Wars.AttackerOdds(w);
+            Assert.InRange(weak, 0.1f, 0.5f);
+            Assert.InRange(strong, 0.5f, 0.9f);
+
+            // Away from the fight, it lasts until its clock runs out.
+            gw.Wars.Tick(w.EndsAt - gw.S.PlayTime - 1f, null, null);
+            Assert.Contains(w, gw.Map.Wars);
+            gw.Wars.Tick(1f, null, null);
+            Assert.Empty(gw.Map.Wars);
+            Assert.Contains(gw.Map.DistrictOwner(w.District), new[] { w.Attacker, w.Defender });
+        }
+
+        [Fact]
+        public void AGangThatLosesItsLastDistrictIsEliminatedAndComesBackLater()
+        {
+            World();
+            // Its districts are handed over, the last left neutral; the player is far away.
+            var held = gw.Map.AllDistrictsOf(rival);
+            foreach (int d in held) gw.AssignDistrict(d, d == held.Last() ? "" : Mine);
+            StandIn.Move(Me, new Vector3(4300f, 8300f, 0f));
+            Gang g = gw.S.Find(rival);
+            Assert.True(g.Eliminated);
+            // The comeback waits its minutes of play.
+            gw.Wars.Tick(gw.S.RespawnMinutes * 60f - 60f, Game.Player.Character, null);
+            Assert.True(g.Eliminated);
+            gw.Wars.Tick(60f, Game.Player.Character, null);
+            Assert.False(g.Eliminated);
+            int back = gw.Map.AllDistrictsOf(rival).Single();
+            Assert.True(gw.Map.DistrictActive(back, gw.S));
+        }
+
+        [Fact]
+        public void AnExpandingGangBuysANeutralDistrictNextToItsOwn()
+        {
+            World();
+            // A rival's district between two of its own left neutral.
+            int free = gw.Map.DistrictsOf(rival, gw.S).First(d => gw.Map.Neighbours(d).Any(n => gw.Map.DistrictOwner(n) == rival));
+            gw.AssignDistrict(free, "");
+            var owners = gw.Map.DistrictIds.ToDictionary(d => d, gw.Map.DistrictOwner);
+            Assert.True(gw.Wars.Expand());
+            int taken = owners.Keys.Single(d => gw.Map.DistrictOwner(d) != owners[d]);
+            string g = gw.Map.DistrictOwner(taken);
+            Assert.Equal("", owners[taken]);
+            Assert.NotEqual(Mine, g);
+            Assert.Contains(gw.Map.Neighbours(taken), d => owners[d] == g);
+            Assert.Equal(gw.S.NeutralCost, gw.Map.Resources(taken));
+        }
+
+        [Fact]
+        public void YourDistrictsGrowByTheirIncomeOnEachResourceTick()
+        {
+            World();
+            gw.S.OwnIncomeMin = gw.S.OwnIncomeMax = 4;
+            int home = gw.Map.DistrictsOf(Mine, gw.S).First();
+            gw.Map.SetResources(home, 50);
+            gw.S.NextResourceTick = gw.S.PlayTime + 10f;
+            gw.Economy.Tick(null, null);
+            Assert.Equal(50, gw.Map.Resources(home));
+            gw.S.PlayTime += 10f;
+            gw.Economy.Tick(null, null);
+            Assert.Equal(54, gw.Map.Resources(home));
+            Assert.Equal(gw.S.PlayTime + gw.S.ResourceTickMinutes * 60f, gw.S.NextResourceTick);
+        }
+
+        [Fact]
+        public void AWoundedFighterFightsOnAndTheWarsEndBringsThePlayerBack()
+        {
+            World();
+            int me = Me.Handle;
+            Assert.True(gw.Wars.StartWar(rival, Mine));
+            WarState w = gw.Map.Wars.Single();
+            gw.Possession.Start(w.District);
+            Assert.True(gw.Possession.Active);
+            // Above three tenths of his health the fighter still stands.
+            Me.Health = (int)(gw.S.PossessHealth * 0.35f);
+            gw.Possession.Tick();
+            Assert.True(gw.Possession.Active);
+            gw.Wars.Cancel(w.District);
+            gw.Possession.Tick();
+            Assert.False(gw.Possession.Active);
+            Assert.Equal(me, StandIn.PlayerPed);
+            Assert.Equal(Mine, gw.Map.DistrictOwner(w.District));
+        }
+
+        [Fact]
+        public void NoTagNextToYourOwnButARivalTagCanBePaintedOver()
+        {
+            World();
+            int home = gw.Map.DistrictsOf(Mine, gw.S).First();
+            GoTo(home);
+            Zone zone = gw.Map.ZoneAt(Me.Position, gw.S);
+            Ped p = Game.Player.Character;
+            // The stand-in's wall stands 1.2 m ahead, facing the player.
+            Vector3 wall = Me.Position + new Vector3(0f, 1.2f, 0.6f);
+            Action<string, float> tagged = (gang, away) =>
+            {
+                Storage.Save("graffiti.json", new GraffitiFile { Cans = 1, Tags = { new Tag { X = wall.X + away, Y = wall.Y, Z = wall.Z, NY = -1f, Gang = gang, District = home } } });
+                gw.Graffiti.Load();
+                gw.Graffiti.Tick(p, zone);
+            };
+            tagged(Mine, 11f);
+            Assert.Null(gw.Graffiti.Prompt);
+            tagged(Mine, 13f);
+            Assert.StartsWith(Loc.T("gr.paint"), gw.Graffiti.Prompt);
+            tagged(rival, 2f);
+            Assert.StartsWith(Loc.T("gr.over"), gw.Graffiti.Prompt);
+            StandIn.PutIntoVehicle(Me, StandIn.Create(EntityKind.Vehicle, (int)Game.GenerateHash("emperor"), Me.Position), -1);
+            gw.Graffiti.Tick(p, zone);
+            Assert.Null(gw.Graffiti.Prompt);
+        }
+
+        [Fact]
+        public void BeatenHitmenPayResourcesAndHitmenWhoKillYouPayNothing()
+        {
+            World();
+            Ped p = Game.Player.Character;
+            int before = gw.Map.TotalResources(Mine, gw.S);
+            Assert.True(gw.Hitmen.Start());
+            string hunter = gw.S.Find(gw.Hitmen.Gang).Name;
+            Assert.Equal(gw.Hitmen.Total, LivingPeds(e => BlipName(e) == hunter).Length);
+            foreach (EntityData e in LivingPeds(e => BlipName(e) == hunter)) StandIn.Kill(e, StandIn.PlayerPed);
+            gw.Hitmen.Tick(p);
+            Assert.False(gw.Hitmen.Active);
+            Assert.InRange(gw.Map.TotalResources(Mine, gw.S) - before, gw.S.HitRewardMin, gw.S.HitRewardMax);
+
+            before = gw.Map.TotalResources(Mine, gw.S);
+            Assert.True(gw.Hitmen.Start());
+            StandIn.Kill(Me, 0);
+            gw.Hitmen.Tick(p);
+            Assert.False(gw.Hitmen.Active);
+            Assert.Equal(before, gw.Map.TotalResources(Mine, gw.S));
+        }
+
+        [Fact]
+        public void WreckingThePoliceCarsWithYourPeopleInsideFoilsTheRaid()
+        {
+            using (var play = Started(s => { OnFoot(s); s.RaidResistChance = 0; }))
+            {
+                GangWar gw = Gw(play);
+                int home = Strongest(gw, Mine);
+                Walk(play, gw, home, () => OnFootNear(gw, Mine) >= 4);
+                int members = gw.Ai.Active.Total;
+                OpenGangPage(play, "Settings");
+                string[] cars = { "police", "police2", "police3", "sheriff", "sheriff2" };
+                Func<EntityData[]> seated = () => StandIn.Entities.Values.Where(e => e.Exists && e.Kind == EntityKind.Vehicle
+                    && cars.Contains(GTA.Native.Natives.ModelName(e.Model)) && e.Seats.Keys.Any(k => k > 0)).ToArray();
+                Click(play, "Test: police raid here", 1, "frames 0");
+                // Frame by frame, until the arrested sit in the back of the cruisers.
+                for (int i = 0; i < 20 && seated().Length == 0; i++) play.Do("frames 1");
+                Assert.NotEmpty(seated());
+                foreach (EntityData car in seated()) play.Do("shoot " + car.Handle);
+                play.Do("frames 15");
+                Assert.Contains("RAID FOILED", play.Screen);
+                Assert.Matches(@"Freed: [1-4]", play.Screen);
+                Assert.Equal(members, gw.Ai.Active.Total);
+            }
+        }
+
+        [Fact]
+        public void QuickKillsCallADoubleFiveInAFightASpreeAndDyingEndsIt()
+        {
+            World();
+            KillStreaks ks = gw.Streaks;
+            ks.OnKill(rival, 7);
+            Assert.Null(ks.Banner);
+            ks.OnKill(rival, 7);
+            Assert.Equal(Loc.T("ks.double"), ks.Banner);
+            // Slow kills in the same fight still count toward the spree; one of your own doesn't.
+            Ui.Ui.Time += 10f; ks.OnKill(Mine, 7);
+            for (int i = 0; i < 3; i++) { Ui.Ui.Time += 10f; ks.OnKill(rival, 7); }
+            Assert.Equal(Loc.T("ks.spree"), ks.Banner);
+            Assert.Equal(5, ks.Spree);
+            ks.OnKill(rival, 8);
+            Assert.Equal(1, ks.Spree);
+            StandIn.Kill(Me, 0);
+            ks.Tick(Game.Player.Character);
+            Assert.Equal(0, ks.Spree);
+        }
+
+        [Fact]
+        public void AfterTheFinaleAnIgnoredFederalAssaultTakesTheDistrictAndADefendedOneFails()
+        {
+            World();
+            Ped p = Game.Player.Character;
+            Assert.False(gw.Feds.StartAttack());
+            gw.Politics.D.FinaleShown = true;
+            Assert.True(gw.Feds.StartAttack());
+            int d = gw.Feds.DefendingDistrict;
+            gw.S.PlayTime += gw.S.FedDefendMinutes * 60f;
+            gw.Feds.Tick(p, null);
+            Assert.Equal("", gw.Map.DistrictOwner(d));
+            Assert.True(gw.Feds.IsFed(d));
+            Assert.Equal(0, gw.Map.Resources(d));
+
+            Assert.True(gw.Feds.StartAttack());
+            d = gw.Feds.DefendingDistrict;
+            GoTo(d);
+            gw.Feds.Tick(p, gw.Map.ZoneAt(Me.Position, gw.S));
+            Assert.Equal(5, StandIn.Wanted);
+            gw.S.PlayTime += gw.S.FedDefendMinutes * 60f;
+            gw.Feds.Tick(p, gw.Map.ZoneAt(Me.Position, gw.S));
+            Assert.Equal(0, gw.Feds.DefendingDistrict);
+            Assert.Equal(Mine, gw.Map.DistrictOwner(d));
+            Assert.Equal(0, StandIn.Wanted);
+        }
+
+        [Fact]
+        public void KillsAndTrainingLevelAFriendAndTheLastLifeEndsHim()
+        {
+            World();
+            Friend f = gw.Crew.NewUnique("g_m_y_famca_01", false, "Test", null, "Friend", "sharp");
+            Friend student = gw.Crew.NewUnique("g_m_y_famca_01", false, "Test", null, "Student", "student");
+            for (int i = 0; i < 10; i++) { gw.Crew.OnKill(f.Id, null); gw.Crew.OnKill(student.Id, null); }
+            Assert.Equal(100, f.Xp);
+            Assert.Equal(150, student.Xp);
+            Assert.Equal(2, f.Level);
+
+            // Training buys exactly the rest of the next level, at a price that grows with it.
+            Wallet.Money = 100000;
+            Assert.Null(gw.Crew.Train(student));
+            Assert.Equal(200, student.Xp);
+            Assert.Equal(100000 - 2 * gw.S.CrewTrainPrice, Wallet.Money);
+
+            gw.Crew.OnDied(f.Id);
+            Assert.Equal(2, f.Lives);
+            Assert.StartsWith(Loc.T("crew.inhospital"), gw.Crew.CantCall(f));
+            gw.Crew.OnDied(f.Id);
+            gw.Crew.OnDied(f.Id);
+            Assert.True(f.Dead);
+            Assert.Equal(Loc.T("crew.dead"), gw.Crew.CantCall(f));
+            Assert.Equal(Loc.T("crew.dead"), gw.Crew.BuyLife(f));
+        }
+}
 }
