@@ -126,20 +126,16 @@ namespace StreetsOfLS.Tests
         /// <summary>The district of the gang with the most fighters.</summary>
         static int Strongest(GangWar gw, string gang) => gw.Map.DistrictsOf(gang, gw.S).OrderByDescending(gw.Map.Fighters).First();
 
-        static BlipData WaitForBlip(Play play, string name, int rounds = 20)
-        {
-            for (int i = 0; i < rounds && MapBlip(name) == null; i++) play.Do("frames 15");
-            return MapBlip(name);
-        }
-
         [Fact]
         public void AStolenRivalVanIsUnloadedWithGInYourDistrict()
         {
             using (var play = Started())
             {
                 GangWar gw = Gw(play);
-                Go(play, gw.Map.DistrictZones(DistrictOf(gw, null))[0].Center);
-                BlipData cargo = WaitForBlip(play, "Gang cargo");
+                // Their vans roll out while the player walks their turf.
+                int theirs = DistrictOf(gw, null);
+                Walk(play, gw, theirs, () => MapBlip("Gang cargo") != null);
+                BlipData cargo = MapBlip("Gang cargo");
                 EntityData van = StandIn.Get(cargo.Entity);
                 int amount = int.Parse(Regex.Match(cargo.Name, @"\((\d+)\)").Groups[1].Value);
                 Go(play, van.Position);
@@ -370,6 +366,9 @@ namespace StreetsOfLS.Tests
                 Click(play, "Test: a gang attacks your gang");
                 WarState war = gw.Map.Wars.Single();
                 int me = StandIn.PlayerPed;
+                // Anywhere but in the war's own district.
+                Go(play, gw.Map.DistrictZones(DistrictOf(gw, null))[0].Center);
+                play.Do("frames 20");
 
                 play.Do("key J", "frames 3");
                 Assert.NotEqual(me, StandIn.PlayerPed);
