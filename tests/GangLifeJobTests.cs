@@ -453,8 +453,10 @@ namespace StreetsOfLS.Tests
         public void AnExpandingGangBuysANeutralDistrictNextToItsOwn()
         {
             World();
-            // A rival's district between two of its own left neutral.
-            int free = gw.Map.DistrictsOf(rival, gw.S).First(d => gw.Map.Neighbours(d).Any(n => gw.Map.DistrictOwner(n) == rival));
+            // A rival's district next to another of its own left neutral.
+            Func<int, string> owner = gw.Map.DistrictOwner;
+            int free = gw.Map.DistrictIds.First(d => gw.Map.DistrictActive(d, gw.S) && owner(d) != "" && owner(d) != Mine
+                && gw.Map.Neighbours(d).Any(n => owner(n) == owner(d)));
             gw.AssignDistrict(free, "");
             var owners = gw.Map.DistrictIds.ToDictionary(d => d, gw.Map.DistrictOwner);
             Assert.True(gw.Wars.Expand());
