@@ -90,6 +90,40 @@ namespace StreetsOfLS.Tests
             }
         }
 
+        /// <summary>A district of the active map owned by <paramref name="owner"/> (any rival when null).</summary>
+        static int DistrictOf(GangWar gw, string owner)
+            => gw.Map.DistrictIds.First(d => gw.Map.DistrictActive(d, gw.S) && (owner != null ? gw.Map.DistrictOwner(d) == owner
+                : gw.Map.DistrictOwner(d) != "" && gw.Map.DistrictOwner(d) != Mine));
+
+        /// <summary>The district of the gang with the most fighters.</summary>
+        static int Strongest(GangWar gw, string gang) => gw.Map.DistrictsOf(gang, gw.S).OrderByDescending(gw.Map.Fighters).First();
+
+        /// <summary>Walks the district's zones until <paramref name="done"/>.</summary>
+        static void Walk(Play play, GangWar gw, int district, Func<bool> done)
+        {
+            var zones = gw.Map.DistrictZones(district);
+            for (int i = 0; i < 3 * zones.Count && !done(); i++)
+            {
+                Go(play, zones[i % zones.Count].Center);
+                play.Do("wait 3");
+            }
+        }
+
+        /// <summary>Members of the gang on foot within 60 m of the player.</summary>
+        static int OnFootNear(GangWar gw, string gang) => LivingPeds(e => e.Vehicle == 0 && e.Position.DistanceTo(Me.Position) < 60f
+            && gw.S.Find(gang).Skins.Contains(GTA.Native.Natives.ModelName(e.Model))).Length;
+
+        static void PressE(Play play, BlipData at)
+        {
+            Vector3 p = StandIn.Get(at.Entity)?.Position ?? at.Position;
+            Go(play, p + new Vector3(1f, 0f, 0f));
+            play.Do("frames 3", "control 51", "frames 12");
+        }
+
+        /// <summary>A save where the set's members walk free around the player (no patrol cars, no
+        /// gatherings of their own, seen from afar).</summary>
+        static void OnFoot(Settings s) { s.PatrolCars = 0; s.HangoutsMax = 0; s.SpawnFarthest = 250; }
+
         // ---- one test a job ------------------------------------------------------------------
 
         [Fact]
@@ -117,14 +151,6 @@ namespace StreetsOfLS.Tests
                 Assert.Null(MapBlip("Gang war"));
             }
         }
-
-        /// <summary>A district of the active map owned by <paramref name="owner"/> (any rival when null).</summary>
-        static int DistrictOf(GangWar gw, string owner)
-            => gw.Map.DistrictIds.First(d => gw.Map.DistrictActive(d, gw.S) && (owner != null ? gw.Map.DistrictOwner(d) == owner
-                : gw.Map.DistrictOwner(d) != "" && gw.Map.DistrictOwner(d) != Mine));
-
-        /// <summary>The district of the gang with the most fighters.</summary>
-        static int Strongest(GangWar gw, string gang) => gw.Map.DistrictsOf(gang, gw.S).OrderByDescending(gw.Map.Fighters).First();
 
         [Fact]
         public void AStolenRivalVanIsUnloadedWithGInYourDistrict()
@@ -185,28 +211,6 @@ namespace StreetsOfLS.Tests
             }
         }
 
-        /// <summary>Walks the district's zones until <paramref name="done"/>.</summary>
-        static void Walk(Play play, GangWar gw, int district, Func<bool> done)
-        {
-            var zones = gw.Map.DistrictZones(district);
-            for (int i = 0; i < 3 * zones.Count && !done(); i++)
-            {
-                Go(play, zones[i % zones.Count].Center);
-                play.Do("wait 3");
-            }
-        }
-
-        /// <summary>Members of the gang on foot within 60 m of the player.</summary>
-        static int OnFootNear(GangWar gw, string gang) => LivingPeds(e => e.Vehicle == 0 && e.Position.DistanceTo(Me.Position) < 60f
-            && gw.S.Find(gang).Skins.Contains(GTA.Native.Natives.ModelName(e.Model))).Length;
-
-        static void PressE(Play play, BlipData at)
-        {
-            Vector3 p = StandIn.Get(at.Entity)?.Position ?? at.Position;
-            Go(play, p + new Vector3(1f, 0f, 0f));
-            play.Do("frames 3", "control 51", "frames 12");
-        }
-
         [Fact]
         public void AMarketAtAHangoutBuysAndSellsAndTheKeeperKeepsTheStash()
         {
@@ -258,10 +262,6 @@ namespace StreetsOfLS.Tests
                 Assert.Contains("Load your contraband", play.Screen);
             }
         }
-
-        /// <summary>A save where the set's members walk free around the player (no patrol cars, no
-        /// gatherings of their own, seen from afar).</summary>
-        static void OnFoot(Settings s) { s.PatrolCars = 0; s.HangoutsMax = 0; s.SpawnFarthest = 250; }
 
         [Fact]
         public void APoliceRaidOnYourDistrictTakesTheArrestedAway()
