@@ -295,6 +295,8 @@ namespace StreetsOfLS.Tests
                 Func<EntityData> ped = () => StandIn.Create(EntityKind.Ped, model, Me.Position + new Vector3(15f, 0f, 0f));
                 EntityData before = ped();
                 StandIn.Kill(before, Me.Handle);
+                // Another test class may have left the stream's scan clock ahead of a UI clock it set back.
+                typeof(LiveStream).GetField("nextScan", Any).SetValue(null, 0f);
                 LiveStream.Start(120f);
                 int money = StandIn.Money;
                 StandIn.Kill(ped(), 0);

@@ -124,7 +124,7 @@ namespace GTA
             Entities.Remove(handle);
         }
 
-        /// <summary>The ped of the player; made at the world's centre on first use.</summary>
+        /// <summary>The ped of the player, the leader of the player's group; made at the world's centre on first use.</summary>
         public static EntityData Player
         {
             get
@@ -256,7 +256,7 @@ namespace GTA
         /// sits at the wheel, and stops where it is when the driver is gone or is the player.
         /// </summary>
         public static readonly Dictionary<int, (Vector3 To, int Left)> Drives = new Dictionary<int, (Vector3, int)>();
-        public const int DriveFrames = 20;
+        public const int DriveFrames = 45;
 
         private static void DriveOn()
         {
