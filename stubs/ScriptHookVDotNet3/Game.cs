@@ -65,15 +65,8 @@ namespace GTA
 
     public static class GameplayCamera
     {
-        public static Vector3 Position => StandIn.Player.Position + new Vector3(0f, -4f, 1.5f) ;
-        public static Vector3 Direction
-        {
-            get
-            {
-                double r = StandIn.Player.Heading * System.Math.PI / 180.0;
-                return new Vector3((float)-System.Math.Sin(r), (float)System.Math.Cos(r), 0f);
-            }
-        }
+        public static Vector3 Position => StandIn.Player.Position + new Vector3(0f, -4f, 1.5f);
+        public static Vector3 Direction => Game.Player.Character.ForwardVector;
     }
 
     public readonly struct Model : IEquatable<Model>

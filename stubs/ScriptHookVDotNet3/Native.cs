@@ -180,8 +180,7 @@ namespace GTA.Native
             float len = dir.Length();
             if (len < 0.01f || !StandIn.IsLand(from.X, from.Y)) return new RaycastResult(false, Vector3.Zero, Vector3.Zero, 0);
             dir = dir / len;
-            double r = p.Heading * System.Math.PI / 180.0;
-            Vector3 fwd = new Vector3((float)-System.Math.Sin(r), (float)System.Math.Cos(r), 0f);
+            Vector3 fwd = new Ped(p.Handle).ForwardVector;
             float best = len + 1f;
             Vector3 normal = Vector3.Zero;
             // The wall is the vertical plane 1.2 m in front of the player, across the player's facing.
