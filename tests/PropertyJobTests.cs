@@ -130,6 +130,22 @@ namespace StreetsOfLS.Tests
         }
 
         [Fact]
+        public void ACarBackFromOutsideWhoseBayWentToAnotherCarIsParkedLikeAnyOther()
+        {
+            // garage 29: the blista of bay 0 drives out, an issi2 takes its bay, the sultan keeps bay 1
+            string Car(int slot, string model) => "{\"Slot\":" + slot + ",\"Car\":{\"Model\":" + (int)Game.GenerateHash(model) + "}}";
+            using (var play = Owning("{\"Id\":29,\"Cars\":[" + Car(0, "blista") + "," + Car(1, "sultan") + "]}"))
+            {
+                play.Do("goto 527.3 -1602.1 28.1", "key E", "wait 1", "goto 171.5 -1003.7 -100", "drive blista", "wait 1",
+                    "leave", "drive issi2", "key E", "wait 1", "goto 172.78 -1003.21 -100", "key E", "wait 1");
+                play.Do("drive blista", "key E", "wait 1");
+                Assert.Contains(Loc.T("prop.full"), play.Screen);
+                Assert.Contains("in #", play.Do("me"));
+                Assert.DoesNotContain("\"Model\": " + (int)Game.GenerateHash("blista"), Play.File("realestate.json"));
+            }
+        }
+
+        [Fact]
         public void AnInteriorPointIsTurnedFromItsTemplateOntoThePlace()
         {
             var it = new InteriorDef(9001, new Vector3(100f, 200f, 30f), 0f, 61, new Vector3(-778.5056f, 332.3779f, 212.1968f), 90f, 1);

@@ -365,8 +365,10 @@ namespace StreetsOfLS.Property
             Vehicle veh = player.CurrentVehicle;
             // p must be owned by the current character; First throws otherwise.
             var own = Mine().First(x => x.Id == p.Id);
-            // A car driven out of this same garage goes back to its own bay and keeps its record.
+            // A car driven out of this same garage goes back to its own bay and keeps its record,
+            // while that record is still among the place's cars (its bay may have gone to another car).
             StoredCar rec = OutCarOf(veh, p.Id);
+            if (!own.Cars.Contains(rec)) rec = null;
             if (rec == null)
             {
                 // a slot whose car is not out in the world stays taken; a free slot is preferred over one whose car is out

@@ -398,9 +398,11 @@ namespace GTA.Native
                 case Hash.CLEAR_PLAYER_WANTED_LEVEL: StandIn.Wanted = 0; return null;
                 case Hash.IS_PED_A_PLAYER: return a[0].Int == StandIn.PlayerPed;
                 case Hash.STAT_GET_INT:
-                    Out(a, 1, StandIn.Stats.TryGetValue(a[0].Int, out int sv) ? sv : 0);
+                    Out(a, 1, a[0].Int == StandIn.CashStat ? StandIn.Money : StandIn.Stats.TryGetValue(a[0].Int, out int sv) ? sv : 0);
                     return true;
-                case Hash.STAT_SET_INT: StandIn.Stats[a[0].Int] = a[1].Int; return true;
+                case Hash.STAT_SET_INT:
+                    if (a[0].Int == StandIn.CashStat) StandIn.Money = a[1].Int; else StandIn.Stats[a[0].Int] = a[1].Int;
+                    return true;
 
                 // --- Peds
                 case Hash.SET_PED_INTO_VEHICLE: StandIn.PutIntoVehicle(E(a[0]), E(a[1]), a[2].Int); return null;

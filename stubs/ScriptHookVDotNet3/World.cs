@@ -67,6 +67,8 @@ namespace GTA
         public static readonly Dictionary<int, BlipData> Blips = new Dictionary<int, BlipData>();
         public static int PlayerPed;
         public static int Money = 50000;
+        /// <summary>The cash stat of the story character that the session plays (player_zero): the same money as Money.</summary>
+        public static readonly int CashStat = Game.GenerateHash("SP0_TOTAL_CASH");
         public static int Wanted, MaxWanted = 5;
         public static int AimedAt;
         public static int FrameCount;
