@@ -1,13 +1,13 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using GTA;
 using GTA.Math;
 using StreetsOfLS.Core;
 using StreetsOfLS.Gangs;
 using Xunit;
+using static StreetsOfLS.Tests.Harness;
 
 namespace StreetsOfLS.Tests
 {
@@ -17,7 +17,6 @@ namespace StreetsOfLS.Tests
     /// </summary>
     public class GangLifeJobTests
     {
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
         const string Mine = "families";
 
         // ---- the program, started over a save of an earlier session --------------------------
@@ -37,22 +36,7 @@ namespace StreetsOfLS.Tests
             });
         }
 
-        static GangWar Gw(Play play) => (GangWar)typeof(Main).GetField("gangWar", Any).GetValue(play.Host.Scripts.OfType<Main>().Single());
-
         static EntityData Me => StandIn.Player;
-
-        /// <summary>Clicks the text drawn on the screen (the nth line that starts with it, top to bottom).</summary>
-        static void Click(Play play, string text, int nth = 1, string then = "frames 12")
-        {
-            foreach (string line in play.Screen.Split('\n'))
-            {
-                Match m = Regex.Match(line, @"^\s*(\d+)\s+(\d+)\s\s(.*)$");
-                if (!m.Success || m.Groups[1].Value == "0" || !m.Groups[3].Value.Trim().StartsWith(text) || --nth > 0) continue;
-                play.Do("click " + (int.Parse(m.Groups[1].Value) + 5) + " " + m.Groups[2].Value, then);
-                return;
-            }
-            throw new Exception("Not on the screen: " + text + "\n" + play.Screen);
-        }
 
         /// <summary>F3, the Gang War tile, then a card of its page.</summary>
         static void OpenGangPage(Play play, string card)
@@ -118,6 +102,19 @@ namespace StreetsOfLS.Tests
             Vector3 p = StandIn.Get(at.Entity)?.Position ?? at.Position;
             Go(play, p + new Vector3(1f, 0f, 0f));
             play.Do("frames 3", "control 51", "frames 12");
+        }
+
+        /// <summary>The program over a save with no resistance to raids, the player among four or more of the gang's members
+        /// on foot in its strongest district, their count, and the gang's settings page open.</summary>
+        static Play RaidReady(out GangWar gw, out int members)
+        {
+            var play = Started(s => { OnFoot(s); s.RaidResistChance = 0; });
+            GangWar g = Gw(play);
+            Walk(play, g, Strongest(g, Mine), () => OnFootNear(g, Mine) >= 4);
+            gw = g;
+            members = g.Ai.Active.Total;
+            OpenGangPage(play, "Settings");
+            return play;
         }
 
         /// <summary>A save where the set's members walk free around the player (no patrol cars, no
@@ -266,13 +263,8 @@ namespace StreetsOfLS.Tests
         [Fact]
         public void APoliceRaidOnYourDistrictTakesTheArrestedAway()
         {
-            using (var play = Started(s => { OnFoot(s); s.RaidResistChance = 0; }))
+            using (var play = RaidReady(out GangWar gw, out int members))
             {
-                GangWar gw = Gw(play);
-                int home = Strongest(gw, Mine);
-                Walk(play, gw, home, () => OnFootNear(gw, Mine) >= 4);
-                int members = gw.Ai.Active.Total;
-                OpenGangPage(play, "Settings");
                 Click(play, "Test: police raid here");
                 string seen = play.Screen;
                 Assert.Contains("POLICE RAID", seen);
@@ -392,13 +384,7 @@ namespace StreetsOfLS.Tests
         // A fresh world and data folder, the quick map generated, The Families chosen.
         void World()
         {
-            Play.Fresh();
-            Ui.Ui.Time = 1000f;
-            Storage.Save("settings.json", new Settings { ZoneMin = 200, ZoneMax = 600, DistrictSize = 1000 });
-            gw = new GangWar();
-            gw.Init();
-            gw.SetEnabled(true);
-            gw.S.MyGangId = Mine;
+            gw = GangWorld(new Settings { ZoneMin = 200, ZoneMax = 600, DistrictSize = 1000 });
             rival = gw.S.Gangs.First(g => g.Id != Mine && gw.Map.DistrictsOf(g.Id, gw.S).Count > 0).Id;
         }
 
@@ -556,17 +542,12 @@ namespace StreetsOfLS.Tests
         [Fact]
         public void WreckingThePoliceCarsWithYourPeopleInsideFoilsTheRaid()
         {
-            using (var play = Started(s => { OnFoot(s); s.RaidResistChance = 0; }))
+            using (var play = RaidReady(out GangWar gw, out int members))
             {
-                GangWar gw = Gw(play);
-                int home = Strongest(gw, Mine);
-                Walk(play, gw, home, () => OnFootNear(gw, Mine) >= 4);
-                int members = gw.Ai.Active.Total;
-                OpenGangPage(play, "Settings");
                 string[] cars = { "police", "police2", "police3", "sheriff", "sheriff2" };
                 Func<EntityData[]> seated = () => StandIn.Entities.Values.Where(e => e.Exists && e.Kind == EntityKind.Vehicle
                     && cars.Contains(GTA.Native.Natives.ModelName(e.Model)) && e.Seats.Keys.Any(k => k > 0)).ToArray();
-                Click(play, "Test: police raid here", 1, "frames 0");
+                Click(play, "Test: police raid here", then: "frames 0");
                 // Frame by frame, until the arrested sit in the back of the cruisers and the menu's grace on firing is over.
                 for (int i = 0; i < 60 && (seated().Length == 0 || StandIn.FiringDisabled); i++) play.Do("frames 1");
                 Assert.NotEmpty(seated());

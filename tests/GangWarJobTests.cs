@@ -2,13 +2,13 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using GTA;
 using GTA.Math;
 using StreetsOfLS.Core;
 using StreetsOfLS.Gangs;
 using Xunit;
+using static StreetsOfLS.Tests.Harness;
 
 namespace StreetsOfLS.Tests
 {
@@ -24,10 +24,7 @@ namespace StreetsOfLS.Tests
         readonly float clock = Ui.Ui.Time;
         public void Dispose() { Ui.Ui.Time = clock; Ui.Toast.Clear(); }
 
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
         const string Mine = "families";
-
-        static GangWar Gw(Play play) => (GangWar)typeof(Main).GetField("gangWar", Any).GetValue(play.Host.Scripts.OfType<Main>().Single());
 
         /// <summary>A game with the gang war on and the Families as the player's gang (a saved game's settings).</summary>
         static GangWar Playing(Play play)
@@ -46,14 +43,6 @@ namespace StreetsOfLS.Tests
         {
             Vector2 c = gw.Map.DistrictZones(district)[0].Center;
             play.Do("goto " + F(c.X) + " " + F(c.Y), "frames 20");
-        }
-
-        /// <summary>Clicks a text the last frame drew (its start, or its middle when centred).</summary>
-        static string Click(Play play, string text)
-        {
-            Match m = Regex.Match(play.Screen, @"^\s*(\d+)\s+(\d+)  " + Regex.Escape(text) + "\r?$", RegexOptions.Multiline);
-            Assert.True(m.Success, "not on screen: " + text + "\n" + play.Screen);
-            return play.Do("click " + m.Groups[1].Value + " " + m.Groups[2].Value, "frames 3");
         }
 
         /// <summary>F3, the Gang War tile, then a Hub card.</summary>
@@ -399,15 +388,7 @@ namespace StreetsOfLS.Tests
         GangWar gw;
 
         // A fresh world and data folder, the map generated, the Families the player's gang.
-        void World()
-        {
-            Play.Fresh();
-            Ui.Ui.Time = 1000f;
-            gw = new GangWar();
-            gw.Init();
-            gw.SetEnabled(true);
-            gw.S.MyGangId = Mine;
-        }
+        void World() => gw = GangWorld();
 
         // The frame loop for the gang war alone: the clock, then its tick.
         void Step(float seconds)

@@ -6,25 +6,20 @@ using StreetsOfLS.Core;
 using StreetsOfLS.Gangs;
 using StreetsOfLS.Items;
 using Xunit;
+using static StreetsOfLS.Tests.Harness;
 
 namespace StreetsOfLS.Tests
 {
     public class GangsTests
     {
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-
         GangWar gw;
         string mine, rival;
 
         // A fresh world and data folder, the map generated, the player's gang chosen.
         void World()
         {
-            Play.Fresh();
-            Ui.Ui.Time = 1000f;
-            gw = new GangWar();
-            gw.Init();
-            gw.SetEnabled(true);
-            mine = gw.S.MyGangId = gw.S.Gangs[0].Id;
+            gw = GangWorld();
+            mine = gw.S.MyGangId;
             rival = gw.S.Gangs[1].Id;
         }
 
@@ -86,9 +81,8 @@ namespace StreetsOfLS.Tests
         {
             using (var play = new Play())
             {
-                var main = play.Host.Scripts.OfType<Main>().Single();
-                var g = (GangWar)typeof(Main).GetField("gangWar", Any).GetValue(main);
-                var items = (ItemsFeature)typeof(Main).GetField("items", Any).GetValue(main);
+                var g = Gw(play);
+                var items = Field<ItemsFeature>(MainOf(play), "items");
                 Friend f = g.Crew.NewUnique("g_m_y_famca_01", false, "Test", "Trophy", "Taker", "trophy");
                 int before = items.Inv.TotalItems;
                 // A trophy comes with 10% of the kills: 300 kills miss it one time in 10^13.

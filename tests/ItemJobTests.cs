@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using GTA;
 using GTA.Math;
@@ -10,6 +9,7 @@ using StreetsOfLS.Core;
 using StreetsOfLS.Gangs;
 using StreetsOfLS.Items;
 using Xunit;
+using static StreetsOfLS.Tests.Harness;
 
 namespace StreetsOfLS.Tests
 {
@@ -20,11 +20,7 @@ namespace StreetsOfLS.Tests
     /// </summary>
     public class ItemJobTests
     {
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-
-        static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Any).GetValue(o);
-        static GangWar Gw(Play play) => Field<GangWar>(play.Host.Scripts.OfType<Main>().Single(), "gangWar");
-        static ItemsFeature Items(Play play) => Field<ItemsFeature>(play.Host.Scripts.OfType<Main>().Single(), "items");
+        static ItemsFeature Items(Play play) => Field<ItemsFeature>(MainOf(play), "items");
 
         /// <summary>An inventory.json laid down before the program starts.</summary>
         static Action<string> Carrying(params string[] idCount)
@@ -32,14 +28,6 @@ namespace StreetsOfLS.Tests
                + string.Join(",", idCount.Select(s => s.Split(' ')).Select(p => "{\"Id\":\"" + p[0] + "\",\"Count\":" + p[1] + "}")) + "]}");
 
         static float N(string s) => float.Parse(s, CultureInfo.InvariantCulture);
-
-        /// <summary>Clicks the middle of a centred label that the last frame drew.</summary>
-        static string ClickText(Play play, string text)
-        {
-            Match m = Regex.Match(play.Screen, @"^\s*(\d+)\s+(\d+)  " + Regex.Escape(text) + "\r?$", RegexOptions.Multiline);
-            Assert.True(m.Success, "not on screen: " + text + "\n" + play.Screen);
-            return play.Do("click " + m.Groups[1].Value + " " + m.Groups[2].Value);
-        }
 
         static int Count(string file, string id)
         {
@@ -76,27 +64,27 @@ namespace StreetsOfLS.Tests
                 EntityData me = StandIn.Player;
                 play.Do("hurt 100", "key I", "wait 1", "click 410 350");
                 Assert.Contains("Armor plate", play.Screen);
-                ClickText(play, "Put on the plate");
+                Click(play, "Put on the plate");
                 Assert.Equal(25, me.Armor);
                 play.Do("key I", "wait 1", "click 410 350");
-                ClickText(play, "Drink");
+                Click(play, "Drink");
                 play.Do("wait 1");
                 Assert.Matches(@"Energy \d+", play.Screen);
                 play.Do("key I", "wait 1", "click 410 350");
                 int health = me.Health;
-                ClickText(play, "Patch up");
+                Click(play, "Patch up");
                 Assert.Equal(health + 25, me.Health);
                 Assert.Equal(0, Count("inventory.json", "bandage"));
 
                 play.Do("key I", "wait 1", "click 410 350");
-                ClickText(play, "Drop one");
+                Click(play, "Drop one");
                 Assert.Equal(1, Count("inventory.json", "cigarettes"));
                 Match drop = Regex.Match(play.Do("look"), @"^#\d+ prop \S+ at (\S+) (\S+)", RegexOptions.Multiline);
                 play.Do("key I", "goto " + drop.Groups[1].Value + " " + drop.Groups[2].Value);
                 Assert.Equal(2, Count("inventory.json", "cigarettes"));
 
                 play.Do("key I", "wait 1");
-                ClickText(play, "$  Traders");
+                Click(play, "$  Traders");
                 Assert.Contains("Find this trader", play.Screen);
             }
         }
@@ -107,7 +95,7 @@ namespace StreetsOfLS.Tests
             using (var play = new Play(Carrying("guitar 1")))
             {
                 play.Do("key I", "wait 1", "click 410 350");
-                ClickText(play, "Play");
+                Click(play, "Play", then: "frames 0");
                 play.Do("wait 1", "key D3", "control 24");
                 Assert.Contains("  960   824  Am", play.Screen);
                 Assert.Contains("DOWN", play.Screen);
@@ -125,8 +113,8 @@ namespace StreetsOfLS.Tests
             using (var play = new Play())
             {
                 play.Do("key I", "wait 1");
-                ClickText(play, "$  Traders");
-                ClickText(play, "Find this trader");     // the first card: Vlad
+                Click(play, "$  Traders");
+                Click(play, "Find this trader");     // the first card: Vlad
                 Match spot = Regex.Match(play.Do("map"), @"Vlad Lupescu at (\S+) (\S+)");
                 play.Do(string.Format(CultureInfo.InvariantCulture, "goto {0} {1}", N(spot.Groups[1].Value) + 10f, N(spot.Groups[2].Value)));
                 Match vlad = Regex.Match(play.Do("look"), @"ped a_m_m_polynesian_01 at (\S+) (\S+) \S+ blip Vlad");
@@ -136,13 +124,13 @@ namespace StreetsOfLS.Tests
                 Assert.Contains("Vlad Lupescu", play.Screen);
                 Assert.Contains("Weapons  (50%)", play.Screen);
 
-                ClickText(play, "RP items");
+                Click(play, "RP items");
                 play.Do("click 1491 412");
                 Assert.Equal(1, Count("inventory.json", "cigarettes"));
                 Assert.Equal(50000 - 30, Game.Player.Money);
-                ClickText(play, "Sell");
+                Click(play, "Sell");
                 play.Do("click 500 330");
-                ClickText(play, "Sell one  $10");
+                Click(play, "Sell one  $10");
                 Assert.Equal(0, Count("inventory.json", "cigarettes"));
                 Assert.Equal(50000 - 20, Game.Player.Money);
             }
@@ -155,11 +143,11 @@ namespace StreetsOfLS.Tests
             {
                 play.Do("key F3", "wait 1", "click 560 700", "wait 1", "click 894 568", "key Escape", "wait 1",
                         "click 560 480", "wait 1", "click 1250 700", "wait 1");
-                ClickText(play, "Stash + deal");
-                ClickText(play, "Leave (5)");
+                Click(play, "Stash + deal");
+                Click(play, "Leave (5)");
                 Assert.Equal(5, Count("stash.json", "ammo_box"));
                 Assert.Equal(0, Count("inventory.json", "ammo_box"));
-                ClickText(play, "Take one");
+                Click(play, "Take one");
                 Assert.Equal(4, Count("stash.json", "ammo_box"));
                 Assert.Equal(1, Count("inventory.json", "ammo_box"));
             }

@@ -4,6 +4,7 @@ using GTA.Math;
 using StreetsOfLS.Core;
 using StreetsOfLS.Gangs;
 using Xunit;
+using static StreetsOfLS.Tests.Harness;
 
 namespace StreetsOfLS.Tests
 {
@@ -15,13 +16,8 @@ namespace StreetsOfLS.Tests
         // A fresh world: the player's gang holds one district, a rival a full one elsewhere.
         void World()
         {
-            StandIn.Reset();
-            Ui.Ui.Time = 1000f;
-            gw = new GangWar();
-            gw.Init();
-            gw.SetEnabled(true);
+            gw = GangWorld();
             var ids = gw.Map.DistrictIds.Where(d => gw.Map.DistrictActive(d, gw.S)).ToList();
-            gw.S.MyGangId = gw.S.Gangs[0].Id;
             home = ids[0];
             enemy = ids.Last();
             gw.AssignDistrict(home, gw.S.MyGangId);

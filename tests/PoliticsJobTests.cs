@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using GTA;
 using GTA.Math;
@@ -9,19 +8,16 @@ using StreetsOfLS.Core;
 using StreetsOfLS.Gangs;
 using StreetsOfLS.Items;
 using Xunit;
+using static StreetsOfLS.Tests.Harness;
 
 namespace StreetsOfLS.Tests
 {
     public class PoliticsJobTests
     {
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-
         // Home tile switch on, Hub, Gang manager, "Make it my gang" on the first gang, back to the Hub.
         static readonly string[] MyGang = { "key F3", "click 660 385", "click 560 500", "click 800 420", "click 1260 802", "key Escape" };
         // From the Hub: Mod settings' Debug switch, then the Gang War settings with its test tiles.
         static readonly string[] DebugTiles = { "key Escape", "click 560 700", "frames 10", "click 894 580", "key Escape", "click 560 500", "click 1200 690", "frames 10" };
-
-        static T Field<T>(Play play, string name) => (T)typeof(Main).GetField(name, Any).GetValue(play.Host.Scripts.OfType<Main>().Single());
 
         static EntityData Me => StandIn.Player;
 
@@ -65,7 +61,7 @@ namespace StreetsOfLS.Tests
                 play.Do(DebugTiles);
                 // +150 contraband, the stash page, its Big deal tab, the first trader's truck.
                 play.Do("click 742 866", "click 608 866", "frames 10", "click 652 255", "frames 10", "click 470 646", "frames 2");
-                var ships = Field<Shipments>(play, "ships");
+                var ships = Field<Shipments>(MainOf(play), "ships");
                 Assert.True(ships.DealActive);
                 Assert.Equal(0, ships.ContrabandUnits);
                 string map = play.Do("map");
@@ -107,7 +103,7 @@ namespace StreetsOfLS.Tests
                 play.Do(MyGang);
                 play.Do(DebugTiles);
                 play.Do("click 877 774");                                  // authority +25
-                Field<GangWar>(play, "gangWar").S.LiveDonoChance = 100;    // the balance slider at 100 %
+                Gw(play).S.LiveDonoChance = 100;    // the balance slider at 100 %
                 play.Do("key Escape", "click 402 700", "frames 10", "click 1262 429", "wait 1");
                 Assert.Contains(Loc.T("stream.live"), play.Screen);
                 Assert.Contains("REC", play.Screen);
@@ -128,12 +124,8 @@ namespace StreetsOfLS.Tests
 
         void World()
         {
-            Play.Fresh();
-            Ui.Ui.Time = 1000f;
-            gw = new GangWar();
-            gw.Init();
-            gw.SetEnabled(true);
-            mine = gw.S.MyGangId = gw.S.Gangs[0].Id;
+            gw = GangWorld();
+            mine = gw.S.MyGangId;
             rival = gw.S.Gangs[1].Id;
             gw.Politics.LeaderOf(rival).Traits.Clear();
         }
@@ -225,8 +217,8 @@ namespace StreetsOfLS.Tests
             {
                 play.Do(MyGang);
                 play.Do("key Escape", "key Escape", "wait 1");
-                var g = Field<GangWar>(play, "gangWar");
-                var powers = Field<GangPowers>(play, "powers");
+                var g = Gw(play);
+                var powers = Field<GangPowers>(MainOf(play), "powers");
                 var pol = g.Politics;
                 Assert.Equal(Loc.T("pol.authority") + " 34", powers.CantUse("stash"));
                 pol.D.Authority = 40f;
@@ -263,8 +255,8 @@ namespace StreetsOfLS.Tests
             {
                 play.Do(MyGang);
                 play.Do("key Escape", "key Escape", "wait 1");
-                var ships = Field<Shipments>(play, "ships");
-                var items = Field<ItemsFeature>(play, "items");
+                var ships = Field<Shipments>(MainOf(play), "ships");
+                var items = Field<ItemsFeature>(MainOf(play), "items");
                 ItemDef goods = ItemCatalog.All.First(Shipments.IsContraband);
                 items.Inv.Add(goods.Id, 90);
                 items.Stash.Deposit(items.Inv, goods.Id, 40);
@@ -288,7 +280,7 @@ namespace StreetsOfLS.Tests
             {
                 play.Do(MyGang);
                 play.Do("key Escape", "key Escape", "wait 1");
-                var g = Field<GangWar>(play, "gangWar");
+                var g = Gw(play);
                 g.S.LiveDonoChance = 100;
                 g.S.LiveDonoPct = 35;
                 int model = (int)Game.GenerateHash("a_m_y_hipster_01");

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -8,29 +7,15 @@ using GTA;
 using StreetsOfLS.Core;
 using StreetsOfLS.Ui;
 using Xunit;
+using static StreetsOfLS.Tests.Harness;
 
 namespace StreetsOfLS.Tests
 {
     /// <summary>Jobs 1-12 (start, menu and settings) from the program's start, and the rules they rest on.</summary>
     public class StartJobTests
     {
-        // The screen's lines as (x, y, text).
-        static (float X, float Y, string Text)[] Lines(Play play)
-            => play.Screen.Split('\n').Where(l => l.Length > 13).Select(l => (
-                float.Parse(l.Substring(0, 5), CultureInfo.InvariantCulture),
-                float.Parse(l.Substring(6, 5), CultureInfo.InvariantCulture), l.Substring(13).TrimEnd('\r'))).ToArray();
-
-        // Clicks the last text drawn as given, moved by (dx, dy); or, with a row label, the text on that row.
-        static string Click(Play play, string text, float dx = 0, float dy = 0, string row = null)
-        {
-            var lines = Lines(play);
-            var t = row == null ? lines.Last(l => l.Text == text)
-                : lines.Where(l => l.Text == text).OrderBy(l => Math.Abs(l.Y - lines.First(r => r.Text == row).Y)).First();
-            return play.Do(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", t.X + dx, t.Y + dy));
-        }
-
         // A row's switch sits 466 px right of its label.
-        static void Switch(Play play, string label) => Click(play, label, 466, 2);
+        static void Switch(Play play, string label) => Click(play, label, dx: 466, dy: 2);
 
         static void NewAppDomainState()
         {
@@ -115,7 +100,7 @@ namespace StreetsOfLS.Tests
                 play.Do("key F3", "frames 10");
                 var texts = Lines(play).Select(l => l.Text).ToArray();
                 foreach (string tile in new[] { "Gang War", "Inventory", "Achievements", "Other", "Settings" }) Assert.Contains(tile, texts);
-                Click(play, "OFF", 39);
+                Click(play, "OFF", dx: 39);
                 Assert.True(Play.Has("territories.json"));
                 play.Do("click 1418 835", "frames 1");
                 Assert.Contains("Reset mod progress?", play.Screen);
@@ -171,7 +156,7 @@ namespace StreetsOfLS.Tests
             {
                 Assert.Contains("Press F3 to open the mod menu.", play.Screen);
                 play.Do("key F3", "frames 10");
-                Click(play, "OFF", 39);
+                Click(play, "OFF", dx: 39);
                 play.Do("key F3", "frames 30");
                 Assert.Contains("Pick your gang: Gang War > Settings > My gang.", play.Screen);
                 Assert.Contains("3 / 9", play.Screen);
@@ -205,7 +190,7 @@ namespace StreetsOfLS.Tests
                 play.Do("frames 1");
                 Click(play, "Gang manager");
                 play.Do("frames 1");
-                Click(play, "The Families");
+                Click(play, "The Families", 0);
                 play.Do("key " + string.Join(" ", Enumerable.Repeat("Back", 12)), "key G,Shift R O V E Space", "key ShiftKey,Alt", "key D A", "frames 1");
                 Assert.Contains("Grove вф", play.Screen);
                 Assert.Contains("RU", Lines(play).Select(l => l.Text));
@@ -334,7 +319,7 @@ namespace StreetsOfLS.Tests
             NewAppDomainState();
             var play = new Play();
             play.Do("key F3", "frames 10");
-            Click(play, "OFF", 39);
+            Click(play, "OFF", dx: 39);
             play.Do("key F3", "wait 5");
             Assert.NotEmpty(StandIn.Blips.Values.Where(b => b.Exists));
             string[] saved = { "stats.json", "jobs.json", "skins.json", "realestate.json" };

@@ -66,7 +66,6 @@ namespace StandInHost
             StandIn.KeysHeld.Add(key);
             foreach (Script s in Scripts) s.RaiseKeyDown(key);
             Frame();
-            foreach (Script s in Scripts) s.RaiseKeyUp(key);
             StandIn.KeysHeld.Remove(key);
             // Escape (control 200) and P (199) open the game's pause menu unless the frame disabled them; Escape closes it.
             if (StandIn.PauseMenu && key == Keys.Escape) { StandIn.PauseMenu = false; StandIn.Note("[host] the pause menu closes"); }

@@ -13,7 +13,6 @@ namespace GTA
     {
         public event EventHandler Tick;
         public event KeyEventHandler KeyDown;
-        public event KeyEventHandler KeyUp;
         public event EventHandler Aborted;
 
         public int Interval { get; set; }
@@ -23,16 +22,11 @@ namespace GTA
         public static void Yield()
         {
             StandIn.NextFrame();
-            FrameYielded?.Invoke();
         }
-
-        /// <summary>Set by the host: runs when a script yields a frame in the middle of its tick.</summary>
-        public static Action FrameYielded;
 
         // The host's side of the script: it raises the events, as the script hook does.
         public void RaiseTick() => Tick?.Invoke(this, EventArgs.Empty);
         public void RaiseKeyDown(Keys key) => KeyDown?.Invoke(this, new KeyEventArgs(key));
-        public void RaiseKeyUp(Keys key) => KeyUp?.Invoke(this, new KeyEventArgs(key));
         public void RaiseAborted() => Aborted?.Invoke(this, EventArgs.Empty);
     }
 
@@ -176,9 +170,8 @@ namespace GTA
 
     public sealed class RaycastResult
     {
-        internal RaycastResult(bool hit, Vector3 pos, Vector3 normal, int entity)
-        { DidHit = hit; HitPosition = pos; SurfaceNormal = normal; entityHandle = entity; }
-        private readonly int entityHandle;
+        internal RaycastResult(bool hit, Vector3 pos, Vector3 normal)
+        { DidHit = hit; HitPosition = pos; SurfaceNormal = normal; }
         public bool DidHit { get; }
         public Vector3 HitPosition { get; }
         public Vector3 SurfaceNormal { get; }

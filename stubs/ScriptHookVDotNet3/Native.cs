@@ -178,7 +178,7 @@ namespace GTA.Native
             EntityData p = StandIn.Player;
             Vector3 dir = to - from;
             float len = dir.Length();
-            if (len < 0.01f || !StandIn.IsLand(from.X, from.Y)) return new RaycastResult(false, Vector3.Zero, Vector3.Zero, 0);
+            if (len < 0.01f || !StandIn.IsLand(from.X, from.Y)) return new RaycastResult(false, Vector3.Zero, Vector3.Zero);
             dir = dir / len;
             Vector3 fwd = new Ped(p.Handle).ForwardVector;
             float best = len + 1f;
@@ -191,8 +191,8 @@ namespace GTA.Native
             // The block walls: the first grid line the probe crosses on each axis.
             BlockWall(from.X, dir.X, new Vector3(1f, 0f, 0f), len, ref best, ref normal);
             BlockWall(from.Y, dir.Y, new Vector3(0f, 1f, 0f), len, ref best, ref normal);
-            if (best > len) return new RaycastResult(false, Vector3.Zero, Vector3.Zero, 0);
-            return new RaycastResult(true, from + dir * best, normal, 0);
+            if (best > len) return new RaycastResult(false, Vector3.Zero, Vector3.Zero);
+            return new RaycastResult(true, from + dir * best, normal);
         }
 
         private const float Block = 40f;

@@ -21,8 +21,7 @@ namespace GTA.UI
 
     public class CustomSprite
     {
-        public CustomSprite(string filename, SizeF size, PointF position) { Filename = filename; Size = size; Position = position; }
-        public string Filename { get; }
+        public CustomSprite(string filename, SizeF size, PointF position) { Size = size; Position = position; }
         public SizeF Size { get; set; }
         public PointF Position { get; set; }
         public Color Color { get; set; } = Color.White;
