@@ -258,6 +258,7 @@ namespace StreetsOfLS.Gangs
             // Health goes on last, once the perks have adjusted it.
             Function.Call(Hash.SET_PED_MAX_HEALTH, ped, Math.Max(110, hp));
             Function.Call(Hash.SET_ENTITY_MAX_HEALTH, ped, Math.Max(110, hp));
+            Function.Call(Hash.SET_ENTITY_HEALTH, ped, Math.Max(110, hp));
         }
 
         // --- death and lives ---------------------------------------------
