@@ -736,10 +736,10 @@ namespace StreetsOfLS.Gangs
 
         private bool StartChat(Session s, Member m, Life l, float now)
         {
-            // The nearest member within 18 m who is on foot, not in a hangout, and has no routine
-            // or only an idle, patrol or scenario routine.
+            // The nearest member within 18 m who is on foot, not in a hangout or raid, and has no
+            // routine or only an idle, patrol or scenario routine.
             Member mate = s.Members
-                .Where(o => o != m && !o.Dead && o.Ped.Exists() && !o.Ped.IsInVehicle() && !o.Provoker && o.FriendId == null && !InHangout(o) && o.Ped.Position.DistanceTo(m.Ped.Position) < 18f && (!life.TryGetValue(o, out Life ol) || ol.Act == Act.Scenario || ol.Act == Act.Patrol || ol.Act == Act.None))
+                .Where(o => o != m && !o.Dead && o.Ped.Exists() && !o.Ped.IsInVehicle() && !o.Provoker && o.FriendId == null && !InHangout(o) && !InRaid(o) && o.Ped.Position.DistanceTo(m.Ped.Position) < 18f && (!life.TryGetValue(o, out Life ol) || ol.Act == Act.Scenario || ol.Act == Act.Patrol || ol.Act == Act.None))
                 .OrderBy(o => o.Ped.Position.DistanceTo(m.Ped.Position))
                 .FirstOrDefault();
 
