@@ -150,8 +150,11 @@ namespace StreetsOfLS.Tests
             pol.AddOpinion(rival, mine, "test", 40, 0);
             Assert.Equal(chance + 20, truce().Chance);
 
-            // A gang on a hook has no choice; the hook is spent and the cost paid.
+            // A gang on a hook has no choice; the hook is spent and the cost paid. A gift rolls
+            // nothing and leaves the hook.
             pol.AddEffect(rival, "hook", 10);
+            pol.Act(rival, "bribe");
+            Assert.True(pol.HasEffect(rival, "hook"));
             Assert.Equal(100, truce().Chance);
             int res = gw.Map.TotalResources(mine, gw.S), cost = truce().Cost;
             pol.Act(rival, "truce");

@@ -65,7 +65,7 @@ namespace StreetsOfLS.Gangs
         private int Accept(string g, string action)
         {
             // Chance in percent, clamped to 5..95. -1 means the action needs no roll.
-            if (HasEffect(g, "hook")) return 100;        // who is on a hook has no choice
+            if (HasEffect(g, "hook") && new[] { "truce", "nap", "alliance", "joint", "borrow", "demand", "vassal", "liege", "swap", "business", "sellinfo" }.Contains(action)) return 100;        // who is on a hook has no choice
             int op = Opinion(g, Mine), edge = StrengthEdge(g);
             // Example truce: opinion 20, edge 10, authority 40, no envoy: 25 + 10 + 6 + 10 = 51.
             float notStrong = Authority / 4f;
