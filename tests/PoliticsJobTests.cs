@@ -211,6 +211,16 @@ namespace StreetsOfLS.Tests
             Assert.Null(pol.Assassination);
             Assert.Contains(rival, pol.D.LeaderKills);
             Assert.NotSame(old, pol.LeaderOf(rival));
+
+            // Of two schemes on two gangs, the hunt that turns up second ends the first one, and
+            // its mark on the map.
+            StandIn.Move(Me, new Vector3(3000f, 6000f, 30f));
+            Assert.Null(pol.StartScheme(rival, "assassinate"));
+            Assert.Null(pol.StartScheme(gw.S.Gangs[2].Id, "assassinate"));
+            foreach (Scheme each in pol.D.Schemes) { each.Success = 100; each.Discovery = 0; }
+            gw.S.PlayTime = pol.D.Schemes.Max(x => x.End);
+            Turn();
+            Assert.Single(StandIn.Blips.Values, b => b.Exists && b.Name == Loc.T("sch.assassinate"));
         }
 
         [Fact]

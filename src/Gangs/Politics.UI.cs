@@ -399,6 +399,7 @@ namespace StreetsOfLS.Gangs
             if (mine.Count == 0) return;
             int d = mine.OrderByDescending(Map.Resources).First();
             Vector2 c = Map.DistrictCenter(d);
+            AbortMission();
             var a = new AssassinationState
             {
                 Gang = gang, District = d, Exposed = exposed,
