@@ -282,7 +282,7 @@ namespace StreetsOfLS.Property
             new PropertyDef(66, "MP_PROP_72", "MP_PROP_72DES", 51, 66, 6, 0, 175000, 5, "", new Vector3(-1405.411f, 526.8572f, 122.8361f), new Vector3(-1409.14f, 534.6944f, 121.9111f), "DYN_MP_72"),
             new PropertyDef(67, "MP_PROP_73", "MP_PROP_73DES", 52, 67, 6, 0, 143000, 5, "", new Vector3(1336.899f, -1578.744f, 53.4443f), new Vector3(1338.163f, -1580.722f, 53.0517f), "DYN_MP_73"),
             new PropertyDef(68, "MP_PROP_74", "MP_PROP_74DES", 53, 68, 6, 0, 155000, 5, "", new Vector3(-104.9801f, 6529.164f, 29.1719f), new Vector3(-108.2526f, 6531.63f, 28.8092f), "DYN_MP_74"),
-            new PropertyDef(69, "MP_PROP_75", "MP_PROP_75DES", 54, 69, 6, 0, 165000, 5, "", new Vector3(-302.6793f, 6327.531f, 31.8915f), new Vector3(-774.1072f, 303.6408f, 84.7069f), "DYN_MP_75"),
+            new PropertyDef(69, "MP_PROP_75", "MP_PROP_75DES", 54, 69, 6, 0, 165000, 5, "", new Vector3(-302.6793f, 6327.531f, 31.8915f), new Vector3(-302.6793f, 6327.531f, 31.8915f), "DYN_MP_75"),
             new PropertyDef(70, "MP_PROP_76", "MP_PROP_76DES", 55, 70, 2, 0, 121000, 4, "", new Vector3(-14.8944f, 6557.818f, 32.2454f), new Vector3(-12.7249f, 6559.958f, 30.971f), "DYN_MP_76"),
             new PropertyDef(71, "MP_PROP_77", "MP_PROP_77DES", 56, 71, 2, 0, 120000, 4, "", new Vector3(1900.406f, 3772.148f, 31.886f), new Vector3(1901.758f, 3770.143f, 31.7519f), "DYN_MP_77"),
             new PropertyDef(72, "MP_PROP_78", "MP_PROP_78DES", 57, 72, 2, 0, 118000, 4, "", new Vector3(1663.031f, 4776.304f, 41.0075f), new Vector3(1664.526f, 4776.464f, 40.9783f), "DYN_MP_78"),
