@@ -72,7 +72,7 @@ namespace StreetsOfLS.Ui
             // Pending shots past their deadline give their handle back
             foreach (Shot o in shots.Values)
                 if (o != s && o.Handle != 0 && o.Txd == null && now - o.Since > Timeout)
-                { Function.Call(Hash.UNREGISTER_PEDHEADSHOT, o.Handle); o.Handle = 0; o.Since = now; }
+                    Fail(o, now);
             // Half a second between asks, and only a few pending at once
             if (taking || now - s.Since < 0.5f || shots.Values.Count(x => x.Handle != 0 && x.Txd == null) >= MaxPending) return null;
             taking = true; try { Take(s, now); } finally { taking = false; }
