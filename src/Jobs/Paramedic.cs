@@ -176,7 +176,7 @@ namespace StreetsOfLS.Jobs
                     if (Ui.Ui.Time >= nextHurtToast)
                     {
                         nextHurtToast = Ui.Ui.Time + 5f;
-                        Toast.Show(Title, Loc.T("job.paramedic.careful"), Theme.Accent, note: "careful");
+                        Toast.Show(Title, Loc.T("job.paramedic.careful"), Theme.Accent, key: "careful");
                     }
                 }
                 // Updated on every tick in an ambulance, so damage taken while empty never carries
@@ -261,7 +261,7 @@ namespace StreetsOfLS.Jobs
             if (done > 0 && patients.Any(x => !x.Delivered))
             {
                 EndsAt += DeliveryBonus * done;
-                Toast.Show(Title, $"+{DeliveryBonus * done:0} {Loc.T("hud.sec")}", new Col(80, 160, 255, 255), note: "medtime");
+                Toast.Show(Title, $"+{DeliveryBonus * done:0} {Loc.T("hud.sec")}", new Col(80, 160, 255, 255), key: "medtime");
             }
         }
     }

@@ -147,8 +147,8 @@ namespace StreetsOfLS.Ui
         private static float PossessPanel(GangWar gw, float x, float y)
         {
             // If your gang is not found, the tint falls back to the accent colour.
-            var km = gw.S.Find(gw.S.MyGangId);
-            var tint = km != null ? Col.Rgb(km.Color) : Theme.Accent;
+            var myGang = gw.S.Find(gw.S.MyGangId);
+            var tint = myGang != null ? Col.Rgb(myGang.Color) : Theme.Accent;
             // Both heights this method returns include the 8 px gap that follows the panel.
             if (gw.Possession.Active)
                 return InfoPanel(x, y, Loc.T("pos.title"), gw.Map.AreaName(gw.Possession.District),
@@ -294,8 +294,8 @@ namespace StreetsOfLS.Ui
             }
             else if (n.Invasion != null && !n.Invasion.Wiped)
             {
-                var km = gw.S.Find(n.Invasion.GangId);
-                status = $"{Loc.T("hud.invasion")}: {km?.Name}  {n.Invasion.Alive + n.Invasion.ToSpawn}";
+                var invader = gw.S.Find(n.Invasion.GangId);
+                status = $"{Loc.T("hud.invasion")}: {invader?.Name}  {n.Invasion.Alive + n.Invasion.ToSpawn}";
                 statusC = Theme.Accent;
             }
             else if (!n.CanAfford)
@@ -342,9 +342,9 @@ namespace StreetsOfLS.Ui
             if (mine)
             {
                 // Countdown until the cops leave your turf.
-                float dev = gw.Ai.OwnTurfWantedLeft;
-                if (dev > 0)
-                    Gfx.Text($"{Loc.T("hud.copsleave")}  {Math.Ceiling(dev)} {Loc.T("hud.sec")}", x + 18, y + h - 52,
+                float copsLeft = gw.Ai.OwnTurfWantedLeft;
+                if (copsLeft > 0)
+                    Gfx.Text($"{Loc.T("hud.copsleave")}  {Math.Ceiling(copsLeft)} {Loc.T("hud.sec")}", x + 18, y + h - 52,
                         0.28f, Theme.Text, Align.Left, 0, false);
                 FinanceLine(gw, x + 18, y + h - 28, W - 36);
                 return h;

@@ -17,7 +17,7 @@ namespace StreetsOfLS.Ui
             Settings s = gw.S;
             // The unit labels are looked up once per build and shared by every row that uses them,
             // so a language change shows only in a newly built list.
-            string hud = Loc.T("hud.sec"), min = Loc.T("set.min");
+            string sec = Loc.T("sec.sec"), min = Loc.T("set.min");
             var sections = new List<BalanceRow>
             {
                 Sec("set.sec.layout"),
@@ -31,10 +31,10 @@ namespace StreetsOfLS.Ui
                 Num("set.patrols", 0, 4, "", () => s.PatrolCars, v => s.PatrolCars = v),
 
                 Sec("set.sec.streets"),
-                Num("set.notice", 3, 60, hud, () => (int)s.NoticeSeconds, v => s.NoticeSeconds = v),
-                Num("set.fire", 5, 120, hud, () => (int)s.FireSeconds, v => s.FireSeconds = v),
-                Num("set.return", 10, 120, hud, () => (int)s.ReturnSeconds, v => s.ReturnSeconds = v),
-                Num("set.cops", 0, 180, hud, () => (int)s.OwnTurfWantedDelay, v => s.OwnTurfWantedDelay = Math.Max(1, v)),
+                Num("set.notice", 3, 60, sec, () => (int)s.NoticeSeconds, v => s.NoticeSeconds = v),
+                Num("set.fire", 5, 120, sec, () => (int)s.FireSeconds, v => s.FireSeconds = v),
+                Num("set.return", 10, 120, sec, () => (int)s.ReturnSeconds, v => s.ReturnSeconds = v),
+                Num("set.cops", 0, 180, sec, () => (int)s.OwnTurfWantedDelay, v => s.OwnTurfWantedDelay = Math.Max(1, v)),
                 Num("set.crew", 1, 20, "", () => s.MaxCompanions, v => s.MaxCompanions = v),
                 Num("set.hangouts", 0, 4, "", () => s.HangoutsMax, v => s.HangoutsMax = v),
                 Num("set.streetcrime", 0, 100, "%", () => s.StreetCrimeChance, v => s.StreetCrimeChance = v),
@@ -59,7 +59,7 @@ namespace StreetsOfLS.Ui
                 Num("set.possesshp", 200, 1000, "", () => s.PossessHealth, v => s.PossessHealth = v),
 
                 Sec("set.sec.neutral"),
-                Num("set.capture", 10, 300, hud, () => (int)s.NeutralCaptureSeconds, v => s.NeutralCaptureSeconds = v),
+                Num("set.capture", 10, 300, sec, () => (int)s.NeutralCaptureSeconds, v => s.NeutralCaptureSeconds = v),
                 Num("set.invasion", 0, 100, "%", () => (int)Math.Round(s.InvasionChance * 100), v => s.InvasionChance = v / 100f),
 
                 Sec("set.sec.resources"),
@@ -149,7 +149,7 @@ namespace StreetsOfLS.Ui
                 Num("set.stashcash", 5, 100, "", () => s.StashCash / 100, v => s.StashCash = v * 100),
                 Num("set.drugsmax", 5, 100, "", () => s.DrugsMax, v => s.DrugsMax = v),
                 Num("set.squadsize", 1, 6, "", () => s.SquadSize, v => s.SquadSize = v),
-                Num("set.squaddelay", 0, 60, hud, () => s.SquadDelay, v => s.SquadDelay = v),
+                Num("set.squaddelay", 0, 60, sec, () => s.SquadDelay, v => s.SquadDelay = v),
                 Num("set.bodyguard", 1, 30, min, () => s.BodyguardMinutes, v => s.BodyguardMinutes = v),
                 Num("set.strikedmg", 0, 100, "", () => s.StrikeDamage, v => s.StrikeDamage = v),
                 Num("set.strikesalvos", 1, 12, "", () => s.StrikeSalvos, v => s.StrikeSalvos = v),

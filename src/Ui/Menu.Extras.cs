@@ -283,13 +283,13 @@ namespace StreetsOfLS.Ui
             float ty = tabY + 52f;
 
             // the search box: skin names, models, the lot
-            bool editing = Ui.EditingId == "ext.skin.search";
+            bool wasEditing = Ui.EditingId == "ext.skin.search";
             string q = skinQuery;
             Ui.TextField("ext.skin.search", x + 26f, ty, w - 52f - 56f, 44f, ref q, Loc.T("gw.search.ped"));
             // While typing, the live buffer is copied untrimmed so spaces can be typed. On the
             // frame editing ends it is trimmed once. Otherwise the field's own value is kept.
             if (Ui.EditingId == "ext.skin.search") skinQuery = Ui.EditBuffer.ToString();
-            else if (editing) skinQuery = Ui.EditBuffer.ToString().Trim();
+            else if (wasEditing) skinQuery = Ui.EditBuffer.ToString().Trim();
             else skinQuery = q;
             if (Ui.Button("ext.skin.clear", x + w - 26f - 46f, ty, 46f, 44f, "X", BtnStyle.Ghost, skinQuery.Length > 0, 0.34f))
             {
@@ -353,9 +353,9 @@ namespace StreetsOfLS.Ui
                 // highlighted.
                 bool current = skins.Enabled && m == skins.Model;
                 bool hover = Ui.Reg(rid, tx, cy, cw, 32f);
-                float tmp = Ui.Anim(rid, Ui.Focused(rid) || hover ? 1f : 0f, 14f);
+                float glow = Ui.Anim(rid, Ui.Focused(rid) || hover ? 1f : 0f, 14f);
                 if (hover || Ui.Focused(rid)) hovered = m;
-                Gfx.Rect(tx, cy, cw, 32f, Col.Lerp(Theme.Panel.WithAlpha(140), Theme.SurfaceHi, tmp));
+                Gfx.Rect(tx, cy, cw, 32f, Col.Lerp(Theme.Panel.WithAlpha(140), Theme.SurfaceHi, glow));
                 if (current) Gfx.Rect(tx, cy, 4, 32f, accent);
 
                 string lab = Lore.LabelOf(m);

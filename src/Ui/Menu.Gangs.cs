@@ -118,10 +118,10 @@ namespace StreetsOfLS.Ui {
                 if (i < gangScroll || i >= gangScroll + rows) { Ghost(id); continue; }
                 float ry = top + (i - gangScroll) * 58;
                 bool on = g.Id == selectedGang, hit = Reg(id, x, ry, w, 52);
-                float h2 = Anim(id, (Focused(id) || hit) ? 1 : 0);
-                Gfx.Rect(x, ry, w, 52, on ? Theme.SurfaceHi : Col.Lerp(Theme.Surface, Theme.SurfaceHi, h2 * 0.7f));
+                float glow = Anim(id, (Focused(id) || hit) ? 1 : 0);
+                Gfx.Rect(x, ry, w, 52, on ? Theme.SurfaceHi : Col.Lerp(Theme.Surface, Theme.SurfaceHi, glow * 0.7f));
                 if (on) Gfx.Frame(x, ry, w, 52, 1, Col.Rgb(g.Color, 200));
-                else if (h2 > 0.05f) Gfx.Frame(x, ry, w, 52, 1, Theme.Accent.Fade(h2));
+                else if (glow > 0.05f) Gfx.Frame(x, ry, w, 52, 1, Theme.Accent.Fade(glow));
                 Gfx.Rect(x, ry, 6, 52, Col.Rgb(g.Color));
                 Gfx.Rect(x + 20, ry + 15, 22, 22, Col.Rgb(g.Color));
                 Gfx.Text(Gfx.Fit(g.Name, w - 150, 0.38f), x + 56, ry + 6, 0.38f, Theme.Text);

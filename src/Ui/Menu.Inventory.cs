@@ -206,11 +206,11 @@ public partial class Menu
         float gx = x + 36, gy = ty + 54;
         // 1208 - 404 = 804 px of grid. The 380 px card starts at x + 864, which leaves a 24 px gap
         // after the grid ends at x + 840.
-        float gw2 = 1208 - 404;     // a column of room for the selected item's card
+        float gridW = 1208 - 404;     // a column of room for the selected item's card
         float gh = (y + 860 - 36) - gy;
 
         var icons = new List<(string, float, float, float, float)>();
-        Grid(stacks, gx, gy, gw2, gh, icons);
+        Grid(stacks, gx, gy, gridW, gh, icons);
 
         // detail card for the selected item
         ItemDetails(stacks, x + 1280 - 36 - 380, gy - 54, 380, gh + 54, icons);
@@ -417,14 +417,14 @@ public partial class Menu
         // right column: what you are carrying, and what it nets here
         float cx = x + 34 + colW + 24;
         Label(Loc.T("mk.sell"), cx, top);
-        var items2 = items.Inv.Stacks();
-        if (items2.Count == 0)
+        var carried = items.Inv.Stacks();
+        if (carried.Count == 0)
             Gfx.Paragraph(Loc.T("trade.nothing"), cx, listY + 6, colW, 0.30f, Theme.Muted);
-        Ui.Scroll(ref marketSellScroll, items2.Count, vis, i => "mks." + items2[i].Item1.Id,
+        Ui.Scroll(ref marketSellScroll, carried.Count, vis, i => "mks." + carried[i].Item1.Id,
                   cx, listY, colW, vis * 52f);
-        for (int i = 0; i < items2.Count; i++)
+        for (int i = 0; i < carried.Count; i++)
         {
-            var (it, count) = items2[i];
+            var (it, count) = carried[i];
             string key = "mks." + it.Id;
             if (i < marketSellScroll || i >= marketSellScroll + vis) { Ui.Ghost(key); continue; }
             float ry = listY + (i - marketSellScroll) * 52f;

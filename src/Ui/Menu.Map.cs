@@ -35,13 +35,13 @@ namespace StreetsOfLS.Ui
             int sel = selectedDistrict, hov = hoverDistrict;
             // Layers are painted in order, so later ones sit on top: water, land, federal flash,
             // borders, labels, district markers, player, crosshair, frame.
-            foreach (var (p1, p2, a, b0) in map.DistrictBorders())
+            foreach (var (p1, p2, a, b) in map.DistrictBorders())
             {
-                if (!districtCenters.ContainsKey(a) || !districtCenters.ContainsKey(b0)) continue;
+                if (!districtCenters.ContainsKey(a) || !districtCenters.ContainsKey(b)) continue;
                 // True whenever the two sides have different owners, including a gang next to a
                 // neutral district.
-                bool owned = map.DistrictOwner(a) != map.DistrictOwner(b0);
-                bool hit = a == sel || b0 == sel, hv = a == hov || b0 == hov;
+                bool owned = map.DistrictOwner(a) != map.DistrictOwner(b);
+                bool hit = a == sel || b == sel, hv = a == hov || b == hov;
                 // Zoomed out to 0.3 or less, borders between same-owner districts are dropped
                 // unless they touch the selected or hovered district.
                 if (!owned && !showIdle && !hit && !hv) continue;

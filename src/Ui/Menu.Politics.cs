@@ -12,7 +12,7 @@ namespace StreetsOfLS.Ui
         private void HoldingsPanel(float x, float y, float w, float h, int d)
         {
             var map = gw.Map; var hd = gw.Holdings; float py = y;
-            var gold = new Col(110, 210, 120, 255);
+            var green = new Col(110, 210, 120, 255);
 
             Label(Loc.T("bld.stash"), x + 20, py); py += 24;
             Gfx.Text(string.Format("{0}: {1} {2}, ${3:N0}", Loc.T("bld.thisdistrict"), map.StashRes(d), Loc.T("eco.res"), map.StashMoney(d)),
@@ -34,7 +34,7 @@ namespace StreetsOfLS.Ui
                 $"{Loc.T("bld.takemoney")} ${hd.TotalStashMoney:N0}", enabled: hd.TotalStashMoney > 0))
             {
                 int got = hd.TakeMoney();
-                Toast.Show(Loc.T("bld.stash"), $"+${got:N0}", gold);
+                Toast.Show(Loc.T("bld.stash"), $"+${got:N0}", green);
             }
             py += 46;
             // Enabled from 1 unit. The toast uses the count SellStash returns, which can be below
@@ -43,7 +43,7 @@ namespace StreetsOfLS.Ui
                 $"{Loc.T("bld.sell")} 10 (+${10 * gw.S.SellPrice:N0})", enabled: hd.TotalStashRes >= 1))
             {
                 int sold = hd.SellStash(10);
-                Toast.Show(Loc.T("bld.sell"), $"{sold} {Loc.T("eco.res")}: +${sold * gw.S.SellPrice:N0}", gold);
+                Toast.Show(Loc.T("bld.sell"), $"{sold} {Loc.T("eco.res")}: +${sold * gw.S.SellPrice:N0}", green);
             }
 
             // Laundering turns money into district resources, up to a cap.
@@ -201,9 +201,9 @@ namespace StreetsOfLS.Ui
             // The player's gang is always row and column 0, even when eliminated or landless.
             // Other gangs need at least one district.
             var gangs = gw.S.Gangs.Where(g => !g.Eliminated && gw.Map.DistrictsOf(g.Id, gw.S).Count > 0).ToList();
-            var me0 = gw.S.Find(gw.S.MyGangId);
-            if (me0 != null && !gangs.Contains(me0)) gangs.Insert(0, me0);
-            else if (me0 != null) { gangs.Remove(me0); gangs.Insert(0, me0); }
+            var myGang = gw.S.Find(gw.S.MyGangId);
+            if (myGang != null && !gangs.Contains(myGang)) gangs.Insert(0, myGang);
+            else if (myGang != null) { gangs.Remove(myGang); gangs.Insert(0, myGang); }
             if (gangs.Count == 0) return;
 
             // Header strip: the live coalition, if any.

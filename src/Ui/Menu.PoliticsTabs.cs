@@ -20,7 +20,7 @@ namespace StreetsOfLS.Ui
         private void SchemesPane(float x, float y, float w, float h)
         {
             Gfx.Rect(x, y, w, h, Theme.Surface);
-            var mine = gw.S.Find(polGang);
+            var targetGang = gw.S.Find(polGang);
             float ay = y + 18f;
 
             Label(Loc.T("sch.active"), x + 20f, ay);
@@ -61,12 +61,12 @@ namespace StreetsOfLS.Ui
 
             // the chooser
             ay += 10f;
-            // Without a gang of the player's own there is nothing to start schemes from, so the
+            // Without a rival gang picked there is nothing to aim schemes at, so the
             // chooser is skipped.
-            if (mine == null) return;
-            Label(Loc.T("sch.new") + ": " + mine.Name, x + 20f, ay);
+            if (targetGang == null) return;
+            Label(Loc.T("sch.new") + ": " + targetGang.Name, x + 20f, ay);
             ay += 28f;
-            var options = Pol.SchemeOptions(mine.Id);
+            var options = Pol.SchemeOptions(targetGang.Id);
             // Rows share the remaining height, capped at 50 each. The divisor is floored at 1 so
             // an empty list is safe. For example, 290 px left over 10 options gives 29 px rows.
             float rowH = Math.Min(50f, (y + h - ay - 10f) / Math.Max(1, options.Count));
@@ -82,7 +82,7 @@ namespace StreetsOfLS.Ui
                 // A non-null reason disables the button and replaces its label.
                 if (Ui.Button("sch.start." + o.Def.Id, x + w - 186f, ay + 4f, 160f, rowH - 14f, why ?? Loc.T("sch.start"), BtnStyle.Primary, why == null, 0.24f))
                 {
-                    Pol.StartScheme(mine.Id, o.Def.Id);
+                    Pol.StartScheme(targetGang.Id, o.Def.Id);
                 }
                 ay += rowH;
             }
@@ -233,8 +233,8 @@ namespace StreetsOfLS.Ui
                     // This value is in seconds, not minutes. For example, a 5-minute expiry with
                     // 130 s elapsed leaves 170 s, which the next line shows as 2:50. It never goes
                     // below zero.
-                    float minsLeft = Math.Max(0f, gw.S.EventExpireMinutes * 60f - (gw.S.PlayTime - p.At));
-                    Gfx.Text(string.Format("{0} {1}:{2:00}", Loc.T("ev.left"), (int)(minsLeft / 60f), (int)(minsLeft % 60f)), x + 152f, ey + 84f, 0.25f, Theme.Dim);
+                    float secsLeft = Math.Max(0f, gw.S.EventExpireMinutes * 60f - (gw.S.PlayTime - p.At));
+                    Gfx.Text(string.Format("{0} {1}:{2:00}", Loc.T("ev.left"), (int)(secsLeft / 60f), (int)(secsLeft % 60f)), x + 152f, ey + 84f, 0.25f, Theme.Dim);
                     ey += 130f;
                     ey += Gfx.Paragraph(Pol.Format(def.Body, p), x + 24f, ey, lw - 48f, 0.32f, Theme.Text) + 20f;
 

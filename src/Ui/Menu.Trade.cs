@@ -106,14 +106,14 @@ namespace StreetsOfLS.Ui
         {
             var s = Ships;
             if (s == null) return;
-            int grass = s.ContrabandUnits, value = s.LoadValue, qty = s.LoadUnits;
+            int contraband = s.ContrabandUnits, value = s.LoadValue, qty = s.LoadUnits;
             float cy = y;
             cy += Gfx.Paragraph(Loc.T("deal.desc"), x, cy, w, 0.28f, Theme.Muted) + 16;
 
             // A deal needs at least 101 contraband units. Below that the pane stops after the
             // "need" note, so no trader cards are drawn.
-            bool ready = grass >= 101;
-            Gfx.Text($"{Loc.T("deal.have")}: {grass} {Loc.T("deal.units")}", x, cy, 0.36f, ready ? Theme.Text : Theme.Accent);
+            bool ready = contraband >= 101;
+            Gfx.Text($"{Loc.T("deal.have")}: {contraband} {Loc.T("deal.units")}", x, cy, 0.36f, ready ? Theme.Text : Theme.Accent);
             cy += 40;
             if (ready)
             {
@@ -195,8 +195,8 @@ namespace StreetsOfLS.Ui
                 float px = dx + (cardW - pic) / 2;
                 float py = y + 18;
                 Gfx.Rect(px, py, pic, pic, new Col(18, 21, 28, 255));
-                var traderLocal = Portraits.Get(def.Id, def.Model, null);
-                if (traderLocal != null) Gfx.Sprite(traderLocal, traderLocal, px, py, pic, pic);
+                var portrait = Portraits.Get(def.Id, def.Model, null);
+                if (portrait != null) Gfx.Sprite(portrait, portrait, px, py, pic, pic);
                 else Gfx.TextMid("?", px + pic / 2, py + pic / 2, 0.8f, Theme.Dim, Align.Center, 4);
                 float cy = py + pic + 12;
 
@@ -291,15 +291,15 @@ namespace StreetsOfLS.Ui
                 // by the price shown.
                 case 2: BuyList(x + 34, ay, 1252, ah,
                     t.WeaponsOf(def.Id).Select(wp => ($"w{(uint)wp}", Traders.WeaponName(wp),
-                        Function_HasWeapon(wp) ? Math.Max(50, Traders.WeaponPrice(wp) / 5) : Traders.WeaponPrice(wp),
-                        Function_HasWeapon(wp) ? Loc.T("trade.ammo") : Loc.T("trade.buy"), (Func<string>)(() => t.BuyWeapon(wp)))).OrderBy(r => r.Item3).ToList(), null, null); break;
+                        PlayerHasWeapon(wp) ? Math.Max(50, Traders.WeaponPrice(wp) / 5) : Traders.WeaponPrice(wp),
+                        PlayerHasWeapon(wp) ? Loc.T("trade.ammo") : Loc.T("trade.buy"), (Func<string>)(() => t.BuyWeapon(wp)))).OrderBy(r => r.Item3).ToList(), null, null); break;
                 case 3: VehicleTab(x + 34, ay, 1252, ah); break;
             }
             // Icons are drawn last so they sit on top of the row rectangles drawn by the tabs.
             foreach (var i in icons) Icons.Draw(i.Item1, i.Item2, i.Item3, i.Item4, i.Item5);
         }
 
-        private static bool Function_HasWeapon(WeaponHash w)
+        private static bool PlayerHasWeapon(WeaponHash w)
         {
             return Function.Call<bool>(Hash.HAS_PED_GOT_WEAPON, Game.Player.Character, w, false);
         }

@@ -11,7 +11,7 @@ namespace StreetsOfLS.Ui
     public partial class Menu
     {
         /// <summary>The catalog's RP items, with the spray cans on top.</summary>
-        private void BuyRpTab(float x, float y, float w, float h, List<(string icon, float ix, float iy, float isz, float args)> icons)
+        private void BuyRpTab(float x, float y, float w, float h, List<(string icon, float ix, float iy, float isz, float alpha)> icons)
         {
             // Row tuples are (key, name, price, verb, apply); apply returns null on success or a
             // reason to show the player.
@@ -66,7 +66,7 @@ namespace StreetsOfLS.Ui
         }
 
         private void BuyList(float x, float y, float w, float h, List<(string key, string name, int price, string verb, Func<string> apply)> rows,
-            List<string> iconIds = null, List<(string icon, float ix, float iy, float isz, float args)> icons = null)
+            List<string> iconIds = null, List<(string icon, float ix, float iy, float isz, float alpha)> icons = null)
         {
             // At least one row, even when h is under 48; h=300 gives 6 rows.
             int vis = Math.Max(1, (int)(h / 48f));

@@ -309,8 +309,8 @@ namespace StreetsOfLS.Ui
             int perCol = Math.Max(1, (int)(listH / rowH));
             // Two achievements share a row, so scrolling counts rows. For example, 7 achievements
             // give 4 rows.
-            int colsTotal = (list.Count + 2 - 1) / 2;
-            Ui.Scroll(ref achScroll, colsTotal, perCol, r => "ach.row." + r, x + 36, top, w - 72, perCol * rowH);
+            int rowsTotal = (list.Count + 2 - 1) / 2;
+            Ui.Scroll(ref achScroll, rowsTotal, perCol, r => "ach.row." + r, x + 36, top, w - 72, perCol * rowH);
 
             var gold = new Col(242, 197, 17, 255);
             for (int i = 0; i < list.Count; i++)

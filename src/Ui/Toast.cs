@@ -19,15 +19,15 @@ namespace StreetsOfLS.Ui
 
         /// <param name="color">Theme.Accent when left out.</param>
         /// <param name="line">A further line under the text, in the text colour.</param>
-        /// <param name="note">
+        /// <param name="key">
         /// A key for what the toast is about: a new toast with the key of one still shown takes
         /// its place in the stack instead of stacking under it. Null always stacks.
         /// </param>
-        public static void Show(string title, string text, Col? color = null, string line = null, string note = null)
+        public static void Show(string title, string text, Col? color = null, string line = null, string key = null)
         {
             entries.RemoveAll(e => Ui.Time - e.At > Life);
-            var toast = new Entry { Title = title, Text = text, Line = line, Key = note, Color = color ?? Theme.Accent, At = Ui.Time };
-            int i = note == null ? -1 : entries.FindIndex(e => e.Key == note);
+            var toast = new Entry { Title = title, Text = text, Line = line, Key = key, Color = color ?? Theme.Accent, At = Ui.Time };
+            int i = key == null ? -1 : entries.FindIndex(e => e.Key == key);
             if (i >= 0) { entries[i] = toast; return; }
             entries.Add(toast);
             // Past Max the oldest goes.

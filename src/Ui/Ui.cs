@@ -608,8 +608,8 @@ namespace StreetsOfLS.Ui
             // gives 100.
             float th = Math.Max(24f, h * visible / count);
             float tx = x + w + 2f, tw = 14f; // generous click radius hugging the panel
-            bool th_ = Hover(tx, y, tw, h) && !Blocked;
-            if (th_ && MouseClicked) dragId = key;
+            bool barHover = Hover(tx, y, tw, h) && !Blocked;
+            if (barHover && MouseClicked) dragId = key;
             if (dragId == key && MouseHeld) // outside tw is fine: the grab is committed
             {
                 // The thumb centre follows the cursor. The max with 1 guards against a thumb as
@@ -619,7 +619,7 @@ namespace StreetsOfLS.Ui
             }
             first = Math.Max(0, Math.Min(count - visible, first));
             float ty = y + (h - th) * first / (count - visible);
-            bool hot = th_ || dragId == key;
+            bool hot = barHover || dragId == key;
             Gfx.Rect(x + w + 6f, y, hot ? 5f : 3f, h, Theme.Surface);
             Gfx.Rect(x + w + 6f, ty, hot ? 5f : 3f, th, hot ? Theme.Text : Theme.Muted);
         }
