@@ -39,7 +39,7 @@ namespace StreetsOfLS.Ui
             // margins on each side.
             float cw = 225, ch = 222;
             float gy = y + 150;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < TileCount; i++)
             {
                 // A 4×2 grid: i = 5 gives column 1 and row 1, so tx = x + 40 + 245 and ty = gy +
                 // 242.

@@ -190,9 +190,8 @@ public partial class Menu
         // grid of held items
         if (invTab == 4)
         {
-            var traderIcons = new List<(string, float, float, float, float)>();
             float mTop = ty + 54;
-            TraderCards(x + 36, mTop, 1208, (y + 860 - 36) - mTop, traderIcons);
+            TraderCards(x + 36, mTop, 1208, (y + 860 - 36) - mTop);
             return;
         }
 

@@ -174,7 +174,7 @@ namespace StreetsOfLS.Ui
             Gfx.Sound("SELECT", "HUD_FRONTEND_DEFAULT_SOUNDSET");
         }
 
-        private void TraderCards(float x, float y, float w, float h, List<(string, float, float, float, float)> icons)
+        private void TraderCards(float x, float y, float w, float h)
         {
             var traders = items.Traders;
             Tutorial.Saw("traders");

@@ -76,7 +76,7 @@ namespace StreetsOfLS.Ui
             // give centre 0.5 and width 1.
             Function.Call(Hash.DRAW_RECT,
                 (x + w / 2) / VW, (y + h / 2) / VH, w / VW, h / VH,
-                (int)c.R, (int)c.G, (int)c.B, (int)(c.A * Opacity), false);
+                c.R, c.G, c.B, (int)(c.A * Opacity), false);
         }
 
         /// <summary>1px-style frame drawn as four strips.</summary>
@@ -133,7 +133,7 @@ namespace StreetsOfLS.Ui
 
             Function.Call(Hash.SET_TEXT_FONT, font);
             Function.Call(Hash.SET_TEXT_SCALE, scale, scale);
-            Function.Call(Hash.SET_TEXT_COLOUR, (int)c.R, (int)c.G, (int)c.B, (int)(c.A * Opacity));
+            Function.Call(Hash.SET_TEXT_COLOUR, c.R, c.G, c.B, (int)(c.A * Opacity));
             if (shadow) Function.Call(Hash.SET_TEXT_DROP_SHADOW);
 
             switch (align)
