@@ -699,7 +699,7 @@ namespace StreetsOfLS
             if (string.IsNullOrEmpty(banner)) return;
             hype = 1;
             viewers += 20 + rnd.Next(40);
-            string[] eyes = { "fire", "skull", "goat", "crown", "mindblown", "hundred", "boom" };
+            string[] bannerEmo = { "fire", "skull", "goat", "crown", "mindblown", "hundred", "boom" };
             WaveOf(banner.ToUpper(), banner.ToUpper(), 0.2f, 5 + rnd.Next(4));
             int burst = 6 + rnd.Next(4) + Math.Min(6, kills / 5);
             for (int i = 0; i < burst; i++)
@@ -709,7 +709,7 @@ namespace StreetsOfLS
                 // One line in eight is swapped for the shouted banner itself. It has no User, so
                 // it gets a random name when posted.
                 if (rnd.Next(8) == 0) m = new Msg { Text = Stretch(banner.ToUpper()) + new string('!', 1 + rnd.Next(4)),
-                    Emo = eyes[rnd.Next(eyes.Length)] };
+                    Emo = bannerEmo[rnd.Next(bannerEmo.Length)] };
                 Queue(1.2f + (float)rnd.NextDouble() * 3.4f, m);
             }
             for (int i = 0; i < 20; i++) SpawnHeart();

@@ -67,23 +67,23 @@ namespace StreetsOfLS
                 Function.Call(Hash.SHAKE_GAMEPLAY_CAM, (InputArgument)"HAND_SHAKE", (InputArgument)0.5f);
 
             // Shake follows movement: a car smooths it, aiming steadies it, walking and running add sway.
-            float speed;
+            float amplitude;
             // In a car the amplitude runs from 0.35 at rest to 0.95 at speed 40 or more (20 gives
             // 0.65). Aiming gives 0.25. On foot it runs from 0.45 standing to 1.35 at speed 3,
             // then running adds 0.6 (1.95) and sprinting adds 1.4 (2.75).
             if (c.IsInVehicle())
-                speed = 0.35f + Math.Min(1f, c.CurrentVehicle.Speed / 40f) * 0.6f;
+                amplitude = 0.35f + Math.Min(1f, c.CurrentVehicle.Speed / 40f) * 0.6f;
             else if (Function.Call<bool>(Hash.IS_PLAYER_FREE_AIMING, Game.Player.Handle))
             {
-                speed = 0.25f;
+                amplitude = 0.25f;
             }
             else
             {
                 float mv = c.Speed;
-                speed = 0.45f + Math.Min(mv, 3f) / 3f * 0.9f;
-                if (c.IsSprinting) speed += 1.4f; else if (c.IsRunning) speed += 0.6f;
+                amplitude = 0.45f + Math.Min(mv, 3f) / 3f * 0.9f;
+                if (c.IsSprinting) amplitude += 1.4f; else if (c.IsRunning) amplitude += 0.6f;
             }
-            Function.Call(Hash.SET_GAMEPLAY_CAM_SHAKE_AMPLITUDE, (InputArgument)speed);
+            Function.Call(Hash.SET_GAMEPLAY_CAM_SHAKE_AMPLITUDE, (InputArgument)amplitude);
 
             // Every couple of seconds, re-apply the grade if something else cleared it.
             if (Ui.Ui.Time >= nextLook)

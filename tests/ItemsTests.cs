@@ -27,7 +27,7 @@ namespace StreetsOfLS.Tests
                 .Concat(Drops.CombatIds)
                 .Concat((string[])Private(typeof(GangPowers), "Drugs"))
                 .Concat(new[] { "spray_paint" })
-                .Concat((System.Collections.Generic.HashSet<string>)Private(typeof(Traders), "FoodUses"));
+                .Concat((System.Collections.Generic.HashSet<string>)Private(typeof(Traders), "FoodIds"));
             Assert.Empty(named.Where(id => ItemCatalog.Get(id) == null));
             Assert.True(Traders.IsFood(ItemCatalog.Get("soup4")));
             Assert.False(Traders.IsFood(ItemCatalog.Get("harmonica")));

@@ -226,22 +226,22 @@ namespace StreetsOfLS.Items
                 groundZ, false, false))
                 pos.Z = groundZ.GetResult<float>();
 
-            var d2 = new Drop { Item = item, Pos = pos, Expires = Ui.Ui.Time + Lifetime };
+            var drop = new Drop { Item = item, Pos = pos, Expires = Ui.Ui.Time + Lifetime };
             // The model is requested early so MakeProp may find it loaded. If it isn't,
             // UpdateDrops retries on every tick until the prop exists.
             Function.Call(Hash.REQUEST_MODEL, PropModel(item));
-            MakeProp(d2);
+            MakeProp(drop);
 
             var col = ItemCatalog.Color(item.Rarity);
-            d2.Blip = Function.Call<int>(Hash.ADD_BLIP_FOR_COORD, pos.X, pos.Y, pos.Z);
-            Function.Call(Hash.SET_BLIP_SCALE, d2.Blip, item.Rarity >= Rarity.Rare ? 0.65f : 0.5f);
+            drop.Blip = Function.Call<int>(Hash.ADD_BLIP_FOR_COORD, pos.X, pos.Y, pos.Z);
+            Function.Call(Hash.SET_BLIP_SCALE, drop.Blip, item.Rarity >= Rarity.Rare ? 0.65f : 0.5f);
             // The colour is packed as 0xRRGGBBAA, fully opaque. Example: (255, 128, 0) gives
             // 0xFF8000FF.
-            Function.Call(Hash.SET_BLIP_COLOUR, d2.Blip, col.R << 24 | col.G << 16 | col.B << 8 | 255);
-            Function.Call(Hash.SET_BLIP_HIDDEN_ON_LEGEND, d2.Blip, true);
-            new Blip(d2.Blip).Name = Loc.T("drop.blip");
+            Function.Call(Hash.SET_BLIP_COLOUR, drop.Blip, col.R << 24 | col.G << 16 | col.B << 8 | 255);
+            Function.Call(Hash.SET_BLIP_HIDDEN_ON_LEGEND, drop.Blip, true);
+            new Blip(drop.Blip).Name = Loc.T("drop.blip");
 
-            drops.Add(d2);
+            drops.Add(drop);
         }
 
         static int PropModel(ItemDef item)

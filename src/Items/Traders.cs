@@ -277,7 +277,7 @@ namespace StreetsOfLS.Items
             // costs 5.
             return Math.Max(5, (int)(d.Price * 1.5f * PriceFactor));
         }
-        public static bool IsFood(ItemDef d) { return d.Category == ItemCategory.Rp && FoodUses.Contains(d.Id); }
+        public static bool IsFood(ItemDef d) { return d.Category == ItemCategory.Rp && FoodIds.Contains(d.Id); }
 
         // The most of a stack you'd sell in one go - all of it, except that one
         // is kept back of an Rp item that isn't food.
@@ -380,7 +380,7 @@ namespace StreetsOfLS.Items
             Save();
         }
 
-        static readonly HashSet<string> FoodUses = new HashSet<string>
+        static readonly HashSet<string> FoodIds = new HashSet<string>
             { "noodles_angel", "noodles_instant", "soup1", "soup2", "soup3", "soup4", "soup5", "pills", "bogmeals", "fog" };
 
         // Buy one Rp item off him.

@@ -110,20 +110,20 @@ namespace StreetsOfLS.Jobs
                         s.Victim.IsInvincible = false;
                         Function.Call(Hash.TASK_WANDER_STANDARD, s.Victim, 10f, 10);
                     }
-                    Gfx_Ok();
+                    PlayCheckpointSound();
                 }
             }
-            int out_ = sites.Count(s => s.Out);
-            Objective = Loc.T("job.firefighter.put") + ": " + out_ + "/" + sites.Count;
+            int putOut = sites.Count(s => s.Out);
+            Objective = Loc.T("job.firefighter.put") + ": " + putOut + "/" + sites.Count;
             Detail = null;
-            if (out_ < sites.Count) return;
+            if (putOut < sites.Count) return;
             LevelDone(50 * Level * Level);
             ClearFires();
             EndsAt = 0f;
             nextLevelAt = Ui.Ui.Time + 4f;
         }
 
-        static void Gfx_Ok()
+        static void PlayCheckpointSound()
         {
             Gfx.Sound("CHECKPOINT_NORMAL", "HUD_MINI_GAME_SOUNDSET");
         }

@@ -149,7 +149,7 @@ namespace StreetsOfLS.Jobs
                         // client is gone.
                         girl.IsInvincible = true;
                         stage = Stage.Trouble;
-                        Toast.Show(Title, Loc.T("job.pimp.trouble"), Theme_Accent());
+                        Toast.Show(Title, Loc.T("job.pimp.trouble"), Theme.Accent);
                     }
                     else if (left <= 0f)
                     {
@@ -184,8 +184,6 @@ namespace StreetsOfLS.Jobs
                     break;
             }
         }
-
-        private static Col Theme_Accent() => Theme.Accent;
 
         private void BackToCar(Vehicle car)
         {

@@ -4,7 +4,6 @@ using GTA.Math;
 using GTA.Native;
 using StreetsOfLS.Core;
 using StreetsOfLS.Ui;
-using TSA = GTA.StringHash;
 
 namespace StreetsOfLS.Jobs
 {
@@ -411,7 +410,7 @@ namespace StreetsOfLS.Jobs
             if (v == null || !v.Exists()) return false;
             var h = (int)v.Model.Hash;
             // An empty model list returns false.
-            foreach (var m in models) if ((int)TSA.AtStringHash(m) == h) return true;
+            foreach (var m in models) if ((int)StringHash.AtStringHash(m) == h) return true;
             return false;
         }
 

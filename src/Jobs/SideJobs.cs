@@ -231,25 +231,25 @@ namespace StreetsOfLS.Jobs
                 Vector3 v = node.GetResult<Vector3>();
                 if (v.DistanceTo(p.Position) < 60f) { spot = v; h = heading.GetResult<float>(); }
             }
-            Vehicle v1 = null;
+            Vehicle car = null;
             // Models are tried in random order, and ones that are unknown or fail to load are
             // skipped. The first vehicle that exists wins. If none spawn, nothing is shown.
             foreach (var name in job.OwnVehicles.OrderBy(_ => rnd.Next()))
             {
                 var m = new Model(name);
                 if (!Spawn.Known(m) || !Spawn.Load(m)) continue;
-                v1 = Spawn.Vehicle(m, spot + new Vector3(0f, 0f, 0.5f), h);
+                car = Spawn.Vehicle(m, spot + new Vector3(0f, 0f, 0.5f), h);
                 m.MarkAsNoLongerNeeded();
-                if (v1 != null && v1.Exists()) break;
+                if (car != null && car.Exists()) break;
             }
-            if (v1 == null) return;
-            Function.Call((Hash)0x49733E92263139D1, v1, 5f);
-            if (job.Id == "pimp") Function.Call(Hash.SET_VEHICLE_CUSTOM_PRIMARY_COLOUR, v1, 120, 30, 160);
-            v1.AddBlip();
-            if (v1.AttachedBlip != null) { v1.AttachedBlip.Color = BlipColor.Blue; v1.AttachedBlip.Name = job.Title; }
+            if (car == null) return;
+            Function.Call((Hash)0x49733E92263139D1, car, 5f);
+            if (job.Id == "pimp") Function.Call(Hash.SET_VEHICLE_CUSTOM_PRIMARY_COLOUR, car, 120, 30, 160);
+            car.AddBlip();
+            if (car.AttachedBlip != null) { car.AttachedBlip.Color = BlipColor.Blue; car.AttachedBlip.Name = job.Title; }
             // The car is handed back to the game after spawning, so it is not kept persistent.
-            v1.MarkAsNoLongerNeeded();
-            Toast.Show(job.Title, v1.DisplayName ?? "", new Col(80, 160, 255), Loc.T("job.ownvehicle"));
+            car.MarkAsNoLongerNeeded();
+            Toast.Show(job.Title, car.DisplayName ?? "", new Col(80, 160, 255), Loc.T("job.ownvehicle"));
         }
 
         // ----------------------------------------------------------- běh

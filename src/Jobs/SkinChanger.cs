@@ -165,13 +165,13 @@ namespace StreetsOfLS.Jobs
             {
                 switching = false;
 
-                string now = StoryKeyOf(p);
+                string storyKey = StoryKeyOf(p);
                 // After a character switch, a skin that was on is turned off, and the new
                 // character becomes the one to return to.
-                if (data.Enabled && now != null)
+                if (data.Enabled && storyKey != null)
                 {
                     data.Enabled = false;
-                    data.Base = now;
+                    data.Base = storyKey;
                     Save();
                     Toast.Show(Loc.T("skin.title"), Loc.T("skin.off.switch"), Theme.Accent);
                 }

@@ -370,13 +370,13 @@ namespace StreetsOfLS.Property
         };
 
         /// <summary>
-        /// Argument order: type, origin X/Y/Z, heading, meta, base origin X/Y/Z, base heading, then
-        /// the last value. It exists only to keep the table above on one line per row.
+        /// Argument order: type, origin X/Y/Z, heading, base type, base origin X/Y/Z, base heading, then
+        /// meta. It exists only to keep the table above on one line per row.
         /// </summary>
         private static InteriorDef D(int t, float x, float y, float z,
-            float h, int meta, float bx, float by, float bz, float bh, int vert)
-            => new InteriorDef(t, new Vector3(x, y, z), h, meta,
-                new Vector3(bx, by, bz), bh, vert);
+            float h, int baseType, float bx, float by, float bz, float bh, int meta)
+            => new InteriorDef(t, new Vector3(x, y, z), h, baseType,
+                new Vector3(bx, by, bz), bh, meta);
 
         /// <summary>
         /// The first entry is the fallback for Garage, so keep it first. In every entry the leading

@@ -65,8 +65,8 @@ namespace StreetsOfLS.Property
                     if (door == null) return false;
                     // H at an apartment door with a garage goes straight into the garage on foot;
                     // any other H outside is not used.
-                    bool stash = key == Keys.H && kind == DoorKind.Apartment && door.GarageSize > 0;
-                    if (key == Keys.H && !stash) return false;
+                    bool toGarage = key == Keys.H && kind == DoorKind.Apartment && door.GarageSize > 0;
+                    if (key == Keys.H && !toGarage) return false;
                     // Entry is refused while wanted, but the key still counts as used.
                     if (Game.Player.WantedLevel > 0)
                     {
@@ -74,7 +74,7 @@ namespace StreetsOfLS.Property
                         return true;
                     }
                     if (kind == DoorKind.Drive) ParkAndEnter(player, door);
-                    else if (kind == DoorKind.GarageWalk || stash) EnterGarage(door, null);
+                    else if (kind == DoorKind.GarageWalk || toGarage) EnterGarage(door, null);
                     else EnterApartment(door);
                     return true;
                 case Where.Apartment:
