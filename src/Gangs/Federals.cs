@@ -417,8 +417,8 @@ namespace StreetsOfLS.Gangs
             blipRed = !blipRed;
             // Colours are RGBA ints. 0xD82020FF is above int.MaxValue, so it needs an unchecked
             // cast.
-            int sec = blipRed ? unchecked((int)0xD82020FF) : 0x2050E0FF;
-            foreach (int b in areaBlips) Function.Call(Hash.SET_BLIP_COLOUR, b, sec);
+            int colour = blipRed ? unchecked((int)0xD82020FF) : 0x2050E0FF;
+            foreach (int b in areaBlips) Function.Call(Hash.SET_BLIP_COLOUR, b, colour);
         }
 
         /// <summary>

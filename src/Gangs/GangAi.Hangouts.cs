@@ -199,16 +199,16 @@ namespace StreetsOfLS.Gangs
             Function.Call(Hash.SET_PED_INTO_VEHICLE, h.Dj.Ped, car, -1);
             Radio(h);
             // The gathering point is 3.2 m off the car's right side.
-            Vector3 griot = car.Position + car.RightVector * 3.2f;
+            Vector3 gather = car.Position + car.RightVector * 3.2f;
             for (int i = 0; i < crowd; i++)
             {
                 Member m = free[i];
                 // Angles run from 0.15π to 0.85π, a half arc on the car side of the point. With 3
                 // in the crowd: 0.15π, 0.5π, 0.85π.
                 double ang = Math.PI * (0.15 + 0.7 * i / Math.Max(1, crowd - 1));
-                Vector3 at = griot + car.ForwardVector * (float)Math.Cos(ang) * 2.6f
+                Vector3 at = gather + car.ForwardVector * (float)Math.Cos(ang) * 2.6f
                     + car.RightVector * (float)Math.Sin(ang) * 1.6f;
-                Place(m, at, griot);
+                Place(m, at, gather);
                 h.Crowd.Add(m);
             }
             // The first crowd member gets no scenario; the loop below starts at 1.

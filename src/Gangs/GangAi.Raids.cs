@@ -286,11 +286,11 @@ namespace StreetsOfLS.Gangs
                 }
 
                 // The nearest car without a driver gets one; otherwise he rides along.
-                var driver = (car.Driver == null || !car.Driver.Exists() || car.Driver == c)
+                var seat = (car.Driver == null || !car.Driver.Exists() || car.Driver == c)
                     ? -1
                     : 0; // -1 = driver's seat, 0 = front passenger
                 if (!c.IsInVehicle(car))
-                    Function.Call(Hash.TASK_ENTER_VEHICLE, c, car, 20000, driver, 2f, 1, 0);
+                    Function.Call(Hash.TASK_ENTER_VEHICLE, c, car, 20000, seat, 2f, 1, 0);
             }
         }
 

@@ -83,9 +83,9 @@ namespace StreetsOfLS.Gangs
             s.Total = fighters;
             // Total starts as the district's full fighter count; in a war it is capped by the raid
             // count.
-            var savageWar = gw.Wars.WarIn(s.District);
+            var war = gw.Wars.WarIn(s.District);
             // War mode: the owning gang answers with only part of its strength.
-            if (savageWar != null)
+            if (war != null)
             {
                 s.WarMode = true;
                 s.Total = Math.Min(fighters, Difficulty.RaidCount(rnd));
@@ -93,12 +93,12 @@ namespace StreetsOfLS.Gangs
             var gang = S.Find(s.GangId);
             // Parked vehicles appear only outside a war and only for a gang with vehicles:
             // rnd.Next(1, 4) gives 1 to 3.
-            s.VehiclesToPark = gang != null && gang.Vehicles.Count > 0 && savageWar == null
+            s.VehiclesToPark = gang != null && gang.Vehicles.Count > 0 && war == null
                 ? rnd.Next(1, 4) : 0;
             // PatrolCars is clamped to 0..4, so rnd.Next(1, patrol + 1) gives 1..patrol. For
             // example, 7 gives 1 to 4 and 0 gives none.
             int patrol = Math.Max(0, Math.Min(4, S.PatrolCars));
-            s.PatrolsToSpawn = gang != null && gang.Vehicles.Count > 0 && savageWar == null && patrol > 0
+            s.PatrolsToSpawn = gang != null && gang.Vehicles.Count > 0 && war == null && patrol > 0
                 ? rnd.Next(1, patrol + 1) : 0;
             float area = s.Zones.Sum(z => z.Area);
             // Every fighter gets an area-weighted point up front. Sessions are keyed by district,
@@ -109,7 +109,7 @@ namespace StreetsOfLS.Gangs
             SetAttitude(s.GangId, s.GangId == S.MyGangId ? Relationship.Respect : Relationship.Neutral);
             // When the player's gang is the attacker, the defenders are hostile from the first
             // spawn.
-            if (savageWar != null && savageWar.Attacker == S.MyGangId) GoHostile(s);
+            if (war != null && war.Attacker == S.MyGangId) GoHostile(s);
             Log.Write($"District {s.District} ({s.GangId}): {s.Total} members, {s.Zones.Count} zones.");
             return s;
         }

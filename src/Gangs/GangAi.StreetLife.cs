@@ -391,12 +391,12 @@ namespace StreetsOfLS.Gangs
             nextRaidRoll = now + 60f;
             if (S.PoliceRaidChance <= 0 || s.Alert != Alert.Calm || s.WarMode || Busy())
                 return;
-            double minutes = 10.0;
+            double rolls = 10.0;
             // Turns the chance within ten rolls into a per-roll chance: 1 - (1 - p)^(1/10). For
             // PoliceRaidChance 30 that is 1 - 0.7^0.1, about 3.5% a minute. The cap at 99 keeps a
             // single roll from ever being certain.
-            double hourly = 1.0 - Math.Pow(1.0 - Math.Min(99, S.PoliceRaidChance) / 100.0, 1.0 / minutes);
-            if (rnd.NextDouble() < hourly)
+            double perRoll = 1.0 - Math.Pow(1.0 - Math.Min(99, S.PoliceRaidChance) / 100.0, 1.0 / rolls);
+            if (rnd.NextDouble() < perRoll)
                 StartRaid(s, player, false);
         }
 
@@ -426,10 +426,10 @@ namespace StreetsOfLS.Gangs
 
             Raid r = new Raid { S = s, Target = anchor.Ped.Position, StartedAt = Ui.Ui.Time, StageAt = Ui.Ui.Time };
             // Countryside raids come in sheriff cruisers, city raids in police cars.
-            bool cw = GTA.Native.Function.Call<int>(Hash.GET_HASH_OF_MAP_AREA_AT_COORDS, r.Target.X, r.Target.Y, r.Target.Z)
+            bool countryside = GTA.Native.Function.Call<int>(Hash.GET_HASH_OF_MAP_AREA_AT_COORDS, r.Target.X, r.Target.Y, r.Target.Z)
                 == GTA.Game.GenerateHash("countryside");
-            string[] carModels = cw ? SheriffCars : CopCars;
-            string cop = cw ? "s_m_y_sheriff_01" : "s_m_y_cop_01";
+            string[] carModels = countryside ? SheriffCars : CopCars;
+            string cop = countryside ? "s_m_y_sheriff_01" : "s_m_y_cop_01";
             for (int u = 0; u < 2; u++)
             {
                 Vector3 at; float heading;
@@ -514,11 +514,11 @@ namespace StreetsOfLS.Gangs
             {
                 double a = rnd.NextDouble() * Math.PI * 2.0;
                 float d = min + (float)rnd.NextDouble() * spread;
-                Vector3 km = from + new Vector3((float)Math.Cos(a) * d, (float)Math.Sin(a) * d, 0f);
+                Vector3 probe = from + new Vector3((float)Math.Cos(a) * d, (float)Math.Sin(a) * d, 0f);
                 OutputArgument node = new OutputArgument();
                 OutputArgument head = new OutputArgument();
                 // Up to 16 random bearings are tried before the unit is given up.
-                if (!Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, km.X, km.Y, km.Z, node, head, 1, 3f, 0f))
+                if (!Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, probe.X, probe.Y, probe.Z, node, head, 1, 3f, 0f))
                     continue;
                 Vector3 p = node.GetResult<Vector3>();
                 if (hidden && Function.Call<bool>(Hash.IS_SPHERE_VISIBLE, p.X, p.Y, p.Z, 4f))

@@ -177,7 +177,7 @@ namespace StreetsOfLS.Gangs
             if (Ui.Ui.Time < nextWarBlips) return;
             // The colour flips at each beat, so one full on-off cycle takes two beats.
             nextWarBlips = Ui.Ui.Time + 0.4f;       // ~0.8s cycle
-            WarPhaseBlue = !WarPhaseBlue;
+            WarPhaseRed = !WarPhaseRed;
 
             foreach (var s in sessions.Values)
             {
@@ -187,8 +187,8 @@ namespace StreetsOfLS.Gangs
 
             foreach (var sq in squads)
             {
-                bool warBlue = sq.GangId != S.MyGangId && (sq.HostileToPlayer || sq.TargetGang == S.MyGangId);
-                foreach (var m in sq.Members) if (!m.Dead) Flash(m, warBlue);
+                bool warRed = sq.GangId != S.MyGangId && (sq.HostileToPlayer || sq.TargetGang == S.MyGangId);
+                foreach (var m in sq.Members) if (!m.Dead) Flash(m, warRed);
             }
 
             // Drop flashers that are gone; repaint the rest for this phase.
@@ -199,18 +199,18 @@ namespace StreetsOfLS.Gangs
                 // removes.
                 if (m.Dead || m.Blip == null || m.Ped == null || !m.Ped.Exists() || m.Ped.IsDead)
                     Flashers.RemoveAt(i);
-                else Paint(m, WarPhaseBlue);
+                else Paint(m, WarPhaseRed);
             }
         }
 
-        /// <summary>Repaint a stored blip. The <c>ShownBlue</c> guard avoids redundant native writes; a
+        /// <summary>Repaint a stored blip. The <c>ShownRed</c> guard avoids redundant native writes; a
         /// red phase, or a member without a gang colour, is painted plain red, otherwise the gang colour.</summary>
         static void Paint(Member m, bool red)
         {
             // Flash(m, false) runs for every calm member on every beat, so this guard keeps those
             // repeated calls from writing to the native each time.
-            if (m.Blip == null || m.ShownBlue == red) return;
-            m.ShownBlue = red;
+            if (m.Blip == null || m.ShownRed == red) return;
+            m.ShownRed = red;
             // The gang colour is shifted up one byte and the low byte is set to 0xFF; for example,
             // 0xFF4655 becomes 0xFF4655FF.
             if (!red && m.Rgb >= 0)
@@ -237,7 +237,7 @@ namespace StreetsOfLS.Gangs
             // A member only ever gets one blip, so a member who already has one, friendly or
             // enemy, keeps its old colour and name.
             if (m.Blip != null || m.Ped == null || !m.Ped.Exists()) return;
-            m.Flashing = false; m.ShownBlue = false;
+            m.Flashing = false; m.ShownRed = false;
             // Here -1 means there is no gang colour, and Paint then falls back to plain red.
             m.Rgb = gang != null ? gang.Color : -1;
             m.Blip = m.Ped.AddBlip();

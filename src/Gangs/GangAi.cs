@@ -48,7 +48,7 @@ namespace StreetsOfLS.Gangs
         private float nextSettle;
         private Ped heavyCarrier;
         private float nextWarBlips;
-        internal static bool WarPhaseBlue;
+        internal static bool WarPhaseRed;
         private const int SafePavement = 28, SafeAny = 24;
         private const float MaxAboveStreet = 4f;
         private const float EmptyCaptureSeconds = 10f;

@@ -737,7 +737,7 @@ namespace StreetsOfLS.Gangs
             // For a heading h in degrees this is the unit vector the heading points along (h = 0
             // gives (0, 1, 0), h = 90 gives (-1, 0, 0)). Subtracting it 9, 18 and 27 m therefore
             // lines the escort cars up behind the limo on the same road.
-            Vector3 right = new Vector3((float)-Math.Sin(head * Math.PI / 180.0), (float)Math.Cos(head * Math.PI / 180.0), 0f);
+            Vector3 forward = new Vector3((float)-Math.Sin(head * Math.PI / 180.0), (float)Math.Cos(head * Math.PI / 180.0), 0f);
             // the director's car is a stretch limo, the three following cars the gang's own
             Vehicle limo = PaintedVehicle("stretch", pos, head, g);
             if (limo == null) return Loc.T("pw.fail");
@@ -752,7 +752,7 @@ namespace StreetsOfLS.Gangs
 
             for (int n = 1; n <= 3; n++)
             {
-                Ride car = gw.Ai.SpawnRide(g, pos - right * (9f * n), head, 2);
+                Ride car = gw.Ai.SpawnRide(g, pos - forward * (9f * n), head, 2);
                 // A failed escort is skipped, and the motorcade runs with fewer cars.
                 if (car == null) continue;
                 job.Cars.Add(car.Vehicle);
@@ -924,10 +924,10 @@ namespace StreetsOfLS.Gangs
                 // A setting below 100 still pays a cut of 100.
                 int cut = Math.Max(100, S.StashCash);
                 // With no gang picked the count is 0, which still yields the 10-cut floor.
-                int dist = string.IsNullOrEmpty(S.MyGangId) ? 0 : gw.Map.DistrictsOf(S.MyGangId, S).Count;
+                int districts = string.IsNullOrEmpty(S.MyGangId) ? 0 : gw.Map.DistrictsOf(S.MyGangId, S).Count;
                 // The payout is the cut times the districts held, clamped to between 10 and 75
                 // cuts. With a cut of 500: no districts pays 5,000, 30 pay 15,000, 100 pay 37,500.
-                return Math.Max(cut * 10, Math.Min(cut * 75, cut * dist));
+                return Math.Max(cut * 10, Math.Min(cut * 75, cut * districts));
             }
         }
 
@@ -997,8 +997,8 @@ namespace StreetsOfLS.Gangs
                 if (z.X2 - z.X1 > 10f && z.Y2 - z.Y1 > 10f) live.Add(z);
             }
             if (live.Count == 0) live = zones;
-            Session gang = gw.Ai.SessionFor(district);
-            var targets = gang != null ? gang.Members.Where(m => !m.Dead && m.Ped.Exists()).Select(m => m.Ped).ToList() : new List<Ped>();
+            Session session = gw.Ai.SessionFor(district);
+            var targets = session != null ? session.Members.Where(m => !m.Dead && m.Ped.Exists()).Select(m => m.Ped).ToList() : new List<Ped>();
             // The total area lets a zone be picked with probability proportional to its size.
             float area = live.Sum(z => Math.Abs((z.X2 - z.X1) * (z.Y2 - z.Y1)));
             OutputArgument gz = new OutputArgument();
@@ -1137,7 +1137,7 @@ namespace StreetsOfLS.Gangs
             if (!RoadSpot(p, 130f, 230f, out pos, out head)) return Loc.T("pw.noroad");
             // This is the heading vector negated, so it points backwards along the road (h = 0
             // gives (0, -1, 0)). The trucks start 12 and 24 m behind the tank.
-            Vector3 right = -new Vector3((float)-Math.Sin(head * Math.PI / 180.0), (float)Math.Cos(head * Math.PI / 180.0), 0f);
+            Vector3 back = -new Vector3((float)-Math.Sin(head * Math.PI / 180.0), (float)Math.Cos(head * Math.PI / 180.0), 0f);
             // The column gets 120 s before it is teleported to the player.
             var job = new Job { Kind = "army", StageAt = UI.Time, Deadline = UI.Time + 120f };
             // the tank with one crewman, then two trucks with the soldiers
@@ -1152,7 +1152,7 @@ namespace StreetsOfLS.Gangs
             // Trucks carrying four soldiers or fewer use the smaller model.
             int men = Math.Max(1, S.ArmySoldiers);
             for (int n = 1; n <= 2; n++)
-                ArmyVehicle(men <= 4 ? "crusader" : "barracks", pos + right * (12f * n), head, job, men, mine, false);
+                ArmyVehicle(men <= 4 ? "crusader" : "barracks", pos + back * (12f * n), head, job, men, mine, false);
             job.Car = apc;
             jobs.Add(job);
             Toast.Show(Loc.T("pw.army"), mine.Name, new Col(130, 170, 90, 255), job.Peds.Count + " " + Loc.T("pw.army.men") + " - " + Loc.T("pw.onway"));

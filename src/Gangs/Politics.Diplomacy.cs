@@ -68,12 +68,12 @@ namespace StreetsOfLS.Gangs
             if (HasEffect(g, "hook") && new[] { "truce", "nap", "alliance", "joint", "borrow", "demand", "vassal", "liege", "swap", "business", "sellinfo" }.Contains(action)) return 100;        // who is on a hook has no choice
             int op = Opinion(g, Mine), edge = StrengthEdge(g);
             // Example truce: opinion 20, edge 10, authority 40, no envoy: 25 + 10 + 6 + 10 = 51.
-            float notStrong = Authority / 4f;
+            float authorityBonus = Authority / 4f;
             float skill = CouncilSkill("envoy") * 3;
             switch (action)
             {
                 case "truce":
-                    float tr = 25 + op / 2f + edge * 0.6f + notStrong + skill;
+                    float tr = 25 + op / 2f + edge * 0.6f + authorityBonus + skill;
                     if (HasTrait(g, "coward")) tr += 25;
                     if (HasTrait(g, "hothead")) tr -= 30;
                     if (HasTrait(g, "merciful")) tr += 15;
@@ -81,7 +81,7 @@ namespace StreetsOfLS.Gangs
                     if (HasTrait(g, "proud") || HasTrait(g, "bold")) tr -= 10;
                     return Math.Max(5, Math.Min(95, (int)Math.Round(tr)));
                 case "nap":
-                    float nap = 35 + op / 2f + edge * 0.3f + notStrong + skill;
+                    float nap = 35 + op / 2f + edge * 0.3f + authorityBonus + skill;
                     if (HasTrait(g, "coward") || HasTrait(g, "diplomat")) nap += 12;
                     if (HasTrait(g, "hothead") || HasTrait(g, "ambitious")) nap -= 15;
                     if (HasTrait(g, "oldschool")) nap += 10;
@@ -89,7 +89,7 @@ namespace StreetsOfLS.Gangs
                 case "alliance":
                     // Alliance chance starts from the distance to AllianceOpinion, not from
                     // opinion itself.
-                    float al = 20 + (op - S.AllianceOpinion) + notStrong + skill;
+                    float al = 20 + (op - S.AllianceOpinion) + authorityBonus + skill;
                     if (HasTrait(g, "diplomat")) al += 15;
                     if (HasTrait(g, "honest")) al += 10;
                     if (HasTrait(g, "paranoid")) al -= 25;
@@ -108,7 +108,7 @@ namespace StreetsOfLS.Gangs
                     if (HasTrait(g, "coward")) bo -= 15;
                     return Math.Max(5, Math.Min(95, (int)Math.Round(bo)));
                 case "demand":
-                    float de = edge * 1.5f + notStrong / 2f;
+                    float de = edge * 1.5f + authorityBonus / 2f;
                     if (HasTrait(g, "coward")) de += 25;
                     if (HasTrait(g, "calculating") && edge > 0) de += 10;
                     if (HasTrait(g, "proud")) de -= 35;
@@ -120,7 +120,7 @@ namespace StreetsOfLS.Gangs
                     if (HasTrait(g, "ambitious")) va += 10;
                     return Math.Max(5, Math.Min(95, (int)Math.Round(va)));
                 case "liege":
-                    float li = -15 + edge * 1.5f + op / 3f + notStrong / 2f;
+                    float li = -15 + edge * 1.5f + op / 3f + authorityBonus / 2f;
                     if (HasTrait(g, "coward")) li += 25;
                     if (HasTrait(g, "proud")) li -= 40;
                     if (HasTrait(g, "ambitious")) li -= 20;

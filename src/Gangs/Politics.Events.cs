@@ -295,8 +295,8 @@ namespace StreetsOfLS.Gangs
         private string Token(string t, PendingEvent pe, bool apply)
         {
             string g = pe.Gang, g2 = pe.Gang2;
-            // g2name holds the first gang's name and x the second's.
-            string g2name = S.Find(g)?.Name ?? "?", x = g2 == null ? "?" : (S.Find(g2)?.Name ?? "?");
+            // gName holds the first gang's name and g2Name the second's.
+            string gName = S.Find(g)?.Name ?? "?", g2Name = g2 == null ? "?" : (S.Find(g2)?.Name ?? "?");
             string ev = Format(EventById(pe.Id)?.Title ?? "event", pe);
             int op = t.IndexOfAny(new[] { '+', '-' });
             // A numeric token needs a key before the sign and no ':'. Everything else is parsed as
@@ -311,7 +311,7 @@ namespace StreetsOfLS.Gangs
                         return Loc.T("fx.res") + " " + Signed(n);
                     case "gres":
                         if (apply) { if (n > 0) Map.GiveResources(g, n, S); else Map.DrainResources(g, -n, S); }
-                        return Loc.T("fx.res") + " " + g2name + " " + Signed(n);
+                        return Loc.T("fx.res") + " " + gName + " " + Signed(n);
                     case "dist":
                         if (apply && pe.District != 0) Map.AdjustResources(pe.District, n, true);
                         return (pe.District != 0 ? Map.AreaName(pe.District) : "?") + " " + Signed(n);
@@ -319,16 +319,16 @@ namespace StreetsOfLS.Gangs
                         // The reason is the event title, so repeats of one event stack in a single
                         // mod.
                         if (apply) AddOpinion(g, Mine, ev, n, 3);
-                        return Loc.T("fx.op") + " " + g2name + " " + Signed(n);
+                        return Loc.T("fx.op") + " " + gName + " " + Signed(n);
                     case "op2":
                         if (apply && g2 != null) AddOpinion(g2, Mine, ev, n, 3);
-                        return Loc.T("fx.op") + " " + x + " " + Signed(n);
+                        return Loc.T("fx.op") + " " + g2Name + " " + Signed(n);
                     case "opall":
                         if (apply) AddOpinionAll(Mine, ev, n, 3);
                         return Loc.T("fx.opall") + " " + Signed(n);
                     case "opgg2":
                         if (apply && g2 != null) { AddOpinion(g, g2, ev, n, 3); AddOpinion(g2, g, ev, n, 3); }
-                        return g2name + " / " + x + " " + Signed(n);
+                        return gName + " / " + g2Name + " " + Signed(n);
                     case "auth":
                         if (apply) AddAuthority(n);
                         return Loc.T("fx.auth") + " " + Signed(n);
@@ -358,9 +358,9 @@ namespace StreetsOfLS.Gangs
             switch (a[0])
             {
                 case "need": return "";
-                case "war": if (apply) gw.Wars.StartWar(g, Mine); return Loc.T("fx.war") + " " + g2name;
-                case "war2": if (apply && g2 != null) gw.Wars.StartWar(g2, g); return x + " > " + g2name;
-                case "attack": if (apply) gw.Wars.StartWar(Mine, g); return Loc.T("fx.attack") + " " + g2name;
+                case "war": if (apply) gw.Wars.StartWar(g, Mine); return Loc.T("fx.war") + " " + gName;
+                case "war2": if (apply && g2 != null) gw.Wars.StartWar(g2, g); return g2Name + " > " + gName;
+                case "attack": if (apply) gw.Wars.StartWar(Mine, g); return Loc.T("fx.attack") + " " + gName;
                 // A missing duration gives 0, which AddPact treats as open-ended.
                 case "truce": if (apply && PactOf(Mine, g, "truce") == null) AddPact("truce", Mine, g, p); return Loc.T("dip.truce") + " " + p.ToString("0") + " " + Loc.T("set.min");
                 case "nap": if (apply && PactOf(Mine, g, "nap") == null) AddPact("nap", Mine, g, p); return Loc.T("dip.nap") + " " + p.ToString("0") + " " + Loc.T("set.min");
@@ -370,9 +370,9 @@ namespace StreetsOfLS.Gangs
                     var l = LeaderOf(g);
                     // The new trait replaces any that clash with it.
                     if (apply && l != null && a.Length > 1) { l.Traits.RemoveAll(tr => Traits.Clashes(tr, a[1])); l.Traits.Add(a[1]); }
-                    return g2name + ": " + Loc.T("tr." + (a.Length > 1 ? a[1] : ""));
-                case "newleader": if (apply) NewLeader(g, "pol.newleader.event"); return Loc.T("fx.newleader") + " " + g2name;
-                case "newleader2": if (apply && g2 != null) NewLeader(g2, "pol.newleader.event"); return Loc.T("fx.newleader") + " " + x;
+                    return gName + ": " + Loc.T("tr." + (a.Length > 1 ? a[1] : ""));
+                case "newleader": if (apply) NewLeader(g, "pol.newleader.event"); return Loc.T("fx.newleader") + " " + gName;
+                case "newleader2": if (apply && g2 != null) NewLeader(g2, "pol.newleader.event"); return Loc.T("fx.newleader") + " " + g2Name;
                 case "peff":
                     // Defaults are 30 minutes and value 0.
                     int pd = a.Length > 2 && int.TryParse(a[2], out var pd2) ? pd2 : 30;
@@ -382,10 +382,10 @@ namespace StreetsOfLS.Gangs
                 case "geff":
                     int ed = a.Length > 2 && int.TryParse(a[2], out var ed2) ? ed2 : 30;
                     if (apply) AddEffect(g, a[1], ed);
-                    return g2name + ": " + Loc.T("eff." + a[1]);
+                    return gName + ": " + Loc.T("eff." + a[1]);
                 case "prisoner":
                     if (apply) D.Prisoners.Add(new Prisoner { Gang = g, Name = Traits.Name(rnd, g) });
-                    return Loc.T("fx.prisoner") + " (" + g2name + ")";
+                    return Loc.T("fx.prisoner") + " (" + gName + ")";
                 case "freeprisoner":
                     var fp = D.Prisoners.FirstOrDefault(pr => pr.Gang == g);
                     if (apply && fp != null) D.Prisoners.Remove(fp);

@@ -395,9 +395,9 @@ namespace StreetsOfLS.Gangs
         {
             // Goes to the target's richest district. The spot has height 0 until the player is
             // near.
-            var mine = Map.DistrictsOf(gang, S);
-            if (mine.Count == 0) return;
-            int d = mine.OrderByDescending(Map.Resources).First();
+            var districts = Map.DistrictsOf(gang, S);
+            if (districts.Count == 0) return;
+            int d = districts.OrderByDescending(Map.Resources).First();
             Vector2 c = Map.DistrictCenter(d);
             AbortMission();
             var a = new AssassinationState

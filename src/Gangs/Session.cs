@@ -56,7 +56,7 @@ namespace StreetsOfLS.Gangs
         public Ped Ped;
         public Blip Blip;
         public bool Flashing;
-        public bool ShownBlue;
+        public bool ShownRed;
         public string FriendId;      // worker id, or null
         public bool Provoker;
         public float NextTargetCheck;

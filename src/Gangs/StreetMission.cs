@@ -211,8 +211,8 @@ namespace StreetsOfLS.Gangs
             {
                 double a = rnd.NextDouble() * Math.PI * 2;
                 float r = minR + (float)rnd.NextDouble() * (maxR - minR);
-                Vector3 try2 = p.Position + new Vector3((float)Math.Cos(a) * r, (float)Math.Sin(a) * r, 0);
-                Vector3 gz = GangAi.FindGround(new Vector2(try2.X, try2.Y), p.Position.Z);
+                Vector3 probe = p.Position + new Vector3((float)Math.Cos(a) * r, (float)Math.Sin(a) * r, 0);
+                Vector3 gz = GangAi.FindGround(new Vector2(probe.X, probe.Y), p.Position.Z);
                 // Rejects points where no ground was found and points more than 40 m above or
                 // below the player.
                 if (gz == Vector3.Zero || Math.Abs(gz.Z - p.Position.Z) > 40f) continue;
@@ -447,13 +447,13 @@ namespace StreetsOfLS.Gangs
 
                 case Kind.Ambush:
                     // They take you somewhere private to set up a meet.
-                    double ia = rnd.NextDouble() * Math.PI * 2;
+                    double angle = rnd.NextDouble() * Math.PI * 2;
                     // A point 40 m from the stranger in a random direction. With no ground there,
                     // they stay where they are.
-                    Vector3 isp = stranger.Position + new Vector3((float)Math.Cos(ia) * 40f,
-                        (float)Math.Sin(ia) * 40f, 0);
-                    Vector3 igz = GangAi.FindGround(new Vector2(isp.X, isp.Y), stranger.Position.Z);
-                    dest = igz != Vector3.Zero ? igz : stranger.Position;
+                    Vector3 probe = stranger.Position + new Vector3((float)Math.Cos(angle) * 40f,
+                        (float)Math.Sin(angle) * 40f, 0);
+                    Vector3 ground = GangAi.FindGround(new Vector2(probe.X, probe.Y), stranger.Position.Z);
+                    dest = ground != Vector3.Zero ? ground : stranger.Position;
                     Function.Call(Hash.TASK_GO_TO_COORD_ANY_MEANS, stranger, dest.X, dest.Y, dest.Z, 1f, 0, false, 786603, 0f);
                     RouteTo(stranger, 5, first);
                     ambushed = false;
