@@ -127,7 +127,7 @@ namespace StreetsOfLS.Gangs
                 return;
             }
 
-            h.NextGesture = now + StandingHeight + (float)rnd.NextDouble();
+            h.NextGesture = now + 1.3f + (float)rnd.NextDouble();
 
             if (rnd.Next(2) == 0)
             {
@@ -592,7 +592,7 @@ namespace StreetsOfLS.Gangs
 
             if (now >= nextLifePrune)
             {
-                nextLifePrune = now + EmptyCaptureSeconds;
+                nextLifePrune = now + 10f;
 
                 // The dead and vanished are copied with ToList so that life can change while they
                 // are ended.
@@ -679,7 +679,7 @@ namespace StreetsOfLS.Gangs
                 return;
             }
 
-            if (roll < HeavyShare && StartChat(s, m, l, now))
+            if (roll < 15 && StartChat(s, m, l, now))
             {
                 return;
             }
@@ -755,12 +755,12 @@ namespace StreetsOfLS.Gangs
             l.Act = Act.Chat;
             l.Partner = mate;
             l.Step = 0;
-            l.Until = now + 25f + (float)rnd.NextDouble() * SpawnNear;
+            l.Until = now + 25f + (float)rnd.NextDouble() * 20f;
 
             Function.Call(Hash.CLEAR_PED_TASKS, (InputArgument)m.Ped);
             Function.Call(Hash.CLEAR_PED_TASKS, (InputArgument)mate.Ped);
 
-            Function.Call(Hash.TASK_GO_TO_ENTITY, (InputArgument)m.Ped, (InputArgument)mate.Ped, (InputArgument)(-1), (InputArgument)StandingHeight, (InputArgument)1f, (InputArgument)0f, (InputArgument)0);
+            Function.Call(Hash.TASK_GO_TO_ENTITY, (InputArgument)m.Ped, (InputArgument)mate.Ped, (InputArgument)(-1), (InputArgument)1.3f, (InputArgument)1f, (InputArgument)0f, (InputArgument)0);
             // -1 keeps the mate facing the initiator while it walks over.
             Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, (InputArgument)mate.Ped, (InputArgument)m.Ped, (InputArgument)(-1));
 
@@ -772,7 +772,7 @@ namespace StreetsOfLS.Gangs
             l.Act = Act.Rap;
             // Only the duration is set and tasks are cleared here. No rap task starts in this
             // method.
-            l.Until = now + 15f + (float)rnd.NextDouble() * EmptyCaptureSeconds;
+            l.Until = now + 15f + (float)rnd.NextDouble() * 10f;
             Function.Call(Hash.CLEAR_PED_TASKS, (InputArgument)m.Ped);
         }
     }

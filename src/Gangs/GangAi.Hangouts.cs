@@ -151,8 +151,8 @@ namespace StreetsOfLS.Gangs
                 for (int i = 0; i < pick.Count; i++)
                 {
                     double ang = Math.PI * 2 * i / pick.Count;
-                    Vector3 at = center + new Vector3((float)Math.Cos(ang) * IdleSpeed,
-                        (float)Math.Sin(ang) * IdleSpeed, 0);
+                    Vector3 at = center + new Vector3((float)Math.Cos(ang) * 1.5f,
+                        (float)Math.Sin(ang) * 1.5f, 0);
                     Place(pick[i], at, center);
                     Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, pick[i].Ped,
                         CrowdScenarios[rnd.Next(CrowdScenarios.Length)], 0, true);

@@ -182,13 +182,13 @@ namespace StreetsOfLS.Gangs
                             .First();
 
                         // The officer walks up with his gun on him.
-                        Function.Call(Hash.TASK_GOTO_ENTITY_AIMING, a.Cop, p, 2f, SpawnNear);
+                        Function.Call(Hash.TASK_GOTO_ENTITY_AIMING, a.Cop, p, 2f, 20f);
                         a.At = now;
                     }
 
-                    // SpawnNear also serves as the seconds allowed for the walk-up; once they
-                    // pass, boarding starts even if the officer never got close.
-                    if (a.Cop.Position.DistanceTo(p.Position) < 2.6f || now - a.At > SpawnNear)
+                    // The walk-up is allowed 20 seconds; once they pass, boarding starts even if
+                    // the officer never got close.
+                    if (a.Cop.Position.DistanceTo(p.Position) < 2.6f || now - a.At > 20f)
                     {
                         a.Stage = ArrestStage.Boarding;
                         a.At = now;
@@ -204,7 +204,7 @@ namespace StreetsOfLS.Gangs
                     {
                         a.Stage = ArrestStage.InCar;
                     }
-                    else if (now - a.At > 25f || (now - a.At > EmptyCaptureSeconds && !p.IsOnScreen))
+                    else if (now - a.At > 25f || (now - a.At > 10f && !p.IsOnScreen))
                     {
                         // Taking too long, or nobody is watching: put him straight into his seat.
                         Function.Call(Hash.SET_PED_INTO_VEHICLE, p, a.Car, a.Seat);
@@ -281,7 +281,7 @@ namespace StreetsOfLS.Gangs
                 if (car == null)
                 {
                     // No car left: walk off.
-                    Function.Call(Hash.TASK_WANDER_STANDARD, c, EmptyCaptureSeconds, 10);
+                    Function.Call(Hash.TASK_WANDER_STANDARD, c, 10f, 10);
                     continue;
                 }
 

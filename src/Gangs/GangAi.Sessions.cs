@@ -143,7 +143,7 @@ namespace StreetsOfLS.Gangs
             // One shared timer throttles all sessions, and at most one member spawns per call.
             if (s.Pending.Count == 0 || Ui.Ui.Time < nextSpawn) return;
             bool hunt = s.Alert == Alert.Hostile || s.WarMode;
-            nextSpawn = Ui.Ui.Time + (hunt ? IdleSpeed : 0.15f);
+            nextSpawn = Ui.Ui.Time + (hunt ? 1.5f : 0.15f);
             var playerPoint = new GTA.Math.Vector2(player.Position.X, player.Position.Y);
             PendingSpawn pending;
             if (hunt)
@@ -442,9 +442,9 @@ namespace StreetsOfLS.Gangs
             // A member still moving faster than 0.6 is left to its current task.
             if (ped.Velocity.Length() > 0.6f) return;
             float d = ped.Position.DistanceTo(player.Position);
-            // A member fights where it stands when not chasing or when within ReleaseAfter of the
+            // A member fights where it stands when not chasing or when within 90 m of the
             // player. Otherwise it goes to the player.
-            if (!chasePlayer || d < ReleaseAfter) { FightHated(ped); return; }
+            if (!chasePlayer || d < 90f) { FightHated(ped); return; }
             Function.Call(Hash.TASK_GO_TO_ENTITY, ped, player, -1, 30f, 3f, 1073741824, 0);
         }
 

@@ -107,7 +107,7 @@ namespace StreetsOfLS.Gangs
             float heading = outDir.GetResult<float>();
             // Degrees to radians. The node is moved 5 m along this bearing and lifted 0.5 m; a
             // bearing of 0 adds (0, +5).
-            float inward = (heading - ReleaseAfter) * (float)Math.PI / 180f;
+            float inward = (heading - 90f) * (float)Math.PI / 180f;
             Vector3 pos = new Vector3(mid.X - (float)Math.Sin((double)inward) * 5f,
                 mid.Y + (float)Math.Cos((double)inward) * 5f, mid.Z + 0.5f);
             // A spot outside the zones or within 25 m of the player still uses up one car of the
@@ -153,13 +153,13 @@ namespace StreetsOfLS.Gangs
         }
 
         /// <summary>
-        /// Inner edge, never more than 60% of SpawnFar: SpawnFar 200 caps it at 120.
+        /// Inner edge: 60% of SpawnFar, and never more than 90 m: SpawnFar 100 gives 60.
         /// </summary>
         private float RideFrom
         {
             get
             {
-                return Math.Min(GangAi.ReleaseAfter, this.SpawnFar * 0.6f);
+                return Math.Min(90f, this.SpawnFar * 0.6f);
             }
         }
 
@@ -288,7 +288,7 @@ namespace StreetsOfLS.Gangs
 
         private static void Cruise(Ped driver, Vehicle v)
         {
-            Function.Call(Hash.TASK_VEHICLE_DRIVE_WANDER, driver, v, GangAi.EmptyCaptureSeconds, GangAi.StyleNormal);
+            Function.Call(Hash.TASK_VEHICLE_DRIVE_WANDER, driver, v, 10f, GangAi.StyleNormal);
         }
 
         internal static void LeaveCar(Ped ped, Vehicle v)
@@ -393,7 +393,7 @@ namespace StreetsOfLS.Gangs
         {
             r.Unloaded = true;
             // The fight order is not given here; the update loop gives it once FightAt passes.
-            r.FightAt = Ui.Ui.Time + GangAi.IdleSpeed;
+            r.FightAt = Ui.Ui.Time + 1.5f;
             foreach (Member m in r.Crew.Where(m => !m.Dead && m.Ped.Exists() && m.Ped.IsInVehicle()))
             {
                 GangAi.LeaveCar(m.Ped, m.Ped.CurrentVehicle);
@@ -532,7 +532,7 @@ namespace StreetsOfLS.Gangs
                     // A car that drifted out of the zones is sent to a random zone point at its
                     // own height.
                     Vector2 point = this.RandomPoint(s.Zones, s.Zones.Sum<Zone>(z => z.Area));
-                    GangAi.DriveTo(driver.Ped, r.Vehicle, new Vector3(point.X, point.Y, r.Vehicle.Position.Z), GangAi.SettleSeconds, GangAi.StyleNormal, GangAi.EmptyCaptureSeconds);
+                    GangAi.DriveTo(driver.Ped, r.Vehicle, new Vector3(point.X, point.Y, r.Vehicle.Position.Z), 12f, GangAi.StyleNormal, 10f);
                     continue;
                 }
                 // Inside the zones, only a nearly stopped car is told to cruise again.

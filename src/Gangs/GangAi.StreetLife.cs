@@ -162,7 +162,7 @@ namespace StreetsOfLS.Gangs
                     {
                         // Step 2 waits 2.5 s, past the 2 s hand-off animation, before releasing
                         // the buyer. The member then plays the dealer scenario for 15–30 s.
-                        Function.Call(Hash.TASK_WANDER_STANDARD, buyer, EmptyCaptureSeconds, 10);
+                        Function.Call(Hash.TASK_WANDER_STANDARD, buyer, 10f, 10);
                         buyer.MarkAsNoLongerNeeded();
                         l.Target = null;
                         Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, m.Ped, "WORLD_HUMAN_DRUG_DEALER", 0, true);
@@ -281,7 +281,7 @@ namespace StreetsOfLS.Gangs
                 neutral = new NeutralCapture { District = zone.District };
                 // Whether this capture gets contested is decided once, up front.
                 if (rnd.NextDouble() < S.InvasionChance)
-                    neutral.InvasionAt = EmptyCaptureSeconds + (float)rnd.NextDouble() *
+                    neutral.InvasionAt = 10f + (float)rnd.NextDouble() *
                         Math.Max(1f, S.NeutralCaptureSeconds - 30f);
             }
             // -1 means the player is in the district. It is reset every capturing tick, so the

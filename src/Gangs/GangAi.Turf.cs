@@ -37,7 +37,7 @@ namespace StreetsOfLS.Gangs
                 var speed = player.IsInVehicle() ? player.CurrentVehicle.Speed : player.Speed;
                 // Idle time drains at the same rate it builds up. For example, standing still for
                 // 4 s and then moving for 1 s leaves 3 s.
-                if (speed < 1.5f) s.Idle += dt; else s.Idle = Math.Max(0f, s.Idle - dt);
+                if (speed < IdleSpeed) s.Idle += dt; else s.Idle = Math.Max(0f, s.Idle - dt);
                 // A district where everyone is dead never provokes.
                 if (s.Idle >= S.NoticeSeconds && s.Alive > 0) Provoke(s, player);
                 return;
@@ -62,7 +62,7 @@ namespace StreetsOfLS.Gangs
                     // Beyond 22 m the member keeps driving, and closer than that gets out.
                     if (dist > 22f)
                     {
-                        if (driving) DriveTo(m.Ped, car, player.Position, 15f, StyleNormal, SettleSeconds);
+                        if (driving) DriveTo(m.Ped, car, player.Position, 15f, StyleNormal, 12f);
                         m.NextAct = Ui.Ui.Time + 2.5f;
                     }
                     else

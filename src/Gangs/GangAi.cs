@@ -367,7 +367,7 @@ namespace StreetsOfLS.Gangs
                 // idle++ gives each escort its own formation slot in list order.
                 if (comp.Escort) { EscortFollow(comp, player, idle++); continue; }
                 if (moving && !p.IsInCombat && !p.IsInVehicle() && !p.IsGettingIntoVehicle
-                    && p.Speed < 0.3f && p.Position.DistanceTo(player.Position) > SettleSeconds)
+                    && p.Speed < 0.3f && p.Position.DistanceTo(player.Position) > 12f)
                 {
                     // A companion left standing while the player moves is treated as wedged after
                     // 3 seconds.
@@ -419,7 +419,7 @@ namespace StreetsOfLS.Gangs
             // A cascade behind you and to each side; close up once they've fallen back.
             int row = slot / 4 + 2, col = slot % 4;
             Function.Call(Hash.TASK_FOLLOW_TO_OFFSET_OF_ENTITY, p, player,
-                (col - 1.5f) * 1.6f, -1.8f * row, 0f, dist > 15f ? 3.0f : 2.0f, -1, IdleSpeed, true);
+                (col - 1.5f) * 1.6f, -1.8f * row, 0f, dist > 15f ? 3.0f : 2.0f, -1, 1.5f, true);
         }
 
         // Fighting style for a recruit: always fight, use cover, chase and charge, never flee.

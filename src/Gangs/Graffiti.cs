@@ -212,7 +212,7 @@ namespace StreetsOfLS.Gangs
             // reloading.
             Random r = new Random(t.Seed);
             // Roll is in the range -6 to +6, and scale in the range 0.85 to 1.15.
-            float roll = ((float)r.NextDouble() - 0.5f) * MinOwnGap;
+            float roll = ((float)r.NextDouble() - 0.5f) * 12f;
             float scale = 0.85f + ((float)r.NextDouble() * 0.3f);
             // For a normal of (0,1,0), atan2 gives 0, so the heading is 180.
             float heading = (float)(Math.Atan2(-n.X, n.Y) * 180 / Math.PI) + 180f;
@@ -308,7 +308,7 @@ namespace StreetsOfLS.Gangs
                 }
                 double h = this.rnd.NextDouble() * Math.PI * 2;
                 Vector3 dir = new Vector3((float)Math.Cos(h), (float)Math.Sin(h), 0);
-                RaycastResult w = World.Raycast(g + new Vector3(0, 0, 1.4f), dir, MinOwnGap,
+                RaycastResult w = World.Raycast(g + new Vector3(0, 0, 1.4f), dir, 12f,
                     IntersectFlags.Map);
                 // Normals with |Z| above 0.3 are floors, ceilings or slopes. Only near-vertical
                 // surfaces qualify, here and in Tick.
@@ -385,10 +385,10 @@ namespace StreetsOfLS.Gangs
                 return;
             }
 
-            // Reach is TagScale, 1.6, from 0.6 above the player's position. The player is excluded
+            // Reach is 1.6, from 0.6 above the player's position. The player is excluded
             // from the hit.
             RaycastResult hit = World.Raycast(p.Position + new Vector3(0, 0, 0.6f),
-                p.ForwardVector, TagScale, IntersectFlags.Map, p);
+                p.ForwardVector, 1.6f, IntersectFlags.Map, p);
             if (!hit.DidHit || Math.Abs(hit.SurfaceNormal.Z) > 0.3f)
             {
                 return;

@@ -126,7 +126,7 @@ namespace StreetsOfLS.Gangs
         void Fight(WarState w, Ped player)
         {
             // Don't let it expire while everybody's busy with you.
-            w.EndsAt = Math.Max(w.EndsAt, S.PlayTime + SettingsSaveEvery);
+            w.EndsAt = Math.Max(w.EndsAt, S.PlayTime + 30f);
 
             string me = S.MyGangId;
             Squad squad;

@@ -356,7 +356,7 @@ namespace StreetsOfLS.Jobs
                         p.X, p.Y, p.Z, r, to, 1, 3f, 0f))
                     break;
                 var road = to.GetResult<Vector3>();
-                if (System.Math.Abs(road.Z - p.Z) >= 4f || road.DistanceTo2D(p) >= ReturnSeconds) continue;
+                if (System.Math.Abs(road.Z - p.Z) >= 4f || road.DistanceTo2D(p) >= 30f) continue;
                 return road;
             }
             return p;

@@ -132,8 +132,8 @@ namespace StreetsOfLS.Jobs
             data.Model = model;
             data.Recent.Remove(model);
             data.Recent.Insert(0, model);
-            // Keeps at most Components (12) entries, newest first and without duplicates.
-            if (data.Recent.Count > Components) data.Recent.RemoveRange(Components, data.Recent.Count - Components);
+            // Keeps at most 12 entries, newest first and without duplicates.
+            if (data.Recent.Count > 12) data.Recent.RemoveRange(12, data.Recent.Count - 12);
             data.Enabled = true;
             Save();
             PutOn();

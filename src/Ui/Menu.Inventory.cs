@@ -138,9 +138,9 @@ public partial class Menu
             Gfx.TextMid(Gfx.Fit(string.Join(" ", lines.Skip(1)), labelW, 0.24f), x + 16, y + 31,
                         0.24f, Theme.Text, Align.Left, 0, false);
         }
-        // The slider takes the lane from 60% of the card width, less LogoH, so the right-aligned
+        // The slider takes the lane from 60% of the card width, less 96, so the right-aligned
         // value text after it keeps its room.
-        bool ch = Ui.Slider(id, x + w * 0.60f, y + 11, w * 0.40f - LogoH, 22, ref v, min, max, Theme.Accent);
+        bool ch = Ui.Slider(id, x + w * 0.60f, y + 11, w * 0.40f - 96, 22, ref v, min, max, Theme.Accent);
         // unit must not be null. Pass "" for a bare number.
         Gfx.TextMid(v + (unit.Length > 0 ? " " + unit : ""), x + w - 16, y + 22, 0.30f, Theme.Text, Align.Right, 0, false);
         return ch;

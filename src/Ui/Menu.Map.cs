@@ -173,7 +173,7 @@ namespace StreetsOfLS.Ui
                 mapScale = Math.Min(MaxScale, mapScale * 1.4f);
             if (Ui.Button("map.zout", bx + 48f, by, 40f, 40f, "-", BtnStyle.Normal, true, 0.45f))
                 mapScale = Math.Max(MinScale(mw, mh), mapScale / 1.4f);
-            if (Ui.Button("map.me", bx + LogoH, by, 130f, 40f, Loc.T("plan.me"), BtnStyle.Normal, true, 0.3f) &&
+            if (Ui.Button("map.me", bx + 96, by, 130f, 40f, Loc.T("plan.me"), BtnStyle.Normal, true, 0.3f) &&
                 Game.Player.Character is Ped p && p.Exists())
             {
                 camX = p.Position.X; camY = p.Position.Y;

@@ -64,9 +64,9 @@ namespace StreetsOfLS.Ui
             // Building catalogue.
             py += 56; Label($"{Loc.T("bld.buildings")}  {map.Buildings(d).Count}/{gw.S.MaxBuildings}", x + 20, py);
             py += 26;
-            // Rows share the space above the hover box and logo, capped at 42 px. With 300 px and
+            // Rows share the space above the hover box, capped at 42 px. With 300 px and
             // 10 defs each row gets 30.
-            float rowH = Math.Min(42, (y + h - 60 - LogoH - py) / Holdings.Defs.Length);
+            float rowH = Math.Min(42, (y + h - 60 - 96 - py) / Holdings.Defs.Length);
             // The hovered row's text is gathered in the loop and drawn after it, in the box below.
             string hover = null;
             foreach (var b in Holdings.Defs)
@@ -86,7 +86,7 @@ namespace StreetsOfLS.Ui
                     hover = Loc.T("bld." + b.Id + ".d") + (why != null && !has ? "  (" + why + ")" : "");
                 py += rowH;
             }
-            float hy = y + h - 60 - LogoH + 6;
+            float hy = y + h - 60 - 96 + 6;
             Gfx.Rect(x + 20, hy, w - 40, 84, Theme.SurfaceHi.WithAlpha(120));
             Gfx.Paragraph(hover ?? Loc.T("bld.hover"), x + 32, hy + 8, w - 64, 0.26f, hover != null ? Theme.Text : Theme.Dim);
             if (Ui.Button("hold.back", x + 20, y + h - 54, w - 40, 40, Loc.T("bld.back"), BtnStyle.Ghost))

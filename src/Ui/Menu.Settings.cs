@@ -86,7 +86,7 @@ namespace StreetsOfLS.Ui
             }
             y += 54f;
             Row(x, y, cw, Loc.T("set.tutorial"));
-            Gfx.TextMid(s.MenuKey + " / " + s.InventoryKey, x + cw - LogoH, y + 28f, 0.26f,
+            Gfx.TextMid(s.MenuKey + " / " + s.InventoryKey, x + cw - 96, y + 28f, 0.26f,
                 Theme.Dim, Align.Right);
             bool tutor = s.TutorialEnabled;
             if (Ui.Toggle("set.tutorial", x + cw - 76f, y + 13f, 60f, 30f, ref tutor))
