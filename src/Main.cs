@@ -409,16 +409,16 @@ namespace StreetsOfLS
                 {
                     Pad.BlockShadowed();
                     // Route through Key() so the chord goes through the same handler as the keyboard
-                    if (Pad.JustPressed(187)) { Key(menuKey); return; }
-                    if (Pad.JustPressed(188)) Key(inventoryKey);
+                    if (Pad.JustPressed(Pad.Down)) { Key(menuKey); return; }
+                    if (Pad.JustPressed(Pad.Up)) Key(inventoryKey);
                     return;
                 }
-                if (Pad.Repeat(188)) Key(Keys.Up);
-                if (Pad.Repeat(187)) Key(Keys.Down);
-                if (Pad.Repeat(189)) Key(Keys.Left);
-                if (Pad.Repeat(190)) Key(Keys.Right);
-                if (Pad.JustPressed(201)) Key(Keys.Return);
-                if (Pad.JustPressed(202)) Key(Keys.Escape);
+                if (Pad.Repeat(Pad.Up)) Key(Keys.Up);
+                if (Pad.Repeat(Pad.Down)) Key(Keys.Down);
+                if (Pad.Repeat(Pad.Left)) Key(Keys.Left);
+                if (Pad.Repeat(Pad.Right)) Key(Keys.Right);
+                if (Pad.JustPressed(Pad.A)) Key(Keys.Return);
+                if (Pad.JustPressed(Pad.B)) Key(Keys.Escape);
                 return;
             }
             if (Function.Call<bool>(Hash.IS_PAUSE_MENU_ACTIVE)) return;

@@ -42,7 +42,7 @@ namespace StreetsOfLS.Gangs
             {
                 // One level per 100 Xp, starting at 1: Xp 250 gives 3, and 900 or more stays at
                 // 10.
-                return Math.Min(10, 1 + (Xp / 100));
+                return Math.Min(Crew.MaxLevel, 1 + (Xp / Crew.XpPerLevel));
             }
         }
     }

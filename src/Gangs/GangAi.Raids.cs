@@ -23,7 +23,7 @@ namespace StreetsOfLS.Gangs
             // The stage check makes BeginLeaving run only once. Without it, every tick would reset
             // StageAt and re-task the officers, so the ReleaseAfter limit in TickLeaving would
             // never be reached. Once the raid is leaving, control falls through to the switch.
-            if (s.Alert != 0 || s.WarMode || now - r.StartedAt > 240f)
+            if (s.Alert != Alert.Calm || s.WarMode || now - r.StartedAt > 240f)
                 if (r.Stage != RaidStage.Leaving) { BeginLeaving(r, now); return; }
 
             foreach (var a in r.Arrests) CheckRescue(r, a);

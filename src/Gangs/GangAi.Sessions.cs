@@ -273,7 +273,7 @@ namespace StreetsOfLS.Gangs
         /// <summary>One probe attempt: the safe coordinate is kept only if it lies close to
         /// the street's height.</summary>
         static bool StreetLevel(Vector3 probe, bool onPavement, int flags, float streetZ, out Vector3 result)
-            => SafeCoord(probe, onPavement, flags, out result) && result.Z - streetZ < 4f
+            => SafeCoord(probe, onPavement, flags, out result) && result.Z - streetZ < MaxAboveStreet
                 && streetZ - result.Z < 10f;
 
         /// <summary>A safe coordinate for a ped near the probe.</summary>

@@ -217,7 +217,7 @@ namespace StreetsOfLS.Gangs
             aimed = companions.FirstOrDefault(m => m.Ped.Handle == target.Handle)
                  ?? s?.Members.FirstOrDefault(m => !m.Dead && m.Ped.Handle == target.Handle);
             // Control 51 is the context key (E).
-            if (aimed == null || !Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, 51)) return;
+            if (aimed == null || !Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, Control.Context)) return;
             if (companions.Contains(aimed)) { Dismiss(aimed, true); aimed = null; return; }
             if (s == null) return;
             if (companions.Count >= gw.Crew.MaxActive)

@@ -827,7 +827,7 @@ namespace StreetsOfLS.Gangs
                     if (dist < 10f && !p.IsInVehicle())
                     {
                         Prompt = Loc.T("pw.motorcade.enter");
-                        if (Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, 51))
+                        if (Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, Control.Context))
                             Function.Call(Hash.TASK_ENTER_VEHICLE, p, limo, 10000, 1, 2f, 1, 0);
                     }
                     else Hint = Loc.T("pw.motorcade.wait");
@@ -845,7 +845,7 @@ namespace StreetsOfLS.Gangs
                         if (dist < 10f && !p.IsInVehicle())
                         {
                             Prompt = Loc.T("pw.motorcade.enter");
-                            if (Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, 51))
+                            if (Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, Control.Context))
                                 Function.Call(Hash.TASK_ENTER_VEHICLE, p, limo, 10000, 1, 2f, 1, 0);
                         }
                         break;

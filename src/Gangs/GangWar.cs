@@ -711,7 +711,7 @@ namespace StreetsOfLS.Gangs
                 Custom = true,
             };
             S.Gangs.Add(g);
-            if (Map.Loaded) Map.GrantStart(g, 5, new Random());
+            if (Map.Loaded) Map.GrantStart(g, Territory.StartDistricts, new Random());
             OnTerritoryChanged();
             MarkDirty();
             return g;
@@ -739,7 +739,7 @@ namespace StreetsOfLS.Gangs
             foreach (var g in lore.Where(d => S.DeletedGangs.Contains(d.Id) && S.Find(d.Id) == null))
             {
                 S.Gangs.Insert(Math.Min(S.Gangs.Count, lore.FindIndex(d => d.Id == g.Id)), g);
-                if (Map.Loaded) Map.GrantStart(g, 5, new Random());
+                if (Map.Loaded) Map.GrantStart(g, Territory.StartDistricts, new Random());
             }
             S.DeletedGangs.Clear();
             OnTerritoryChanged();

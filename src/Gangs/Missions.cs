@@ -208,7 +208,7 @@ namespace StreetsOfLS.Gangs
                     if (boss.Position.DistanceTo(player.Position) > TalkRange) return;
                     if (player.IsInVehicle()) { Objective = Loc.T("act.negotiate.outcar"); return; }
                     Prompt = Title(MissionKind.Negotiate);
-                    if (!Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, 51)) return;
+                    if (!Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, Control.Context)) return;
                     Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, boss, player, -1);
                     Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, player, boss, -1);
                     Cutscene = true;
@@ -415,7 +415,7 @@ namespace StreetsOfLS.Gangs
                 && m.Ped.Position.DistanceTo(player.Position) <= OfferRange);
             if (near == null) return;
             Prompt = Loc.T("act.deal.offer");
-            if (!Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, 51)) return;
+            if (!Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, Control.Context)) return;
             if (rnd.Next(100) < S.DealRisk)
             {
                 // Seen through: every one of them turns on you.

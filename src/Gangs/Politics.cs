@@ -1199,7 +1199,7 @@ namespace StreetsOfLS.Gangs
                 D.NextCandidates = Now + 1800;
                 D.Candidates.Clear();
                 foreach (var f in gw.Crew.CouncilCandidates.OrderByDescending(f => f.Level).Take(2)) D.Candidates.Add(FromFriend(f));
-                while (D.Candidates.Count < 4) D.Candidates.Add(NewCandidate());
+                while (D.Candidates.Count < CandidatePool) D.Candidates.Add(NewCandidate());
             }
             // Runs every ten-minute turn, so LoyaltyDrift is spread over six turns per hour.
             float drift = S.LoyaltyDrift / 6f;

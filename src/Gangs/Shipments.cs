@@ -108,7 +108,7 @@ namespace StreetsOfLS.Gangs
                 // The driver chases the player while the player drives anything, and only drives
                 // to the target's position when the player is on foot.
                 if (player.IsInVehicle()) Function.Call(Hash.TASK_VEHICLE_CHASE, driver.Ped, player);
-                else GangAi.DriveTo(driver.Ped, c.Ride.Vehicle, target.Position, 25f, 1074528293, 15f);
+                else GangAi.DriveTo(driver.Ped, c.Ride.Vehicle, target.Position, 25f, GangAi.StyleRushed, 15f);
             }
             foreach (var m in c.Ride.Crew)
             {
@@ -186,7 +186,7 @@ namespace StreetsOfLS.Gangs
                 // Living crew still seated are set to wander off in their car instead of idling
                 // where they stopped.
                 if (!m.Ped.IsDead && m.Ped.IsInVehicle())
-                    Function.Call(Hash.TASK_VEHICLE_DRIVE_WANDER, m.Ped, m.Ped.CurrentVehicle, 15f, 786603);
+                    Function.Call(Hash.TASK_VEHICLE_DRIVE_WANDER, m.Ped, m.Ped.CurrentVehicle, 15f, GangAi.StyleNormal);
                 m.Ped.MarkAsNoLongerNeeded();
             }
             GangAi.ReleaseCar(c.Ride.Vehicle);
@@ -667,7 +667,7 @@ namespace StreetsOfLS.Gangs
             // With no crew the truck is removed and Truck is null again, so the shipment goes back
             // to its blip-only state.
             if (r.Crew.Count == 0) { v.Delete(); r.Truck = null; return; }
-            GangAi.DriveTo(r.Crew[0].Ped, v, r.To, 18f, 786603, 10f);
+            GangAi.DriveTo(r.Crew[0].Ped, v, r.To, 18f, GangAi.StyleNormal, 10f);
             DeleteBlip(ref r.Blip);
             r.Blip = EntityBlip(v, TruckSprite, r.Gang.Color, Loc.T("ship.blip") + ": " + r.Gang.Name, true);
         }

@@ -454,7 +454,7 @@ namespace StreetsOfLS.Gangs
                         (float)Math.Sin(angle) * 40f, 0);
                     Vector3 ground = GangAi.FindGround(new Vector2(probe.X, probe.Y), stranger.Position.Z);
                     dest = ground != Vector3.Zero ? ground : stranger.Position;
-                    Function.Call(Hash.TASK_GO_TO_COORD_ANY_MEANS, stranger, dest.X, dest.Y, dest.Z, 1f, 0, false, 786603, 0f);
+                    Function.Call(Hash.TASK_GO_TO_COORD_ANY_MEANS, stranger, dest.X, dest.Y, dest.Z, 1f, 0, false, GangAi.StyleNormal, 0f);
                     RouteTo(stranger, 5, first);
                     ambushed = false;
                     break;

@@ -317,7 +317,7 @@ namespace StreetsOfLS.Gangs
             zones.Clear();
             var file = Storage.Load<TerritoryFile>(File);
             // Only version 4 files load; anything else rebuilds the whole map.
-            if (file != null && file.Version == 4 && file.Zones != null && file.Zones.Count > 0)
+            if (file != null && file.Version == TerritoryFile.CurrentVersion && file.Zones != null && file.Zones.Count > 0)
             {
                 foreach (var z in file.Zones)
                 {
@@ -784,9 +784,8 @@ namespace StreetsOfLS.Gangs
             dirty = false;
             Revision++;
             // Every save bumps Revision, so it signals change rather than counting edits.
-            // WaterPass 3 matches WaterTestVersion.
-            Storage.Save(File, new TerritoryFile { Version = 4, Seed = seed, Zones = zones, Wars = Wars,
-                WaterPruned = true, WaterPass = 3,
+            Storage.Save(File, new TerritoryFile { Version = TerritoryFile.CurrentVersion, Seed = seed, Zones = zones, Wars = Wars,
+                WaterPruned = true, WaterPass = WaterTestVersion,
                 Districts = districts.Keys.Select(d => new DistrictData { Id = d, Resources = Resources(d),
                     StashRes = StashRes(d), StashMoney = StashMoney(d),
                     Buildings = buildings.TryGetValue(d, out var l) && l.Count > 0 ? l : null }).ToList() });
@@ -876,7 +875,7 @@ namespace StreetsOfLS.Gangs
             // Contested districts draw 60 more opaque, capped at 255, and flash every 500 ms.
             Function.Call(Hash.SET_BLIP_ALPHA, blip, flash ? Math.Min(255, settings.MapAlpha + 60) : settings.MapAlpha);
             Function.Call(Hash.SET_BLIP_ROTATION, blip, 0);
-            Function.Call(Hash.SET_BLIP_DISPLAY, blip, 3);
+            Function.Call(Hash.SET_BLIP_DISPLAY, blip, DisplayMapOnly);
             Function.Call(Hash.SET_BLIP_AS_SHORT_RANGE, blip, true);
             Function.Call(Hash.SET_BLIP_HIDDEN_ON_LEGEND, blip, true);
             Function.Call(Hash.SET_BLIP_PRIORITY, blip, 0);

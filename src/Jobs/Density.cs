@@ -34,7 +34,7 @@ namespace StreetsOfLS.Jobs
         readonly Random rnd = new Random();
         readonly List<Ped> peds = new List<Ped>();
         readonly List<(Vehicle car, Ped driver)> cars = new List<(Vehicle, Ped)>();
-        int lastPp = 100, lastTp = 100;   // Werte des letzten Ticks
+        int lastPp = Default, lastTp = Default;   // Werte des letzten Ticks
 
         public Density(SideJobs jobs) { this.jobs = jobs; }
 

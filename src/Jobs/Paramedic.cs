@@ -212,7 +212,7 @@ namespace StreetsOfLS.Jobs
             foreach (Patient x in patients.Where(x => !x.Aboard && !x.Delivered))
             {
                 StopMarker(x.Stop, 80, 220, 120);
-                if (aboard >= Capacity || !StoppedFor(amb, x.Stop, x.Ped, 6f)) continue;
+                if (aboard >= Capacity || !StoppedFor(amb, x.Stop, x.Ped, StopRadius)) continue;
                 // Rear seats are tried first. Seat indexes at or above PassengerCapacity are
                 // skipped for smaller models. With no free seat, no later patient can board this
                 // tick either.

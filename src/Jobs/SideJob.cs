@@ -324,7 +324,7 @@ namespace StreetsOfLS.Jobs
                 r, g, b, 110, false, false, 2, false, null, null, false);
         }
 
-        protected static bool StoppedAt(Vehicle v, Vector3 at, float radius = 6f)
+        protected static bool StoppedAt(Vehicle v, Vector3 at, float radius = StopRadius)
         {
             if (v == null || !v.Exists()) return false;
             // With the default radius of 6, the vehicle must be under 7 away horizontally and
@@ -334,7 +334,7 @@ namespace StreetsOfLS.Jobs
         }
 
         /// <summary>Stopped where the job asked, or at the person waiting for it.</summary>
-        protected static bool StoppedFor(Vehicle v, Vector3 marker, GTA.Ped person, float radius = 6f)
+        protected static bool StoppedFor(Vehicle v, Vector3 marker, GTA.Ped person, float radius = StopRadius)
         {
             // Stopping by the person always uses 12 (under 13 horizontally), whatever radius is
             // passed.

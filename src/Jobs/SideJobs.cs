@@ -73,7 +73,7 @@ namespace StreetsOfLS.Jobs
             if (data.Best == null) data.Best = new Dictionary<string, int>();
             if (data.OnlineDriven == null) data.OnlineDriven = new List<int>();
             // A share of zero or less counts as unset and becomes 30.
-            if (data.TrafficShare <= 0) data.TrafficShare = 30;
+            if (data.TrafficShare <= 0) data.TrafficShare = OnlineTraffic.DefaultShare;
             Skins.Load();
         }
 
@@ -147,13 +147,13 @@ namespace StreetsOfLS.Jobs
         {
             // The 500 cap applies only on read, so the setter stores any value. A null value reads
             // as 100.
-            get { return Math.Min(500, data.PedDensity ?? 100); }
+            get { return Math.Min(Density.Max, data.PedDensity ?? Density.Default); }
             set { data.PedDensity = value; Save(); }
         }
         /// <summary>Hustota provozu vozidel.</summary>
         public int TrafficDensity
         {
-            get { return Math.Min(500, data.TrafficDensity ?? 100); }
+            get { return Math.Min(Density.Max, data.TrafficDensity ?? Density.Default); }
             set { data.TrafficDensity = value; Save(); }
         }
 

@@ -57,7 +57,7 @@ namespace StreetsOfLS.Jobs
                 case 0:
                     Objective = Loc.T("job.taxi.pick");
                     StopMarker(pickup);
-                    if (!StoppedFor(v, pickup, fare, 6f)) break;
+                    if (!StoppedFor(v, pickup, fare, StopRadius)) break;
                     Function.Call(Hash.CLEAR_PED_TASKS, fare);
                     Function.Call(Hash.TASK_ENTER_VEHICLE, fare, v, 20000, 1, 2f, 1, 0);
                     stage = 1;
