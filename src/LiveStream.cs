@@ -792,8 +792,7 @@ namespace StreetsOfLS
         {
             string spammer = UserName();
             var line = Spam[rnd.Next(Spam.Length)];
-            var s = new Msg { User = spammer, Text = Loc.IsRussian ? line.Ru : line.En };
-            Queue(0.2f, s);
+            Queue(0.2f, new Msg { User = spammer, Text = Loc.IsRussian ? line.Ru : line.En });
             // In 75% of cases a mod deletes the spam and replies 0.3s later. Otherwise it stays
             // up.
             if (rnd.Next(100) < 75)
@@ -820,8 +819,7 @@ namespace StreetsOfLS
         {
             // The index is bounded by EmotesEn.Length for both arrays, so the two emote arrays
             // must stay the same length (16 each).
-            string e = (Loc.IsRussian ? EmotesRu : EmotesEn)[rnd.Next(EmotesEn.Length)];
-            return new Msg { Text = e };
+            return new Msg { Text = (Loc.IsRussian ? EmotesRu : EmotesEn)[rnd.Next(EmotesEn.Length)] };
         }
 
         static void Donate()

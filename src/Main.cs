@@ -427,7 +427,7 @@ namespace StreetsOfLS
             if (combo == Keys.H) { estate.KeyDown(Keys.H); return; }
             if (combo != Keys.None) { Key(combo); return; }
             // Context reaches only the estate as E, not the keyboard handler.
-            if (Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, (int)GTA.Control.Context))
+            if (Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, GTA.Control.Context))
                 estate.KeyDown(Keys.E);
         }
 

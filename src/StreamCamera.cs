@@ -53,18 +53,18 @@ namespace StreetsOfLS
             if (c == null || !c.Exists()) return;
 
             // The broadcast is always first person, on foot and in a car.
-            Function.Call(Hash.SET_FOLLOW_PED_CAM_VIEW_MODE, (InputArgument)4);
-            Function.Call(Hash.SET_FOLLOW_VEHICLE_CAM_VIEW_MODE, (InputArgument)4);
-            Function.Call(Hash.DISABLE_CONTROL_ACTION, (InputArgument)0, (InputArgument)0, (InputArgument)true);  // next camera
-            Function.Call(Hash.DISABLE_CONTROL_ACTION, (InputArgument)0, (InputArgument)80, (InputArgument)true); // vehicle cinematic cam
+            Function.Call(Hash.SET_FOLLOW_PED_CAM_VIEW_MODE, 4);
+            Function.Call(Hash.SET_FOLLOW_VEHICLE_CAM_VIEW_MODE, 4);
+            Function.Call(Hash.DISABLE_CONTROL_ACTION, 0, 0, true);  // next camera
+            Function.Call(Hash.DISABLE_CONTROL_ACTION, 0, 80, true); // vehicle cinematic cam
 
             // No crosshair unless the held weapon has a scope.
-            int weapon = Function.Call<int>(Hash.GET_SELECTED_PED_WEAPON, (InputArgument)c.Handle);
-            if (Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, (InputArgument)weapon) != SniperGroup)
-                Function.Call(Hash.HIDE_HUD_COMPONENT_THIS_FRAME, (InputArgument)14);
+            int weapon = Function.Call<int>(Hash.GET_SELECTED_PED_WEAPON, c.Handle);
+            if (Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, weapon) != SniperGroup)
+                Function.Call(Hash.HIDE_HUD_COMPONENT_THIS_FRAME, 14);
 
             if (!Function.Call<bool>(Hash.IS_GAMEPLAY_CAM_SHAKING))
-                Function.Call(Hash.SHAKE_GAMEPLAY_CAM, (InputArgument)"HAND_SHAKE", (InputArgument)0.5f);
+                Function.Call(Hash.SHAKE_GAMEPLAY_CAM, "HAND_SHAKE", 0.5f);
 
             // Shake follows movement: a car smooths it, aiming steadies it, walking and running add sway.
             float amplitude;
@@ -79,11 +79,10 @@ namespace StreetsOfLS
             }
             else
             {
-                float mv = c.Speed;
-                amplitude = 0.45f + Math.Min(mv, 3f) / 3f * 0.9f;
+                amplitude = 0.45f + Math.Min(c.Speed, 3f) / 3f * 0.9f;
                 if (c.IsSprinting) amplitude += 1.4f; else if (c.IsRunning) amplitude += 0.6f;
             }
-            Function.Call(Hash.SET_GAMEPLAY_CAM_SHAKE_AMPLITUDE, (InputArgument)amplitude);
+            Function.Call(Hash.SET_GAMEPLAY_CAM_SHAKE_AMPLITUDE, amplitude);
 
             // Every couple of seconds, re-apply the grade if something else cleared it.
             if (Ui.Ui.Time >= nextLook)
@@ -105,14 +104,14 @@ namespace StreetsOfLS
             // The grade is applied here as well, so it does not wait for the next two-second
             // check.
             ApplyLook();
-            Function.Call(Hash.SHAKE_GAMEPLAY_CAM, (InputArgument)"HAND_SHAKE", (InputArgument)0.5f);
+            Function.Call(Hash.SHAKE_GAMEPLAY_CAM, "HAND_SHAKE", 0.5f);
         }
 
         private static void ApplyLook()
         {
             // Security-camera grade ("CAMERA_secuirity" is the timecycle's own spelling).
             Function.Call(Hash.SET_TIMECYCLE_MODIFIER, "CAMERA_secuirity");
-            Function.Call(Hash.SET_TIMECYCLE_MODIFIER_STRENGTH, (InputArgument)0.3f);
+            Function.Call(Hash.SET_TIMECYCLE_MODIFIER_STRENGTH, 0.3f);
         }
 
         public static void Stop()
@@ -121,12 +120,12 @@ namespace StreetsOfLS
             // modifier.
             if (!on) return;
             on = false;
-            Function.Call(Hash.STOP_GAMEPLAY_CAM_SHAKING, (InputArgument)true);
+            Function.Call(Hash.STOP_GAMEPLAY_CAM_SHAKING, true);
             Function.Call(Hash.CLEAR_TIMECYCLE_MODIFIER);
             rec = false;
             Function.Call(Hash.CLEAR_EXTRA_TIMECYCLE_MODIFIER);
-            if (savedFoot >= 0) Function.Call(Hash.SET_FOLLOW_PED_CAM_VIEW_MODE, (InputArgument)savedFoot);
-            if (savedCar >= 0) Function.Call(Hash.SET_FOLLOW_VEHICLE_CAM_VIEW_MODE, (InputArgument)savedCar);
+            if (savedFoot >= 0) Function.Call(Hash.SET_FOLLOW_PED_CAM_VIEW_MODE, savedFoot);
+            if (savedCar >= 0) Function.Call(Hash.SET_FOLLOW_VEHICLE_CAM_VIEW_MODE, savedCar);
         }
 
         /// <summary>CCTV chrome drawn over everything (REC pill + timestamp + battery). Pure drawing.</summary>

@@ -101,7 +101,7 @@ namespace StreetsOfLS.Core
 				return null;
 			}
 
-			int h = Function.Call<int>((Hash)0x7DD959874C1FD534, v.Handle, 26, m.Hash, (int)seat, false, false);
+			int h = Function.Call<int>((Hash)0x7DD959874C1FD534, v.Handle, 26, m.Hash, seat, false, false);
 
 			if(h == 0)
 			{

@@ -217,7 +217,7 @@ namespace StreetsOfLS.Gangs
             // A null gang id becomes "", so the dictionary lookup never gets a null key. An
             // unmatched id falls back to DefaultLoadout.
             var pool = Lore.Loadouts.TryGetValue(S.MyGangId ?? "", out loadout) ? loadout : Lore.DefaultLoadout;
-            var guns = pool.Where(w => Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, (Enum)w) != (int)StringHash.AtStringHash("GROUP_MELEE", 0)).ToArray();
+            var guns = pool.Where(w => Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, w) != (int)StringHash.AtStringHash("GROUP_MELEE", 0)).ToArray();
             // If the pool holds only melee weapons, a pistol is given.
             var w2 = guns.Length > 0 ? guns[rnd.Next(guns.Length)] : WeaponHash.Pistol;
             ped.Weapons.Give(w2, 250, true, true);

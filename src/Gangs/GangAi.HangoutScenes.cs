@@ -69,9 +69,9 @@ namespace StreetsOfLS.Gangs
             string scenario = h.TurnA ? "WORLD_HUMAN_SMOKING_POT" : "WORLD_HUMAN_SMOKING";
 
             // Members already in a scenario are skipped, so their animation is not restarted.
-            foreach (Member mbr in h.Crowd.Where(m => Fine(m) && !Function.Call<bool>(Hash.PED_HAS_USE_SCENARIO_TASK, (InputArgument)m.Ped)))
+            foreach (Member mbr in h.Crowd.Where(m => Fine(m) && !Function.Call<bool>(Hash.PED_HAS_USE_SCENARIO_TASK, m.Ped)))
             {
-                Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, (InputArgument)mbr.Ped, (InputArgument)scenario, (InputArgument)0, (InputArgument)true);
+                Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, mbr.Ped, scenario, 0, true);
             }
 
             Member talker = h.Crowd.Where(Fine).OrderBy(_ => rnd.Next()).FirstOrDefault();
@@ -112,8 +112,8 @@ namespace StreetsOfLS.Gangs
                     }
                 }
 
-                Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, (InputArgument)h.A.Ped, (InputArgument)h.B.Ped, (InputArgument)1500);
-                Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, (InputArgument)h.B.Ped, (InputArgument)h.A.Ped, (InputArgument)1500);
+                Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, h.A.Ped, h.B.Ped, 1500);
+                Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, h.B.Ped, h.A.Ped, 1500);
                 return;
             }
 
@@ -155,7 +155,7 @@ namespace StreetsOfLS.Gangs
                 return;
             }
 
-            Function.Call(Hash.TASK_TURN_PED_TO_FACE_COORD, (InputArgument)talker.Ped, (InputArgument)h.Center.X, (InputArgument)h.Center.Y, (InputArgument)h.Center.Z, (InputArgument)800);
+            Function.Call(Hash.TASK_TURN_PED_TO_FACE_COORD, talker.Ped, h.Center.X, h.Center.Y, h.Center.Z, 800);
             PlayGesture(talker.Ped, TalkGestures);
 
             if (talker.Ped.Position.DistanceTo(player.Position) < 30f)
@@ -164,14 +164,14 @@ namespace StreetsOfLS.Gangs
             }
 
             // The talker is excluded so its gesture is not overwritten by a scenario.
-            foreach (Member mbr in h.Crowd.Where(m => m != talker && Fine(m) && !Function.Call<bool>(Hash.PED_HAS_USE_SCENARIO_TASK, (InputArgument)m.Ped)))
+            foreach (Member mbr in h.Crowd.Where(m => m != talker && Fine(m) && !Function.Call<bool>(Hash.PED_HAS_USE_SCENARIO_TASK, m.Ped)))
             {
                 Function.Call(
                     Hash.TASK_START_SCENARIO_IN_PLACE,
-                    (InputArgument)mbr.Ped,
-                    (InputArgument)CrowdScenarios[rnd.Next(CrowdScenarios.Length)],
-                    (InputArgument)0,
-                    (InputArgument)true);
+                    mbr.Ped,
+                    CrowdScenarios[rnd.Next(CrowdScenarios.Length)],
+                    0,
+                    true);
             }
         }
 
@@ -209,21 +209,21 @@ namespace StreetsOfLS.Gangs
 
                 if (Fine(back))
                 {
-                    Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, (InputArgument)back.Ped, (InputArgument)CrowdScenarios[rnd.Next(CrowdScenarios.Length)], (InputArgument)0, (InputArgument)true);
+                    Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, back.Ped, CrowdScenarios[rnd.Next(CrowdScenarios.Length)], 0, true);
                 }
             }
             else
             {
                 (string dict, string clip) = Dances[rnd.Next(Dances.Length)];
 
-                Function.Call(Hash.REQUEST_ANIM_DICT, (InputArgument)dict);
+                Function.Call(Hash.REQUEST_ANIM_DICT, dict);
 
-                if (Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, (InputArgument)dict))
+                if (Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, dict))
                 {
                     // Tasks are cleared first so a running scenario does not keep the dance
                     // animation from playing.
-                    Function.Call(Hash.CLEAR_PED_TASKS, (InputArgument)dancer.Ped);
-                    Function.Call(Hash.TASK_PLAY_ANIM, (InputArgument)dancer.Ped, (InputArgument)dict, (InputArgument)clip, (InputArgument)4f, (InputArgument)(-4f), (InputArgument)(-1), (InputArgument)1, (InputArgument)0f, (InputArgument)false, (InputArgument)false, (InputArgument)false);
+                    Function.Call(Hash.CLEAR_PED_TASKS, dancer.Ped);
+                    Function.Call(Hash.TASK_PLAY_ANIM, dancer.Ped, dict, clip, 4f, (-4f), (-1), 1, 0f, false, false, false);
 
                     h.Dancing.Add(dancer);
                 }
@@ -276,12 +276,12 @@ namespace StreetsOfLS.Gangs
             MarketPrompt = true;
             Market = h.Stall;
 
-            if (!Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, (InputArgument)0, (InputArgument)(int)Control.Context))
+            if (!Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, Control.Context))
             {
                 return;
             }
 
-            Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, (InputArgument)vendor.Ped, (InputArgument)player, (InputArgument)2000);
+            Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, vendor.Ped, player, 2000);
             vendor.Ped.PlayAmbientSpeech("GENERIC_HI");
             MarketRequested?.Invoke();
         }
@@ -296,14 +296,14 @@ namespace StreetsOfLS.Gangs
                 {
                     // Keep task lets members carry on their current scenario after the hangout
                     // lets go of them.
-                    Function.Call(Hash.SET_PED_KEEP_TASK, (InputArgument)mbr.Ped, (InputArgument)true);
+                    Function.Call(Hash.SET_PED_KEEP_TASK, mbr.Ped, true);
                 }
             }
 
             if (h.Music)
             {
                 h.Music = false;
-                Function.Call(Hash.SET_STATIC_EMITTER_ENABLED, (InputArgument)BoomboxEmitter, (InputArgument)false);
+                Function.Call(Hash.SET_STATIC_EMITTER_ENABLED, BoomboxEmitter, false);
             }
 
             foreach (Prop prop in h.Props)
@@ -314,7 +314,7 @@ namespace StreetsOfLS.Gangs
                     // Off-screen props are deleted.
                     if (prop.IsOnScreen)
                     {
-                        Function.Call(Hash.FREEZE_ENTITY_POSITION, (InputArgument)prop, (InputArgument)false);
+                        Function.Call(Hash.FREEZE_ENTITY_POSITION, prop, false);
                         prop.MarkAsNoLongerNeeded();
                     }
                     else
@@ -338,7 +338,7 @@ namespace StreetsOfLS.Gangs
             {
                 // Tasks are cleared after EndHangout set keep-task, so members drop their hangout
                 // scenarios.
-                Function.Call(Hash.CLEAR_PED_TASKS, (InputArgument)mbr.Ped);
+                Function.Call(Hash.CLEAR_PED_TASKS, mbr.Ped);
             }
 
             if (h.Car != null && h.Car.Exists())
@@ -381,7 +381,7 @@ namespace StreetsOfLS.Gangs
 
             if (m.Ped.Exists())
             {
-                Function.Call(Hash.SET_PED_KEEP_TASK, (InputArgument)m.Ped, (InputArgument)true);
+                Function.Call(Hash.SET_PED_KEEP_TASK, m.Ped, true);
             }
         }
 
@@ -404,7 +404,7 @@ namespace StreetsOfLS.Gangs
                 if (h.Car != null && h.Car.Exists())
                 {
                     // The radio is turned off before the car is handed back.
-                    Function.Call(Hash.SET_VEHICLE_RADIO_ENABLED, (InputArgument)h.Car, (InputArgument)false);
+                    Function.Call(Hash.SET_VEHICLE_RADIO_ENABLED, h.Car, false);
                     h.Car.MarkAsNoLongerNeeded();
                 }
             }
@@ -463,8 +463,8 @@ namespace StreetsOfLS.Gangs
 
             if (keeperBlip == 0)
             {
-                keeperBlip = Function.Call<int>(Hash.ADD_BLIP_FOR_COORD, (InputArgument)KeeperSpot.X, (InputArgument)KeeperSpot.Y, (InputArgument)KeeperSpot.Z);
-                Function.Call(Hash.SET_BLIP_SPRITE, (InputArgument)keeperBlip, (InputArgument)KeeperSprite);
+                keeperBlip = Function.Call<int>(Hash.ADD_BLIP_FOR_COORD, KeeperSpot.X, KeeperSpot.Y, KeeperSpot.Z);
+                Function.Call(Hash.SET_BLIP_SPRITE, keeperBlip, KeeperSprite);
 
                 // 16777215 is 0xFFFFFF, which is white once shifted into RGBA below.
                 int color = g != null ? g.Color : 16777215;
@@ -472,9 +472,9 @@ namespace StreetsOfLS.Gangs
                 // The blip colour is RGBA: the 24-bit gang colour is shifted up one byte and alpha
                 // is set to 255. For example, 0xFF0000 becomes 0xFF0000FF. Bits above the low 24
                 // are shifted out.
-                Function.Call(Hash.SET_BLIP_COLOUR, (InputArgument)keeperBlip, (InputArgument)((color << 8) | 255));
-                Function.Call(Hash.SET_BLIP_SCALE, (InputArgument)keeperBlip, (InputArgument)0.8f);
-                Function.Call(Hash.SET_BLIP_AS_SHORT_RANGE, (InputArgument)keeperBlip, (InputArgument)true);
+                Function.Call(Hash.SET_BLIP_COLOUR, keeperBlip, ((color << 8) | 255));
+                Function.Call(Hash.SET_BLIP_SCALE, keeperBlip, 0.8f);
+                Function.Call(Hash.SET_BLIP_AS_SHORT_RANGE, keeperBlip, true);
 
                 new Blip(keeperBlip).Name = Loc.T("keep.blip");
             }
@@ -503,7 +503,7 @@ namespace StreetsOfLS.Gangs
                         keeper.IsInvincible = true;
                         keeper.BlockPermanentEvents = true;
                         keeper.CanRagdoll = false;
-                        Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, (InputArgument)keeper, (InputArgument)"WORLD_HUMAN_CLIPBOARD", (InputArgument)0, (InputArgument)true);
+                        Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, keeper, "WORLD_HUMAN_CLIPBOARD", 0, true);
                     }
                 }
             }
@@ -517,9 +517,9 @@ namespace StreetsOfLS.Gangs
             {
                 KeeperPrompt = true;
 
-                if (Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, (InputArgument)0, (InputArgument)(int)Control.Context))
+                if (Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, Control.Context))
                 {
-                    Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, (InputArgument)keeper, (InputArgument)player, (InputArgument)2000);
+                    Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, keeper, player, 2000);
                     keeper.PlayAmbientSpeech("GENERIC_HI");
                     KeeperRequested?.Invoke();
                 }
@@ -547,7 +547,7 @@ namespace StreetsOfLS.Gangs
             // When no ground is found at the zone centre, the nearest vehicle node is tried and
             // then passed through SafeCoord. Every failure returns Vector3.Zero, which callers
             // treat as not found.
-            if (!Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE, (InputArgument)zone.Center.X, (InputArgument)zone.Center.Y, (InputArgument)player.Position.Z, (InputArgument)result, (InputArgument)0, (InputArgument)3f, (InputArgument)0f))
+            if (!Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE, zone.Center.X, zone.Center.Y, player.Position.Z, result, 0, 3f, 0f))
             {
                 return Vector3.Zero;
             }
@@ -699,8 +699,8 @@ namespace StreetsOfLS.Gangs
             l.Act = Act.Scenario;
             // The scenario routine lasts 25 to 60 seconds.
             l.Until = now + 25f + (float)rnd.NextDouble() * 35f;
-            Function.Call(Hash.CLEAR_PED_TASKS, (InputArgument)m.Ped);
-            Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, (InputArgument)m.Ped, (InputArgument)LifeScenarios[rnd.Next(LifeScenarios.Length)], (InputArgument)0, (InputArgument)true);
+            Function.Call(Hash.CLEAR_PED_TASKS, m.Ped);
+            Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, m.Ped, LifeScenarios[rnd.Next(LifeScenarios.Length)], 0, true);
         }
 
         private void StartPatrol(Session s, Member m, Life l, float now)
@@ -726,12 +726,12 @@ namespace StreetsOfLS.Gangs
             {
                 // When no ground is found, the member wanders within 30 m of where it stands
                 // instead.
-                Function.Call(Hash.TASK_WANDER_IN_AREA, (InputArgument)m.Ped, (InputArgument)m.Ped.Position.X, (InputArgument)m.Ped.Position.Y, (InputArgument)m.Ped.Position.Z, (InputArgument)30f, (InputArgument)3f, (InputArgument)6f);
+                Function.Call(Hash.TASK_WANDER_IN_AREA, m.Ped, m.Ped.Position.X, m.Ped.Position.Y, m.Ped.Position.Z, 30f, 3f, 6f);
                 return;
             }
 
-            Function.Call(Hash.CLEAR_PED_TASKS, (InputArgument)m.Ped);
-            Function.Call(Hash.TASK_GO_TO_COORD_ANY_MEANS, (InputArgument)m.Ped, (InputArgument)ground.X, (InputArgument)ground.Y, (InputArgument)ground.Z, (InputArgument)1f, (InputArgument)0, (InputArgument)false, (InputArgument)StyleNormal, (InputArgument)0f);
+            Function.Call(Hash.CLEAR_PED_TASKS, m.Ped);
+            Function.Call(Hash.TASK_GO_TO_COORD_ANY_MEANS, m.Ped, ground.X, ground.Y, ground.Z, 1f, 0, false, StyleNormal, 0f);
         }
 
         private bool StartChat(Session s, Member m, Life l, float now)
@@ -757,12 +757,12 @@ namespace StreetsOfLS.Gangs
             l.Step = 0;
             l.Until = now + 25f + (float)rnd.NextDouble() * 20f;
 
-            Function.Call(Hash.CLEAR_PED_TASKS, (InputArgument)m.Ped);
-            Function.Call(Hash.CLEAR_PED_TASKS, (InputArgument)mate.Ped);
+            Function.Call(Hash.CLEAR_PED_TASKS, m.Ped);
+            Function.Call(Hash.CLEAR_PED_TASKS, mate.Ped);
 
-            Function.Call(Hash.TASK_GO_TO_ENTITY, (InputArgument)m.Ped, (InputArgument)mate.Ped, (InputArgument)(-1), (InputArgument)1.3f, (InputArgument)1f, (InputArgument)0f, (InputArgument)0);
+            Function.Call(Hash.TASK_GO_TO_ENTITY, m.Ped, mate.Ped, (-1), 1.3f, 1f, 0f, 0);
             // -1 keeps the mate facing the initiator while it walks over.
-            Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, (InputArgument)mate.Ped, (InputArgument)m.Ped, (InputArgument)(-1));
+            Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, mate.Ped, m.Ped, (-1));
 
             return true;
         }
@@ -773,7 +773,7 @@ namespace StreetsOfLS.Gangs
             // Only the duration is set and tasks are cleared here. No rap task starts in this
             // method.
             l.Until = now + 15f + (float)rnd.NextDouble() * 10f;
-            Function.Call(Hash.CLEAR_PED_TASKS, (InputArgument)m.Ped);
+            Function.Call(Hash.CLEAR_PED_TASKS, m.Ped);
         }
     }
 }

@@ -400,8 +400,8 @@ namespace StreetsOfLS.Gangs
         /// </summary>
         WeaponHash PickLoadoutWeapon(WeaponHash[] set)
         {
-            var melee = set.Where(w => Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, (Enum)w) == MeleeGroup).ToArray();
-            var ranged = set.Where(w => Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, (Enum)w) != MeleeGroup).ToArray();
+            var melee = set.Where(w => Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, w) == MeleeGroup).ToArray();
+            var ranged = set.Where(w => Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, w) != MeleeGroup).ToArray();
             // Example: a set of two ranged weapons and one melee weapon gives the melee weapon one
             // time in eight.
             if (melee.Length > 0 && (ranged.Length == 0 || rnd.Next(8) == 0))

@@ -108,8 +108,8 @@ namespace StreetsOfLS.Gangs
             // Degrees to radians. The node is moved 5 m along this bearing and lifted 0.5 m; a
             // bearing of 0 adds (0, +5).
             float inward = (heading - 90f) * (float)Math.PI / 180f;
-            Vector3 pos = new Vector3(mid.X - (float)Math.Sin((double)inward) * 5f,
-                mid.Y + (float)Math.Cos((double)inward) * 5f, mid.Z + 0.5f);
+            Vector3 pos = new Vector3(mid.X - (float)Math.Sin(inward) * 5f,
+                mid.Y + (float)Math.Cos(inward) * 5f, mid.Z + 0.5f);
             // A spot outside the zones or within 25 m of the player still uses up one car of the
             // quota.
             if (!InZones(s.Zones, pos) || pos.DistanceTo(player.Position) < 25f)

@@ -527,7 +527,7 @@ namespace StreetsOfLS.Gangs
                 float before = this.gw.Politics.Authority;
                 float cap = this.S.GraffitiAuthCapX10 / 10f - this.data.AuthGiven;
                 float per = this.S.GraffitiAuthorityX10 / 10f;
-                float mul = (float)this.S.AuthorityGain / 100f * Difficulty.Authority;
+                float mul = this.S.AuthorityGain / 100f * Difficulty.Authority;
                 if (cap > 0f && mul > 0f)
                 {
                     // The remaining cap is divided by the gain multiplier before it is compared

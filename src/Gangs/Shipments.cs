@@ -273,7 +273,7 @@ namespace StreetsOfLS.Gangs
             // Packs 0xRRGGBB into 0xRRGGBBAA with full alpha.
             Function.Call(Hash.SET_BLIP_COLOUR, b, rgb << 8 | 0xFF);
             if (flash) { Function.Call(Hash.SET_BLIP_FLASHES, b, true); Function.Call(Hash.SET_BLIP_FLASH_INTERVAL, b, 500); }
-            var bl = new Blip(b) { Name = name };
+            new Blip(b) { Name = name };
             return b;
         }
         /// <summary>

@@ -55,9 +55,7 @@ namespace StreetsOfLS.Items
             if (Traders.IsFood(item)) Stats.Add("eaten", 1);
 
             Function.Call(Hash.CLEAR_PED_TASKS, p);
-            // WeaponHash values are unsigned, so the unchecked cast passes the same bits as an
-            // int.
-            Function.Call(Hash.SET_CURRENT_PED_WEAPON, p, unchecked((int)WeaponHash.Unarmed), true);
+            Function.Call(Hash.SET_CURRENT_PED_WEAPON, p, WeaponHash.Unarmed, true);
 
             // Reset so a scenario check left from an earlier action cannot fire on this one.
             scenarioCheckAt = float.MaxValue;

@@ -157,7 +157,7 @@ namespace StreetsOfLS.Items
             // a change in the weapon count also reshuffles the cars.
             Random rnd = new Random(1337);
             var weapons = Enum.GetValues(typeof(WeaponHash)).Cast<WeaponHash>()
-                .Where(w => w != WeaponHash.Unarmed && Function.Call<bool>(Hash.IS_WEAPON_VALID, (InputArgument)w))
+                .Where(w => w != WeaponHash.Unarmed && Function.Call<bool>(Hash.IS_WEAPON_VALID, w))
                 .Distinct().OrderBy(w => (uint)w).OrderBy(_ => rnd.Next()).ToList();
             // Dealt round-robin by index in All: reordering or adding a trader changes everyone's
             // stock, and traders' counts differ by at most one.
@@ -235,7 +235,7 @@ namespace StreetsOfLS.Items
         // Double the base list.
         public static int WeaponPrice(WeaponHash w)
         {
-            uint group = (uint)Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, (InputArgument)w);
+            uint group = (uint)Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, w);
             // A group missing from the table is priced at 3000.
             int basePrice = GroupPrice.TryGetValue(group, out int b) ? b : 3000;
             // Jitter runs from 0.70 to 1.60 and depends only on the hash, so a gun's price never
@@ -256,7 +256,7 @@ namespace StreetsOfLS.Items
 
         private static int VehiclePriceRaw(VehicleHash h)
         {
-            int catalogue = Function.Call<int>(Hash.GET_VEHICLE_MODEL_VALUE, (InputArgument)h);
+            int catalogue = Function.Call<int>(Hash.GET_VEHICLE_MODEL_VALUE, h);
             if (catalogue > 0) return Math.Max(2000, catalogue);
             switch (Vehicle.GetModelClass(new Model(h)))
             {
@@ -401,7 +401,7 @@ namespace StreetsOfLS.Items
             // Current must be set.
             if (!CanBuyWeapons(Current.Id)) return Loc.T("trade.locked");
             Ped p = Game.Player.Character;
-            bool owns = Function.Call<bool>(Hash.HAS_PED_GOT_WEAPON, (InputArgument)p, (InputArgument)w, (InputArgument)false);
+            bool owns = Function.Call<bool>(Hash.HAS_PED_GOT_WEAPON, p, w, false);
             // Example: a 5000 gun costs 1000 to top up, and never less than 50. Only a first
             // purchase counts toward weaponsbought.
             int price = owns ? Math.Max(50, WeaponPrice(w) / 5) : WeaponPrice(w);    // top up where they have it, cheaper
@@ -427,7 +427,7 @@ namespace StreetsOfLS.Items
             // Used when no road node is found near him.
             Vector3 at = near + new Vector3(6f, 6f, 0f);
             float head = 0f;
-            if (Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, (InputArgument)near.X, (InputArgument)near.Y, (InputArgument)near.Z, n, hd, (InputArgument)1, (InputArgument)3.0f, (InputArgument)0f))
+            if (Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, near.X, near.Y, near.Z, n, hd, 1, 3.0f, 0f))
             {
                 // Lifted 0.5 to clear the road; SET_VEHICLE_ON_GROUND_PROPERLY below settles it.
                 at = n.GetResult<Vector3>() + new Vector3(0f, 0f, 0.5f);
@@ -438,7 +438,7 @@ namespace StreetsOfLS.Items
             if (v == null || !v.Exists()) return Loc.T("trade.fail");
             // Money is taken only after the car exists, so a failed load or spawn costs nothing.
             Wallet.Money -= price;
-            Function.Call(Hash.SET_VEHICLE_ON_GROUND_PROPERLY, (InputArgument)v, (InputArgument)5.0f);
+            Function.Call(Hash.SET_VEHICLE_ON_GROUND_PROPERLY, v, 5.0f);
             Blip b = v.AddBlip();
             b.Sprite = BlipSprite.PersonalVehicleCar;
             b.Color = BlipColor.Green;
@@ -480,7 +480,7 @@ namespace StreetsOfLS.Items
                     float d = ring.min + (float)rnd.NextDouble() * ring.max;
                     Vector3 guess = p.Position + new Vector3((float)Math.Cos(a) * d, (float)Math.Sin(a) * d, 0);
                     OutputArgument o = new OutputArgument();
-                    if (Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE, (InputArgument)guess.X, (InputArgument)guess.Y, (InputArgument)guess.Z, o, (InputArgument)0, (InputArgument)3.0f, (InputArgument)0f))
+                    if (Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE, guess.X, guess.Y, guess.Z, o, 0, 3.0f, 0f))
                     {
                         Vector3 spot = o.GetResult<Vector3>();
                         if (SpotAllowed == null || SpotAllowed(spot)) return spot;
@@ -500,10 +500,10 @@ namespace StreetsOfLS.Items
             Current = t;
             Ped p = Game.Player.Character;
             meetAt = FindMeetingSpot(p);
-            blip = Function.Call<int>(Hash.ADD_BLIP_FOR_COORD, (InputArgument)meetAt.X, (InputArgument)meetAt.Y, (InputArgument)meetAt.Z);
-            Function.Call(Hash.SET_BLIP_SPRITE, (InputArgument)blip, (InputArgument)(int)BlipSprite.Store);
-            Function.Call(Hash.SET_BLIP_COLOUR, (InputArgument)blip, (InputArgument)(int)BlipColor.Green);
-            Function.Call(Hash.SET_BLIP_ROUTE, (InputArgument)blip, (InputArgument)true);
+            blip = Function.Call<int>(Hash.ADD_BLIP_FOR_COORD, meetAt.X, meetAt.Y, meetAt.Z);
+            Function.Call(Hash.SET_BLIP_SPRITE, blip, BlipSprite.Store);
+            Function.Call(Hash.SET_BLIP_COLOUR, blip, BlipColor.Green);
+            Function.Call(Hash.SET_BLIP_ROUTE, blip, true);
             new Blip(blip) { Name = t.Name };
             State = TraderState.Coming;
             // The player has 900 on the Ui.Time clock to get within 180 of the spot.
@@ -538,7 +538,7 @@ namespace StreetsOfLS.Items
                     else if (far < 2.6f && !p.IsInVehicle())
                     {
                         PromptVisible = true;
-                        if (Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, (InputArgument)0, (InputArgument)(int)GTA.Control.Context))
+                        if (Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, GTA.Control.Context))
                         { TradeRequested?.Invoke(); }
                     }
                     break;
@@ -580,21 +580,21 @@ namespace StreetsOfLS.Items
             // With no trader the state stays Coming, so the next Tick tries again while the player
             // is within 180. A guard that fails to spawn is left out.
             if (trader == null) return;
-            Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, (InputArgument)trader, (InputArgument)"WORLD_HUMAN_STAND_IMPATIENT", (InputArgument)0, (InputArgument)true);
+            Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, trader, "WORLD_HUMAN_STAND_IMPATIENT", 0, true);
 
             for (int i = 0; i < 2; i++)
             {
                 Ped g = SpawnPed(GuardModels[i], at + new Vector3(i == 0 ? -1.8f : 1.8f, -1.4f, 0), true);
                 if (g == null) continue;
-                Function.Call(Hash.TASK_GUARD_CURRENT_POSITION, (InputArgument)g, (InputArgument)4.0f, (InputArgument)4.0f, (InputArgument)true);
+                Function.Call(Hash.TASK_GUARD_CURRENT_POSITION, g, 4.0f, 4.0f, true);
                 guards.Add(g);
             }
 
             // The coordinate blip and its route are replaced by one that follows the trader.
             if (blip != 0) new Blip(blip).Delete();
-            blip = Function.Call<int>(Hash.ADD_BLIP_FOR_ENTITY, (InputArgument)trader);
-            Function.Call(Hash.SET_BLIP_SPRITE, (InputArgument)blip, (InputArgument)(int)BlipSprite.Store);
-            Function.Call(Hash.SET_BLIP_COLOUR, (InputArgument)blip, (InputArgument)(int)BlipColor.Green);
+            blip = Function.Call<int>(Hash.ADD_BLIP_FOR_ENTITY, trader);
+            Function.Call(Hash.SET_BLIP_SPRITE, blip, BlipSprite.Store);
+            Function.Call(Hash.SET_BLIP_COLOUR, blip, BlipColor.Green);
             new Blip(blip).Name = Current.Name;
             State = TraderState.Here;
             leaveAt = Ui.Ui.Time + 600f;
@@ -617,16 +617,16 @@ namespace StreetsOfLS.Items
             Protect(p, true);
             // With Protect on and non-temporary events blocked, they ignore gunfire and threats
             // until Provoke lifts both.
-            Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, (InputArgument)p, (InputArgument)true);
+            Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, p, true);
             return p;
         }
 
         private static void Protect(Ped ped, bool on)
         {
-            Function.Call(Hash.SET_ENTITY_INVINCIBLE, (InputArgument)ped, (InputArgument)on);
-            Function.Call(Hash.SET_ENTITY_PROOFS, (InputArgument)ped, (InputArgument)on, (InputArgument)on, (InputArgument)on, (InputArgument)on, (InputArgument)on, (InputArgument)on, (InputArgument)on, (InputArgument)on);
-            Function.Call(Hash.SET_PED_CAN_BE_TARGETTED, (InputArgument)ped, (InputArgument)(!on));
-            Function.Call(Hash.SET_PED_CAN_RAGDOLL, (InputArgument)ped, (InputArgument)(!on));
+            Function.Call(Hash.SET_ENTITY_INVINCIBLE, ped, on);
+            Function.Call(Hash.SET_ENTITY_PROOFS, ped, on, on, on, on, on, on, on, on);
+            Function.Call(Hash.SET_PED_CAN_BE_TARGETTED, ped, (!on));
+            Function.Call(Hash.SET_PED_CAN_RAGDOLL, ped, (!on));
         }
 
         private void Provoke()
@@ -642,8 +642,8 @@ namespace StreetsOfLS.Items
             {
                 if (x == null || !x.Exists()) continue;
                 Protect(x, false);
-                Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, (InputArgument)x, (InputArgument)false);
-                Function.Call(Hash.TASK_COMBAT_PED, (InputArgument)x, (InputArgument)player, (InputArgument)0, (InputArgument)16);
+                Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, x, false);
+                Function.Call(Hash.TASK_COMBAT_PED, x, player, 0, 16);
                 Blip b = x.AddBlip();
                 b.Color = BlipColor.Red;
                 b.Scale = 0.7f;

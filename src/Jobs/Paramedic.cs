@@ -159,8 +159,7 @@ namespace StreetsOfLS.Jobs
                     // into it.
                     if (!x.Aboard && !Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, x.Ped, WritheDict, "writhe_loop", 3))
                         Bleed(x.Ped, false);
-                    Vector3 xp = x.Ped.Position;
-                    if (xp.DistanceTo(p.Position) < 30f)
+                    if (x.Ped.Position.DistanceTo(p.Position) < 30f)
                         x.Ped.PlayAmbientSpeech("GENERIC_SHOCKED_HIGH");
                 }
             }
@@ -220,7 +219,7 @@ namespace StreetsOfLS.Jobs
                     .Cast<VehicleSeat?>().FirstOrDefault(s => (int)s.Value < amb.PassengerCapacity && amb.IsSeatFree(s.Value));
                 if (seat == null) break;
                 Function.Call(Hash.CLEAR_PED_TASKS, x.Ped);
-                Function.Call(Hash.TASK_ENTER_VEHICLE, x.Ped, amb, 20000, (int)seat.Value, 2f, 1, 0);
+                Function.Call(Hash.TASK_ENTER_VEHICLE, x.Ped, amb, 20000, seat.Value, 2f, 1, 0);
                 x.Aboard = true;
                 Unblip(x.Blip);
                 x.Blip = 0;

@@ -408,7 +408,7 @@ namespace StreetsOfLS.Jobs
         protected static bool ModelIs(GTA.Vehicle v, params string[] models)
         {
             if (v == null || !v.Exists()) return false;
-            var h = (int)v.Model.Hash;
+            var h = v.Model.Hash;
             // An empty model list returns false.
             foreach (var m in models) if ((int)StringHash.AtStringHash(m) == h) return true;
             return false;

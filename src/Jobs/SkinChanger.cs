@@ -340,8 +340,8 @@ namespace StreetsOfLS.Jobs
             uint current = (uint)p.Weapons.Current.Hash;
             foreach (WeaponHash w in Enum.GetValues(typeof(WeaponHash)))
             {
-                if (w != WeaponHash.Unarmed && Function.Call<bool>(Hash.HAS_PED_GOT_WEAPON, p, (uint)w, false))
-                    weapons.Add(((uint)w, Function.Call<int>(Hash.GET_AMMO_IN_PED_WEAPON, p, (uint)w)));
+                if (w != WeaponHash.Unarmed && Function.Call<bool>(Hash.HAS_PED_GOT_WEAPON, p, w, false))
+                    weapons.Add(((uint)w, Function.Call<int>(Hash.GET_AMMO_IN_PED_WEAPON, p, w)));
             }
             // Health carries over as a fraction. For example, 150 of 200 gives 0.75, which on a
             // model with 300 maximum becomes 225. The result is never below 1.

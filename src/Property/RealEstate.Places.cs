@@ -255,18 +255,18 @@ namespace StreetsOfLS.Property
             // the ground height is only used when it lies within 3 m of the requested height
             float ground = at.Z;
             OutputArgument z = new OutputArgument();
-            if (Function.Call<bool>(Hash.GET_GROUND_Z_FOR_3D_COORD, (InputArgument)at.X, (InputArgument)at.Y,
-                    (InputArgument)(at.Z + 1.5f), (InputArgument)z, (InputArgument)false, (InputArgument)false))
+            if (Function.Call<bool>(Hash.GET_GROUND_Z_FOR_3D_COORD, at.X, at.Y,
+                    (at.Z + 1.5f), z, false, false))
             {
                 float gz = z.GetResult<float>();
                 if (Math.Abs(gz - at.Z) < 3f) ground = gz;
             }
-            Function.Call(Hash.DRAW_MARKER, (InputArgument)1,
-                (InputArgument)at.X, (InputArgument)at.Y, (InputArgument)(ground + 0.02f),
-                (InputArgument)0f, (InputArgument)0f, (InputArgument)0f, (InputArgument)0f, (InputArgument)0f, (InputArgument)0f,
-                (InputArgument)size, (InputArgument)size, (InputArgument)0.8f,
-                (InputArgument)r, (InputArgument)g, (InputArgument)b, (InputArgument)140,
-                (InputArgument)false, (InputArgument)false, (InputArgument)2, (InputArgument)false, (InputArgument)0, (InputArgument)0, (InputArgument)false);
+            Function.Call(Hash.DRAW_MARKER, 1,
+                at.X, at.Y, (ground + 0.02f),
+                0f, 0f, 0f, 0f, 0f, 0f,
+                size, size, 0.8f,
+                r, g, b, 140,
+                false, false, 2, false, 0, 0, false);
             if (label != null) Label3D(new Vector3(at.X, at.Y, ground + 1.6f), label);
         }
 
@@ -274,12 +274,11 @@ namespace StreetsOfLS.Property
         /// the pause menu is open.</summary>
         private static void Label3D(Vector3 at, string text)
         {
-            Vector3 cam = GameplayCamera.Position;
-            float dist = cam.DistanceTo(at);
+            float dist = GameplayCamera.Position.DistanceTo(at);
             if (dist > 30f || Function.Call<bool>(Hash.IS_PAUSE_MENU_ACTIVE)) return;
             OutputArgument sx = new OutputArgument(), sy = new OutputArgument();
-            if (!Function.Call<bool>(Hash.GET_SCREEN_COORD_FROM_WORLD_COORD, (InputArgument)at.X, (InputArgument)at.Y, (InputArgument)at.Z,
-                    (InputArgument)sx, (InputArgument)sy)) return;
+            if (!Function.Call<bool>(Hash.GET_SCREEN_COORD_FROM_WORLD_COORD, at.X, at.Y, at.Z,
+                    sx, sy)) return;
             // Shrinks with distance: 10 m gives 0.42, and from 27.5 m on it stays at 0.28.
             float scale = Math.Max(0.28f, 0.5f - dist * 0.008f);
             // Screen coordinates come as fractions and are scaled to the UI size.
@@ -324,8 +323,8 @@ namespace StreetsOfLS.Property
             // Types 83 to 85 inclusive; any other type needs no IPLs here.
             if (p.Type < 83 || p.Type > 85) return;
             foreach (string ipl in new[] { "apa_v_mp_h_01_a", "apa_v_mp_h_01_b", "apa_v_mp_h_01_c" })
-                if (!Function.Call<bool>(Hash.IS_IPL_ACTIVE, (InputArgument)ipl))
-                    Function.Call(Hash.REQUEST_IPL, (InputArgument)ipl);
+                if (!Function.Call<bool>(Hash.IS_IPL_ACTIVE, ipl))
+                    Function.Call(Hash.REQUEST_IPL, ipl);
         }
 
         private void TickApartment(Ped player)
@@ -456,7 +455,7 @@ namespace StreetsOfLS.Property
                 var s = g.Slots[c.Slot];
                 Vehicle v = c.Car.Spawn(s.Pos, s.Heading);
                 if (v == null) continue;
-                Function.Call(Hash.SET_VEHICLE_ON_GROUND_PROPERLY, (InputArgument)v, (InputArgument)5.0f);
+                Function.Call(Hash.SET_VEHICLE_ON_GROUND_PROPERLY, v, 5.0f);
                 v.IsPersistent = true;
                 // A record flagged out whose car no longer exists is treated as back in its bay.
                 c.Out = false;
@@ -503,8 +502,8 @@ namespace StreetsOfLS.Property
                 // snap to the closest road node when it lies within 25 m of the door
                 Vector3 spot = p.CarDoor; float heading = veh.Heading;
                 OutputArgument sp = new OutputArgument(), sh = new OutputArgument();
-                if (Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, (InputArgument)spot.X, (InputArgument)spot.Y, (InputArgument)spot.Z,
-                        (InputArgument)sp, (InputArgument)sh, (InputArgument)1, (InputArgument)3.0f, (InputArgument)0.0f))
+                if (Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, spot.X, spot.Y, spot.Z,
+                        sp, sh, 1, 3.0f, 0.0f))
                 {
                     Vector3 node = sp.GetResult<Vector3>();
                     // The road node is used only within 25 m of the door; otherwise the car stays
@@ -514,7 +513,7 @@ namespace StreetsOfLS.Property
                 // Dropped from 0.5 m up and then settled on its wheels.
                 veh.Position = spot + new Vector3(0f, 0f, 0.5f);
                 veh.Heading = heading;
-                Function.Call(Hash.SET_VEHICLE_ON_GROUND_PROPERLY, (InputArgument)veh, (InputArgument)5.0f);
+                Function.Call(Hash.SET_VEHICLE_ON_GROUND_PROPERLY, veh, 5.0f);
                 // Left to the game from here; once it is gone IsOut turns false and SpawnParked
                 // puts it back in its bay.
                 veh.IsPersistent = false;
@@ -575,22 +574,22 @@ namespace StreetsOfLS.Property
         {
             int id = InteriorAt(pos);
             if (id == 0) return;
-            if (Function.Call<bool>(Hash.IS_INTERIOR_DISABLED, (InputArgument)id))
+            if (Function.Call<bool>(Hash.IS_INTERIOR_DISABLED, id))
             {
-                Function.Call(Hash.DISABLE_INTERIOR, (InputArgument)id, false);
+                Function.Call(Hash.DISABLE_INTERIOR, id, false);
                 Log.Write($"Property: interior {id} at {pos} was disabled, switched on.");
             }
-            Function.Call(Hash.CAP_INTERIOR, (InputArgument)id, false);
-            Function.Call(Hash.PIN_INTERIOR_IN_MEMORY, (InputArgument)id);
-            Function.Call(Hash.REFRESH_INTERIOR, (InputArgument)id);
+            Function.Call(Hash.CAP_INTERIOR, id, false);
+            Function.Call(Hash.PIN_INTERIOR_IN_MEMORY, id);
+            Function.Call(Hash.REFRESH_INTERIOR, id);
         }
         private bool Arrived()
         {
             Ped player = Game.Player.Character;
             int id = InteriorAt(target);
             // Zero means no interior there, so only collision and the load scene are checked.
-            if (id != 0 && !Function.Call<bool>(Hash.IS_INTERIOR_READY, (InputArgument)id)) return false;
-            if (!Function.Call<bool>(Hash.HAS_COLLISION_LOADED_AROUND_ENTITY, (InputArgument)player)) return false;
+            if (id != 0 && !Function.Call<bool>(Hash.IS_INTERIOR_READY, id)) return false;
+            if (!Function.Call<bool>(Hash.HAS_COLLISION_LOADED_AROUND_ENTITY, player)) return false;
             // With no load scene active this counts as loaded.
             return !Function.Call<bool>(Hash.IS_NEW_LOAD_SCENE_ACTIVE) || Function.Call<bool>(Hash.IS_NEW_LOAD_SCENE_LOADED);
         }
@@ -656,7 +655,7 @@ namespace StreetsOfLS.Property
                     // Outside first, so a second timeout there ends the fade instead of looping.
                     if (!ready && InteriorAt(target) != 0 && where != Where.Outside)
                     {
-                        Log.Write($"Property: interior {InteriorAt(target)} at {target} didn't load in 8 s (disabled {Function.Call<bool>(Hash.IS_INTERIOR_DISABLED, (InputArgument)InteriorAt(target))}), back outside.");
+                        Log.Write($"Property: interior {InteriorAt(target)} at {target} didn't load in 8 s (disabled {Function.Call<bool>(Hash.IS_INTERIOR_DISABLED, InteriorAt(target))}), back outside.");
                         Vector3 door = here != null ? here.Door : target;
                         // Dropped so no bay cars spawn, and the pending after-move is replaced by
                         // the not-loaded toast.
@@ -711,7 +710,7 @@ namespace StreetsOfLS.Property
             blips.Clear();
             blipsFor = null;
         }
-        public void Route(PropertyDef p) { Function.Call(Hash.SET_NEW_WAYPOINT, (InputArgument)p.Door.X, (InputArgument)p.Door.Y); }
+        public void Route(PropertyDef p) { Function.Call(Hash.SET_NEW_WAYPOINT, p.Door.X, p.Door.Y); }
 
         /// <summary>
         /// Counts only records holding a car snapshot.
