@@ -152,7 +152,7 @@ namespace StreetsOfLS.Gangs
         /// save.
         /// </summary>
         [DataMember(Order = 221)] public float NextShipRoll = 0f;
-        [DataMember(Order = 232)] public int PatrolCars = 2;            // how many police cars roam at a time
+        [DataMember(Order = 232)] public int PatrolCars = 2;            // how many gang patrol cars roam a district at a time
         [DataMember(Order = 233)] public int BrawlMinutes = 6;
         [DataMember(Order = 234)] public bool ResumeOff = false;
         [DataMember(Order = 195)] public bool GangSkinOn = false;

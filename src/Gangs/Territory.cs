@@ -72,7 +72,7 @@ namespace StreetsOfLS.Gangs
         private readonly Dictionary<int, int> stashMoney = new Dictionary<int, int>();
         private readonly Dictionary<int, float> stashCarry = new Dictionary<int, float>();
 
-        /// <summary>Organization wiring (see organization.cs): what a stash slice reaches, what it furthers,
+        /// <summary>Organization wiring (set in Holdings.cs): what a stash slice reaches, what it furthers,
         /// and how a district grows its fighter pool.</summary>
         public Func<string> OverflowGang = () => "";
         public Func<int> OverflowPercent = () => 20;
