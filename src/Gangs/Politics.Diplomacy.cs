@@ -65,7 +65,6 @@ namespace StreetsOfLS.Gangs
         private int Accept(string g, string action)
         {
             // Chance in percent, clamped to 5..95. -1 means the action needs no roll.
-            if (HasEffect(g, "hook") && new[] { "truce", "nap", "alliance", "joint", "borrow", "demand", "vassal", "liege", "swap", "business", "sellinfo" }.Contains(action)) return 100;        // who is on a hook has no choice
             int op = Opinion(g, Mine), edge = StrengthEdge(g);
             // Example truce: opinion 20, edge 10, authority 40, no envoy: 25 + 10 + 6 + 10 = 51.
             float authorityBonus = Authority / 4f;
@@ -163,7 +162,9 @@ namespace StreetsOfLS.Gangs
             bool peaceful = AtPeace(Mine, g) || AtPeace(g, Mine);
             DiploOption o(string id, int cost, string why, bool hostile = false, string extra = null)
             {
-                var d = new DiploOption { Id = id, Cost = cost, Hostile = hostile, Chance = Accept(g, id) };
+                int chance = Accept(g, id);
+                // Who is on a hook has no choice in any action that is rolled.
+                var d = new DiploOption { Id = id, Cost = cost, Hostile = hostile, Chance = chance >= 0 && HasEffect(g, "hook") ? 100 : chance };
                 d.Why = common ?? why;
                 if (d.Why == null && cost > 0 && myRes < cost) d.Why = Loc.T("dip.nores");
                 if (d.Why == null)
