@@ -896,14 +896,14 @@ namespace StreetsOfLS
 
             // the header the player always recognises
             Gfx.Rect(l, t, 70, 30, new Col(230, 30, 40, 235));
-            Gfx.TextMid(Loc.T("stream.live"), l + 35, t + 15, 0.30f, Theme.Text);
+            Gfx.TextMid(Loc.T("stream.live"), l + 35, t + 15, 0.30f, Theme.Text, Align.Center);
             Gfx.Rect(l + 74, t, 130, 30, new Col(0, 0, 0, 150));
             Ui.Icons.Draw("emo_eyes", l + 80, t + 4, 22);
             Gfx.TextMid(((int)viewers).ToString("N0"), l + 108, t + 15, 0.30f, Theme.Text, Align.Left);
             TimeSpan e = TimeSpan.FromSeconds(now - startedAt);
             Gfx.Rect(l + 208, t, 100, 30, new Col(0, 0, 0, 150));
             // TotalHours lets the hour field pass 24 instead of wrapping.
-            Gfx.TextMid($"{(int)e.TotalHours:00}:{e.Minutes:00}:{e.Seconds:00}", l + 258, t + 15, 0.30f, new Col(235, 235, 230, 220));
+            Gfx.TextMid($"{(int)e.TotalHours:00}:{e.Minutes:00}:{e.Seconds:00}", l + 258, t + 15, 0.30f, new Col(235, 235, 230, 220), Align.Center);
             TimeSpan left = TimeSpan.FromSeconds(Math.Max(0, endsAt - now));
             Gfx.Text($"{Loc.T("stream.left")} {(int)left.TotalMinutes}:{left.Seconds:00}   {Key} - {Loc.T("stream.end")}",
                 l, t + 38, 0.24f, new Col(220, 220, 220, 170));
@@ -928,7 +928,7 @@ namespace StreetsOfLS
                 {
                     float bw = Gfx.TextWidth(m.Badge, 0.22f) + 12;
                     Gfx.Rect(cx, y + 3, bw, 22, new Col(0, 170, 90).Fade(a));
-                    Gfx.TextMid(m.Badge, cx + bw / 2, y + 14, 0.22f, Theme.Text.Fade(a));
+                    Gfx.TextMid(m.Badge, cx + bw / 2, y + 14, 0.22f, Theme.Text.Fade(a), Align.Center);
                     cx += bw + 6;
                 }
                 string name = m.User + ":";

@@ -633,5 +633,17 @@ namespace StreetsOfLS.Tests
             Assert.Equal(Loc.T("crew.dead"), gw.Crew.CantCall(f));
             Assert.Equal(Loc.T("crew.dead"), gw.Crew.BuyLife(f));
         }
+
+        [Fact]
+        public void AFirstRecruitKeepsHisOwnLook()
+        {
+            World();
+            var ped = new Ped(StandIn.Create(EntityKind.Ped, (int)Game.GenerateHash("g_m_y_famca_01"), Me.Position).Handle);
+            GTA.Native.Function.Call(GTA.Native.Hash.SET_PED_COMPONENT_VARIATION, ped, 3, 2, 1, 0);
+            Assert.True(gw.Ai.AddCompanion(ped, Game.Player.Character));
+            Friend f = gw.Crew.Friends.Single();
+            Assert.Equal(2, f.Look[3]);
+            Assert.Equal(1, f.Look[15]);
+        }
 }
 }

@@ -56,6 +56,23 @@ namespace StreetsOfLS.Tests
         }
 
         [Fact]
+        public void ACrewCouncillorFiredByAnEventCanBeCalledAgain()
+        {
+            World();
+            var pol = gw.Politics;
+            Friend f = gw.Crew.NewUnique("g_m_y_famca_01", false, "Test", null, "Seat", "sharp");
+            string id = "f:" + f.Id;
+            pol.D.Candidates.Add(new Councillor { Id = id, Name = f.Name });
+            Assert.Null(pol.Appoint("enforcer", id));
+            Assert.Equal(Loc.T("crew.oncouncil"), gw.Crew.CantCall(f));
+            // "Refuse" on the pay event fires the councillor one time in five.
+            for (int i = 0; i < 200 && pol.CouncillorById(id) != null; i++)
+                pol.Resolve(new PendingEvent { Id = "pay", Gang = rival, At = gw.S.PlayTime, Councillor = id }, 1);
+            Assert.Null(pol.CouncillorById(id));
+            Assert.Null(gw.Crew.CantCall(f));
+        }
+
+        [Fact]
         public void TheShareTileTakesFreeDistrictsUpToFortyPercent()
         {
             World();

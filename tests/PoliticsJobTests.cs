@@ -165,6 +165,18 @@ namespace StreetsOfLS.Tests
         }
 
         [Fact]
+        public void TheLordOfAVassalHasNothingToStopPaying()
+        {
+            World();
+            var pol = gw.Politics;
+            pol.AddPact("vassal", rival, mine, 0);
+            int op = pol.Opinion(rival, mine);
+            Assert.Equal(Loc.T("dip.nothingtocancel"), pol.Act(rival, "cancel"));
+            Assert.NotNull(pol.PactOf(mine, rival, "vassal"));
+            Assert.Equal(op, pol.Opinion(rival, mine));
+        }
+
+        [Fact]
         public void AHustleThatWorksPaysOffAndOneThatIsFoundOutCostsOpinionAndAuthority()
         {
             World();

@@ -162,16 +162,16 @@ namespace StreetsOfLS.Gangs
         public string OnJoined(Ped ped, string friendId)
         {
             var f = Get(friendId);
-            // The look is captured only when none is stored, so the first recruitment fixes it and
-            // later joins never overwrite it.
-            if (f != null && f.Look == null) f.Look = LookOf(ped);
-
             if (f == null)
             {
                 bool female = !Function.Call<bool>(Hash.IS_PED_MALE, ped);
                 string model = ModelName(ped);
                 f = NewFriend(model, female, false);
             }
+
+            // The look is captured only when none is stored, so the first recruitment fixes it and
+            // later joins never overwrite it.
+            if (f.Look == null) f.Look = LookOf(ped);
 
             Dress(ped, f);
             Toast.Show(Loc.T("crew.joined"), f.Name, new Col(80, 160, 255, 255), string.Format("{0}  /  {1} {2}", Loc.T("perk." + f.Perk), Loc.T("crew.level"), f.Level));
@@ -243,7 +243,7 @@ namespace StreetsOfLS.Gangs
 
                 case "shotgun": ped.Weapons.Give(WeaponHash.PumpShotgun, 80, true, true); break;
                 case "uzi": ped.Weapons.Give(WeaponHash.MicroSMG, 300, true, true); break;
-                case "deagle": ped.Weapons.Give(WeaponHash.Revolver, 120, true, true); break;
+                case "deagle": ped.Weapons.Give(WeaponHash.Pistol50, 120, true, true); break;
                 case "carbine": ped.Weapons.Give(WeaponHash.CarbineRifle, 300, true, true); break;
                 case "machete": ped.Weapons.Give(WeaponHash.Machete, 1, true, true); break;
                 case "brawler": ped.Weapons.RemoveAll(); hp = (int)(hp * 1.25f); break;

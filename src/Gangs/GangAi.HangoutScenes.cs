@@ -755,6 +755,7 @@ namespace StreetsOfLS.Gangs
             l.Act = Act.Chat;
             l.Partner = mate;
             l.Step = 0;
+            l.StepAt = now;
             l.Until = now + 25f + (float)rnd.NextDouble() * 20f;
 
             Function.Call(Hash.CLEAR_PED_TASKS, m.Ped);

@@ -252,6 +252,7 @@ namespace StreetsOfLS.Gangs
         private void Enlist(Member m, Ped player)
         {
             companions.Add(m);
+            EndLife(m);
             LeaveHangout(m);
             // The crew may hand back a different friend id, so the returned one is kept.
             m.FriendId = gw.Crew.OnJoined(m.Ped, m.FriendId);

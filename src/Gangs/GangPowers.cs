@@ -440,7 +440,7 @@ namespace StreetsOfLS.Gangs
 
         private void TickOnFoot(Job j, Ped p)
         {
-            if (j.Ped == null || !j.Ped.Exists() || j.Ped.IsDead) { Finish(j); return; }
+            if (j.Ped == null || !j.Ped.Exists() || j.Ped.IsDead) { Release(j.Ped); Finish(j); return; }
             Vector3 at = j.Ped.Position;
             float dist = at.DistanceTo(p.Position);
             if (j.Stage == 0)

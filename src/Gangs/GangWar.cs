@@ -727,6 +727,7 @@ namespace StreetsOfLS.Gangs
             // The player is left without a gang rather than pointing at a removed one.
             if (S.MyGangId == g.Id) S.MyGangId = "";
             Map.Prune(S);
+            Wars.RefreshSkulls();
             OnTerritoryChanged();
             MarkDirty();
         }

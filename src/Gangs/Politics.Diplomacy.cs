@@ -204,7 +204,7 @@ namespace StreetsOfLS.Gangs
             o("ransom", 0, !D.Prisoners.Any(p => p.Gang == g) ? Loc.T("dip.noprisoner") : null);
             o("vendetta", 0, ven ? Loc.T("dip.already") : peaceful ? Loc.T("dip.peacefirst") : null, true);
             o("betray", 0, !allied ? Loc.T("dip.allyonly") : null, true);
-            o("cancel", 0, !(payingMe || im) ? Loc.T("dip.nothingtocancel") : null, true);
+            o("cancel", 0, !D.Pacts.Any(p => p.A == Mine && p.B == g && (p.Kind == "tribute" || p.Kind == "vassal")) ? Loc.T("dip.nothingtocancel") : null, true);
             return list;
         }
 

@@ -393,7 +393,7 @@ namespace StreetsOfLS.Gangs
                 case "cand": if (apply) AddCandidate(); return Loc.T("fx.cand");
                 case "fire":
                     var cf = pe.Councillor != null ? CouncillorById(pe.Councillor) : null;
-                    if (apply && cf != null) D.Council.Remove(cf);
+                    if (apply && cf != null) { D.Council.Remove(cf); Seated(cf, false); }
                     return Loc.T("fx.fire") + " " + cf?.Name;
                 case "hitmen":
                     if (apply && !gw.Hitmen.Active) gw.Hitmen.Start();

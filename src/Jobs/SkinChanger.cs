@@ -249,8 +249,9 @@ namespace StreetsOfLS.Jobs
                 string model = StoryKeyOf(p) ?? ((uint)p.Model.Hash).ToString("X8");
                 Log.Write(string.Format("Skin: model changed by something else (now {0}), retry in {1:0} s.", model, wait));
                 nextCheck = Ui.Ui.Time + wait;
-                // Cleared so that the retry after the wait is not counted as another quick repeat.
-                lastOnAt  = -1000f;
+                // Marked as this class's own, so the retry after the wait is not counted as another
+                // quick repeat; lastOnAt stays, so the count holds within the 60 s window.
+                tookOff = true;
                 return;
             }
             // The repeat count starts over only once 60 s have passed since the last PutOn.

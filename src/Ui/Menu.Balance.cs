@@ -17,7 +17,7 @@ namespace StreetsOfLS.Ui
             Settings s = gw.S;
             // The unit labels are looked up once per build and shared by every row that uses them,
             // so a language change shows only in a newly built list.
-            string sec = Loc.T("sec.sec"), min = Loc.T("set.min");
+            string sec = Loc.T("hud.sec"), min = Loc.T("set.min");
             var sections = new List<BalanceRow>
             {
                 Sec("set.sec.layout"),

@@ -138,9 +138,9 @@ namespace StreetsOfLS.Ui
                 return;
             }
             Label(Loc.T("deal.pick"), x, cy); cy += 34;
-            // Four cards share the width with three 16-unit gaps (3 × 16 = 48). For example, w =
-            // 1252 gives cardW = 301.
-            float cardW = (w - 48) / 4;
+            // The cards share the width with a 16-unit gap between each two. For example, five
+            // cards in w = 1252 give cardW = (1252 - 4 × 16) / 5 = 237.6.
+            float cardW = (w - 16 * (Traders.All.Length - 1)) / Traders.All.Length;
             for (int i = 0; i < Traders.All.Length; i++)
             {
                 var def = Traders.All[i];
@@ -178,7 +178,7 @@ namespace StreetsOfLS.Ui
         {
             var traders = items.Traders;
             Tutorial.Saw("traders");
-            float cardW = (w - 48) / 4;
+            float cardW = (w - 16 * (Traders.All.Length - 1)) / Traders.All.Length;
             float cardH = Math.Min(h, 430);
             for (int i = 0; i < Traders.All.Length; i++)
             {
