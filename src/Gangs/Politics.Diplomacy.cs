@@ -24,6 +24,9 @@ namespace StreetsOfLS.Gangs
         /// </summary>
         private int Discount(int cost) { return Math.Max(0, (int)Math.Round(cost * (1f - D.Authority / 200f))); }
 
+        /// <summary>The tribute and vassal pacts in which the player pays g: what "cancel" ends.</summary>
+        private IEnumerable<Pact> PaidTo(string g) => D.Pacts.Where(p => p.A == Mine && p.B == g && (p.Kind == "tribute" || p.Kind == "vassal"));
+
         private float DiploCooldownLeft(string g, string action)
         {
             float last;
@@ -204,7 +207,7 @@ namespace StreetsOfLS.Gangs
             o("ransom", 0, !D.Prisoners.Any(p => p.Gang == g) ? Loc.T("dip.noprisoner") : null);
             o("vendetta", 0, ven ? Loc.T("dip.already") : peaceful ? Loc.T("dip.peacefirst") : null, true);
             o("betray", 0, !allied ? Loc.T("dip.allyonly") : null, true);
-            o("cancel", 0, !D.Pacts.Any(p => p.A == Mine && p.B == g && (p.Kind == "tribute" || p.Kind == "vassal")) ? Loc.T("dip.nothingtocancel") : null, true);
+            o("cancel", 0, !PaidTo(g).Any() ? Loc.T("dip.nothingtocancel") : null, true);
             return list;
         }
 
@@ -335,7 +338,7 @@ namespace StreetsOfLS.Gangs
                     break;
                 case "cancel":
                     // Only pacts in which the player pays are cancelled.
-                    foreach (var p in D.Pacts.Where(p => p.A == Mine && p.B == g && (p.Kind == "tribute" || p.Kind == "vassal")).ToList()) D.Pacts.Remove(p);
+                    foreach (var p in PaidTo(g).ToList()) D.Pacts.Remove(p);
                     AddOpinion(g, Mine, "op.stoppedpaying", -25, 3);
                     msg = Loc.T("dip.cancel.ok");
                     break;
