@@ -239,6 +239,12 @@ namespace StreetsOfLS.Tests
             inv2.Load();
             Assert.Equal(2, inv2.TotalItems);
             Assert.Equal(2, inv2.Count("soda"));
+            // The stash lists only known ids but keeps the others in its file.
+            File.WriteAllText(Storage.PathOf("stash.json"), "{\"Items\":[{\"Id\":\"no_such\",\"Count\":4}]}");
+            stash2.Load();
+            Assert.True(stash2.Deposit(inv2, "soda", 1));
+            Assert.Equal(1, stash2.TotalItems);
+            Assert.Contains("no_such", Play.File("stash.json"));
         }
 
         /// <summary>A trader called and met: the traders object, its settings and the player's inventory.</summary>

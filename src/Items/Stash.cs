@@ -17,7 +17,7 @@ namespace StreetsOfLS.Items
         /// An id that was never stored or has been removed counts as 0.
         /// </summary>
         public int Count(string id) { int c; return counts.TryGetValue(id, out c) ? c : 0; }
-        public int TotalItems { get { return counts.Values.Sum(); } }
+        public int TotalItems { get { return Stacks().Sum(s => s.Item2); } }
         /// <summary>
         /// Ids missing from the catalog are left out of the list but kept in the file. Sorted
         /// rarest first, then by name.
@@ -31,7 +31,7 @@ namespace StreetsOfLS.Items
             InventoryFile f = Storage.Load<InventoryFile>(File);
             if (f == null || f.Items == null) return;
             foreach (InventoryEntry e in f.Items)
-                if (e.Id != null && e.Count > 0 && ItemCatalog.Get(e.Id) != null) counts[e.Id] = e.Count;
+                if (e.Id != null && e.Count > 0) counts[e.Id] = e.Count;
         }
 
         void Save()
